@@ -1,0 +1,23 @@
+namespace FENVETIA.Core
+{
+    /// <summary>
+    /// UrlGroup holds the copied text and FileCollection holds a JSON array of paths, not file
+    /// contents.
+    /// </summary>
+    public enum ClipboardFormat
+    {
+        Txt,
+        Rtf,
+        Html,
+        Png,
+        Bmp,
+        Jpeg,
+        Wav,
+        Pdf,
+        Svg,
+        Gif,
+        UrlGroup,  // Internal: collection of hyperlinks
+        FileCollection,  // Internal: collection of file paths with metadata
+        Midi
+    }
+}

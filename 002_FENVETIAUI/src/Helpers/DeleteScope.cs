@@ -1,0 +1,18 @@
+namespace FENVETIA.UI.Helpers
+{
+    /// <summary>
+    /// Outcome of the pre-delete dialog (P7). Replaces an old Yes/No prompt with
+    /// a richer choice: delete just the selected stage(s), or discard the whole
+    /// current page. The "last page" case disables WholePage upstream so the
+    /// protected-empty-page invariant from P8.B is preserved.
+    /// </summary>
+    public enum DeleteScope
+    {
+        /// <summary>
+        /// Cancel comes first, so an unset or default DeleteScope deletes nothing.
+        /// </summary>
+        Cancel,
+        Selected,
+        WholePage
+    }
+}
