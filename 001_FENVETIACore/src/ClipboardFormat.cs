@@ -18,6 +18,8 @@ namespace FENVETIA.Core
         Gif,
         UrlGroup,  // Internal: collection of hyperlinks
         FileCollection,  // Internal: collection of file paths with metadata
-        Midi
+        Midi,
+        // Other names callers use for the same formats
+        Url = UrlGroup, URL = UrlGroup, TXT = Txt, HTML = Html, MIDI = Midi
     }
 }

@@ -22,7 +22,7 @@ using FENVETIA.Core.Security;
 
         private static Dictionary<string, Entry>? _map;
 
-        private static string FilePath => Path.Combine(FENVETIA.Core.DataCollation.DataRoot.Path, "class_arrangements.json");
+        private static string FilePath => Path.Combine(FENVETIA.Core.Config.DataRoot.Path, "class_arrangements.json");
 
         private static string KeyOf(string format, string classification)
         {

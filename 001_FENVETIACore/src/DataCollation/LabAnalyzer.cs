@@ -119,8 +119,9 @@ public static class LabAnalyzer
 
     // Each active stretch is cut into runs. Once either probe has gone above 90, a fall of the
     // cooler probe below 12 ends the run at that sample. The next run starts where the cooler
-    // probe is back at 20 or above.
-    var active = LabSignal.Active([t1, t2], dt);
+    // probe is back at 20 or above. A stretch is active while either probe moves faster than
+    // 0.1 °C/s, across pauses (plateaus) of up to 5 min.
+    var active = LabSignal.Active([t1, t2], dt, 0.1, 300);
     List<Span> runs = [];
     foreach (var a in active)
     {
@@ -226,8 +227,8 @@ public static class LabAnalyzer
             Level1 = l1,
             Level2 = l2,
             Diff = l1 - l2,
-            Settle1 = pr.Probe1NotSeated ? null : LabSignal.SettleSeconds(t1, dt, cursor, l1),
-            Settle2 = pr.Probe2NotSeated ? null : LabSignal.SettleSeconds(t2, dt, cursor, l2),
+            Settle1 = pr.Probe1NotSeated ? null : LabSignal.SettleSeconds(t1, dt, cursor, l1, tol),
+            Settle2 = pr.Probe2NotSeated ? null : LabSignal.SettleSeconds(t2, dt, cursor, l2, tol),
             Judged = setpoint >= 50,
           }
         );
@@ -562,8 +563,8 @@ public static class LabAnalyzer
         Severity = worstRecover > p.RecoveryLimitMin * 60 ? Severity.Check : Severity.Info,
       }
     );
-    if (p.Kind == ProfileKind.ColdStorage && ms.Mkt is { } mkt)
-      r.KeyNumbers.Add(new KeyNumber { Label = "Mean kinetic temp.", Value = F(mkt, 1) + " " + main.Unit, Note = "MKT, 83.144 kJ/mol" });
+    if (p.Kind == ProfileKind.ColdStorage && ms.Mkt is { } kinetic)
+      r.KeyNumbers.Add(new KeyNumber { Label = "Mean kinetic temp.", Value = F(kinetic, 1) + " " + main.Unit, Note = "MKT, 83.144 kJ/mol" });
   }
 
   // ------------------------------------------------------------------------------ Centrifuge
@@ -728,7 +729,7 @@ public static class LabAnalyzer
       if (!(Math.Abs(final) > 0))
         continue;
       var band = Math.Abs(final) * 0.01;
-      var smooth = LabSignal.MedianFilter(v, dt);
+      var smooth = LabSignal.MedianFilter(v, dt, 60);
       var lastOut = -1;
       // This scans back for the last smoothed sample more than 1 % from the output. If none is
       // found, lastOut stays -1 and warm-up is 0.

@@ -11,7 +11,7 @@ public static class LabSignal
     /// clipped. NaN is skipped; Sd divides by n - 1 and is 0 for one value; no values gives N 0 and
     /// NaN elsewhere. E.g. {1, 2, NaN, 4}: N 3, mean 2.33, median 2.
     /// </summary>
-    public static (int N, double Min, double Max, double Mean, double Sd, double Med) Basic(double[] v, int i0 = 0, int i1 = -1)
+    public static (int N, double Min, double Max, double Mean, double Sd, double Median) Basic(double[] v, int i0 = 0, int i1 = -1)
     {
         if (i1 < 0) i1 = v.Length - 1;
         var xs = new List<double>(Math.Max(0, i1 - i0 + 1));
@@ -24,7 +24,7 @@ public static class LabSignal
         return (xs.Count, xs[0], xs[^1], mean, sd, med);
     }
 
-    public static double Median(double[] v, int i0, int i1) => Basic(v, i0, i1).Med;
+    public static double Median(double[] v, int i0, int i1) => Basic(v, i0, i1).Median;
 
     public static double Percentile(IEnumerable<double> values, double p)
     {
@@ -112,7 +112,7 @@ public static class LabSignal
                 // i the core starts at i + 9.
                 int core0 = i + ((j - 1 - i) / 4);
                 var s = Basic(v, core0, j - 1);
-                output.Add(new Hold { I0 = i, I1 = j - 1, Level = s.Med, Sd = s.Sd, Channel = channel });
+                output.Add(new Hold { I0 = i, I1 = j - 1, Level = s.Median, Sd = s.Sd, Channel = channel });
             }
             i = j;
         }

@@ -2,9 +2,6 @@ using System.Data.Common;
 using System.Globalization;
 using System.Runtime;
 using System.Text;
-using FENVETIA.Core.Analysis;
-using FENVETIA.Core.Export;
-using FENVETIA.Core.Model;
 using FENVETIA.Core.Utils;
 using Microsoft.Data.Sqlite;
 
@@ -43,7 +40,7 @@ public static class StudyAnalyzer
         {
             var a = st.Resolve(cmp.A); var b = st.Resolve(cmp.B);
             if (a is null || b is null) continue;
-            var cra = r.Of(a.Value.d, a.Value.c.Key); var crb = r.Of(b.Value.d, b.Value.c.Key);
+            var cra = r.Of(a.Value.d, a.Value.ch.Key); var crb = r.Of(b.Value.d, b.Value.ch.Key);
             // Unresolvable comparisons and channels below MinSamples are skipped without a
             // finding.
             if (cra is null || crb is null || cra.N < MinSamples || crb.N < MinSamples) continue;
@@ -82,22 +79,22 @@ public static class StudyAnalyzer
             for (var i = 0; i < v.Length; i++)
                 if (double.IsNaN(v[i]) && !double.IsNaN(raw.V[i])) cr.NSetAside++;
         var basic = LabSignal.Basic(v);
-        cr.N = basic.n;
-        if (basic.n < MinSamples) return cr;
-        cr.Mean = basic.mean; cr.Sd = basic.sd; cr.Median = basic.median; cr.Min = basic.min; cr.Max = basic.max;
+        cr.N = basic.N;
+        if (basic.N < MinSamples) return cr;
+        cr.Mean = basic.Mean; cr.Sd = basic.Sd; cr.Median = basic.Median; cr.Min = basic.Min; cr.Max = basic.Max;
         cr.P5 = LabSignal.Percentile(v, 5); cr.P95 = LabSignal.Percentile(v, 95);
         cr.Resolution = CollationMath.Resolution(v);
         // Example: 1440 valid readings at 60 s give 24 h.
-        cr.ValidHours = basic.n * dt / 3600.0;
+        cr.ValidHours = basic.N * dt / 3600.0;
         cr.Baseline = CollationMath.Baseline(s.T, v, dt);
-        var resid = new List<double>(basic.n);
+        var resid = new List<double>(basic.N);
         for (var i = 0; i < v.Length; i++)
             if (!double.IsNaN(v[i]) && !double.IsNaN(cr.Baseline[i])) resid.Add(v[i] - cr.Baseline[i]);
         cr.Noise = CollationMath.RobustSd(resid);
         // Event threshold: set on the channel in selection, or what the data itself implies - four
         // times the noise, three times the resolution. The floor keeps a shallow curve (a slow drift)
         // or a flat one (CO₂ held at zero) from cutting small routine bends into events.
-        var floor = CollationMath.EventFloor(c.Quantity, c.Unit, basic.median);
+        var floor = CollationMath.EventFloor(c.Quantity, c.Unit, basic.Median);
         // A null or non-positive EventThreshold falls back to the data. Example: noise 0.05,
         // resolution 0.1, floor 0.3 gives max(0.2, 0.3, 0.3) = 0.3.
         cr.Threshold = c.EventThreshold is > 0 ? c.EventThreshold.Value : Math.Max(Math.Max(4 * cr.Noise, 3 * cr.Resolution), floor);
@@ -119,12 +116,12 @@ public static class StudyAnalyzer
         // calm mask is reset too, so EffectiveN, Trend and Cycle see the same set as Typical.
         if (typ.Length < MinSamples) { typ = v.Where(x => !double.IsNaN(x)).ToArray(); for (var i = 0; i < v.Length; i++) calm[i] = !double.IsNaN(v[i]); }
         var bt = LabSignal.Basic(typ);
-        cr.Typical = bt.mean; cr.TypicalSd = bt.sd;
+        cr.Typical = bt.Mean; cr.TypicalSd = bt.Sd;
         var typ_eff = CollationMath.EffectiveN(v, calm);
-        cr.NEff = typ_eff.n;
+        cr.NEff = typ_eff.N;
         // The half-width uses the effective count, not the raw count, because consecutive readings
         // are not independent. Example: SD 0.2 with NEff 25 gives T95(24) × 0.2 / 5.
-        cr.CiHalf = bt.n > 1 ? CollationMath.T95(typ_eff.n - 1) * bt.sd / Math.Sqrt(typ_eff.n) : double.NaN;
+        cr.CiHalf = bt.N > 1 ? CollationMath.T95(typ_eff.N - 1) * bt.Sd / Math.Sqrt(typ_eff.N) : double.NaN;
         if (c.SetPoint is { } sp) cr.Offset = cr.Typical - sp;
         if (c.HasRange) cr.InRangePct = CollationMath.TimeShare(s.T, v, dt, c.Inside);
         if (c.High is { } hi) cr.AbovePct = CollationMath.TimeShare(s.T, v, dt, x => x > hi);
@@ -132,14 +129,14 @@ public static class StudyAnalyzer
         var tr = CollationMath.Trend(s.T, v, calm);
         if (tr is not null)
         {
-            cr.TrendHours = tr.Value.spanHours; cr.TotalChange = tr.Value.totalSec;
+            cr.TrendHours = tr.Value.Hours; cr.TotalChange = tr.Value.Total;
             // A rate per day is kept only over at least 12 h of trend. Shorter spans keep just the
             // total change, which the findings report as "still rising/falling".
-            if (tr.Value.spanHours >= 12) { cr.DriftPerDay = tr.Value.perDay; cr.DriftCiHalfPerDay = tr.Value.ciPerDay; }
+            if (tr.Value.Hours >= 12) { cr.DriftPerDay = tr.Value.PerDay; cr.DriftCiHalfPerDay = tr.Value.CiHalf95; }
             // Drift is meaningful only when the total change reaches half the threshold and twice
             // the resolution, and the rate exceeds its own CI. Example: threshold 0.4 and
             // resolution 0.1 need |total| ≥ 0.2.
-            cr.DriftMeaningful = Math.Abs(tr.Value.totalSec) >= Math.Max(cr.Threshold * 0.5, 2 * cr.Resolution) && Math.Abs(tr.Value.perDay) > tr.Value.ciPerDay;
+            cr.DriftMeaningful = Math.Abs(tr.Value.Total) >= Math.Max(cr.Threshold * 0.5, 2 * cr.Resolution) && Math.Abs(tr.Value.PerDay) > tr.Value.CiHalf95;
         }
         // A regular rise and fall - the refrigerator's compressor, a heater's hysteresis - is the
         // instrument cycling, and the swing is the excursion a sample at that position goes through
@@ -152,9 +149,9 @@ public static class StudyAnalyzer
             var cyc = CollationMath.Cycle(s.T, quiet, dt);
             // The swing must reach three resolution steps. The 1e-9 floor stops a channel with
             // zero resolution from accepting a zero swing.
-            if (cyc is not null && cyc.Value.swing >= Math.Max(3 * cr.Resolution, 1e-9))
+            if (cyc is not null && cyc.Value.Swing >= Math.Max(3 * cr.Resolution, 1e-9))
             {
-                cr.CyclePeriodSec = cyc.Value.period; cr.CycleSwing = cyc.Value.swing;
+                cr.CyclePeriodSec = cyc.Value.PeriodSec; cr.CycleSwing = cyc.Value.Swing;
             }
         }
         // The unit needs a degree sign but no F, so Fahrenheit and units without the degree sign
@@ -328,16 +325,16 @@ public static class StudyAnalyzer
         {
             r.Paired = true; r.T = tt.ToArray(); r.Diff = dd.ToArray();
             var bd = LabSignal.Basic(r.Diff);
-            r.N = bd.n; r.MeanDiff = bd.mean; r.SdDiff = bd.sd;
+            r.N = bd.N; r.MeanDiff = bd.Mean; r.SdDiff = bd.Sd;
             r.P5 = LabSignal.Percentile(r.Diff, 5); r.P95 = LabSignal.Percentile(r.Diff, 95);
-            var diffEff = CollationMath.EffectiveN(r.Diff).n;
+            var diffEff = CollationMath.EffectiveN(r.Diff).N;
             r.NEff = diffEff;
-            r.CiHalf = CollationMath.T95(diffEff - 1) * bd.sd / Math.Sqrt(diffEff);
+            r.CiHalf = CollationMath.T95(diffEff - 1) * bd.Sd / Math.Sqrt(diffEff);
             // Exact zero differences count for neither side.
             r.PctAHigher = r.Diff.Count(x => x > 0) * 100.0 / r.N;
             if (cmp.Tolerance is { } tol && tol > 0) r.PctBeyondTolerance = r.Diff.Count(x => Math.Abs(x) > tol) * 100.0 / r.N;
             // The 1e-12 floor keeps the statistic finite when every difference is identical.
-            r.PValue = CollationMath.PValue(bd.mean / Math.Max(1e-12, bd.sd / Math.Sqrt(diffEff)), diffEff - 1);
+            r.PValue = CollationMath.PValue(bd.Mean / Math.Max(1e-12, bd.Sd / Math.Sqrt(diffEff)), diffEff - 1);
             var side = r.MeanDiff >= 0 ? hi : lo;
             var sb = new StringBuilder();
             sb.Append($"{la} read {F(Math.Abs(r.MeanDiff), dec)} {unit} {side} than {lb} on average (95 % CI ±{F(r.CiHalf, dec)} {unit}), reading by reading over {LabAnalyzer.Dur((r.T[^1] - r.T[0]).TotalSeconds)}. ");

@@ -1,3 +1,5 @@
+using System.IO;
+
 namespace FENVETIA.Core.DataCollation
 {
     public static class StudyExport

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text.RegularExpressions;
 using FENVETIA.Core.DataPlotter;
 
@@ -8,7 +9,7 @@ namespace FENVETIA.Core.DataCollation
     {
         public static readonly string[] FileExtensions = { ".csv", ".txt", ".tsv", ".m70", ".dat", ".log" };
 
-        public static Dataset ImportFile(string path)
+        public static Dataset FromFile(string path)
         {
             if (!File.Exists(path)) throw new FileNotFoundException("The file was not found.", path);
             LabSeries s;
@@ -70,8 +71,8 @@ namespace FENVETIA.Core.DataCollation
             if (guess.profile != null) profile = guess.profile;
             d.ProfileId = profile.Id;
             // Instrument text comes from the name first, then from the profile, and is left empty
-            // for an Unknown-kind profile.
-            d.Instrument = guess.instrument.Length > 0 ? guess.instrument : (profile.Kind == InstrumentKind.Unknown ? "" : InstrumentWord(profile));
+            // for the general profile.
+            d.Instrument = guess.instrument.Length > 0 ? guess.instrument : (profile.Kind == ProfileKind.General ? "" : InstrumentWord(profile));
             d.Location = guess.location;
             // Group falls back to the dataset name when no room was found.
             d.Group = d.Location.Length > 0 ? d.Location : d.Name;

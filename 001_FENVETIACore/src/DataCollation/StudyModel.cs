@@ -29,7 +29,7 @@ public sealed class Study
     /// renamed dataset or moved file never silently breaks them.</summary>
     public static string Ref(Dataset d, ChannelSetup c) => d.Id + "|" + c.Key;
 
-    public (Dataset, ChannelSetup)? Resolve(string reference)
+    public (Dataset d, ChannelSetup ch)? Resolve(string reference)
     {
         // Splits at the first bar, so a key may contain '|' but an id cannot.
         var bar = reference.IndexOf('|');

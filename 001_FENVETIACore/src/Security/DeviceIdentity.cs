@@ -151,5 +151,26 @@ namespace FENVETIA.Core.Security
             }
             catch { return null; }
         }
+
+        // The first non-empty value of one WMI property, sanitized like the MachineGuid; null
+        // when the query fails or finds nothing.
+        internal static string? ia(string query, string prop)
+        {
+            try
+            {
+                using var searcher = new ManagementObjectSearcher(query);
+                using var results = searcher.Get();
+                foreach (ManagementBaseObject mo in results)
+                {
+                    using (mo)
+                    {
+                        var raw = Sanitize(mo[prop]?.ToString());
+                        if (!string.IsNullOrWhiteSpace(raw)) return raw;
+                    }
+                }
+            }
+            catch { /* WMI unavailable or the query failed */ }
+            return null;
+        }
     }
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using FENVETIA.Core.Tagging;
+using FENVETIA.Core.Shortcuts.PersonalAssist;
 
 namespace FENVETIA.Core.Services;
 

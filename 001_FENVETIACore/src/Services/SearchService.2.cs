@@ -235,10 +235,10 @@ namespace FENVETIA.Core.Services
             {
                 var r = ReadRow(rd);
                 // The tier comes from the rank in newest-first order, not from an age. With a
-                // TotalGrid of 20, ranks 0–19 are Hot, 20–39 Warm and 40 on Cold.
-                var tier = i < totalGrid   ? StorageTier.Hot
-                        : i < 2*totalGrid ? StorageTier.Warm
-                        :                 StorageTier.Cold;
+                // TotalGrid of 20, ranks 0–19 are Active, 20–39 Archive1 and 40 on Archive2Plus.
+                var tier = i < totalGrid   ? StorageTier.Active
+                        : i < 2*totalGrid ? StorageTier.Archive1
+                        :                 StorageTier.Archive2Plus;
                 list.Add(new SearchHit { Record = r, Tier = tier, Ordinal = i });
                 i++;
             }
@@ -300,9 +300,9 @@ namespace FENVETIA.Core.Services
                 var r = ReadRow(rd);
                 // i counts every row, matched or not, so hits keep their rank among all filtered
                 // rows and their ordinals can have gaps.
-                var tier = i < totalGrid   ? StorageTier.Hot
-                        : i < 2*totalGrid ? StorageTier.Warm
-                        :                 StorageTier.Cold;
+                var tier = i < totalGrid   ? StorageTier.Active
+                        : i < 2*totalGrid ? StorageTier.Archive1
+                        :                 StorageTier.Archive2Plus;
 
                 // The in-code metadata check ignores case beyond ASCII, so it can accept rows the
                 // SQL UPPER comparison missed.
@@ -437,9 +437,9 @@ namespace FENVETIA.Core.Services
                             CreatedAt  = mtime,
                             Hash       = Array.Empty<byte>()
                         };
-                        var tier = ordinal < totalGrid   ? StorageTier.Hot
-                                : ordinal < 2*totalGrid ? StorageTier.Warm
-                                :                        StorageTier.Cold;
+                        var tier = ordinal < totalGrid   ? StorageTier.Active
+                                : ordinal < 2*totalGrid ? StorageTier.Archive1
+                                :                        StorageTier.Archive2Plus;
                         list.Add(new SearchHit { Record = r, Tier = tier, Ordinal = ordinal });
                     }
                     catch { /* skip unreadable file */ }

@@ -381,9 +381,9 @@ namespace FENVETIA.Core.Services
                     var record = ReadRow(rd);
                     // Tier comes from position in this filtered, newest-first list, not from the
                     // clip itself, so the same clip can land in another tier under other filters.
-                    // With a grid of 10, ordinals 0–9 are Active, 10–19 Aging and 20 onward Deep.
+                    // With a grid of 10, ordinals 0–9 are Active, 10–19 Archive1 and 20 onward Archive2Plus.
                     StorageTier tier = ordinal < grid ? StorageTier.Active
-                                     : (ordinal < 2 * grid ? StorageTier.Aging : StorageTier.Deep);
+                                     : (ordinal < 2 * grid ? StorageTier.Archive1 : StorageTier.Archive2Plus);
                     
                     rows.Add(new SearchHit { Record = record, Tier = tier, Ordinal = ordinal });
                     ordinal++;

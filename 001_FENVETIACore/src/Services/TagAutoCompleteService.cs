@@ -28,7 +28,7 @@ public sealed class TagAutoCompleteService
 
     public TagAutoCompleteService(string connectionString)
     {
-        _repository = new TagRepository(connectionString);
+        _repository = new TagRepository(new Microsoft.Data.Sqlite.SqliteConnectionStringBuilder(connectionString).DataSource);
         _parser = new MicroTagParser();
     }
 

@@ -38,8 +38,8 @@ namespace FENVETIA.Core.Services
         /// <param name="connectionString">データベース接続文字列</param>
         public TagSearchService(string connectionString)
         {
-            _dbPath = connectionString ?? throw new ArgumentNullException(nameof(connectionString));
-            _tagRepository = new TagRepository(connectionString);
+            _dbPath = new SqliteConnectionStringBuilder(connectionString ?? throw new ArgumentNullException(nameof(connectionString))).DataSource;
+            _tagRepository = new TagRepository(_dbPath);
             _tagParser = new MicroTagParser();
         }
 

@@ -48,10 +48,10 @@ public class SessionLockManager
 
         // Raised after the fields are set, so handlers read the new state.
         LockStateChanged?.Invoke(this, new SessionLockChangedEventArgs(
-            IsLocked: true,
-            LockedSession: session,
-            LockedFormat: format,
-            PreviousSession: oldSession
+            isLocked: true,
+            session: session,
+            format: format,
+            previousSession: oldSession
         ));
     }
 
@@ -71,10 +71,10 @@ public class SessionLockManager
 
         // The unlock event still carries the format that was just released.
         LockStateChanged?.Invoke(this, new SessionLockChangedEventArgs(
-            IsLocked: false,
-            LockedSession: null,
-            LockedFormat: format,
-            PreviousSession: oldSession
+            isLocked: false,
+            session: null,
+            format: format,
+            previousSession: oldSession
         ));
     }
 

@@ -1,5 +1,3 @@
-using FENVETIA.Core.Calc;
-
 namespace FENVETIA.Core.Statistics;
 
 /// <summary>

@@ -5,8 +5,6 @@ using Microsoft.Data.Sqlite;
 
 namespace FENVETIA.Core.Utils
 {
-    public enum DuplicateStatus { None, ByteEqual, MetaEqual }
-
     /// <summary>Порівняння з останніми записами історії: за SHA1 вмісту, інакше за назвою й описом.</summary>
     public sealed class DuplicateDetector
     {

@@ -9,5 +9,5 @@ namespace FENVETIA.Core.Utils
     /// <summary>
     /// None is 0, so a default-initialised status reads as no duplicate.
     /// </summary>
-    public enum DuplicateStatus { None, ByteEqual, MetaEqual }
+    public enum DuplicateStatus { None, ByteEqual, MetaEqual, Exact = ByteEqual, NearDuplicate = MetaEqual }
 }

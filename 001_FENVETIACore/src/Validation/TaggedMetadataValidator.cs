@@ -190,7 +190,7 @@ namespace FENVETIA.Core.Validation
                 {
                     // Unknown vocabularies and tags are not allowed here. Unlike ValidateEnhanced,
                     // this replaces ValidatedTags instead of adding to it.
-                    var parseResult = _microTagParser.Parse(tagInput, allowUnknownVocabularies: false, allowUnknownTags: false);
+                    var parseResult = _microTagParser.Parse(tagInput, strict: true, autoCreate: false);
                     result.ValidatedTags = parseResult;
 
                     // Validate tag expression
@@ -256,7 +256,7 @@ namespace FENVETIA.Core.Validation
                 {
                     // Tags come from the normalized summary. Invalid ones stay in ValidatedTags
                     // but are left out of TagsJson and of the constraint checks.
-                    var parsedTags = _microTagParser.Parse(result.NormalizedSummary, allowUnknownVocabularies: false, allowUnknownTags: false);
+                    var parsedTags = _microTagParser.Parse(result.NormalizedSummary, strict: true, autoCreate: false);
                     result.ValidatedTags.AddRange(parsedTags);
 
                     // Validate individual tags

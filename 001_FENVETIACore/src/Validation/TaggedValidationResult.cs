@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using FENVETIA.Core.Services;
+using FENVETIA.Core.Tagging;
 
 namespace FENVETIA.Core.Validation
 {

@@ -4,19 +4,6 @@ using System.Linq;
 namespace FENVETIA.Core.Validation
 {
     /// <summary>
-    /// Severity levels for validation messages
-    /// </summary>
-    public enum ValidationSeverity
-    {
-        /// <summary>
-        /// The declaration order sets severity ranking, and AddMessage compares severities by it.
-        /// </summary>
-        Info,
-        Warning,
-        Error
-    }
-
-    /// <summary>
     /// Message from validation process
     /// </summary>
     public class ValidationMessage

@@ -11,8 +11,14 @@ namespace FENVETIA.Core.Validation
         /// Ok is 0, the value a default-initialised severity holds.
         /// </summary>
         Ok,
+        /// <summary>
+        /// The declaration order sets severity ranking, and AddMessage compares severities by it.
+        /// </summary>
         Info,
         Warning,
-        Error
+        Error,
+        // The names the field icons use: Success for Ok, Fixed for Info (auto-fixes are Info)
+        Success = Ok,
+        Fixed = Info
     }
 }

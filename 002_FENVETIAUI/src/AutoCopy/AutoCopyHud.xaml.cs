@@ -340,13 +340,13 @@ namespace FENVETIA.UI.AutoCopy
             int minLen;
             _session.Configure(
                 append:   AppendToggle.IsChecked == true,
-                splitLines: SplitCheckbox.IsChecked == true,
-                dedupe:     DedupCheckbox.IsChecked == true,
+                splitMultiline: SplitCheckbox.IsChecked == true,
+                dedup:      DedupCheckbox.IsChecked == true,
                 minLen:     MinLenCheckbox.IsChecked == true && int.TryParse(MinLenBox.Text, out minLen) ? minLen : 0,
-                delimiter:  GetDelimKind(),
-                customDelim: CustomDelimBox.Text ?? "",
-                maxSnippets: 500,
-                maxTotalChars: 1000000
+                delim:      GetDelimKind(),
+                customDelimiter: CustomDelimBox.Text ?? "",
+                maxItems: 500,
+                maxBytes: 1000000
             );
 
             // Removing before adding keeps repeated starts on the same session from attaching a

@@ -161,6 +161,10 @@ namespace FENVETIA.UI.Controls
             _helpWin.Show();
         }
 
+        // Help sheet lines: a bold heading or a wrapped paragraph, added to the panel.
+        private void Head(StackPanel panel, string t) => new HelpBuilder { panel = panel, owner = this }.AddHeading(t);
+        private void Para(StackPanel panel, string t) => new HelpBuilder { panel = panel, owner = this }.AddLine(t);
+
         /// <summary>Generic show/hide for the visualizer bars (▾/▸ toggle).
         /// Reads the target's x:Name from the Tag.</summary>
         private void Viz_Toggle(object sender, RoutedEventArgs e)

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
@@ -594,7 +595,7 @@ namespace FENVETIA.UI.Controls
         {
             var name = CmbPreset.SelectedItem?.ToString();
             if (string.IsNullOrWhiteSpace(name)) return;
-            if (DratanoMessageBox.Show("Delete preset “" + name + "”?", "Dratano — Presets",
+            if (KolateMessageBox.Show("Delete preset “" + name + "”?", "Dratano — Presets",
                     MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
                 return;
             if (FENVETIA.Core.Services.AudioStudioPresets.Delete(name))

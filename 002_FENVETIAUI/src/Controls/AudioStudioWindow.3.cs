@@ -143,23 +143,6 @@ namespace FENVETIA.UI.Controls
             a.d[name] = new FENVETIA.Core.Services.ParamState(val, touched);
         }
 
-        private sealed class LayoutState
-        {
-            /// <summary>
-            /// NaN means no saved position.
-            /// </summary>
-            public double Left { get; set; } = double.NaN;
-            public double Top { get; set; } = double.NaN;
-            public double Width { get; set; } = 560.0;
-            public double Height { get; set; } = 640.0;
-            public bool VizMeters { get; set; } = true;
-            public bool VizWave { get; set; } = true;
-            public bool VizLimiter { get; set; } = true;
-            public bool VizEq { get; set; } = true;
-            public bool VizComp { get; set; } = true;
-            public string StudioMode { get; set; } = "";
-        }
-
         private sealed class BitChoice
         {
             public double Seconds { get; init; }

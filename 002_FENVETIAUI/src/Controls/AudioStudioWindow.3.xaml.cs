@@ -270,6 +270,13 @@ public partial class AudioStudioWindow
     }
 
     // ---- BLOQUES REORDENABLES -----------------------------------------
+    /// <summary>The direct child of SectionsHost that holds el.</summary>
+    private UIElement FirstChildContaining(FrameworkElement el)
+    {
+        var r = new SectionsHostRef { host = SectionsHost };
+        return SectionOf(el, ref r);
+    }
+
     private void InitBlockLayout()
     {
         try

@@ -82,6 +82,13 @@ namespace FENVETIA.UI.Controls
             catch (Exception ex) { Core.Utils.Logger.Log("[Studio] tooltips: " + ex.Message); }
         }
 
+        private static void AddTooltipsUnder(DependencyObject d, ref int added)
+        {
+            var tally = new ToolTipTally { n = added };
+            AddDefaultToolTips(d, ref tally);
+            added = tally.n;
+        }
+
         /// <summary>"Undo" for the section editor: puts back the marks and points of the last snapshot.</summary>
         private void UndoSections()
         {
@@ -148,6 +155,12 @@ namespace FENVETIA.UI.Controls
             // Re-record is always reported as 0 and unchanged.
             AddParam(map, "Re-record", 0d, false);
             return map;
+        }
+
+        private static void AddParam(Dictionary<string, ParamState> map, string name, double val, bool touched)
+        {
+            var states = new ParamStates { d = map };
+            SetParamState(name, val, touched, ref states);
         }
 
         /// <summary>Opens the Tile Advisor window, or brings it to the front if it is already open.</summary>
@@ -497,6 +510,11 @@ namespace FENVETIA.UI.Controls
             LblSect.Text = ok ? "render complete — writing tile…" : "the section could not be rendered - the recording may be missing or in use.";
             return ok;
         }
+
+        /// <summary>Renders the request to a WAV file on the calling (worker) thread; progress goes
+        /// to the heading row.</summary>
+        private bool RenderRequestToWav(AudioEngineService.TrackRequest req, string outPath, bool preserve) =>
+            new RenderJob { req = req, outPath = outPath, owner = this, preserve = preserve }.Run();
 
         /// <summary>Registers ONE marked section as a live tile (prompting for its name); returns false
         /// when the section could not be saved.</summary>

@@ -85,6 +85,15 @@ namespace FENVETIA.UI.Controls
             else { try { _notesWindow?.UpdateGlyphs(); } catch { } }
         }
 
+        /// <summary>Widens the window (never narrows it) so one row holds every point button,
+        /// 18 px each, up to the work area's width.</summary>
+        private void UpdateStudioWidthForPoints(int count)
+        {
+            double extra = count * 18 - PointsHost.ActualWidth;
+            if (PointsHost.ActualWidth <= 0 || extra <= 0) return;
+            Width = Math.Min(SystemParameters.WorkArea.Width, ActualWidth + extra);
+        }
+
         /// <summary>Cap the point buttons at this many (1–99); beyond it the points
         /// live in the dropdown.</summary>
         private void TBoxMaxPts_TextChanged(object sender, TextChangedEventArgs e)
@@ -420,7 +429,7 @@ namespace FENVETIA.UI.Controls
                 Logger.Log("[Studio] reset undone");
                 return;
             }
-            if (DratanoMessageBox.Show(this,
+            if (KolateMessageBox.Show(this,
                     "Put every setting in this Studio back to its default?\n\nNothing is saved until you press Save. You can undo this with \"Undo reset\".",
                     "Reset defaults", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No)
                 != MessageBoxResult.Yes) return;

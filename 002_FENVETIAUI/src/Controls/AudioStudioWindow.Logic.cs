@@ -639,7 +639,7 @@ namespace FENVETIA.UI.Controls
             // The point is taken from the position at click time, before the pause is applied.
             _activePoint = AddPoint((RenderStartSec + engine.PositionSeconds) * EqfMid);
             try { if (engine.IsPlaying && !engine.IsPaused) engine.Pause(); } catch { }
-            RebuildPointButtons(keepButtons: true);
+            RebuildPointButtons(refreshNotes: true);
         }
 
         // "o": drop a point at the playhead while it runs and let it keep going.
@@ -649,7 +649,7 @@ namespace FENVETIA.UI.Controls
             if (!_auditionStarted) { HeadSub.Text = "(press ▶ first — \"o\" marks a point while playing)";
                                      return; }
             _activePoint = AddPoint((RenderStartSec + engine.PositionSeconds) * EqfMid);
-            RebuildPointButtons(keepButtons: true);
+            RebuildPointButtons(refreshNotes: true);
         }
 
         void PointBtn_Click(object sender, RoutedEventArgs e)
@@ -695,7 +695,7 @@ namespace FENVETIA.UI.Controls
                     } catch { }
                 }
             }
-            RebuildPointButtons(keepButtons: true);
+            RebuildPointButtons(refreshNotes: true);
         }
 
         // Seek to a FILE-time position and play — but if there is no audition yet

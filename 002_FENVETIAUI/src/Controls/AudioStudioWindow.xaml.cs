@@ -25,7 +25,6 @@ using FENVETIA.Core.Services;
 using FENVETIA.Core.Models;
 using FENVETIA.Core.Utils;
 using s = FENVETIA.Core.Models.AudioTileSettings;
-using FENVETIA.UI.Controls.AudioEngine;
 
 namespace FENVETIA.UI.Controls
 {
@@ -37,8 +36,7 @@ namespace FENVETIA.UI.Controls
         private readonly string _engineId;
         private bool _auditionStarted;
 
-        private enum AdjustMode { Tile, Points }
-        private AdjustMode _mode = AdjustMode.Tile;
+        private AdjustMode _mode = AdjustMode.Dynamic;
         private bool _bakeDirty;
         private bool _pointsDirty;
         private UI.Dialogs.AdjustmentNotesWindow _notesWindow;

@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using FENVETIA.Core.Services;
+using FENVETIA.Core.Tagging;
 
 namespace FENVETIA.UI.Controls;
 

@@ -84,7 +84,7 @@ namespace FENVETIA.UI.Controls
                 // The dialog lists errors before warnings, one message per line.
                 var allMessages = errors.Concat(warnings);
                 
-                DratanoMessageBox.Show(
+                KolateMessageBox.Show(
                     string.Join("\n", allMessages), 
                     "Validation Details", 
                     MessageBoxButton.OK, 

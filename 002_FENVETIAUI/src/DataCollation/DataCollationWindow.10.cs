@@ -38,7 +38,7 @@ namespace FENVETIA.UI.DataCollation
             if (_visHost == null || _visChart == null || _visBox == null || _result == null) return;
             var refs = SelectedRefs();
             // _visTab must be one of the VisTabs keys, or First throws.
-            _visHint.Text = VisTabs.First(t => t.Key == _visTab).Hint;
+            _visHint.Text = VisTabs.First(t => t.Key == _visTab).Says;
 
             switch (_visTab)
             {
@@ -46,7 +46,8 @@ namespace FENVETIA.UI.DataCollation
                     _visBox.SetData(BoxItems(refs));
                     // At least 240 high; taller content scrolls inside the ScrollViewer.
                     _visBox.Height = Math.Max(240, _visBox.PreferredHeight);
-                    _visHost.Content = new ScrollViewer { Content = _visBox, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+                    // The box plot keeps the scroller it was first put in: an element has one parent.
+                    _visHost.Content = _visBox.Parent as ScrollViewer ?? new ScrollViewer { Content = _visBox, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
                     break;
                 case "events":
                     var (etr, ehl) = EventTraces(refs);

@@ -12,7 +12,6 @@ using FENVETIA.Core.DataPlotter;
 using FENVETIA.Core.Utils;
 using FENVETIA.UI.Models;
 using FENVETIA.UI.Services;
-using FENVETIA.UI.Windows.DataPlotter;
 using Microsoft.Win32;
 
 namespace FENVETIA.UI.DataCollation;
@@ -80,9 +79,9 @@ public sealed partial class DataCollationWindow : Window
     // only used when the theme has no brush for the verdict.
     private static Color SevColour(Severity s) => s switch
     {
-        Severity.Ok => TraceChart.OkC,
-        Severity.Look => TraceChart.LookC,
-        Severity.Bad => TraceChart.BadC,
+        Severity.Pass => TraceChart.OkC,
+        Severity.Check => TraceChart.LookC,
+        Severity.Fail => TraceChart.BadC,
         _ => TraceChart.NoteC,
     };
 
@@ -91,18 +90,18 @@ public sealed partial class DataCollationWindow : Window
 
     public static string SevWord(Severity s) => s switch
     {
-        Severity.Bad => "OUT OF LIMITS",
-        Severity.Look => "LOOK",
-        Severity.Ok => "OK",
+        Severity.Fail => "OUT OF LIMITS",
+        Severity.Check => "LOOK",
+        Severity.Pass => "OK",
         _ => "NOTE",
     };
 
     /// <summary>The dynamic-resource key for a verdict's colour.</summary>
     private static string SevKey(Severity s) => s switch
     {
-        Severity.Ok => "Kt.State.OnFg",
-        Severity.Bad => "Kt.Danger.Fg",
-        Severity.Look => "Kt.Studio.Amber",
+        Severity.Pass => "Kt.State.OnFg",
+        Severity.Fail => "Kt.Danger.Fg",
+        Severity.Check => "Kt.Studio.Amber",
         _ => "Kt.TextHeading",
     };
 

@@ -127,7 +127,7 @@ namespace FENVETIA.UI.DataCollation
                       AddDataset(ds); added++;
                   }
                   // Changed and GoTo run only when at least one log was added.
-                  if (added > 0) { Changed(); GoTo(CollationStep.Add); }
+                  if (added > 0) { Changed(); GoTo(CollationStep.Import); }
                   // With mixed results, "2 added; could not read a.csv: …" is shown as a failure,
                   // not a status.
                   if (bad.Count > 0) Fail((added > 0 ? $"{added} added; " : "") + "could not read " + string.Join("; ", bad));
@@ -191,7 +191,7 @@ namespace FENVETIA.UI.DataCollation
             {
                 // The extension is stripped, so "run1.csv" becomes the log name "run1".
                 var ds = StudyImporter.FromParsed(p, Path.GetFileNameWithoutExtension(name), kind);
-                AddDataset(ds); Changed(); GoTo(CollationStep.Add);
+                AddDataset(ds); Changed(); GoTo(CollationStep.Import);
                 Status($"Added “{ds.Name}”. Next: Organise.");
             }
             catch (Exception ex) { Fail(ex.Message); }
@@ -217,7 +217,7 @@ namespace FENVETIA.UI.DataCollation
             // selected.
             if (ReferenceEquals(_valDataset, d)) _valDataset = null;
             Changed();
-            GoTo(CollationStep.Add);
+            GoTo(CollationStep.Import);
             Status($"“{d.Name}” removed from the study.");
             Logger.Log($"[Collation] removed '{d.Name}'");
         }

@@ -70,12 +70,12 @@ namespace FENVETIA.UI.DataCollation
             if (o.Methods)
             {
                 h.Append("<h2 style=\"font-size:17px;margin:22px 0 6px 0;border-bottom:2px solid #dde3e8;padding-bottom:3px\">Data and methods</h2>");
-                h.Append(bbe(new[] { "Log", "Group", "Instrument", "Location", "Source", "Period", "Reading every", "Rows" },
+                h.Append(ReportTable(new[] { "Log", "Group", "Instrument", "Location", "Source", "Period", "Reading every", "Rows" },
                     this._study.Datasets.Select(d => new[] { Enc(d.Name), Enc(d.Group), Enc(d.Instrument), Enc(d.Location),
                         Enc(d.SourceKind == "example" ? "example (made-up)" : d.SourceKind == "paste" ? "pasted table" : System.IO.Path.GetFileName(d.SourcePath)),
                         $"{d.Series.T[0]:dd/MM/yyyy HH:mm} to {d.Series.T[d.Series.T.Length - 1]:dd/MM/yyyy HH:mm} ({Enc(Dur(d.Series.Duration.TotalSeconds))})",
                         Enc(Dur(d.Series.Dt)), d.Series.Count.ToString("#,0") }), new HashSet<int> { 7 }));
-                h.Append(bbe(new[] { "Log", "Channel", "Position", "Measures", "Unit", "Set-point", "Limits", "Event threshold" },
+                h.Append(ReportTable(new[] { "Log", "Channel", "Position", "Measures", "Unit", "Set-point", "Limits", "Event threshold" },
                     a.Channels.Select(c => new[] { Enc(c.Dataset.ShortName), Enc(c.Setup.Name), Enc(c.Setup.Position), Enc(LabQuantity.Noun(c.Setup.Quantity)), Enc(c.Setup.Unit),
                         c.Setup.SetPoint.HasValue ? F(c.Setup.SetPoint.Value, StudyAnalyzer.Decimals(c)) : "-", Enc(c.Setup.LimitsText()),
                         "±" + F(c.Threshold, StudyAnalyzer.Decimals(c)) + (c.Setup.EventThreshold.HasValue ? " (set)" : " (from the noise)") })));
@@ -101,7 +101,7 @@ namespace FENVETIA.UI.DataCollation
                     h.Append("<p style=\"margin:0 0 4px 0\">These readings were set aside - left out of every figure, but kept in the data:</p>");
                     // Rows are sorted by start time across all logs, and only the first 300 are
                     // listed.
-                    h.Append(bbe(new[] { "Log", "Channel", "From", "To", "Length", "Why", "Decided by" },
+                    h.Append(ReportTable(new[] { "Log", "Channel", "From", "To", "Length", "Why", "Decided by" },
                         set.Take(300).Select(x => new[]
                         {
                             Enc(x.d.ShortName),
@@ -116,7 +116,7 @@ namespace FENVETIA.UI.DataCollation
                 {
                     // These are shown in stored order, not by time, and capped at 100.
                     h.Append("<p style=\"margin:0 0 4px 0\">Flagged but kept (the analyst chose to use these readings):</p>" +
-                             bbe(new[] { "Log", "Channel", "From", "To", "Flagged as" },
+                             ReportTable(new[] { "Log", "Channel", "From", "To", "Flagged as" },
                                  kept.Take(100).Select(x => new[] { Enc(x.d.ShortName),
                                      Enc(x.e.Channel.Length != 0 ? (x.d.Channel(x.e.Channel)?.Display ?? x.e.Channel) : "every channel"),
                                      x.e.From.ToString("dd/MM HH:mm:ss"), x.e.To.ToString("dd/MM HH:mm:ss"), Enc(x.e.Reason) })));
@@ -131,7 +131,7 @@ namespace FENVETIA.UI.DataCollation
             if (o.Results)
             {
                 h.Append("<h2 style=\"font-size:17px;margin:22px 0 6px 0;border-bottom:2px solid #dde3e8;padding-bottom:3px\">Figures per channel</h2>");
-                h.Append(bbe(new[] { "Log", "Channel", "Readings used", "Steady level ± 95 % CI", "SD", "Set-point", "Offset", "In range", "Min to max", "Trend", "Cycle", "Events" },
+                h.Append(ReportTable(new[] { "Log", "Channel", "Readings used", "Steady level ± 95 % CI", "SD", "Set-point", "Offset", "In range", "Min to max", "Trend", "Cycle", "Events" },
                     a.Channels.Select(c =>
                     {
                         int nd = StudyAnalyzer.Decimals(c); string u = Enc(c.Setup.Unit);
@@ -162,7 +162,7 @@ namespace FENVETIA.UI.DataCollation
             {
                 h.Append($"<h2 style=\"font-size:17px;margin:22px 0 6px 0;border-bottom:2px solid #dde3e8;padding-bottom:3px\">Events ({a.Events.Count})</h2>");
                 // At most 200 events are listed, though the heading above shows the full count.
-                h.Append(bbe(new[] { "Log", "#", "Started", "Change", "Furthest value", "Back to normal after", "Slowest" },
+                h.Append(ReportTable(new[] { "Log", "#", "Started", "Change", "Furthest value", "Back to normal after", "Slowest" },
                     a.Events.Take(200).Select(e => new[] { Enc(e.Dataset.ShortName), e.Number.ToString(), e.Start.ToString("dd/MM HH:mm:ss"), e.Direction,
                         Enc(string.Join(", ", e.Parts.Select(p => $"{p.Name} {TraceChart.Num(p.Peak)} {p.Unit}"))),
                         e.AllRecovered ? Enc(Dur(e.BackAfterSec)) : "not back by the end", Enc(e.Slowest) }), new HashSet<int> { 1 }));

@@ -243,7 +243,7 @@ public sealed partial class DataCollationWindow : Window
     {
         var panel = new DockPanel();
         // severity chip
-        panel.Children.Add(Chip(iss.Severity, iss.Severity == Severity.Note ? "NOTE" : iss.Severity == Severity.Invalid ? "INVALID" : "CHECK"));
+        panel.Children.Add(Chip(iss.Severity, iss.Severity == Severity.Info ? "NOTE" : iss.Severity == Severity.Fail ? "INVALID" : "CHECK"));
         // The chip just added is docked left, and the body, added last, fills the rest of the
         // card.
         DockPanel.SetDock(panel.Children[^1], Dock.Left);
@@ -344,7 +344,7 @@ public sealed partial class DataCollationWindow : Window
         var d = _valDataset;
         // The view is read before SetData replaces the data.
         var wasView = _valChart.View;
-        var (traces, bands, limits) = DatasetChart(d);
+        var (traces, bands, limits) = DatasetChart(d, true, true);
         _valChart.SetData(traces, bands, limits, TraceChart.XKind.Clock, d.Series.T[0], keep);
         // The previous view is restored only when it has a positive width.
         if (keep && wasView.Item2 > wasView.Item1) _valChart.SetView(wasView.Item1, wasView.Item2);

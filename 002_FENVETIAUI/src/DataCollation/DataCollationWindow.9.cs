@@ -187,7 +187,7 @@ public sealed partial class DataCollationWindow
 
     // ---- VISUALISE ------------------------------------------------------------------------------------------
 
-    private List<(Dataset D, ChannelSetup S, string Ref, Color C)> AllChannels()
+    private List<(Dataset Dataset, ChannelSetup Setup, string Ref, Color Color)> AllChannels()
     {
         var all = new List<(Dataset, ChannelSetup, string, Color)>();
         int i = 0;

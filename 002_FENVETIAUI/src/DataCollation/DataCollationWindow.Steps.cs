@@ -32,13 +32,13 @@ public sealed partial class DataCollationWindow
         var name = Box(d.Name, 310, $"DcOrgName_{di}", "Log name",
             "The name used for this log everywhere (tables, charts, the report)");
         // The model and the card heading get the trimmed name, but the box keeps what was typed.
-        name.TextChanged += (_, _) => { d.Name = name.Text.Trim(); title.Text = d.Name; Plots().Refresh(); UpdateRepInfo(); };
+        name.TextChanged += (_, _) => { d.Name = name.Text.Trim(); title.Text = d.Name; Changed(); UpdateRepInfo(); };
         Place(Lbl("Name"), 0, 0);
         Place(name, 0, 1);
 
         var grp = Box(d.Group, 240, $"DcOrgGroup_{di}", "Group or condition",
             "Logs with the same group are one condition (pooled); different groups are compared. For example: Incubator A, Before service, Shelf 3");
-        grp.TextChanged += (_, _) => { d.Group = grp.Text.Trim(); Plots().Refresh(); UpdateRepInfo(); };
+        grp.TextChanged += (_, _) => { d.Group = grp.Text.Trim(); Changed(); UpdateRepInfo(); };
         Place(Lbl("Group / condition"), 0, 2);
         Place(grp, 0, 3);
 
@@ -64,20 +64,20 @@ public sealed partial class DataCollationWindow
         AutomationProperties.SetName(kind, "Kind of instrument");
         foreach (var p in LabProfiles.All) kind.Items.Add(p);
         // The selection is set before the SelectionChanged handler below is attached, so building
-        // the card never overwrites d.ProfileId or d.OpenEpoch. An unknown or missing profile id
+        // the card never overwrites d.ProfileId. An unknown or missing profile id
         // shows General without writing it back.
         kind.SelectedItem = LabProfiles.ById(d.ProfileId) ?? LabProfiles.General;
         kindStrip.Children.Add(kind);
         var defaults = Btn("Usual limits",
             "Put this kind of instrument's usual set-point and limits into every channel below",
-            $"DcOrgDefaults_{di}", () => ApplyDefaultsToChannels());
+            $"DcOrgDefaults_{di}", () => ApplyDefaultsToChannels(d));
         kindStrip.Children.Add(defaults);
         kind.SelectionChanged += (_, _) =>
         {
-            // Changing the kind copies only the profile's id and OpenEpoch. Channel limits stay as
-            // they are until "Usual limits" is pressed.
-            if (kind.SelectedItem is LabProfile p) (d.ProfileId, d.OpenEpoch) = (p.Id, p.OpenEpoch);
-            Plots().Refresh(); UpdateRepInfo();
+            // Changing the kind copies only the profile's id. Channel limits stay as they are
+            // until "Usual limits" is pressed.
+            if (kind.SelectedItem is LabProfile p) d.ProfileId = p.Id;
+            Changed(); UpdateRepInfo();
         };
         Place(Lbl("Kind"), 2, 0);
         // The button strip spans columns 1-3, the full width after the label.
@@ -135,10 +135,11 @@ public sealed partial class DataCollationWindow
             var use = new CheckBox { IsChecked = c.Include, VerticalAlignment = VerticalAlignment.Center, ToolTip = "Untick to leave this channel out of everything" };
             AutomationProperties.SetAutomationId(use, $"DcCh_{di}_{i}_Use");
             AutomationProperties.SetName(use, "Use " + c.Name);
-            // The checkbox holds a nullable value, so the test compares with true. Plots refresh
-            // only when Include actually changes, but the report info is updated either way.
-            use.Checked += (_, _) => { if (c.Include != true) { c.Include = true; Plots().Refresh(); } UpdateRepInfo(); };
-            use.Unchecked += (_, _) => { if (c.Include == true) { c.Include = false; Plots().Refresh(); } UpdateRepInfo(); };
+            // The checkbox holds a nullable value, so the test compares with true. The study is
+            // marked changed only when Include actually changes, but the report info is updated
+            // either way.
+            use.Checked += (_, _) => { if (c.Include != true) { c.Include = true; Changed(); } UpdateRepInfo(); };
+            use.Unchecked += (_, _) => { if (c.Include == true) { c.Include = false; Changed(); } UpdateRepInfo(); };
             Cell(use, row);
 
             // The tooltip shows the file's key, so the original column stays identifiable after
@@ -147,7 +148,7 @@ public sealed partial class DataCollationWindow
             nm.TextChanged += (_, _) =>
             {
                 c.Name = nm.Text.Trim();
-                Plots().Refresh(); AxisEditor.Refresh(); UpdateRepInfo();
+                Changed(); UpdateRepInfo();
             };
             Cell(nm, row, 1);
 
@@ -170,15 +171,15 @@ public sealed partial class DataCollationWindow
             q.SelectedIndex = (int)c.Quantity;
             q.SelectionChanged += (_, _) =>
             {
-                // The guard skips a Replan when the same quantity is picked again. Setting
+                // The guard skips a change when the same quantity is picked again. Setting
                 // SelectedIndex above runs before this handler exists, so it triggers nothing.
                 if ((q.SelectedItem as ComboBoxItem)?.Tag is Quantity qq && qq != c.Quantity)
-                { c.Quantity = qq; Replan(); AxisEditor.Refresh(); }
+                { c.Quantity = qq; Changed(); }
             };
             Cell(q, row, 3);
 
             var un = Box(c.Unit, 60, $"DcCh_{di}_{i}_Unit", c.Key + " unit", "The unit (°C, %, rpm …)");
-            un.TextChanged += (_, _) => { c.Unit = un.Text.Trim(); Plots().Refresh(); UpdateRepInfo(); };
+            un.TextChanged += (_, _) => { c.Unit = un.Text.Trim(); Changed(); UpdateRepInfo(); };
             Cell(un, row, 4);
 
             // Columns 0-4 are already filled, so the four limit boxes take columns 5-8 and leave
@@ -216,11 +217,7 @@ public sealed partial class DataCollationWindow
                         // The only other field in the list is "Event".
                         default: c.EventThreshold = f; break;
                     }
-                    // Only the set-point redraws the plots. All four fields re-plan and refresh
-                    // the axes.
-                    if (field == "SetPoint") Plots().Refresh();
-                    Replan();
-                    AxisEditor.Refresh();
+                    Changed();
                     UpdateRepInfo();
                 };
                 Cell(b, row, col++);
@@ -276,6 +273,22 @@ public sealed partial class DataCollationWindow
         }
     }
 
+    // "Usual limits": the kind's set-point and limits put into every channel of the log.
+    private void ApplyDefaultsToChannels(Dataset d)
+    {
+        StudyImporter.ApplyProfile(d, LabProfiles.ById(d.ProfileId) ?? LabProfiles.General);
+        Changed();
+        // The boxes still show what they were built with, so the page is built again.
+        GoTo(CollationStep.Organise);
+    }
+
+    // A box whose text is not a number is outlined in the danger colour until it reads again.
+    private static void Paint(TextBox b, bool bad)
+    {
+        if (bad) b.SetResourceReference(Control.BorderBrushProperty, "Kt.Danger.Fg");
+        else b.ClearValue(Control.BorderBrushProperty);
+    }
+
     // -- step 4: the report -----------------------------------------------
 
     private FrameworkElement BuildPresentPage()
@@ -320,7 +333,7 @@ public sealed partial class DataCollationWindow
                 // stores the trimmed text. This line makes the conclusion match the summary
                 // exactly in both cases.
                 _study.Conclusion = r.Summary;
-                Refresh();
+                UpdateRepInfo();
             });
         useSummary.HorizontalAlignment = HorizontalAlignment.Left;
         useSummary.Margin = new Thickness(0, -4, 0, 12);
@@ -381,7 +394,7 @@ public sealed partial class DataCollationWindow
         AutomationProperties.SetAutomationId(_repInfo, "DcRepInfo");
         stack.Children.Add(Card(_repInfo, 10));
         var saveStudy = Btn("Save the study", "Keep the whole study (logs, choices, reasons, these texts) as one file",
-            "DcRepSaveStudy", () => { SaveStudy(silent: false); UpdateRepInfo(); });
+            "DcRepSaveStudy", () => { SaveStudy(askName: false); UpdateRepInfo(); });
         saveStudy.HorizontalAlignment = HorizontalAlignment.Stretch;
         saveStudy.Height = 30;
         stack.Children.Add(saveStudy);

@@ -153,9 +153,9 @@ public sealed partial class DataCollationWindow : Window
                 cr.Events.Count.ToString(),
             });
             // A colour is given only when there is an offset and the set-point has a range. It is
-            // Ok when the steady level lies inside the range and Alert otherwise; null leaves the
+            // Pass when the steady level lies inside the range and Fail otherwise; null leaves the
             // cells uncoloured.
-            sev.Add(cr.Offset.HasValue && cr.Setup.HasRange ? (cr.Setup.Inside(cr.Typical) ? Severity.Ok : Severity.Alert) : null);
+            sev.Add(cr.Offset.HasValue && cr.Setup.HasRange ? (cr.Setup.Inside(cr.Typical) ? Severity.Pass : Severity.Fail) : null);
         }
         Table(channelTable,
             new[] { "Log", "Channel", "Unit", "Readings", "Steady level ± 95 % CI", "SD", "Set-point", "Offset", "In range", "Min to max", "Trend", "Cycle", "Events" },
@@ -187,7 +187,7 @@ public sealed partial class DataCollationWindow : Window
                 };
             }).ToList();
             Table(ct, new[] { "A", "B", "How", "A − B (95 % CI)", "Range (5th–95th)", "Test", "Beyond allowed" }, ccell,
-                new[] { 3, 4, 5, 6 }, (ri, col) => col == 3 && ri < r.Comparisons.Count && r.Comparisons[ri].Severity >= Severity.Watch ? SevText(r.Comparisons[ri].Severity) : null, 300);
+                new[] { 3, 4, 5, 6 }, (ri, col) => col == 3 && ri < r.Comparisons.Count && r.Comparisons[ri].Severity >= Severity.Check ? SevText(r.Comparisons[ri].Severity) : null, 300);
             cx.Children.Add(ct);
             page.Children.Add(Card(cx));
         }

@@ -1,16 +1,9 @@
+using System.IO;
 using System.Text;
 using FENVETIA.Core.Security;
 using FENVETIA.Core.Config;
 
 namespace FENVETIA.UI.DataPlotter;
-
-/// <summary>이름을 붙여 저장한 서버 대시보드 데이터 항목.</summary>
-public sealed class SavedDataset
-{
-    public string Name = "";
-    public string File = "";
-    public DateTime Saved;
-}
 
 /// <summary>이름을 붙인 서버 대시보드 배치 저장/목록/읽기.
 /// 원본 데이터(raw 토큰 행)를 파일로 보관한다.</summary>

@@ -60,7 +60,7 @@ public sealed class AdjustmentNotesWindow : Window
         {
             // An empty list gives no prompt and no ListChanged callback.
             if (_points.Count == 0) return;
-            if (DratanoMessageBox.Show("Clear ALL adjustment points and notes for this tile?",
+            if (KolateMessageBox.Show("Clear ALL adjustment points and notes for this tile?",
                     "Dratano — Adjustment notes", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
                 return;
             // The list is cleared in place because it is the tile's own saved list, shared with

@@ -48,6 +48,19 @@ public sealed class EventIconConverter : IValueConverter
     public object ConvertBack(object v, Type t, object p, CultureInfo c) => Binding.DoNothing;
 }
 
+// Search-result icon: the pack URI in GrepResultRow.FoundIcon becomes the image it names. Empty
+// text, or an icon the build does not carry, shows no image.
+public sealed class PackIconConverter : IValueConverter
+{
+    public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+    {
+        if (value is not string uri || uri.Length == 0) return null;
+        try { return new System.Windows.Media.Imaging.BitmapImage(new Uri(uri)); }
+        catch { return null; }
+    }
+    public object ConvertBack(object v, Type t, object p, CultureInfo c) => Binding.DoNothing;
+}
+
 // A saved-log file row.
 public sealed class SavedLogRow
 {

@@ -152,7 +152,7 @@ public partial class ManageLogsWindow : Window
                 case 4:   // delete without saving (guarded by an explicit confirm)
                     // This early return skips the restore after the switch, so the logging flag is
                     // put back here by hand.
-                    if (DratanoMessageBox.Show(this, "Delete the current log without saving anything?",
+                    if (KolateMessageBox.Show(this, "Delete the current log without saving anything?",
                             "Manage Logs", MessageBoxButton.YesNo, MessageBoxImage.Warning,
                             MessageBoxResult.No) != MessageBoxResult.Yes)
                     { Logger.Enabled = wasEnabled; return; }
@@ -591,7 +591,7 @@ public partial class ManageLogsWindow : Window
     {
         var sel = SelSaved;
         if (sel == null) { LblStatus.Text = "Select a saved log first."; return; }
-        if (DratanoMessageBox.Show(this,
+        if (KolateMessageBox.Show(this,
             $"Replace the CURRENT log with:\n{Path.GetFileName(sel.Path)}\n\nThe current log is archived first (CIMAdb_<timestamp>_before_restore.zip), so nothing is lost.",
             "Manage Logs — restore", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) != MessageBoxResult.Yes)
             return;
@@ -719,7 +719,7 @@ public partial class ManageLogsWindow : Window
         var sel = SelSaved;
         if (sel != null)
         {
-            if (DratanoMessageBox.Show(this, "Delete this saved log?\n\n" + Path.GetFileName(sel.Path),
+            if (KolateMessageBox.Show(this, "Delete this saved log?\n\n" + Path.GetFileName(sel.Path),
                     "Manage Logs — delete", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) != MessageBoxResult.Yes)
                 return;
             try
@@ -734,7 +734,7 @@ public partial class ManageLogsWindow : Window
             return;
         }
         if (_savedAll.Count == 0) { LblStatus.Text = "There are no saved logs to clear."; return; }
-        if (DratanoMessageBox.Show(this, $"Delete ALL {_savedAll.Count} saved log file(s) from the data store folder?\n(The active log is untouched.)",
+        if (KolateMessageBox.Show(this, $"Delete ALL {_savedAll.Count} saved log file(s) from the data store folder?\n(The active log is untouched.)",
                 "Clear saved logs", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) != MessageBoxResult.Yes)
             return;
         int n = 0;
@@ -825,7 +825,7 @@ public partial class ManageLogsWindow : Window
             ZipFile.ExtractToDirectory(dlg.FileName, dest);
             Logger.Log("[ManageLogs] Restore checkpoint unpacked to " + dest);
             LogEvents.Add("Restore checkpoint unpacked");
-            DratanoMessageBox.Show(this,
+            KolateMessageBox.Show(this,
                 "The checkpoint was unpacked to:\n\n" + dest + "\n\n" +
                 "To complete the restore SAFELY:\n" +
                 "  1. Close Dratano.\n" +
@@ -887,7 +887,7 @@ public partial class ManageLogsWindow : Window
                 detail += "\n\nUse 'Repair Media (one-off)' to copy the copyable ones in.";
             }
 
-            DratanoMessageBox.Show(this, detail, "Media audit", MessageBoxButton.OK, MessageBoxImage.Information);
+            KolateMessageBox.Show(this, detail, "Media audit", MessageBoxButton.OK, MessageBoxImage.Information);
         }
         catch (Exception ex) { LblStatus.Text = "Audit failed: " + ex.Message; }
     }
@@ -911,7 +911,7 @@ public partial class ManageLogsWindow : Window
                 return;
             }
 
-            var confirm = DratanoMessageBox.Show(this,
+            var confirm = KolateMessageBox.Show(this,
                 $"{before.Headline}\n\n" +
                 $"Repair will copy {before.TilesOutsidePresent} file(s) into\n" +
                 "CIMAdb\\ClipboardStore\\_Portable and re-point the sheets.\n" +
@@ -946,7 +946,7 @@ public partial class ManageLogsWindow : Window
             if (r.Errors.Count > 0)
                 detail += "\n\nErrors:\n  " + string.Join("\n  ", r.Errors.Take(10));
 
-            DratanoMessageBox.Show(this, detail, "Repair media", MessageBoxButton.OK, MessageBoxImage.Information);
+            KolateMessageBox.Show(this, detail, "Repair media", MessageBoxButton.OK, MessageBoxImage.Information);
             ReloadSavedList();
         }
         catch (Exception ex) { LblStatus.Text = "Repair failed: " + ex.Message; }
@@ -955,7 +955,7 @@ public partial class ManageLogsWindow : Window
     // ------------------------------------------------- help / apply / close
 
     private void BtnHelp_Click(object sender, RoutedEventArgs e)
-        => DratanoMessageBox.Show(this,
+        => KolateMessageBox.Show(this,
             "CURRENT LOG ACTIONS — the proven flow: describe, choose zip, then 1-4 exactly as before (save into the " +
             "data store / copy as file / copy text / delete). Open current " +
             "log views without deleting.\n\n" +

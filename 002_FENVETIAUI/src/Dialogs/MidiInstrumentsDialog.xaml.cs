@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using FENVETIA.Core;
 using FENVETIA.Core.Midi;
 using FENVETIA.Core.Security;
-using FENVETIA.Core.Themes;
 
 namespace FENVETIA.UI.Dialogs
 {

@@ -30,7 +30,7 @@ namespace FENVETIA.UI.Helpers
         /// Anchor skips windows by this exact title. Every toast window must carry it, and any
         /// other window with this title would never be anchored to.
         /// </summary>
-        public const string ToastWindowTitle = "Dratano notification";
+        public const string ToastWindowTitle = "Kolate notification";
         private const int MaxVisible = 3;
 
         // Theme-bound look: none of the literal navy/aqua/blue/grey/glyph-aura
@@ -423,7 +423,7 @@ namespace FENVETIA.UI.Helpers
                 // Never anchor to a toast window (compounding) nor to an
                 // invisible direct append overlay (it is meant to be unseen).
                 if (w.Title == ToastWindowTitle || !w.IsVisible || w.WindowState == WindowState.Minimized
-                    || Equals(w.Tag, "DratanoOverlay")) continue;
+                    || Equals(w.Tag, "KolateOverlay")) continue;
                 // The first eligible active window wins. Otherwise the visible, non-minimized main
                 // window is used, and null makes Layout fall back to the work area.
                 if (w.IsActive) { active = w; break; }

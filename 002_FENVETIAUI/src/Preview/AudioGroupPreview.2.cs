@@ -177,7 +177,7 @@ namespace FENVETIA.UI.Preview
                 // There were classified rows, but none of their files exist.
                 if (pageRows.Count == 0)
                 {
-                    DratanoMessageBox.Show("None of the classified sound files could be found on disk.", "Generate page", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    KolateMessageBox.Show("None of the classified sound files could be found on disk.", "Generate page", MessageBoxButton.OK, MessageBoxImage.Warning);
                     return;
                 }
 
@@ -197,7 +197,7 @@ namespace FENVETIA.UI.Preview
             catch (Exception ex)
             {
                 Logger.Log("[AudioGroupPreview] BtnGenPage error: " + ex.Message);
-                DratanoMessageBox.Show("Generate page failed: " + ex.Message, "Generate page", MessageBoxButton.OK, MessageBoxImage.Error);
+                KolateMessageBox.Show("Generate page failed: " + ex.Message, "Generate page", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 

@@ -101,7 +101,7 @@ namespace FENVETIA.UI.Preview
                 if (sheets.Count == 0) return 0;
 
                 // Pages with content survive; contentless pages are candidates for removal.
-                var candidates = sheets.Where(s2 => !SheetHasContent(s2)).ToList();
+                var candidates = sheets.Where(s2 => !SheetHasAnyTile(s2)).ToList();
                 if (candidates.Count == 0) return 0;
 
                 // WF-7: The bound page must never dangle at a deleted page number.
@@ -109,7 +109,7 @@ namespace FENVETIA.UI.Preview
                 bool boundIsEmpty = candidates.Any(s2 => string.Equals(s2.Path, CurrentSheetPath, StringComparison.OrdinalIgnoreCase));
                 // This is the highest-numbered page that still has content. Example: pages 1
                 // (bound, empty), 2 and 3 (both filled) rebind to page 3.
-                var boundSurvivor = sheets.Where(SheetHasContent).OrderBy(s2 => s2.PageNumber).LastOrDefault();
+                var boundSurvivor = sheets.Where(SheetHasAnyTile).OrderBy(s2 => s2.PageNumber).LastOrDefault();
                 if (boundIsEmpty && boundSurvivor == null)
                 {
                     // Session fully empty: the bound page stays as the sole page.

@@ -113,11 +113,11 @@ namespace FENVETIA.UI.Preview
             if (OutputBackendCombo?.SelectedItem is ComboBoxItem item)
             {
                 // Any entry other than "WASAPI" (compared case-insensitively), including empty
-                // content, selects DirectSound.
+                // content, selects WaveOut.
                 bool wasapi = string.Equals(item.Content?.ToString(), "WASAPI", StringComparison.OrdinalIgnoreCase);
                 AudioEngineService.I.OutputBackend = wasapi
                     ? AudioEngineService.OutputBackendKind.Wasapi
-                    : AudioEngineService.OutputBackendKind.DirectSound;
+                    : AudioEngineService.OutputBackendKind.WaveOut;
                 // A playing sound is stopped and played again so it continues on the newly
                 // selected backend.
                 if (AudioEngineService.I.IsPlaying)
@@ -147,7 +147,7 @@ namespace FENVETIA.UI.Preview
                 FlashDone(BtnSaveGrid, "Save Grid");
                 LblStatus.Text = "Saved grid to: " + sheet.FileName;
             }
-            catch (Exception ex) { DratanoMessageBox.Show("Save Grid failed: " + ex.Message); }
+            catch (Exception ex) { KolateMessageBox.Show("Save Grid failed: " + ex.Message); }
         }
 
         private void BtnLoadGrid_Click(object sender, RoutedEventArgs e)
@@ -178,7 +178,7 @@ namespace FENVETIA.UI.Preview
                 FlashDone(BtnLoadGrid, "Load Grid");
                 LblStatus.Text = "Loaded grid from: " + Path.GetFileName(sheet.FullPath);
             }
-            catch (Exception ex) { DratanoMessageBox.Show("Load Grid failed: " + ex.Message); }
+            catch (Exception ex) { KolateMessageBox.Show("Load Grid failed: " + ex.Message); }
         }
 
         // ---------------- Selection / playback ----------------
@@ -422,7 +422,7 @@ namespace FENVETIA.UI.Preview
             bool all = ScopeAllSessionsRb.IsChecked == true && MainWindow.RegisteredMode;
             bool wantAll = ScopeAllRb.IsChecked == true || all;
             string scopeName = all ? "All sessions" : wantAll ? "All pages" : "Current page";
-            var ask = DratanoMessageBox.Show(
+            var ask = KolateMessageBox.Show(
                 $"Remove classification '{sel}' from every tile in scope: {scopeName}?{Environment.NewLine}{Environment.NewLine}" +
                 "The tiles revert to NONE. The classification name itself is kept.",
                 "Remove classification", MessageBoxButton.YesNo, MessageBoxImage.Warning);
@@ -482,7 +482,7 @@ namespace FENVETIA.UI.Preview
             string? sel = GenClassBox.SelectedItem as string;
             if (string.IsNullOrWhiteSpace(sel) || string.Equals(sel, NoneClass, StringComparison.OrdinalIgnoreCase))
             { Notify.Info("Select the classification to delete in the green dropdown." + Environment.NewLine + "NONE cannot be deleted.", "Delete Classification"); return; }
-            var ask = DratanoMessageBox.Show("Delete the classification '" + sel + "'?" + Environment.NewLine + Environment.NewLine +
+            var ask = KolateMessageBox.Show("Delete the classification '" + sel + "'?" + Environment.NewLine + Environment.NewLine +
                 "Every URL cell and audio tile using it (on every page) will revert to NONE.", "Delete Classification", MessageBoxButton.YesNo, MessageBoxImage.Warning);
             if (ask != MessageBoxResult.Yes) return;
             // Scrub the current grid, then every saved audio sheet.

@@ -198,6 +198,7 @@ public partial class AudioGroupPreview : UserControl
                 ScopeAllSessionsRb.Checked += (s, e) => RefreshClassCount();
                 RefreshClassCount();
                 RefreshGeneratedZips();
+                LoadCollectionHeader();
             };
 
             int tileCount = FenvetiaLimits.EffectiveAudioPerPage;
@@ -309,7 +310,12 @@ public partial class AudioGroupPreview : UserControl
         private void InitializeComponent()
         {
             Button MakeButton(string text) => new Button { Content = text, Margin = new Thickness(2), Padding = new Thickness(6, 2, 6, 2) };
-            Button MakeSkin(Brush brush) => new Button { Width = 18, Height = 18, Margin = new Thickness(1), Background = brush };
+            Button MakeSkin(Brush brush, string tag)
+            {
+                var b = new Button { Width = 18, Height = 18, Margin = new Thickness(1), Background = brush, Tag = tag };
+                b.Click += SkinSwatch_Click;
+                return b;
+            }
             TextBox MakeNumberBox() => new TextBox { Width = 40, Margin = new Thickness(2), VerticalContentAlignment = VerticalAlignment.Center };
 
             CollTitleBox = new ComboBox { IsEditable = true, MinWidth = 220, Margin = new Thickness(2) };
@@ -320,6 +326,10 @@ public partial class AudioGroupPreview : UserControl
             collRow.Children.Add(CollCategoryBox);
             collRow.Children.Add(CollSummaryBox);
             CollBand = new Border { Padding = new Thickness(4), Child = collRow };
+            CollTitleBox.DropDownOpened += PageTitleCombo_Open;
+            CollTitleBox.SelectionChanged += PageTitleCombo_Changed;
+            CollCategoryBox.LostFocus += CollMeta_LostFocus;
+            CollSummaryBox.LostFocus += CollMeta_LostFocus;
 
             BtnPlaySel = MakeButton("Play");
             BtnPause = MakeButton("Pause");
@@ -334,6 +344,16 @@ public partial class AudioGroupPreview : UserControl
             OutputBackendCombo = new ComboBox { Width = 90, Margin = new Thickness(2) };
             OutputBackendCombo.Items.Add(new ComboBoxItem { Content = "WaveOut" });
             OutputBackendCombo.Items.Add(new ComboBoxItem { Content = "WASAPI" });
+            BtnPlaySel.Click += BtnPlaySel_Click;
+            BtnPause.Click += BtnPause_Click;
+            BtnStop.Click += BtnStop_Click;
+            BtnDualEar.Click += BtnDualEar_Click;
+            BtnEarSwap.Click += BtnEarSwap_Click;
+            ChkMonoSum.Checked += ChkMonoSum_Changed;
+            ChkMonoSum.Unchecked += ChkMonoSum_Changed;
+            MasterVol.ValueChanged += MasterVol_ValueChanged;
+            Headroom.ValueChanged += Headroom_ValueChanged;
+            OutputBackendCombo.SelectionChanged += OutputBackendCombo_Changed;
 
             AutoRigChk = new CheckBox { Content = "Auto rig", Margin = new Thickness(4, 2, 4, 2), VerticalAlignment = VerticalAlignment.Center };
             MvIncBtn = MakeButton("Vol +");
@@ -355,20 +375,34 @@ public partial class AudioGroupPreview : UserControl
             AutoRigPanel.Children.Add(HrIncBtn);
             AutoRigPanel.Children.Add(HrStepBox);
             AutoRigPanel.Children.Add(HrIntBox);
+            AutoRigChk.Checked += AutoRigChk_Changed;
+            AutoRigChk.Unchecked += AutoRigChk_Changed;
+            MvIncBtn.Click += MvIncBtn_Click;
+            HrIncBtn.Click += HrIncBtn_Click;
+            AutoBtn.Click += AutoBtn_Click;
+            foreach (CheckBox box in new[] { ArmChk, RevChk })
+            {
+                box.Checked += AutoRig_SettingChanged;
+                box.Unchecked += AutoRig_SettingChanged;
+            }
+            foreach (TextBox box in new[] { MvStepBox, MvIntBox, HrStepBox, HrIntBox })
+                box.LostFocus += AutoRig_SettingChanged;
 
-            SkinRed = MakeSkin(Brushes.Red);
-            SkinPink = MakeSkin(Brushes.Pink);
-            SkinMagenta = MakeSkin(Brushes.Magenta);
-            SkinViolet = MakeSkin(Brushes.Violet);
-            SkinOrange = MakeSkin(Brushes.Orange);
-            SkinYellow = MakeSkin(Brushes.Yellow);
-            SkinLimeGreen = MakeSkin(Brushes.LimeGreen);
-            SkinDarkGreen = MakeSkin(Brushes.DarkGreen);
-            SkinSkyBlue = MakeSkin(Brushes.SkyBlue);
-            SkinBrown = MakeSkin(Brushes.Brown);
-            SkinTan = MakeSkin(Brushes.Tan);
-            SkinDarkGrey = MakeSkin(Brushes.DarkGray);
+            SkinRed = MakeSkin(Brushes.Red, "Red");
+            SkinPink = MakeSkin(Brushes.Pink, "Pink");
+            SkinMagenta = MakeSkin(Brushes.Magenta, "Magenta");
+            SkinViolet = MakeSkin(Brushes.Violet, "Violet");
+            SkinOrange = MakeSkin(Brushes.Orange, "Orange");
+            SkinYellow = MakeSkin(Brushes.Yellow, "Yellow");
+            SkinLimeGreen = MakeSkin(Brushes.LimeGreen, "Lime_Green");
+            SkinDarkGreen = MakeSkin(Brushes.DarkGreen, "Dark_Green");
+            SkinSkyBlue = MakeSkin(Brushes.SkyBlue, "Sky_Blue");
+            SkinBrown = MakeSkin(Brushes.Brown, "Brown");
+            SkinTan = MakeSkin(Brushes.Tan, "Tan");
+            SkinDarkGrey = MakeSkin(Brushes.DarkGray, "Dark_Grey");
             SkinNone = MakeButton("None");
+            SkinNone.Tag = "";
+            SkinNone.Click += SkinSwatch_Click;
 
             BtnNewClass = MakeButton("New class");
             GenClassBox = new ComboBox { MinWidth = 120, Margin = new Thickness(2) };
@@ -392,6 +426,22 @@ public partial class AudioGroupPreview : UserControl
             BtnChanDiag = MakeButton("Channel check");
             TapChk = new CheckBox { Content = "Debug tap", Margin = new Thickness(4, 2, 4, 2), VerticalAlignment = VerticalAlignment.Center };
             BtnZoneHelp = new ToggleButton { Content = "?", Margin = new Thickness(2), Padding = new Thickness(6, 2, 6, 2) };
+            BtnNewClass.Click += BtnNewClass_Click;
+            ClassCountBorder.MouseLeftButtonUp += ClassCountBorder_Click;
+            BtnDelClass.Click += BtnDelClass_Click;
+            BtnClassOrder.Click += BtnClassOrder_Click;
+            BtnTickClass.Click += BtnTickClass_Click;
+            BtnGroupArrange.Click += BtnGroupArrange_Click;
+            BtnGenPage.Click += BtnGenPage_Click;
+            BtnRemoveClass.Click += BtnRemoveClass_Click;
+            BtnCopyZip.Click += BtnCopyZip_Click;
+            BtnExport.Click += BtnExport_Click;
+            BtnSaveGrid.Click += BtnSaveGrid_Click;
+            BtnLoadGrid.Click += BtnLoadGrid_Click;
+            BtnInspector.Click += (sender, args) => OpenInspector();
+            BtnChanDiag.Click += BtnChanDiag_Click;
+            TapChk.Checked += TapChk_Changed;
+            TapChk.Unchecked += TapChk_Changed;
 
             ZoneBar = new WrapPanel { Margin = new Thickness(2) };
             foreach (UIElement element in new UIElement[]
@@ -410,6 +460,8 @@ public partial class AudioGroupPreview : UserControl
 
             QuickRenameBox = new TextBox { MinWidth = 200, Margin = new Thickness(2) };
             QuickRenameClearBtn = MakeButton("Clear");
+            QuickRenameBox.KeyDown += QuickRenameBox_KeyDown;
+            QuickRenameClearBtn.Click += QuickRenameClearBtn_Click;
             StackPanel renameRow = new StackPanel { Orientation = Orientation.Horizontal };
             renameRow.Children.Add(QuickRenameBox);
             renameRow.Children.Add(QuickRenameClearBtn);
@@ -444,6 +496,9 @@ public partial class AudioGroupPreview : UserControl
             root.Children.Add(EarViewBorder);
             root.Children.Add(tilesScroll);
             Content = root;
+            AllowDrop = true;
+            DragOver += Page_DragOver;
+            Drop += Page_Drop;
         }
 
         public bool HasAnyContent()

@@ -123,7 +123,7 @@ namespace FENVETIA.UI.Preview
                 var summary = $"Opened {opened}/{attempted} files successfully.\n\nErrors:\n" +
                               string.Join("\n", errors.Take(5));
                 if (errors.Count > 5) summary += $"\n… and {errors.Count - 5} more errors.";
-                DratanoMessageBox.Show(summary, caption, MessageBoxButton.OK, MessageBoxImage.Warning);
+                KolateMessageBox.Show(summary, caption, MessageBoxButton.OK, MessageBoxImage.Warning);
             }
         }
 
@@ -155,7 +155,7 @@ namespace FENVETIA.UI.Preview
             // renaming one would throw FileNotFound for every remaining file.
             if (missing.Count > 0)
             {
-                DratanoMessageBox.Show(
+                KolateMessageBox.Show(
                     "These checked files no longer exist and cannot be renamed:\n\n  " +
                     string.Join("\n  ", missing.Select(m => m.Name).Take(8)) +
                     (missing.Count > 8 ? $"\n  … and {missing.Count - 8} more" : "") +
@@ -323,7 +323,7 @@ namespace FENVETIA.UI.Preview
                 }
             }
 
-            DratanoMessageBox.Show(
+            KolateMessageBox.Show(
                 $"Renamed {renamed} file(s)." +
                 (unchanged > 0 ? $"  Unchanged: {unchanged}." : "") +
                 (errors.Count > 0 ? "\n\nProblems:\n  " + string.Join("\n  ", errors.Take(8)) +

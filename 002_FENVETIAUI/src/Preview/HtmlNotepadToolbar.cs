@@ -359,7 +359,7 @@ public sealed class HtmlNotepadToolbar : UserControl
         // Line breaks are normalised first, so "a\r\nb" counts 2 lines. Each newline adds one
         // entry, so a trailing newline counts one more line. Empty text is 0 lines, not 1.
         int lines = text.Length == 0 ? 0 : text.Replace("\r\n", "\n").Replace("\r", "\n").Split('\n').Length;
-        DratanoMessageBox.Show(
+        KolateMessageBox.Show(
             Window.GetWindow(this),
             $"Characters (with spaces): {chars}\n" +
             $"Characters (no spaces): {charsNoSpaces}\n" +

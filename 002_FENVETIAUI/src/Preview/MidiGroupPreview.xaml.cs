@@ -143,6 +143,7 @@ namespace FENVETIA.UI.Preview
         public MidiGroupPreview()
         {
             InitializeComponent();
+            BtnInspector.Click += (_, __) => OpenInspector();
             // Suppressed while the saved settings are restored, so the Checked and
             // SelectionChanged handlers do not write them back or change the status line.
             _suppressRenderDest = true;
@@ -980,7 +981,7 @@ namespace FENVETIA.UI.Preview
             };
             delBtn.Click += (_, __) =>
             {
-                if (DratanoMessageBox.Show($"Delete '{origName}'?\nThis removes the file and its database row.",
+                if (KolateMessageBox.Show($"Delete '{origName}'?\nThis removes the file and its database row.",
                     "Delete MIDI", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
                 if (DeleteClip?.Invoke(rec.Id) == true) Reload();
             };
@@ -1370,7 +1371,7 @@ namespace FENVETIA.UI.Preview
                 _renderTicker.Stop(); _renderTicker = null;
                 // An unreadable file counts as a failure in the end-of-render toast.
                 if (unreadable) { _renderFailures++; LblStatus.Text = "stereo render: a file is not a readable MIDI"; return; }
-                if (written == null) { _renderFailures++; DratanoMessageBox.Show("Stereo render failed - see the log.", "Render", MessageBoxButton.OK, MessageBoxImage.Error); LblStatus.Text = "stereo render failed"; return; }
+                if (written == null) { _renderFailures++; KolateMessageBox.Show("Stereo render failed - see the log.", "Render", MessageBoxButton.OK, MessageBoxImage.Error); LblStatus.Text = "stereo render failed"; return; }
                 if (toFenvetia)
                 {
                     // "Stay" keeps the MIDI page in front. Otherwise the host is asked to jump to
@@ -1399,7 +1400,7 @@ namespace FENVETIA.UI.Preview
             {
                 _renderFailures++;
                 FENVETIA.Core.Utils.Logger.Log("[MidiGrid] Stereo render failed: " + ex.Message);
-                DratanoMessageBox.Show("Stereo render failed: " + ex.Message, "Render", MessageBoxButton.OK, MessageBoxImage.Error);
+                KolateMessageBox.Show("Stereo render failed: " + ex.Message, "Render", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally
             {
@@ -1455,7 +1456,7 @@ namespace FENVETIA.UI.Preview
             var pageTilesMid = _rows.Skip(_page * PerPage).Take(PerPage).ToList();
             Logger.Log($"[MidiGrid.Delete] checked={checkedRecs.Count} pageTiles={pageTilesMid.Count} allRows={_rows.Count} page={_page+1}");
             var scope = FENVETIA.UI.Helpers.DeleteScopeDialog.Ask(this, checkedRecs.Count, pageTilesMid.Count, "MIDI file");
-            if (scope == FENVETIA.UI.Helpers.DeleteScope.None) return 0;
+            if (scope == FENVETIA.UI.Helpers.DeleteScope.Cancel) return 0;
             bool wholePage = scope == FENVETIA.UI.Helpers.DeleteScope.WholePage;
             List<ClipRecord> toDelete;
             if (wholePage) toDelete = pageTilesMid;
@@ -1524,7 +1525,7 @@ namespace FENVETIA.UI.Preview
         {
             string? cls = GenClassBox.SelectedItem as string;
             if (string.IsNullOrWhiteSpace(cls) || string.Equals(cls, NoneClass, StringComparison.OrdinalIgnoreCase)) { FENVETIA.UI.Services.Notify.Info("Select the classification to delete (NONE cannot be deleted).", "Delete Classification"); return; }
-            if (DratanoMessageBox.Show($"Delete the classification '{cls}'?\nEvery MIDI using it reverts to NONE.",
+            if (KolateMessageBox.Show($"Delete the classification '{cls}'?\nEvery MIDI using it reverts to NONE.",
                     "Delete Classification", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
             int n = 0;
             // Reverting scans every MIDI row in every session, whatever the scope, including rows
@@ -1621,7 +1622,7 @@ namespace FENVETIA.UI.Preview
             bool allSessions = ScopeAllSessionsRb.IsChecked == true && MainWindow.RegisteredMode;
             bool allPages = ScopeAllRb.IsChecked == true || allSessions;
             string scopeName = allSessions ? "All sessions" : allPages ? "All pages" : "Current page";
-            if (DratanoMessageBox.Show($"Remove classification '{selected}' from every MIDI file in scope: {scopeName}?" +
+            if (KolateMessageBox.Show($"Remove classification '{selected}' from every MIDI file in scope: {scopeName}?" +
                 Environment.NewLine + Environment.NewLine + "The files revert to NONE. The classification name itself is kept.",
                 "Remove classification", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
             var targets = FilePathsForScope();
@@ -1756,7 +1757,7 @@ namespace FENVETIA.UI.Preview
                 // hundredths: 1h 2m 3.456s gives "01:02:03.45".
                 string lenStr = $"{(int)len.TotalHours:00}:{len.Minutes:00}:{len.Seconds:00}.{(len.Milliseconds / 10):00}";
                 string nl = Environment.NewLine;
-                DratanoMessageBox.Show($"🎵 {displayName}{nl}{nl}" +
+                KolateMessageBox.Show($"🎵 {displayName}{nl}{nl}" +
                                 $"Tempo:            {ml.Stats.TempoBpm} BPM" + (ml.Stats.TempoChanges > 1 ? $"  ({ml.Stats.TempoChanges} tempo events)" : "") + nl +
                                 $"Time Signature:   {ml.Stats.TimeSignature}{nl}" +
                                 $"Total notes:      {ml.Stats.TotalNotes:N0}{nl}" +
@@ -1865,8 +1866,8 @@ namespace FENVETIA.UI.Preview
                     rendered = MidiRenderer.Render(tl, target);
                 });
                 _renderTicker.Stop(); _renderTicker = null;
-                if (unreadable) { _renderFailures++; LblStatus.Text = "not a readable Standard MIDI File"; DratanoMessageBox.Show("This file is not a readable Standard MIDI File.", "Render", MessageBoxButton.OK, MessageBoxImage.Warning); return; }
-                if (rendered == null) { _renderFailures++; DratanoMessageBox.Show("Rendering failed - see the log.", "Render", MessageBoxButton.OK, MessageBoxImage.Error); LblStatus.Text = "render failed"; return; }
+                if (unreadable) { _renderFailures++; LblStatus.Text = "not a readable Standard MIDI File"; KolateMessageBox.Show("This file is not a readable Standard MIDI File.", "Render", MessageBoxButton.OK, MessageBoxImage.Warning); return; }
+                if (rendered == null) { _renderFailures++; KolateMessageBox.Show("Rendering failed - see the log.", "Render", MessageBoxButton.OK, MessageBoxImage.Error); LblStatus.Text = "render failed"; return; }
                 if (toFenvetia0)
                 {
                     bool jump = !(ChkRenderStay.IsChecked == true);   // Stay = keep batching on the MIDI page
@@ -1895,7 +1896,7 @@ namespace FENVETIA.UI.Preview
             catch (Exception ex)
             {
                 Logger.Log("[MidiGrid] Render failed: " + ex.Message);
-                DratanoMessageBox.Show("Render failed: " + ex.Message, "Render", MessageBoxButton.OK, MessageBoxImage.Error);
+                KolateMessageBox.Show("Render failed: " + ex.Message, "Render", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally
             {

@@ -1676,7 +1676,7 @@ namespace FENVETIA.UI.Preview
             int lines = text.Length == 0 ? 0 :
                 text.Replace("\r\n", "\n").Replace("\r", "\n").Split('\n').Length;
 
-            DratanoMessageBox.Show(Window.GetWindow(this),
+            KolateMessageBox.Show(Window.GetWindow(this),
                 $"Characters (with spaces): {length}\n" +
                 $"Characters (no spaces): {nonWs}\n" +
                 $"Words: {words}\n" +

@@ -951,7 +951,7 @@ namespace FENVETIA.UI.Preview
             // Lines: the number of newline-separated segments (0 for an empty page).
             int lines = text.Length == 0 ? 0
                 : text.Replace("\r\n", "\n").Replace("\r", "\n").Split('\n').Length;
-            DratanoMessageBox.Show(Window.GetWindow(this),
+            KolateMessageBox.Show(Window.GetWindow(this),
                 $"Characters (with spaces): {withSpaces}\n" +
                 $"Characters (no spaces): {noSpaces}\n" +
                 $"Words: {words}\n" +

@@ -895,7 +895,7 @@ namespace FENVETIA.UI.Preview
             if (filled.Count == 0) { StatusText.Text = "Open All: no URLs on this page"; return; }
             // Up to three URLs open without asking; more than three need a Yes.
             if (filled.Count > 3 &&
-                DratanoMessageBox.Show($"Open all {filled.Count} URLs on this page?", "Open All",
+                KolateMessageBox.Show($"Open all {filled.Count} URLs on this page?", "Open All",
                     MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
                 return;
 
@@ -952,7 +952,7 @@ namespace FENVETIA.UI.Preview
             }
             catch (Exception ex)
             {
-                DratanoMessageBox.Show("Could not save URL sheet:\n" + BackingFilePath + "\n\n" + ex.Message, "Save All",
+                KolateMessageBox.Show("Could not save URL sheet:\n" + BackingFilePath + "\n\n" + ex.Message, "Save All",
                     MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
@@ -1783,6 +1783,8 @@ namespace FENVETIA.UI.Preview
             catch (System.Exception ex) { FENVETIA.Core.Utils.Logger.Log("[Inspector] URL close failed: " + ex.Message); }
         }
 
+        private void BtnInspector_Click(object sender, RoutedEventArgs e) => OpenInspector();
+
         // Pages inspector over the session's URL pages. Edits rewrite the sheet files, then
         // the shown page reloads.
         public void OpenInspector()
@@ -1801,16 +1803,16 @@ namespace FENVETIA.UI.Preview
                     UrlInspectorCopyOpened,                    // A: copy the open set
                     UrlInspectorCloseBrowsers,                 // S/C + window close
                     ReloadCurrentUrlPageFromDisk,
-                    onSelectionChanged: (pg, slot, m) => { },
-                    onColorChanged: null,
-                    isTilePinned: (pg, slot) =>
+                    muteTileOp: (pg, slot, m) => { },
+                    stereoPairOp: null,
+                    getCheckedOp: (pg, slot) =>
                     {
                         // Pins use the same global URL store as the cell ticks, so pinning in the
                         // Inspector ticks that URL on every page.
                         string k = UrlKeyAt(pg, slot);
                         return !string.IsNullOrWhiteSpace(k) && FENVETIA.Core.Recall.TileSelectionStore.Url.ContainsKey(k);
                     },
-                    onTilePinnedChanged: (pg, slot, on) =>
+                    setCheckedOp: (pg, slot, on) =>
                     {
                         string k = UrlKeyAt(pg, slot);
                         if (string.IsNullOrWhiteSpace(k)) return;
@@ -1820,7 +1822,7 @@ namespace FENVETIA.UI.Preview
                         RefreshUrlSelectionVisuals();
                     },
                     // Group tick / untick: the whole slot list in one store update, one save, one refresh.
-                    onSelectionChangedBatch: (pairs, on) =>
+                    setCheckedBatchOp: (pairs, on) =>
                     {
                         // Models are read once for the whole batch, instead of once per slot as in
                         // UrlKeyAt and UrlLabelAt.
@@ -1839,7 +1841,7 @@ namespace FENVETIA.UI.Preview
                         RefreshUrlSelectionVisuals();
                     },
                     // Initial-check seeding: one pass over the selection store.
-                    resolveChecks: pairs =>
+                    getCheckedBatchOp: pairs =>
                     {
                         var models = UrlLoadModels();
                         var store = FENVETIA.Core.Recall.TileSelectionStore.Url;
@@ -2126,7 +2128,7 @@ namespace FENVETIA.UI.Preview
             bool allPages = (ScopeAllRb.IsChecked == true) || allSessions;
             string scopeName = allSessions ? "All sessions" : (allPages ? "All pages" : "Current page");
 
-            var ask = DratanoMessageBox.Show(
+            var ask = KolateMessageBox.Show(
                 $"Remove classification '{selected}' from every cell in scope: {scopeName}?" +
                 Environment.NewLine + Environment.NewLine +
                 "The cells revert to NONE. The classification name itself is kept.",
@@ -2181,7 +2183,7 @@ namespace FENVETIA.UI.Preview
             if (string.IsNullOrWhiteSpace(selected) || string.Equals(selected, NoneClass, StringComparison.OrdinalIgnoreCase))
             { FENVETIA.UI.Services.Notify.Info("Select the classification to delete in the green dropdown." + Environment.NewLine + "NONE cannot be deleted.", "Delete Classification"); return; }
 
-            var ask = DratanoMessageBox.Show(
+            var ask = KolateMessageBox.Show(
                 "Delete the classification '" + selected + "'?" + Environment.NewLine + Environment.NewLine +
                 "Every cell using it (on every page) will revert to NONE.",
                 "Delete Classification", MessageBoxButton.YesNo, MessageBoxImage.Warning);
@@ -2390,7 +2392,7 @@ namespace FENVETIA.UI.Preview
             catch (Exception ex)
             {
                 FENVETIA.Core.Utils.Logger.Log("[UrlGroupPreview] GenPageBtn error: " + ex.Message);
-                DratanoMessageBox.Show("Generate page failed: " + ex.Message,
+                KolateMessageBox.Show("Generate page failed: " + ex.Message,
                     "Generate page", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }

@@ -94,7 +94,7 @@ public static class A4Printer
         }
         catch (Exception ex)
         {
-            DratanoMessageBox.Show("Printing failed: " + ex.Message, "Print A4", MessageBoxButton.OK, MessageBoxImage.Warning);
+            KolateMessageBox.Show("Printing failed: " + ex.Message, "Print A4", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
     }
 }

@@ -91,7 +91,7 @@ namespace FENVETIA.UI.Services
                 _shuttingDown = true;
                 try
                 {
-                    DratanoMessageBox.Show(Application.Current?.MainWindow,
+                    KolateMessageBox.Show(Application.Current?.MainWindow,
                         "Dratano met the same problem several times in a row and will now close to protect your data.\n\n" +
                         "A report was saved in:\n" + Folder + "\n\nPlease send it to support@vendor.example.",
                         "Dratano", MessageBoxButton.OK, MessageBoxImage.Error);

@@ -483,7 +483,7 @@ public sealed class StatisticsWindow : Window
             if (file.Extension.Equals(".m70", StringComparison.OrdinalIgnoreCase))
                 text = FromPlotter(FENVETIA.Core.DataPlotter.UniversalDataParser.ParseFile(dlg.FileName));
             else
-                text = FENVETIA.Core.DataPlotter.UniversalDataParser.DecodeText(FENVETIA.Core.Security.MediaVault.ReadAllBytes(dlg.FileName)).Text;
+                text = FENVETIA.Core.DataPlotter.UniversalDataParser.DecodeText(FENVETIA.Core.Security.MediaVault.ReadAllBytes(dlg.FileName)).text;
             _data.Text = text;
             Logger.Log($"[Stats] opened {dlg.FileName} ({file.Length} bytes)");
         }
@@ -853,7 +853,7 @@ public sealed class StatisticsWindow : Window
 
         var (groups, title, _, note) = built.Value;
         // At most 8 slices. Groups under 3 % of the total are folded into one "Other" slice.
-        var pie = StatsGrouping.Pie(groups, maxSlices: 8, minShare: 0.03);
+        var pie = StatsGrouping.Pie(groups, maxSlices: 8, otherShare: 0.03);
         // An empty slice list is reported as every group being zero or negative.
         if (pie.Slices.Count == 0)
         {
@@ -875,7 +875,7 @@ public sealed class StatisticsWindow : Window
 
     private void CopyChart(StatsChartView chart)
     {
-        if (chart.Kind == StatsChartKind.None) { Notify.Warning("There is no chart to copy yet.", "Statistics"); return; }
+        if (chart.Kind == ChartKind.None) { Notify.Warning("There is no chart to copy yet.", "Statistics"); return; }
         try
         {
             var bmp = chart.ToBitmap(1.5);
@@ -898,7 +898,7 @@ public sealed class StatisticsWindow : Window
 
     private void SavePng(StatsChartView chart)
     {
-        if (chart.Kind == StatsChartKind.None) { Notify.Warning("There is no chart to save yet.", "Statistics"); return; }
+        if (chart.Kind == ChartKind.None) { Notify.Warning("There is no chart to save yet.", "Statistics"); return; }
         // Characters not allowed in file names become '_'. An empty title falls back to "Dratano
         // chart".
         string safe = string.Concat(chart.Title.Select(ch => Path.GetInvalidFileNameChars().Contains(ch) ? '_' : ch)).Trim();
@@ -1298,12 +1298,12 @@ public sealed class StatisticsWindow : Window
         {
             var outText = b0.Outliers.Count == 0 ? "no outliers"
                 : $"{b0.Outliers.Count} outlier(s): {string.Join(", ", b0.Outliers.Take(6).Select(StatsText.Num))}{(b0.Outliers.Count > 6 ? " …" : "")}";
-            // Index is zero-based and shown plus one. At most 5 values are listed, and at most 6
+            // Row is zero-based and shown plus one. At most 5 values are listed, and at most 6
             // box-plot outliers above.
             var zs = StatsEngine.ZOutliers(_col.Numbers, 3);
             string zText = zs.Count == 0
                 ? "No value is more than 3 standard deviations from the mean."
-                : "More than 3 standard deviations from the mean: " + string.Join("; ", zs.Take(5).Select(o => $"row {o.Index + 1}: {StatsText.Num(o.Value)} (z = {o.Z.ToString("0.0", Inv)})")) + (zs.Count > 5 ? " …" : "") + ".";
+                : "More than 3 standard deviations from the mean: " + string.Join("; ", zs.Take(5).Select(o => $"row {o.Row + 1}: {StatsText.Num(o.Value)} (z = {o.Z.ToString("0.0", Inv)})")) + (zs.Count > 5 ? " …" : "") + ".";
             _boxInfo.Text = $"Median {StatsText.Num(b0.Median)}; the middle half lies between {StatsText.Num(b0.Q1)} and {StatsText.Num(b0.Q3)}; " +
                             $"whiskers {StatsText.Num(b0.WhiskerLow)} to {StatsText.Num(b0.WhiskerHigh)}; {outText}. {zText}";
         }
@@ -1382,7 +1382,7 @@ public sealed class StatisticsWindow : Window
             // vertical one. On the dashed identity line the two are equal.
             _regChart.ShowScatter(pairs.Select(p => (X: p.Y, Y: reg.Predict(p.X))).ToList(),
                                   "Predicted against actual " + y.Name, "Actual " + y.Name, "Predicted " + y.Name,
-                                  identityLine: true);
+                                  diagonal: true);
             _regInfo.Text = "Points on the dashed line were predicted exactly; the further a point is from it, the bigger that row's error.";
         }
         else if (kind == KindResid)
@@ -1396,7 +1396,7 @@ public sealed class StatisticsWindow : Window
         }
         else
         {
-            _regChart.ShowScatter(pairs, y.Name + " against " + x.Name, x.Name, y.Name, line: reg);
+            _regChart.ShowScatter(pairs, y.Name + " against " + x.Name, x.Name, y.Name, fit: reg);
             _regInfo.Text = $"{reg.N} pairs. The line explains {StatsText.Percent(reg.RSquared)} of the ups and downs of {y.Name}; {StatsText.Strength(reg.R)}.";
         }
         UpdatePrediction();
@@ -1556,7 +1556,7 @@ public sealed class StatisticsWindow : Window
         // another tab may be stale or empty. When nothing could be drawn the section gets no
         // image.
         draw();
-        if (chart.Kind == StatsChartKind.None) return "";
+        if (chart.Kind == ChartKind.None) return "";
         // Paper mode renders a white background for print. The finally puts the on-screen look
         // back and repaints, even when encoding throws.
         chart.Paper = true;
@@ -1707,7 +1707,7 @@ public sealed class StatisticsWindow : Window
         // When the main window is not a MainWindow, nothing is saved and nothing is shown.
         data.SetData(DataFormats.Html, MainWindow.CfHtml(html));
         data.SetData(DataFormats.UnicodeText, plain);
-        if (System.Windows.Application.Current.MainWindow is MainWindow main && main.SaveIntoDratano(data, "statistics report"))
+        if (System.Windows.Application.Current.MainWindow is MainWindow main && main.SaveIntoKolate(data, "statistics report"))
             Logger.Log($"[Stats] report saved into Dratano ({html.Length} chars)");
         UpdateReportInfo();
     }
@@ -1758,7 +1758,7 @@ public sealed class StatisticsWindow : Window
     /// as a file-drop, to the main window's Save into Dratano (owner "chart").</summary>
     private void SaveChartIntoDratano(StatsChartView chart)
     {
-        if (chart.Kind == StatsChartKind.None) { Notify.Warning("There is no chart to save yet.", "Statistics"); return; }
+        if (chart.Kind == ChartKind.None) { Notify.Warning("There is no chart to save yet.", "Statistics"); return; }
         try
         {
             string safe = string.Concat(chart.Title.Select(ch => Path.GetInvalidFileNameChars().Contains(ch) ? '_' : ch)).Trim();
@@ -1779,7 +1779,7 @@ public sealed class StatisticsWindow : Window
             var data = new DataObject();
             // The chart is handed over as a file drop of the PNG written above.
             data.SetFileDropList(new System.Collections.Specialized.StringCollection { path });
-            if (System.Windows.Application.Current.MainWindow is MainWindow main && main.SaveIntoDratano(data, "chart"))
+            if (System.Windows.Application.Current.MainWindow is MainWindow main && main.SaveIntoKolate(data, "chart"))
                 Logger.Log($"[Stats] chart saved into Dratano: {path}");
         }
         catch (Exception ex)

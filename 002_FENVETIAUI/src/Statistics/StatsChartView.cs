@@ -557,14 +557,14 @@ public sealed class StatsChartView : FrameworkElement
                     {
                         double xv = xa.Item1 + (xa.Item2 - xa.Item1) * k / 60.0;
                         var r95 = _fit.PredictionRange(xv, 0.95);
-                        if (k == 0) g.BeginFigure(P(xv, r95.Hi), true, true);
-                        else g.LineTo(P(xv, r95.Hi), true, false);
+                        if (k == 0) g.BeginFigure(P(xv, r95.High), true, true);
+                        else g.LineTo(P(xv, r95.High), true, false);
                     }
                     for (int k = 60; k >= 0; k--)
                     {
                         double xv = xa.Item1 + (xa.Item2 - xa.Item1) * k / 60.0;
                         var r95 = _fit.PredictionRange(xv, 0.95);
-                        if (double.IsFinite(r95.Lo)) g.LineTo(P(xv, r95.Lo), true, false);
+                        if (double.IsFinite(r95.Low)) g.LineTo(P(xv, r95.Low), true, false);
                     }
                 }
             }

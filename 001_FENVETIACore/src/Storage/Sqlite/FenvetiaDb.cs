@@ -613,10 +613,13 @@ UPDATE Clips
             if (UpdateClipByPath(fullPath, session, category, title, summary) > 0) return;
             // The INSERT stamps LastModifiedUtc on the new row as well.
             using var cmd = Connection.CreateCommand();
-            // Unlike the UPDATE path, an empty title is stored as-is here.
+            // Unlike the UPDATE path, an empty title is stored as-is here. The row is a URL sheet
+            // (the sidecar this method mirrors), so the NOT NULL columns take URL sheet values.
             cmd.CommandText = @"
-INSERT INTO Clips (Session, Category, Title, Summary, FullPath, CreatedAt, LastModifiedUtc)
-VALUES            (@session, @category, @title, @summary, @path, datetime('now'), datetime('now'));";
+INSERT INTO Clips (Session, Category, Title, Summary, Importance, Format, Ext, Path, Hash, FullPath, CreatedAt, LastModifiedUtc)
+VALUES            (@session, @category, @title, @summary, 'Normal', 'URL', @ext, @name, X'', @path, datetime('now'), datetime('now'));";
+            cmd.Parameters.AddWithValue("@ext", Path.GetExtension(fullPath).TrimStart('.'));
+            cmd.Parameters.AddWithValue("@name", Path.GetFileName(fullPath));
             cmd.Parameters.AddWithValue("@session", session ?? string.Empty);
             cmd.Parameters.AddWithValue("@category", category ?? string.Empty);
             cmd.Parameters.AddWithValue("@title", title ?? string.Empty);

@@ -1,0 +1,7 @@
+using Xunit;
+
+namespace FENVETIA.Tests
+{
+    [CollectionDefinition("DataRoot", DisableParallelization = true)]
+    public class DataRootCollection { }
+}

@@ -1,0 +1,145 @@
+using System.IO;
+using System.Linq;
+using System.Text;
+using FENVETIA.Core.Config;
+using FENVETIA.Core.Recall;
+using FENVETIA.Core.Security;
+using FENVETIA.Core.Services;
+using FENVETIA.Core.Storage;
+using FENVETIA.Core.Storage.Sqlite;
+using Microsoft.Data.Sqlite;
+using Xunit;
+
+namespace FENVETIA.Tests.Storage
+{
+    [Collection("DataRoot")]
+    public class StoreTests : IDisposable
+    {
+        private readonly string _root = Path.Combine(Path.GetTempPath(), "fenvetia-store-" + Guid.NewGuid().ToString("N"));
+        private readonly FenvetiaDb _db;
+        private readonly RecallEngineSqlite _rec;
+
+        public StoreTests()
+        {
+            DataRoot.UseTestRoot(_root);
+            Db.Init();
+            _db = new FenvetiaDb();
+            _rec = new RecallEngineSqlite(_db.Connection);
+        }
+
+        public void Dispose()
+        {
+            _db.Dispose();
+            if (StoreCrypto.IsEncryptionEnabled) StoreCrypto.DisableEncryption();
+            MediaVault.Refresh();
+            SqliteConnection.ClearAllPools();
+            try { Directory.Delete(_root, true); } catch { }
+        }
+
+        // Saves a clip the way the main window does: the file through FileSaver, then its row.
+        private string Save(string format, string text, string session, string title, int? page = null)
+        {
+            string path = new FileSaver().Save(Encoding.UTF8.GetBytes(text), format.ToLowerInvariant(), session, "", title, "", "Normal", "");
+            _rec.InsertClip(new ClipRecord
+            {
+                Session = session, Title = title, Importance = "Normal", Format = format, Ext = format.ToLowerInvariant(),
+                Path = Path.GetFileName(path), FullPath = path, CreatedAt = DateTime.UtcNow,
+                PageNumber = page, ItemCount = page == null ? null : 1, MaxItems = 1, IsPageComplete = true,
+            });
+            return path;
+        }
+
+        [Fact]
+        public void SavedClip_ComesBackFromRecallEngine_ByFormatAndPosition()
+        {
+            Save("TXT", "older text", "work", "first");
+            string newer = Save("TXT", "newer text", "work", "second");
+            Save("RTF", "{\\rtf1 other}", "work", "rtf clip");
+            var recall = new RecallEngine(_rec);
+
+            Assert.True(recall.RecallAbsolute("txt", 0, out _, out var p0));
+            Assert.Equal("newer text", Encoding.UTF8.GetString(p0.Bytes));
+            Assert.Equal(("second", "TXT", newer), (p0.Title, p0.FormatTag, p0.FilePath));
+            Assert.True(recall.RecallAbsolute("TXT", 1, out _, out var p1));
+            Assert.Equal("first", p1.Title);
+            Assert.False(recall.RecallAbsolute("TXT", 2, out string error, out var none));
+            Assert.Equal("No such item.", error);
+            Assert.Null(none);
+        }
+
+        [Fact]
+        public void Search_FindsASavedClipByTitleAndByContent_AndNothingForAWordNoClipHolds()
+        {
+            string path = Save("TXT", "the quarterly zebra figures", "work", "Invoice March");
+            Save("TXT", "unrelated", "home", "Shopping");
+
+            var byTitle = SearchServiceEnhanced.Search(Db.StoreDbPath, new EnhancedSearchOptions { Keyword = "invoice" });
+            Assert.Equal(path, Assert.Single(byTitle).Hit.Record.FullPath);
+            var byContent = SearchServiceEnhanced.Search(Db.StoreDbPath, new EnhancedSearchOptions { Keyword = "zebra", SearchContent = true });
+            Assert.Equal(path, Assert.Single(byContent).Hit.Record.FullPath);
+            Assert.Empty(SearchServiceEnhanced.Search(Db.StoreDbPath, new EnhancedSearchOptions { Keyword = "walrus", SearchContent = true }));
+        }
+
+        [Fact]
+        public void Sessions_AreListedWithTheirCounts_AndRenamingIntoAnotherAppendsItsPages()
+        {
+            Save("PNG", "a", "alpha", "a1", 1);
+            Save("PNG", "b", "alpha", "a2", 2);
+            Save("PNG", "c", "beta", "b1", 1);
+
+            var stats = _rec.GetAllSessionsWithStats();
+            var alpha = stats.Single(s => s.SessionName == "alpha");
+            Assert.Equal(("PNG", 2, 2, 2), (alpha.Format, alpha.PageCount, alpha.ItemCount, alpha.ClipIds.Count));
+
+            Assert.Equal(1, _rec.RenameSession("beta", "alpha"));
+            Assert.Equal(new[] { "alpha" }, _rec.GetAllSessionsAllFormats());
+            var pages = _rec.GetPagesForSession("alpha", "PNG");
+            Assert.Equal(new int?[] { 1, 2, 3 }, pages.Select(p => p.PageNumber).ToArray());
+            Assert.Equal("b1", pages[2].Title);
+
+            // A deleted page leaves a gap that compaction closes.
+            _rec.DeleteClipById(pages[0].Id);
+            Assert.Equal(2, _rec.RenumberSessionPages("alpha"));
+            Assert.Equal(new int?[] { 1, 2 }, _rec.GetPagesForSession("alpha", "PNG").Select(p => p.PageNumber).ToArray());
+        }
+
+        [Fact]
+        public void UpsertClipByPath_InsertsAMissingRow_ThenUpdatesIt()
+        {
+            string sheet = Path.Combine(_root, "ClipboardStore", "txt", "urlsheet_1.txt");
+            _db.UpsertClipByPath(sheet, "links", "Reference", "Sites", "first");
+            _db.UpsertClipByPath(sheet, "links", "Reference", "", "second");
+
+            var row = _rec.GetClipByFullPath(sheet);
+            Assert.Equal(("URL", "Sites", "second"), (row.Format, row.Title, row.Summary));
+            Assert.Single(_rec.GetAllSessionsWithStats());
+        }
+
+        [Fact]
+        public void WithProtectionOn_FilesAreSealed_AndTheDatabaseOpensOnlyWithTheKey()
+        {
+            Save("TXT", "kept before", "work", "plain row");
+            StoreCrypto.EnableEncryption("correct horse");
+            MediaVault.Refresh();
+            Assert.True(MediaVault.Active);
+
+            string file = Path.Combine(_root, "note.txt");
+            MediaVault.WriteAllText(file, "secret words");
+            Assert.DoesNotContain("secret", File.ReadAllText(file));
+            Assert.Equal("secret words", MediaVault.ReadAllText(file));
+            Assert.Equal(12, MediaVault.PlainLength(file));
+
+            _db.Dispose();
+            Db.EncryptPlaintextInPlace(Db.StoreDbPath, StoreCrypto.DekHex);
+            StoreCrypto.MarkDbEncrypted(true);
+            using (var keyed = new FenvetiaDb())
+                Assert.Equal("plain row", new RecallEngineSqlite(keyed.Connection).GetRecent("TXT", 1).Single().Title);
+
+            using var plain = new SqliteConnection("Data Source=" + Db.StoreDbPath + ";Pooling=False");
+            plain.Open();
+            using var cmd = plain.CreateCommand();
+            cmd.CommandText = "SELECT COUNT(*) FROM Clips;";
+            Assert.Throws<SqliteException>(() => cmd.ExecuteScalar());
+        }
+    }
+}
