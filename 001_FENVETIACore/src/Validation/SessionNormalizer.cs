@@ -126,6 +126,8 @@ namespace FENVETIA.Core.Validation
                         normalizedDate + separator + remainder);
                 }
             }
+            // The separator found here is written back once, below.
+            else remainder = remainder.Substring(separator.Trim().Length).TrimStart();
 
             var parts = remainder.Split(new[] { separator }, StringSplitOptions.RemoveEmptyEntries);
             

@@ -121,7 +121,7 @@ namespace FENVETIA.UI.Dialogs
                 Act("Set title", SetPageTitle),
                 new TextBlock { Text = "page no.", VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(10, 0, 0, 0) }, _pageNumber,
                 Act("Move", MovePage), Act("Up", () => Swap(-1)), Act("Down", () => Swap(1)));
-            var tools = Bar(Act("Add page", () => Run(() => _addPage?.Invoke(_session, _fmt))),
+            var tools = Bar(Act("Add page", () => Run(() => _addPage(_session, _fmt)), _addPage != null),
                 Act("Insert after", () => Run(() => Selected is PageRef p && _insertPageAfter(p)), _insertPageAfter != null),
                 Act("Next sheet", () => Run(() => _createNextSheet()), _createNextSheet != null),
                 Act("Delete empty page", () => Run(() => Selected is PageRef p && _deleteEmptyPage(p)), _deleteEmptyPage != null),
@@ -170,7 +170,7 @@ namespace FENVETIA.UI.Dialogs
         {
             try
             {
-                if (change() == false) _details.Text = "Nothing was changed.";
+                if (!change()) _details.Text = "Nothing was changed.";
             }
             catch (Exception ex) { _details.Text = "Failed: " + ex.Message; }
             Reload();

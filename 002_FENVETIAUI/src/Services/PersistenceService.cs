@@ -1,3 +1,4 @@
+using System.IO;
 using FENVETIA.Core.Config;
 using FENVETIA.UI.Models;
 

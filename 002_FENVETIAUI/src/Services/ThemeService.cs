@@ -59,5 +59,5 @@ public static class ThemeService
     }
 
     private static ResourceDictionary Load(string file)
-        => new ResourceDictionary { Source = new Uri("pack://application:,,,/Kolate;component/Themes/" + file + ".xaml", UriKind.Absolute) };
+        => new ResourceDictionary { Source = new Uri("pack://application:,,,/Kolate;component/src/Themes/" + file + ".xaml", UriKind.Absolute) };
 }

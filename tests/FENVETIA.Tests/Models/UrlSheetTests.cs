@@ -1,0 +1,79 @@
+using System.IO;
+using System.Linq;
+using System.Text;
+using FENVETIA.Core.Config;
+using FENVETIA.Core.Models;
+using FENVETIA.Core.Security;
+using FENVETIA.Core.Services;
+using FENVETIA.Core.Storage;
+using FENVETIA.Core.Storage.Sqlite;
+using Microsoft.Data.Sqlite;
+using Xunit;
+
+namespace FENVETIA.Tests.Models
+{
+    [Collection("DataRoot")]
+    public class UrlSheetTests : IDisposable
+    {
+        private readonly string _root = Path.Combine(Path.GetTempPath(), "fenvetia-url-" + Guid.NewGuid().ToString("N"));
+        private readonly FenvetiaDb _db;
+        private readonly RecallEngineSqlite _rec;
+        private readonly string _txt;
+
+        public UrlSheetTests()
+        {
+            DataRoot.UseTestRoot(_root);
+            Db.Init();
+            _db = new FenvetiaDb();
+            _rec = new RecallEngineSqlite(_db.Connection);
+            _txt = Path.Combine(_root, "ClipboardStore", "txt");
+        }
+
+        public void Dispose()
+        {
+            _db.Dispose();
+            SqliteConnection.ClearAllPools();
+            try { Directory.Delete(_root, true); } catch { }
+        }
+
+        // A page prepared empty ("Tile N<TAB>::EMPTY::" lines, as the main window writes it) takes the
+        // saved links; an emptied slot stays in place, and the sidecar keeps scores and classes by slot.
+        [Fact]
+        public void SavedLinks_AndSidecarScoresAndClasses_SurviveWriteAndRead()
+        {
+            Directory.CreateDirectory(_txt);
+            string page = Path.Combine(_txt, "urlsheet_" + Guid.NewGuid().ToString("N") + ".txt");
+            MediaVault.WriteAllText(page, "Tile 1\t::EMPTY::\r\nTile 2\t::EMPTY::\r\n", Encoding.UTF8);
+            Assert.All(UrlSheet.FromFile(page).ReadPairs(), p => Assert.Equal(("::EMPTY::", ""), (p.Label, p.Url)));
+            _rec.InsertClip(new ClipRecord { Session = "s", Importance = "Normal", Format = "URL", Ext = "txt",
+                Path = Path.GetFileName(page), FullPath = page, CreatedAt = DateTime.UtcNow, PageNumber = 1, ItemCount = 0, MaxItems = 12 });
+
+            var mgr = new UrlSheetManager(_txt, _rec);
+            Assert.Equal(page, mgr.SaveUrl("Alpha", "https://a.example", "", "").FullPath);
+            var sheet = mgr.SaveUrl("Beta", "https://b.example", "", "");
+            mgr.SaveUrl("Gamma", "https://c.example", "", "");
+            Assert.Throws<InvalidOperationException>(() => mgr.SaveUrl("Again", "HTTPS://B.EXAMPLE", "", ""));
+            mgr.UpdatePair(sheet, 1, "", "");
+
+            var pairs = UrlSheet.FromFile(page).ReadPairs().ToList();
+            Assert.Equal(new[] { ("Alpha", "https://a.example"), ("::EMPTY::", ""), ("Gamma", "https://c.example") },
+                         pairs.Select(p => (p.Label, p.Url)));
+
+            var meta = UrlSheetMeta.LoadFor(page);
+            meta.Session = "s";
+            meta.SetScore(0, new string(new[] { UrlScore.CharFromBits(true, true, false, false, false, false), '0', '1' }));
+            meta.SetClass(2, "News");
+            meta.SetClass(1, "");
+            meta.SaveFor(page);
+
+            var back = UrlSheetMeta.LoadFor(page);
+            Assert.Equal("s", back.Session);
+            Assert.True(back.TryGetScore(0, out var code));
+            Assert.Equal("m01", code);
+            Assert.True(back.TryGetClass(2, out var cls));
+            Assert.Equal("News", cls);
+            Assert.False(back.TryGetClass(1, out _));
+            Assert.False(back.TryGetScore(2, out _));
+        }
+    }
+}
