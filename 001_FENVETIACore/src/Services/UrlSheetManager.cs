@@ -33,13 +33,13 @@ namespace FENVETIA.Core.Services
             foreach (var sheet in existingSheets)
             {
                 string? path = null;
-                // FullPath is used when that file exists. Otherwise Path is tried under the
-                // store's txt folder, and an entry with neither file is skipped.
+                // FullPath is used when that file exists. Otherwise Path is tried in the store
+                // root (the txt folder the caller passes), and an entry with neither file is skipped.
                 if (!string.IsNullOrEmpty(sheet.FullPath) && File.Exists(sheet.FullPath))
                     path = sheet.FullPath;
                 else if (!string.IsNullOrEmpty(sheet.Path))
                 {
-                    var full = Path.Combine(_storeRoot, "txt", sheet.Path);
+                    var full = Path.Combine(_storeRoot, sheet.Path);
                     if (File.Exists(full)) path = full;
                 }
                 if (!string.IsNullOrEmpty(path))
