@@ -20,6 +20,6 @@ namespace FENVETIA.Core
         FileCollection,  // Internal: collection of file paths with metadata
         Midi,
         // Other names callers use for the same formats
-        Url = UrlGroup, URL = UrlGroup, TXT = Txt, HTML = Html, MIDI = Midi
+        Url = UrlGroup, URL = UrlGroup, Text = Txt, TXT = Txt, HTML = Html, MIDI = Midi
     }
 }

@@ -127,14 +127,14 @@ namespace FENVETIA.UI
                     int idx = 0;
                     // Render priority lets frame changes keep pace with drawing.
                     var timer = new System.Windows.Threading.DispatcherTimer(System.Windows.Threading.DispatcherPriority.Render);
-                    timer.Interval = GifDelayOf(frames[0]);
+                    timer.Interval = GetGifDelay(frames[0]);
                     timer.Tick += (_, __) =>
                     {
                         // The index wraps, so with 3 frames it runs 0, 1, 2, 0. The interval is
                         // re-read each tick, so every frame can hold for its own time.
                         idx = (idx + 1) % frames.Count;
                         img.Source = frames[idx];
-                        timer.Interval = GifDelayOf(frames[idx]);
+                        timer.Interval = GetGifDelay(frames[idx]);
                     };
                     // The timer ticks only while the image is in the visual tree; it stops on
                     // unload and restarts if the image is shown again.

@@ -62,8 +62,6 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         new PropertyMetadata(0.0, OnAnimatedSidebarWidthChanged));
 
     // --- Constants & Static Fields ---
-    private static readonly Brush FlashLime = new SolidColorBrush(Color.FromRgb(204, 255, 204));
-    private static readonly Brush _amberBrush = new SolidColorBrush(Color.FromRgb(255, 179, 0));
     /// <summary>
     /// Matches ids such as "p3_slot_12", with the first number in group 1 and the second in group
     /// 2.

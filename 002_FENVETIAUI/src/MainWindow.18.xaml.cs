@@ -1,18 +1,14 @@
 #pragma warning disable SMA0040, SA1201, SA1204, SA1600, SA1649
 #pragma warning disable SMA0037
 
-using FENVETIA.Core.AI;
 using FENVETIA.Core.Config;
-using FENVETIA.Core.Encoding;
 using FENVETIA.Core.Storage.Sqlite;
 using FENVETIA.UI.Behaviors;
 using FENVETIA.UI.Controls;
 using FENVETIA.UI.Converters;
 using FENVETIA.UI.Dialogs;
 using FENVETIA.UI.Services;
-using FENVETIA.UI.Tag.Rich;
 using FENVETIA.Core.Security;
-using FENVETIA.Core.UX;
 using FENVETIA.Core.Utils;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
@@ -43,7 +39,6 @@ using DragEventArgs = System.Windows.DragEventArgs;
 using IDataObject = System.Windows.IDataObject;
 using Button = System.Windows.Controls.Button;
 using RadioButton = System.Windows.Controls.RadioButton;
-using MdiChild = FENVETIA.UI.Controls.MdiChild;
 
 using File = System.IO.File;
 using MessageBox = System.Windows.MessageBox;
@@ -115,6 +110,8 @@ namespace FENVETIA.UI
                     bool __rtl = string.Equals(FENVETIA.Core.Config.KolateSettings.Language, "HE", StringComparison.OrdinalIgnoreCase);
                     SetNewPictureBarButtonContent(__rtl);
 
+                    // This chevron, for its menu: the field moves on to the next picture page's chevron.
+                    var bar = NewPictureBar_More;
                     void openMenu()
                     {
                         // A menu entry means: "make the NEXT new picture like this" - remembered for subsequent
@@ -125,7 +122,7 @@ namespace FENVETIA.UI
                         // A fresh menu is built on each open, so the check marks always show the
                         // profile as it stands at that moment.
                         var cm = new System.Windows.Controls.ContextMenu();
-                        cm.PlacementTarget = NewPictureBar_More; cm.Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom;
+                        cm.PlacementTarget = bar; cm.Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom;
                         // This disabled item serves only as a section label and can't be clicked.
                         cm.Items.Add(new System.Windows.Controls.MenuItem { Header = "New page size (adds the page now)", IsEnabled = false });
                         void addSizeItem(string key, string header, string id, int iw, int ih)
@@ -143,10 +140,10 @@ namespace FENVETIA.UI
                                 });
                                 // The label is repainted after Update, so it shows the value just
                                 // saved.
-                                NewPictureSwatch_Loaded(this, null!);   // repaint the label
+                                RefreshNewPictureReadout();   // the New Pg buttons read the new choice
                                 // The size is worked out only after the profile update. w and h
                                 // are the picture size taken when this method ran.
-                                var ns3 = NewPictureSize(fmt, w, h); RequestNewImagePage(fmt, ns3.W, ns3.H, ns3.Transparent);   // open the new page right away with the chosen size
+                                var ns3 = NewPictureSize(fmt, w, h); RequestNewImagePage(fmt, ns3.w, ns3.h, ns3.transparent);   // open the new page right away with the chosen size
                             };
                             cm.Items.Add(mi);
                         };
@@ -175,8 +172,8 @@ namespace FENVETIA.UI
                             // Size and both dimensions are written in one update, so the profile
                             // never holds "custom" with the old numbers.
                             ProfileService.Update(pr => { pr.NewPicture.Size = "custom"; pr.NewPicture.W = dlg.PixelWidth; pr.NewPicture.H = dlg.PixelHeight; });
-                            NewPictureSwatch_Loaded(this, null!);
-                            var ns0 = NewPictureSize(fmt, w, h); RequestNewImagePage(fmt, ns0.W, ns0.H, ns0.Transparent);   // custom opens the page too
+                            RefreshNewPictureReadout();
+                            var ns0 = NewPictureSize(fmt, w, h); RequestNewImagePage(fmt, ns0.w, ns0.h, ns0.transparent);   // custom opens the page too
                         };
                         cm.Items.Add(custom);
                         cm.Items.Add(new System.Windows.Controls.Separator());
@@ -187,7 +184,7 @@ namespace FENVETIA.UI
                         AutomationProperties.SetAutomationId(wbg, "NpBackWhite");
                         // Background choices only save and repaint. Unlike the size entries, they
                         // open no page.
-                        wbg.Click += (_, __) => { ProfileService.Update(pr => pr.NewPicture.Transparent = false); NewPictureSwatch_Loaded(this, null!); };
+                        wbg.Click += (_, __) => { ProfileService.Update(pr => pr.NewPicture.Transparent = false); RefreshNewPictureReadout(); };
                         cm.Items.Add(wbg);
                         // fmt here is the raw CanvasFormat, or JPG when none was set.
                         string transparentHeader = canClear ? "Transparent" : "Transparent  (PNG and GIF only - " + fmt + " has no transparency)";
@@ -198,7 +195,7 @@ namespace FENVETIA.UI
                         tr.Click += (_, __) =>
                         {
                             ProfileService.Update(pr => pr.NewPicture.Transparent = true);
-                            NewPictureSwatch_Loaded(this, null!);
+                            RefreshNewPictureReadout();
                         };
                         cm.Items.Add(tr);
                         // Opening places the menu below the button, as set by PlacementTarget and
@@ -253,5 +250,43 @@ namespace FENVETIA.UI
 
         /// <summary>UI-truth layer (v1.0.6.3): the exact size string shown in the right panel - "1280x720" (ASCII x, no spaces); "" when no picture is open.</summary>
         public static string DisplaySizeText(int w, int h) => (w > 0 && h > 0) ? w + "x" + h : "";
+
+        // ── The New Pg chevron being set up (MakeNewPictureButton) ──────────
+        // The chevron, the button beside it whose box it copies (New Pg), and the picture they
+        // sit on: MakeNewPictureMenu_Click reads them while it sets up the chevron's menu.
+        private Button NewPictureBar_More;
+        private Button EmojiModeButton;
+        private string CanvasFormat;
+        private (int W, int H) _canvasSize;
+
+        private (int W, int H) GetCanvasSize() => _canvasSize;
+
+        // The remembered New Pg choice (profile), as the New Pg buttons read it when clicked.
+        private string _newPicSize = "same";
+        private bool _newPicBg;   // true: transparent background
+
+        /// <summary>Reads the remembered New Pg size and background from the profile again.</summary>
+        private void RefreshNewPictureReadout()
+        {
+            var choice = ProfileService.Current.NewPicture;
+            _newPicSize = choice.Size ?? "same";
+            _newPicBg = choice.Transparent;
+        }
+
+        /// <summary>The chevron's content, set in one place: stretched across the button, with the
+        /// mark pinned to the reading side (right for a right-to-left language).</summary>
+        private void SetNewPictureBarButtonContent(bool rtl)
+        {
+            NewPictureBar_More.HorizontalContentAlignment = System.Windows.HorizontalAlignment.Stretch;
+            if (NewPictureBar_More.Content is FrameworkElement content)
+                content.HorizontalAlignment = rtl ? System.Windows.HorizontalAlignment.Right : System.Windows.HorizontalAlignment.Left;
+        }
+
+        /// <summary>New Pg on a w x h picture: a blank page of the remembered size and background.</summary>
+        internal void RequestNewPicturePage(string fmt, int w, int h)
+        {
+            var ns = NewPictureSize(fmt, w, h);
+            RequestNewImagePage(fmt, ns.w, ns.h, ns.transparent);
+        }
         }
 }

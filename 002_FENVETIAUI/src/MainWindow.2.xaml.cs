@@ -18,24 +18,6 @@ namespace FENVETIA.UI
 {
     public partial class MainWindow : Window, INotifyPropertyChanged
     {
-        #region Settings
-        // ── Settings ──────────────────────────────────────────────────────────
-        public bool AssistanceEnabled { get; set; }
-        #endregion
-
-        #region Field declarations
-        // ── Field declarations ────────────────────────────────────────────────
-        private readonly UIState _ui;
-        private readonly Dictionary<string, FormatContainer> _live;
-        private readonly List<GridButton> _gridButtons;
-        private readonly IdlePasteDetector _idle;
-        private FormatContainer _focusedContainer;
-        private FormatContainer _expandedContainer;
-
-        // ── Latest-saved-format tracker ───────────────────────────────────────
-        private string _latestSavedFormat;
-        #endregion
-
         #region Secure file wipe
         // Overwrites a file with random bytes before deleting it.
         private static void WipeFile(string path)
@@ -111,8 +93,6 @@ namespace FENVETIA.UI
         #endregion
 
         #region Monitor handlers
-        private System.Windows.Threading.DispatcherTimer _autoSaveDebounce;
-
         /// <summary>
         /// Clipboard change handler: debounces changes and then captures the clipboard.
         /// </summary>

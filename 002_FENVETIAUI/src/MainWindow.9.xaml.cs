@@ -728,7 +728,9 @@ namespace FENVETIA.UI
             };
             AutomationProperties.SetAutomationId(more, "ImgNewPageMore");
             AutomationProperties.SetName(more, "New page options");
-            more.Click += (_, __) => ShowNewPictureMenu();
+            // The chevron's size and background menu (MakeNewPictureMenu_Click), for this picture.
+            NewPictureBar_More = more; EmojiModeButton = newPg; CanvasFormat = fmt; _canvasSize = (imgW, imgH);
+            MakeNewPictureMenu_Click(more, null);
 
             return new StackPanel
             {

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using FENVETIA.Core.Capture;
 using FENVETIA.Core.Security;
 using FENVETIA.Core.Utils;
