@@ -26,7 +26,6 @@ using FENVETIA.UI.Controls;
 using FENVETIA.UI.Containers;
 using FENVETIA.UI.Models;
 using FENVETIA.UI.Preview;
-using FENVETIA.UI.RecallEngineUI;
 using Microsoft.Win32;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;

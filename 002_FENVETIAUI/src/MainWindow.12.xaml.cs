@@ -15,16 +15,11 @@ using FENVETIA.Core.Config;
 using FENVETIA.Core.Recall;
 using FENVETIA.Core.Security;
 using FENVETIA.UI.Containers;
-using FENVETIA.UI.Media;
 using FENVETIA.UI.Models;
 using FENVETIA.UI.Services;
-using FENVETIA.UI.Telemetry;
-using FENVETIA.UI.Transport;
 using FENVETIA.Core.Session;
-using FENVETIA.Core.Password;
 using FENVETIA.Core.Storage.Sqlite;
 using FENVETIA.UI.Dialogs;
-using ClipRvr;
 using Clipboard = System.Windows.Clipboard;
 using MessageBox = System.Windows.MessageBox;
 using TextBox = System.Windows.Controls.TextBox;
@@ -662,7 +657,7 @@ namespace FENVETIA.UI
                 // A null ItemCount counts as 0 and a null MaxItems uses the per-page URL limit for
                 // the counts shown.
                 int itemsOnThatPage = incompletePage.ItemCount ?? 0;
-                int maxOnThatPage = incompletePage.MaxItems ?? MainWindow.FenvetiaLimits.UrlsPerPage;
+                int maxOnThatPage = incompletePage.MaxItems ?? FenvetiaLimits.EffectiveUrlsPerPage;
 
                 FENVETIA.Core.Utils.Logger.Log($"MainWindow: Switched to session '{targetSession}' - Page {incompletePage.PageNumber}, {itemsOnThatPage}/{maxOnThatPage} URLs");
 

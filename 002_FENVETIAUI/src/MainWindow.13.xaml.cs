@@ -11,14 +11,8 @@ using System.Windows.Media;
 using FENVETIA.Core;
 using FENVETIA.Core.Capture;          // ClipboardPayload
 using FENVETIA.Core.Services;
-using FENVETIA.Core.Capsule;
 using FENVETIA.Core.Models;
-using FENVETIA.Core.Models.Clipboard;
-using FENVETIA.Core.Models.GridModel;
-using FENVETIA.Core.Paste;
-using FENVETIA.Core.Port;
 using Microsoft.Data.Sqlite;
-using FENVETIA.Core.Search;
 using FENVETIA.Core.Security;
 using FENVETIA.Core.Storage;
 using FENVETIA.Core.Storage.Sqlite;
@@ -26,19 +20,14 @@ using FENVETIA.Core.Utils;
 using FENVETIA.Core.Validation;
 using FENVETIA.UI;
 using FENVETIA.UI.Containers;
-using FENVETIA.UI.MediaAssets;
-using FENVETIA.Core.Grid;
 using FENVETIA.Core.Recall;
 using System.Diagnostics;
 using System.Media;
 using Microsoft.Win32;
-using FENVETIA.Core.Scrolling;
 using FENVETIA.Core.Config;
 using FENVETIA.UI.Models;
-using Kolate;
 using FENVETIA.UI.Dialogs;
 using FENVETIA.UI.Services;
-using static FENVETIA.Core.Services.CategoryService;
 
 
 

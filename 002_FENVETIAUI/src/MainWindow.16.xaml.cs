@@ -1,11 +1,4 @@
 using FENVETIA.Core;
-using FENVETIA.Core.BackendProcessing.Data;
-using FENVETIA.Core.BackendProcessing.Formats;
-using FENVETIA.Core.FENVETIAStartup;
-using FENVETIA.Core.Form.Excel;
-using FENVETIA.Core.Form.Powerpoint;
-using FENVETIA.Core.Form.Word;
-using FENVETIA.Core.Interop;
 using FENVETIA.Core.Security;
 using FENVETIA.Core.Utils;
 using FENVETIA.Core.Storage.Sqlite;

@@ -10,14 +10,10 @@ using System.Windows.Media.Effects;
 using System.Windows.Media.Imaging;
 using FENVETIA.Core;
 using FENVETIA.Core.Config;
-using FENVETIA.Core.Clipboard;
 using FENVETIA.Core.Models;
 using FENVETIA.Core.Services;
 using FENVETIA.Core.Storage.Sqlite;
 using FENVETIA.Core.Validation;
-using FENVETIA.Core.Engine;
-using FENVETIA.Core.Packaging;
-using FENVETIA.Core.DragDrop;
 using FENVETIA.UI.Containers;
 using FENVETIA.UI.Services;
 using WpfClipboard = System.Windows.Clipboard;
@@ -31,8 +27,6 @@ using System.Runtime.Serialization.Json;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using System.Xml.Serialization;
-using SnapFonts = FENVETIA.Core.Services.Font.SnapFonts;
-using SnapFont = FENVETIA.Core.Services.Font.SnapFont;
 using System.ComponentModel;
 using System.Windows.Threading;
 using System.Buffers;
@@ -152,16 +146,5 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         public string DisplayText =>
             $"{SessionName} ({PageCount} page(s), {TotalItems} item(s)"
             + (IncompletePages > 0 ? $", {IncompletePages} incomplete)" : ")");
-    }
-
-    public static class FenvetiaLimits
-    {
-        /// <summary>
-        /// These are read on each access rather than cached, so any change to the effective limits
-        /// shows up at once.
-        /// </summary>
-        public static int UrlsPerPage => FENVETIA.Core.Config.FenvetiaLimits.EffectiveUrlsPerPage;
-        public static int AudioFilesPerPage => FENVETIA.Core.Config.FenvetiaLimits.EffectiveAudioPerPage;
-        public const int TotalGrid = 48;
     }
 }

@@ -20,7 +20,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using FENVETIA.Core;
 using FENVETIA.Core.Capture;
-using FENVETIA.Core.Platform;
 using FENVETIA.Core.Services;            // AudioSheetManager
 using FENVETIA.Core.Config;              // DataRoot
 using FENVETIA.Core.Models;
@@ -362,7 +361,7 @@ namespace FENVETIA.UI
                             var urlCount = urlSheet.ReadPairs().Where(p => !string.IsNullOrWhiteSpace(p.Url)
                                                                 && !p.Url.Equals("::EMPTY::", StringComparison.Ordinal)).Count();
                             var urlOldCount = urlCurrentPage.ItemCount ?? 0;
-                            var urlReached = urlCount >= FenvetiaLimits.UrlsPerPage;
+                            var urlReached = urlCount >= FenvetiaLimits.EffectiveUrlsPerPage;
 
                             _recDb.UpdatePageItemCount(urlCurrentPage.Id, urlCount, urlReached);
 
@@ -383,12 +382,12 @@ namespace FENVETIA.UI
                             // next save may pick its session again.
                             if (urlReached && _sessionLock.IsLocked)
                             {
-                                Logger.Log($"MainWindow: Page is full ({urlCount}/{FenvetiaLimits.UrlsPerPage}), unlocking session");
+                                Logger.Log($"MainWindow: Page is full ({urlCount}/{FenvetiaLimits.EffectiveUrlsPerPage}), unlocking session");
                                 _sessionLock.UnlockSession();
                                 _activeUrlSession = null;
 
                                 ShowToast($"📄 Page Complete!\n\n" +
-                                         $"Session '{session}' - Page full ({FenvetiaLimits.UrlsPerPage}/{FenvetiaLimits.UrlsPerPage} URLs).\n\n" +
+                                         $"Session '{session}' - Page full ({FenvetiaLimits.EffectiveUrlsPerPage}/{FenvetiaLimits.EffectiveUrlsPerPage} URLs).\n\n" +
                                          "You can now:\n• Continue same session (type same name)\n• Start new session (type new name)\n• Or click [Change…] button");
                                 FlashSessionField();
                             }
@@ -425,7 +424,7 @@ namespace FENVETIA.UI
                             // The current clip id points at the page record, not at the single URL
                             // just added.
                             _currentClipId = urlCurrentPage.Id;
-                            Logger.Log($"MainWindow: Updated page to {urlCount}/{FenvetiaLimits.UrlsPerPage} URLs");
+                            Logger.Log($"MainWindow: Updated page to {urlCount}/{FenvetiaLimits.EffectiveUrlsPerPage} URLs");
                         }
                         else
                         {
@@ -492,8 +491,8 @@ namespace FENVETIA.UI
                                 CreatedAt   = DateTime.UtcNow,
                                 PageNumber  = urlPageNumber,
                                 ItemCount   = urlPairCount,
-                                MaxItems    = FenvetiaLimits.UrlsPerPage,
-                                IsPageComplete = urlPairCount >= FenvetiaLimits.UrlsPerPage
+                                MaxItems    = FenvetiaLimits.EffectiveUrlsPerPage,
+                                IsPageComplete = urlPairCount >= FenvetiaLimits.EffectiveUrlsPerPage
                             };
                             _currentClipId = _recDb.InsertClip(urlRec);
                             Logger.Log($"MainWindow: Inserted ClipId={_currentClipId}, Page {urlPageNumber}, {urlPairCount} URLs");
@@ -610,7 +609,7 @@ namespace FENVETIA.UI
                         }
 
                         // Create new sheet if none found OR if existing sheet is full
-                        if (sheet == null || (sheet.Tiles?.Count ?? 0) >= FenvetiaLimits.AudioFilesPerPage)
+                        if (sheet == null || (sheet.Tiles?.Count ?? 0) >= FenvetiaLimits.EffectiveAudioPerPage)
                         {
                             sheet = audioSheetMgr.CreateNew();
                             loadedExistingSheet = false;
@@ -693,24 +692,24 @@ namespace FENVETIA.UI
                             int audioTileCount = tilesList.Count;
                             // On this path the lock is only released, never taken. A full page
                             // unlocks it and clears the sticky audio session.
-                            bool audioReached = audioTileCount >= FenvetiaLimits.AudioFilesPerPage;
+                            bool audioReached = audioTileCount >= FenvetiaLimits.EffectiveAudioPerPage;
 
                             _recDb.UpdatePageItemCount(currentAudioPage.Id, audioTileCount, audioReached);
 
                             if (audioReached && _sessionLock.IsLocked)
                             {
-                                Logger.Log($"MainWindow: Audio page is full ({audioTileCount}/{FenvetiaLimits.AudioFilesPerPage}), unlocking session");
+                                Logger.Log($"MainWindow: Audio page is full ({audioTileCount}/{FenvetiaLimits.EffectiveAudioPerPage}), unlocking session");
                                 _sessionLock.UnlockSession();
                                 _activeAudioSession = null;
 
                                 ShowToast($"📄 Audio Page Complete!\n\n" +
-                                         $"Session '{session}' - Page full ({FenvetiaLimits.AudioFilesPerPage}/{FenvetiaLimits.AudioFilesPerPage} files).\n\n" +
+                                         $"Session '{session}' - Page full ({FenvetiaLimits.EffectiveAudioPerPage}/{FenvetiaLimits.EffectiveAudioPerPage} files).\n\n" +
                                          "You can now:\n• Continue same session (type same name)\n• Start new session (type new name)\n• Or click [Change…] button");
                                 FlashSessionField();
                             }
 
                             _currentClipId = currentAudioPage.Id;
-                            Logger.Log($"MainWindow: Updated audio page to {audioTileCount}/{FenvetiaLimits.AudioFilesPerPage} files");
+                            Logger.Log($"MainWindow: Updated audio page to {audioTileCount}/{FenvetiaLimits.EffectiveAudioPerPage} files");
 
                             // The page keeps its title; category and summary take the new
                             // values when given.
@@ -765,8 +764,8 @@ namespace FENVETIA.UI
                                 CreatedAt = DateTime.UtcNow,
                                 PageNumber = audioPageNumber,
                                 ItemCount = audoTileCount,
-                                MaxItems = FenvetiaLimits.AudioFilesPerPage,
-                                IsPageComplete = audoTileCount >= FenvetiaLimits.AudioFilesPerPage
+                                MaxItems = FenvetiaLimits.EffectiveAudioPerPage,
+                                IsPageComplete = audoTileCount >= FenvetiaLimits.EffectiveAudioPerPage
                             };
                             _currentClipId = _recDb.InsertClip(audoRec);
                             Logger.Log($"MainWindow: Inserted ClipId={_currentClipId}, Page {audioPageNumber}, {audoTileCount} audio files");

@@ -23,7 +23,6 @@ using NAudio.Wave;
 using Microsoft.Web.WebView2.Wpf;
 using FENVETIA.Core.Validation;
 using FENVETIA.Core.Utils;
-using FENVETIA.Core.Utils.Validation;
 using FENVETIA.Core.Storage.Sqlite;
 using FENVETIA.Core.Storage;
 using FENVETIA.Core.Capture;
@@ -32,7 +31,6 @@ using FENVETIA.Core.Services;
 using FENVETIA.UI.Services;
 using FENVETIA.UI.Models;
 using FENVETIA.UI.Containers;
-using FENVETIA.UI.Utils;
 using ValidationResult = FENVETIA.Core.Validation.ValidationResult;
 
 namespace FENVETIA.UI

@@ -1,6 +1,5 @@
 using FENVETIA.Core;
 using FENVETIA.Core.Capture;
-using FENVETIA.Core.Clipboard;
 using FENVETIA.Core.ClipboardMonitor;
 using FENVETIA.Core.Config;
 using FENVETIA.Core.Recall;
@@ -10,7 +9,6 @@ using FENVETIA.Core.Storage.Sqlite;
 using FENVETIA.UI.Containers;
 using FENVETIA.UI.Dialogs;
 using FENVETIA.UI.Helpers;
-using FENVETIA.UI.Hydration;
 using FENVETIA.UI.Preview;
 using System;
 using System.Collections.Generic;
@@ -24,10 +22,7 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
-using static FENVETIA.Core.Clipboard.Win32Clipboard;
-using static FENVETIA.UI.Helpers.Win32;
 using FENVETIA.Core.Utils;
-using FENVETIA.UI.Search;
 
 
 namespace FENVETIA.UI
@@ -570,7 +565,7 @@ namespace FENVETIA.UI
                     }
                 }
                 // A full page is never broken up: start a fresh sheet instead.
-                if (sheet == null || (sheet.Tiles?.Count ?? 0) >= MainWindow.FenvetiaLimits.AudioFilesPerPage)
+                if (sheet == null || (sheet.Tiles?.Count ?? 0) >= FenvetiaLimits.EffectiveAudioPerPage)
                 {
                     // A missing, unreadable or full sheet is replaced by a fresh one. With
                     // AudioFilesPerPage tiles already on it, the render starts a new page instead
@@ -635,10 +630,10 @@ namespace FENVETIA.UI
                     // A page is complete once its tile count reaches the limit. For example, with
                     // a limit of N and N tiles it is marked complete, so the next render starts a
                     // new sheet.
-                    bool isComplete = itemCount >= FENVETIA.UI.MainWindow.FenvetiaLimits.AudioFilesPerPage;
+                    bool isComplete = itemCount >= FenvetiaLimits.EffectiveAudioPerPage;
                     _recDb.UpdatePageItemCount(existingPage.Id, itemCount, isComplete);
                     _currentClipId = existingPage.Id;
-                    Core.Utils.Logger.Log($"[RenderToWav] appended to page ClipId={existingPage.Id} ({itemCount}/{FENVETIA.UI.MainWindow.FenvetiaLimits.AudioFilesPerPage})");
+                    Core.Utils.Logger.Log($"[RenderToWav] appended to page ClipId={existingPage.Id} ({itemCount}/{FenvetiaLimits.EffectiveAudioPerPage})");
                 }
                 else
                 {
@@ -653,8 +648,8 @@ namespace FENVETIA.UI
                         Ext = "json", Path = sheet.FileName, FullPath = sheet.FullPath,
                         Hash = hashBytes, CreatedAt = System.DateTime.UtcNow,
                         PageNumber = nextPage, ItemCount = rtItem,
-                        MaxItems = FENVETIA.UI.MainWindow.FenvetiaLimits.AudioFilesPerPage,
-                        IsPageComplete = (rtItem >= FENVETIA.UI.MainWindow.FenvetiaLimits.AudioFilesPerPage)
+                        MaxItems = FenvetiaLimits.EffectiveAudioPerPage,
+                        IsPageComplete = (rtItem >= FenvetiaLimits.EffectiveAudioPerPage)
                     };
                     _currentClipId = _recDb.InsertClip(rec);
                     Core.Utils.Logger.Log($"[RenderToWav] inserted new page ClipId={_currentClipId}, Page {nextPage}");

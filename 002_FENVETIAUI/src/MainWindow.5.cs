@@ -18,7 +18,6 @@ using Microsoft.Data.Sqlite;
 using NAudio.Wave;
 using FENVETIA.Core;
 using FENVETIA.Core.Config;
-using FENVETIA.Core.Managers;
 using FENVETIA.Core.Models;
 using FENVETIA.Core.Services;
 using FENVETIA.Core.Utils;

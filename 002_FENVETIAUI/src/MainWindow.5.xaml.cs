@@ -1,14 +1,10 @@
 using FENVETIA.Core;
-using FENVETIA.Core.Cart;
 using FENVETIA.Core.Recall;
 using FENVETIA.Core.Storage;
 using FENVETIA.Core.Storage.Sqlite;
 using FENVETIA.Core.Utils;
 using FENVETIA.UI.Containers;
 using FENVETIA.UI.Services;
-using FENVETIA.UI.UI;
-using FENVETIA.UI.UI.Controls;
-using FENVETIA.UI.ViewModels;
 using Microsoft.Data.Sqlite;
 using Microsoft.Web.WebView2.Core;
 using NAudio.Wave;

@@ -1,11 +1,8 @@
 using FENVETIA.Core.Capture;
 using FENVETIA.Core.Config;
-using FENVETIA.Core.Hashing;
-using FENVETIA.Core.Search;
 using FENVETIA.Core.Services;
 using FENVETIA.Core.Storage;
 using FENVETIA.Core.Storage.Sqlite;
-using FENVETIA.Core.Watchers;
 using WinForms = System.Windows.Forms;
 using FENVETIA.Core.Utils;  // For Logger class
 using FENVETIA.Core.Models; // For StoredClip class
@@ -33,12 +30,7 @@ using SWD = System.Windows.Documents;
 using SWM = System.Windows.Media;
 using Newtonsoft.Json;
 using FENVETIA.UI.Services;
-using FENVETIA.Core.Imaging;
-using FENVETIA.Core.Compression;
 // Phase A-2: MIDI and Audio sheet processing (reusing existing components)
-using FENVETIA.Core.Processing;
-using FENVETIA.Core.Extraction;
-using FENVETIA.UI.Theming;
 
 namespace FENVETIA.UI
 {

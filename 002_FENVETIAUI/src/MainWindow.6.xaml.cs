@@ -1,12 +1,10 @@
 using System;
-using FENVETIA.Core.History;
 using FENVETIA.UI.Containers;
 using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using FENVETIA.Core;
-using FENVETIA.Core.ClipTech;
 using FENVETIA.UI.Controls;
 using FENVETIA.UI.Models;
 using FENVETIA.Core.Config;

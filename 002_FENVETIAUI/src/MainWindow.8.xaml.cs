@@ -11,7 +11,6 @@ using System.Windows.Media;
 using FENVETIA.Core;
 using FENVETIA.Core.Capture;
 using FENVETIA.Core.Config;
-using FENVETIA.Core.Formatting;
 using FENVETIA.Core.Models;
 using FENVETIA.Core.Security;
 using FENVETIA.Core.Services;

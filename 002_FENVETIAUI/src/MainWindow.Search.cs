@@ -21,7 +21,6 @@ using FENVETIA.Core.Utils;
 using FENVETIA.UI.Containers;
 using FENVETIA.UI.Dialogs;
 using FENVETIA.UI.Services;
-using FENVETIA.UI.Windows;
 using Microsoft.Data.Sqlite;
 
 namespace FENVETIA.UI

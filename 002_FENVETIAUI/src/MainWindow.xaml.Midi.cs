@@ -242,7 +242,7 @@ namespace FENVETIA.UI
             catch (Exception ex)
             {
                 Core.Utils.Logger.Log($"[MIDI] Generate failed: {ex.Message}");
-                DratanoMessageBox.Show($"Generate page failed: {ex.Message}", "Generate page", MessageBoxButton.OK, MessageBoxImage.Error);
+                KolateMessageBox.Show($"Generate page failed: {ex.Message}", "Generate page", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
     }

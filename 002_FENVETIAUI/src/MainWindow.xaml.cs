@@ -190,7 +190,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                             StoreCrypto.CancelDisable();
                             MediaVault.Refresh();
                             StoreCrypto.MarkMediaEncrypted(false);
-                            DratanoMessageBox.Show(
+                            KolateMessageBox.Show(
                                 "Protection could NOT be removed: " + bad +
                                 " stored file(s) could not be decrypted " +
                                 "(they may be open in another program, or damaged). " +
@@ -245,7 +245,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                             else
                             {
                                 Logger.Log($"[StoreCrypto] {m.Failed} file(s) not yet encrypted - retry next start");
-                                DratanoMessageBox.Show(
+                                KolateMessageBox.Show(
                                     m.Failed + " stored file(s) could not be encrypted yet " +
                                     "(they may be open in another program). Dratano works normally " +
                                     "and will try them again the next time it starts.",
@@ -262,7 +262,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         catch (Exception encEx)
         {
             Logger.Log("[StoreCrypto] startup error: " + encEx.Message);
-            DratanoMessageBox.Show(
+            KolateMessageBox.Show(
                 "The data store encryption could not be initialised:\n\n" + encEx.Message +
                 "\n\nDratano will close to protect your data. Your data is unchanged; " +
                 "nothing has been lost and the next start continues where this one stopped.",
@@ -369,7 +369,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         {
             Dispatcher.BeginInvoke(new Action(() =>
             {
-                var r = DratanoMessageBox.Show(this,
+                var r = KolateMessageBox.Show(this,
                     "Logging auto-start is on. Progress with LOGGING ACTIVE for this session?",
                     "Dratano — Logging auto-start",
                     MessageBoxButton.YesNoCancel,

@@ -12,7 +12,6 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Threading;
 using FENVETIA.Core;
-using FENVETIA.Core.Automation;
 using FENVETIA.Core.Services;
 using FENVETIA.Core.Storage;
 using FENVETIA.Core.Storage.Sqlite;

@@ -141,9 +141,9 @@ namespace FENVETIA.UI.Containers
         /// </summary>
         private bool IsSessionPaged =>
             Format == ClipboardFormat.Url || Format == ClipboardFormat.Wav || Format == ClipboardFormat.Text ||
-            Format == ClipboardFormat.Rtf || Format == ClipboardFormat.Csv || Format == ClipboardFormat.Html ||
-            Format == ClipboardFormat.Json || Format == ClipboardFormat.Image || Format == ClipboardFormat.Svg ||
-            Format == ClipboardFormat.Xml || Format == ClipboardFormat.Pdf || Format == ClipboardFormat.FileCollection;
+            Format == ClipboardFormat.Rtf || Format == ClipboardFormat.Png || Format == ClipboardFormat.Html ||
+            Format == ClipboardFormat.Jpeg || Format == ClipboardFormat.Bmp || Format == ClipboardFormat.Svg ||
+            Format == ClipboardFormat.Gif || Format == ClipboardFormat.Pdf || Format == ClipboardFormat.FileCollection;
 
         public string CurrentSessionRaw => _currentSession;
         public bool IsGlobalMode { get; private set; }

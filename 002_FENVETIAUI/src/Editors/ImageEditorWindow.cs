@@ -191,7 +191,9 @@ namespace FENVETIA.UI.Dialogs
             else if (_crop.IsChecked == true)
             {
                 _cropStart = at;
-                _cropBox = new Rectangle { Stroke = Brushes.DodgerBlue, StrokeThickness = 1, StrokeDashArray = new DoubleCollection { 4, 2 } };
+                _cropBox = new Rectangle { Width = 0, Height = 0, Stroke = Brushes.DodgerBlue, StrokeThickness = 1, StrokeDashArray = new DoubleCollection { 4, 2 } };
+                Canvas.SetLeft(_cropBox, at.X);
+                Canvas.SetTop(_cropBox, at.Y);
                 _overlay.Children.Add(_cropBox);
             }
             else return;

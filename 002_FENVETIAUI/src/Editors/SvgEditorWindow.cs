@@ -79,6 +79,7 @@ namespace FENVETIA.UI.Dialogs
                 _web.CoreWebView2.NavigationCompleted += async (_, e) =>
                 {
                     if (e.IsSuccess) await RunAsync(() => _web.ExecuteScriptAsync("load(" + JsonConvert.SerializeObject(_svg) + ")"));
+                    else KolateMessageBox.Show(this, "The SVG editor page could not be opened:\n" + page, "Edit SVG", MessageBoxButton.OK, MessageBoxImage.Warning);
                 };
                 _web.CoreWebView2.Navigate(new Uri(page).AbsoluteUri);
                 Logger.Log("[SvgEdit] editor page " + page);

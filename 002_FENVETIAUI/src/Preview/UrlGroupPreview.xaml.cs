@@ -795,9 +795,10 @@ namespace FENVETIA.UI.Preview
         private static List<(string Label, string Url)> ParseEntriesWithPlaceholders(List<string> lines)
         {
             var result = new List<(string Label, string Url)>(MaxEntries);
-            // The paired layout is used only for an even line count of at least two. An odd count
-            // falls through to the coalescing parser, which does not keep slot positions.
-            if (lines.Count >= 2 && lines.Count % 2 == 0)
+            // The paired layout is used only for an even line count of at least two, and not for a
+            // pre-created page's "Tile N<TAB>::EMPTY::" lines. Other layouts fall through to the
+            // coalescing parser, which does not keep slot positions.
+            if (lines.Count >= 2 && lines.Count % 2 == 0 && !lines.Any(x => (x ?? "").EndsWith("\t::EMPTY::", StringComparison.Ordinal)))
             {
                 for (int i = 0; i + 1 < lines.Count && result.Count < MaxEntries; i += 2)
                 {
