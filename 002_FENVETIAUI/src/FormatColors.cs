@@ -3,28 +3,12 @@ using System.Windows.Media;
 namespace FENVETIA.UI
 {
     /// <summary>
-    /// The colour of each clipboard format (grid buttons, the latest-format button). The same
-    /// table as GridButton.ColourForFormat; an unknown or empty format is light grey.
+    /// The colour of each clipboard format (grid buttons, the latest-format button). GridButton's
+    /// table; an unknown or empty format is light grey.
     /// </summary>
     public static class FormatColors
     {
-        public static Brush Get(string format) => (format ?? "").ToUpperInvariant() switch
-        {
-            "TXT" => Brushes.Green,
-            "RTF" => Brushes.Blue,
-            "HTML" => Brushes.Red,
-            "PNG" => Brushes.Yellow,
-            "BMP" => Brushes.Orange,
-            "JPEG" => Brushes.Purple,
-            "WAV" => Brushes.Violet,
-            "MIDI" => Brushes.Teal,
-            "PDF" => Brushes.Cyan,
-            "SVG" => Brushes.DeepPink,
-            "GIF" => Brushes.Lime,
-            "URL" => Brushes.Black,
-            "FILECOLLECTION" => Brushes.Brown,
-            _ => Brushes.LightGray,
-        };
+        public static Brush Get(string format) => FENVETIA.UI.Controls.GridButton.ColourForFormat(format ?? "");
 
         /// <summary>
         /// True when white text reads better than black on the brush: relative luminance

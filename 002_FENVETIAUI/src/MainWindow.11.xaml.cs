@@ -41,6 +41,34 @@ namespace FENVETIA.UI {
             FENVETIA.UI.Services.SpellingService.ShowDictionary(this);
         }
 
+        // Export / Import Profile: the whole profile folder as one .zip, for a backup or another PC.
+        private void OnExportProfile(object sender, RoutedEventArgs e)
+        {
+            var dlg = new Microsoft.Win32.SaveFileDialog
+            {
+                Title = "Export profile",
+                Filter = "Kolate profile (*.zip)|*.zip",
+                FileName = "Kolate_profile_" + DateTime.Now.ToString("yyyyMMdd") + ".zip"
+            };
+            if (dlg.ShowDialog(this) != true) return;
+            string? err = FENVETIA.UI.Services.ProfileService.Export(dlg.FileName);
+            if (err == null) FENVETIA.UI.Services.Notify.Success("Profile exported to " + dlg.FileName, "Export profile");
+            else KolateMessageBox.Show(this, "The profile could not be exported:\n\n" + err, "Export profile", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
+
+        private void OnImportProfile(object sender, RoutedEventArgs e)
+        {
+            var dlg = new Microsoft.Win32.OpenFileDialog
+            {
+                Title = "Import profile",
+                Filter = "Kolate profile (*.zip)|*.zip"
+            };
+            if (dlg.ShowDialog(this) != true) return;
+            string? err = FENVETIA.UI.Services.ProfileService.Import(dlg.FileName);
+            if (err == null) FENVETIA.UI.Services.Notify.Success("Profile imported; the previous one is kept beside it.", "Import profile");
+            else KolateMessageBox.Show(this, "The profile could not be imported:\n\n" + err, "Import profile", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
+
         private void OnOpenProfileFolder(object sender, RoutedEventArgs e)
         {
             try
@@ -470,7 +498,7 @@ namespace FENVETIA.UI {
             }
 
             // FALLBACK: Original Index-based recall for formats without Session info
-            if (!_recall.RecallAbsolute(fmt, e.Index, out _currentClipPath, out var payload2, copyOnly: false) || payload2 == null)
+            if (!_recall.RecallAbsolute(fmt, e.Index, out _, out var payload2, copyToClipboard: false) || payload2 == null)
             {
                 Logger.Log($"[MW.RecallRequested] FAILED: Could not recall Format={fmt} Index={e.Index}");
                 return;
@@ -582,7 +610,7 @@ namespace FENVETIA.UI {
                 // the recall succeeds and a live container exists. Otherwise nothing visible
                 // happens.
                 if (index >= 0
-                    && _recall.RecallAbsolute(record.Format, index, out _, out var payload, copyOnly: true)
+                    && _recall.RecallAbsolute(record.Format, index, out _, out var payload, copyToClipboard: true)
                     && _live.TryGetValue(record.Format, out var container))
                 {
                     MoveCCToFront(container);

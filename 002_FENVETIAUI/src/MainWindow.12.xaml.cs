@@ -679,6 +679,74 @@ namespace FENVETIA.UI
         }
 
         /// <summary>
+        /// Fills the session dropdown with every stored session, one SessionDisplayItem each: its
+        /// pages and items over all formats, and its incomplete pages in the given format. The
+        /// session text in the box is kept.
+        /// </summary>
+        private void LoadSessionDropdown(string format)
+        {
+            try
+            {
+                var items = _recDb.GetAllSessionsWithStats()
+                    .GroupBy(s => s.SessionName, StringComparer.OrdinalIgnoreCase)
+                    .Select(g => new SessionDisplayItem
+                    {
+                        SessionName = g.First().SessionName,
+                        PageCount = g.Sum(s => s.PageCount),
+                        TotalItems = g.Sum(s => s.ItemCount),
+                        IncompletePages = _recDb.GetPagesForSession(g.First().SessionName, format).Count(p => p.IsPageComplete == false),
+                        Format = format
+                    })
+                    .ToList();
+
+                string text = SessionBox.Text;
+                _suppressSessionEvents = true;
+                try
+                {
+                    SessionBox.ItemsSource = items;
+                    SessionBox.Text = text;
+                }
+                finally { _suppressSessionEvents = false; }
+                FENVETIA.Core.Utils.Logger.Log($"MainWindow: Session dropdown loaded ({items.Count} session(s), format {format})");
+            }
+            catch (Exception ex)
+            {
+                FENVETIA.Core.Utils.Logger.Log("MainWindow: LoadSessionDropdown error - " + ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// While a session is locked the field shows it: padlock and Change button visible, the
+        /// box read-only with its disabled background. The last locked session is remembered for
+        /// a declined change.
+        /// </summary>
+        private void OnSessionLockStateChanged(object? sender, SessionLockChangedEventArgs e)
+        {
+            if (e.IsLocked) _lastLockedSession = e.Session;
+            LockIcon.Visibility = e.IsLocked ? Visibility.Visible : Visibility.Collapsed;
+            ChangeSessionButton.Visibility = e.IsLocked ? Visibility.Visible : Visibility.Collapsed;
+            SessionBox.IsReadOnly = e.IsLocked;
+            UpdateSessionBoxAppearance();
+        }
+
+        /// <summary>
+        /// [Change...] releases the locked session after a confirmation, so another session can be
+        /// picked or typed.
+        /// </summary>
+        private void OnChangeSessionClicked(object sender, RoutedEventArgs e)
+        {
+            if (!_sessionLock.IsLocked) return;
+            if (KolateMessageBox.Show(this,
+                    _sessionLock.GetLockMessage().Split('\n')[0] + "\n\nRelease it and choose another session?",
+                    "Change Session", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
+                return;
+            _sessionLock.UnlockSession();
+            SessionBox.Focus();
+            SessionBox.IsDropDownOpen = true;
+            StatusStrip.Text = "Session released: pick or type the next session.";
+        }
+
+        /// <summary>
         /// Emergency button to force refresh sessions
         /// </summary>
         private void ForceRefreshSessions()

@@ -651,6 +651,7 @@ namespace FENVETIA.UI
                     existing.NavigationRequested += CC_NavigationRequested;
                     existing.SetRecallEngine(_recDb);
                     existing.RecallRequested += Cc_RecallRequested;
+                    existing.PageLeaving += Cc_PageLeaving;
                     existing.CreateNextPageRequested += Cc_CreateNextPageRequested;
                     existing.StatusMessageRequested += CC_StatusMessageRequested;
                     existing.ExpandRequested += CC_ExpandRequested;

@@ -175,6 +175,9 @@ namespace FENVETIA.UI
             catch (Exception ex) { FENVETIA.Core.Utils.Logger.Log("RefreshUrlNavUI: " + ex.Message); }
         }
 
+        /// <summary>The last-resort label of a new audio tile: the time it was added.</summary>
+        private static string GethhMinussZhZmYYYz() => DateTime.Now.ToString("yyyyMMdd_HHmmss");
+
         // ── MIDI view ──────────────────────────────
         // Opening a recalled .mid shows an identification view with a player
         // launcher, a classification picker and a self-contained page generator.

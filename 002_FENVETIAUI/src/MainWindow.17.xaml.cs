@@ -95,6 +95,38 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         SaveNoticeBar.Visibility = Visibility.Collapsed;
     }
 
+    /// <summary>
+    /// Explains a save's outcome under the Save button, coloured by its kind. A sticky notice
+    /// stays until the next save clears it; any other hides after SaveNoticeSeconds.
+    /// </summary>
+    private void ShowSaveNotice(string message, NoticeKind kind, bool sticky = false)
+    {
+        SaveNoticeText.Text = message;
+        SaveNoticeText.Foreground = kind switch
+        {
+            NoticeKind.Success => Notice.SuccessBrush,
+            NoticeKind.Warning => Notice.WarningBrush,
+            NoticeKind.Error => Notice.ErrorBrush,
+            _ => Notice.InfoBrush
+        };
+        SaveNoticeBar.Visibility = Visibility.Visible;
+        _saveNoticeTimer?.Stop();
+        if (sticky) return;
+        if (_saveNoticeTimer == null)
+        {
+            _saveNoticeTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(SaveNoticeSeconds) };
+            _saveNoticeTimer.Tick += SaveNoticeTimer_Tick;
+        }
+        _saveNoticeTimer.Start();
+    }
+
+    private void ClearSaveNotice()
+    {
+        _saveNoticeTimer?.Stop();
+        SaveNoticeText.Text = "";
+        SaveNoticeBar.Visibility = Visibility.Collapsed;
+    }
+
     private void UpdateSessionBoxAppearance()
     {
         // A resource reference is used so that a theme change also updates the background.

@@ -341,7 +341,7 @@ public partial class MainWindow : Window
             // is logged and shown rather than thrown.
             win.Closed += (_, _) =>
             {
-                try { if (win.SelectedAction != PreviewAction.None) HandleSearchPreviewResult(win); }
+                try { if (win.SelectedAction != SearchPreviewAction.None) HandleSearchPreviewResult(win); }
                 catch (Exception ex) { Logger.Log("[Search] Preview action failed: " + ex.Message); StatusStrip.Text = "Search preview action failed: " + ex.Message; }
             };
             win.Show();

@@ -71,6 +71,7 @@ namespace FENVETIA.UI
                 _ui.WindowWidth = Width;
                 _ui.WindowHeight = Height;
                 _ui.FreezeOn = FreezeBtn.IsChecked == true;
+                _ui.AutoSaveOn = AutoSaveToggle.IsChecked == true;
                 foreach (var l in _gridButtons) _ui.GridClickCounts[l.Label] = l.ClickCount;
                 // The live container keys are stored in their enumeration order, which becomes the
                 // saved container order.
@@ -176,6 +177,20 @@ namespace FENVETIA.UI
                     // again, rather than a captured colour.
                     CurrentEntryCard.ClearValue(System.Windows.Controls.Border.BackgroundProperty);
                 };
+                t.Start();
+            }
+            catch { }
+        }
+
+        // Flash of the session field when its page fills and the lock lets go, so the next
+        // session choice is noticed; the themed background comes back after 750 ms.
+        private void FlashSessionField()
+        {
+            try
+            {
+                SessionBox.Background = FlashLime;
+                var t = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(750) };
+                t.Tick += (_, __) => { t.Stop(); UpdateSessionBoxAppearance(); };
                 t.Start();
             }
             catch { }

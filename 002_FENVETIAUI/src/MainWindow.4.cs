@@ -224,9 +224,9 @@ namespace FENVETIA.UI
                         CategoryBox.Text = r.CanonicalLabel;
                         ShowToast("'" + r.CanonicalLabel + "' already exists.");
                         break;
-                    case CategoryAddOutcome.Canonicalized:
+                    case CategoryAddOutcome.MappedToSynonym:
                         CategoryBox.Text = r.CanonicalLabel;
-                        // Canonicalized means the typed name maps to an existing label with
+                        // MappedToSynonym means the typed name maps to an existing label with
                         // another spelling; the box takes the stored label.
                         ShowToast($"'{typed}' is recorded as '{r.CanonicalLabel}'.");
                         break;

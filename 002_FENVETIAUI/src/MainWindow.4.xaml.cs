@@ -69,7 +69,7 @@ namespace FENVETIA.UI
                 }
 
                 // Initialize container
-                cc.Initialise(formatName, itemCount: 1, fmt);
+                cc.Initialise(formatName, count: 1, fmt);
                 cc.SetGridInfo("0", "00", "0");
 
                 // Wire up events

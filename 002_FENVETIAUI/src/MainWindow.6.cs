@@ -166,6 +166,99 @@ namespace FENVETIA.UI
                 if (StatusStrip != null) StatusStrip.Text = "1-D Inspector error: " + ex.Message;
             }
         }
+
+        /// <summary>
+        /// Adds an empty page at the end of the session for the Inspector: an audio sheet with its
+        /// Clips row, numbered after the highest page. MIDI pages are made of the MIDI clips
+        /// themselves and have no page file, so any other format gets null, as does a failure.
+        /// </summary>
+        private string? CreatePageJson(string session, string fmt)
+        {
+            if (!string.Equals(fmt, "WAV", StringComparison.OrdinalIgnoreCase) &&
+                !string.Equals(fmt, "MP3", StringComparison.OrdinalIgnoreCase))
+                return null;
+            try
+            {
+                var pages = _recDb.GetPagesForSession(session, fmt);
+                int nextPage = pages.Count > 0 ? pages.Max(p => p.PageNumber ?? 0) + 1 : 1;
+                var last = pages.LastOrDefault();
+
+                var sheet = new AudioSheetManager().CreateNew();
+                sheet.Title = last?.Title ?? "";
+                sheet.Category = last?.Category ?? "";
+                sheet.Save();
+
+                long newId = _recDb.InsertClip(new ClipRecord
+                {
+                    Session = session, Category = last?.Category ?? "", Title = last?.Title ?? "",
+                    Summary = last?.Summary ?? "", TagsJson = "{}", Importance = last?.Importance ?? "",
+                    Format = fmt.ToUpperInvariant(), Ext = ".json", Path = System.IO.Path.GetFileName(sheet.FullPath), Hash = Array.Empty<byte>(),
+                    CreatedAt = DateTime.UtcNow, FullPath = sheet.FullPath, PageNumber = nextPage,
+                    ItemCount = 0, IsPageComplete = false, MaxItems = last?.MaxItems ?? FenvetiaLimits.EffectiveAudioPerPage
+                });
+                Logger.Log($"[Inspector] addPage: {fmt} page {nextPage} created (ClipId={newId})");
+                return sheet.FullPath;
+            }
+            catch (Exception ex) { Logger.Log($"[Inspector] addPage failed: {ex.Message}"); return null; }
+        }
+
+        /// <summary>A MIDI page title edited in the Inspector is the title of the MIDI clip's row.</summary>
+        private void UpdateNoteSheetTitleInDb(string fullPath, string title)
+        {
+            if (!_recDb.UpdateClipTitleByFullPath(fullPath, title))
+                Logger.Log($"[Inspector] title not stored for '{System.IO.Path.GetFileName(fullPath)}'");
+        }
+
+        /// <summary>
+        /// Writes the collection's category and summary onto every row of the current session in
+        /// the format (null = MIDI; WAV includes MP3). A null or empty value keeps what is stored.
+        /// Returns whether any row changed.
+        /// </summary>
+        private bool UpdateMidiCollectionMetadata(string? fmt, string? category, string? summary)
+        {
+            try
+            {
+                var sess = SessionBox.Text?.Trim() ?? "";
+                if (sess.Length == 0) return false;
+                using var conn = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={GetDbPath()}");
+                FENVETIA.Core.Storage.Db.OpenKeyed(conn);
+                using var cmd = conn.CreateCommand();
+                cmd.CommandText = "UPDATE Clips SET Category = CASE WHEN $c = '' THEN Category ELSE $c END, " +
+                                  "Summary  = CASE WHEN $s = '' THEN Summary  ELSE $s END " +
+                                  "WHERE (Format = $f OR Format = $f2) AND Session = $sess;";
+                bool audio = string.Equals(fmt, "WAV", StringComparison.OrdinalIgnoreCase);
+                cmd.Parameters.AddWithValue("$f", audio ? "WAV" : "MIDI");
+                cmd.Parameters.AddWithValue("$f2", audio ? "MP3" : "MIDI");
+                cmd.Parameters.AddWithValue("$c", category ?? "");
+                cmd.Parameters.AddWithValue("$s", summary ?? "");
+                cmd.Parameters.AddWithValue("$sess", sess);
+                var rows = cmd.ExecuteNonQuery();
+                Logger.Log($"[Collection] {(audio ? "WAV" : "MIDI")} metadata -> {rows} row(s)");
+                return rows > 0;
+            }
+            catch (Exception ex)
+            {
+                Logger.Log("[Collection] metadata failed: " + ex.Message);
+                return false;
+            }
+        }
+
+        // One Inspector step back or forward: the step runs and moves to the other stack.
+        private static void Apply1DUndo(Stack<(Action undo, Action redo)> undo, Stack<(Action undo, Action redo)> redo)
+        {
+            if (undo.Count == 0) return;
+            var step = undo.Pop();
+            step.undo();
+            redo.Push(step);
+        }
+
+        private static void Apply1DRedo(Stack<(Action undo, Action redo)> undo, Stack<(Action undo, Action redo)> redo)
+        {
+            if (redo.Count == 0) return;
+            var step = redo.Pop();
+            step.redo();
+            undo.Push(step);
+        }
         /// <summary>
         /// Rebuilds the audio grid from a saved sheet's JSON. The grid is always cleared first, and
         /// tiles are re-added in sheet order.

@@ -671,6 +671,59 @@ namespace FENVETIA.UI
             }
         }
 
+        // ---- Helpers of the legacy Delete Log dialog ----
+
+        // The saved logs (CIMAdb_*.log / .zip beside the live log), latest on top.
+        private void LoadSavedLogs()
+        {
+            string dir = System.IO.Path.GetDirectoryName(Logger.LogPath)!;
+            savedPaths.Clear();
+            if (Directory.Exists(dir))
+                savedPaths.AddRange(Directory.GetFiles(dir, "CIMAdb_*.*")
+                    .Where(f => (f.EndsWith(".log", StringComparison.OrdinalIgnoreCase) || f.EndsWith(".zip", StringComparison.OrdinalIgnoreCase))
+                                && !string.Equals(f, Logger.LogPath, StringComparison.OrdinalIgnoreCase))
+                    .OrderByDescending(File.GetLastWriteTimeUtc));
+            savedCombo.ItemsSource = savedPaths.Select(f => System.IO.Path.GetFileName(f)).ToList();
+            if (savedPaths.Count > 0) savedCombo.SelectedIndex = 0;
+            copyBtn.IsEnabled = clearBtn.IsEnabled = savedPaths.Count > 0;
+        }
+
+        private void CopySaved_Click(object sender, RoutedEventArgs e)
+        {
+            if (savedCombo.SelectedIndex < 0) return;
+            var files = new System.Collections.Specialized.StringCollection { savedPaths[savedCombo.SelectedIndex] };
+            System.Windows.Clipboard.SetFileDropList(files);
+            StatusStrip.Text = "Saved log copied to the clipboard as a file.";
+        }
+
+        private void ClearSaved_Click(object sender, RoutedEventArgs e)
+        {
+            if (KolateMessageBox.Show(dlg, $"Delete all {savedPaths.Count} saved log file(s)? The active log is untouched.",
+                    "Clear saved logs", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) != MessageBoxResult.Yes)
+                return;
+            foreach (var f in savedPaths)
+            {
+                try { File.Delete(f); } catch (Exception ex) { Logger.Log("[DeleteLog] clear failed for " + f + ": " + ex.Message); }
+            }
+            LoadSavedLogs();
+        }
+
+        // The description, reduced to a filename-safe "_suffix" ("" when blank).
+        private string GetDescriptionSuffix()
+        {
+            string d = (descBox.Text ?? "").Trim();
+            foreach (char c in System.IO.Path.GetInvalidFileNameChars()) d = d.Replace(c, '_');
+            d = System.Text.RegularExpressions.Regex.Replace(d, @"[\s_]+", "_").Trim('_');
+            return d.Length == 0 ? "" : "_" + d;
+        }
+
+        // The log zipped as a single fenvetia.log entry.
+        private static void WriteZip(string logPath, string zipPath)
+        {
+            using var zip = System.IO.Compression.ZipFile.Open(zipPath, System.IO.Compression.ZipArchiveMode.Create);
+            System.IO.Compression.ZipFileExtensions.CreateEntryFromFile(zip, logPath, "fenvetia.log", System.IO.Compression.CompressionLevel.Optimal);
+        }
+
         /// <summary>
         /// Rewrites stored paths that start with the legacy AppData root so they point at
         /// the current data root instead.</summary>

@@ -650,6 +650,13 @@ namespace FENVETIA.UI
                 RecallClipById(clipId.Value, slot);
                 // The click is counted only after the recall call returns.
                 _gridShortcutManager.IncrementClick(page1, slotIndex, face);
+                // The Recently Clicked queue (RecentClicksCmb) keeps the click, at most 100.
+                SessionQueue.Add(new QueueEntry
+                {
+                    Page = page1, Slot = slotIndex, ClipId = clipId, Format = face ?? "",
+                    Display = $"{DateTime.Now:HH:mm} - {face} Page {page1:D2}/{letter}"
+                });
+                if (SessionQueue.Count > 100) SessionQueue.RemoveAt(0);
             }
             else
             {

@@ -119,11 +119,11 @@ namespace FENVETIA.UI
                 var slot = _grid.Resolve(_ui.GridPageIndex, i);
                 if (slot != null)
                 {
-                    btn.Format = slot.Value.fmt;
+                    btn.Format = slot.Value.format;
                     // The stored count is 0-based and the tile shows it 1-based. A count of 2 is
                     // shown as 3.
-                    btn.ClickCount = slot.Value.count + 1; // first show = 1
-                    btn.Background = ColourForFmt(slot.Value.fmt);
+                    btn.ClickCount = slot.Value.slot + 1; // first show = 1
+                    btn.Background = ColourForFmt(slot.Value.format);
                     btn.IsEnabled = true;
                 }
                 else
@@ -216,6 +216,20 @@ namespace FENVETIA.UI
         private void UpdateGridPage()
         {
             RepaintGrid();
+        }
+
+        /// <summary>
+        /// A slot assignment goes on top of the Map queue (AllMappingsCmb), newest first, at most
+        /// 50 entries; choosing an entry later jumps to its page and slot.
+        /// </summary>
+        private void PushHistoryQueue(int page, int slot, string fmt, string title, string summary, long? clipId = null)
+        {
+            HistoryQueue.Insert(0, new QueueEntry
+            {
+                Page = page, Slot = slot, ClipId = clipId, Format = fmt ?? "", Summary = summary ?? "",
+                Display = $"{page:D2}/{_faces[slot % _faces.Length]} - {fmt} - {title}"
+            });
+            if (HistoryQueue.Count > 50) HistoryQueue.RemoveAt(50);
         }
 
         private void AllMappingsCmb_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -362,7 +376,7 @@ namespace FENVETIA.UI
                     page:    pageNum,
                     slot:    slotIdx,
                     clipId:  clipId,
-                    format:  _focusedContainer.Format.Tag(),
+                    formatTag: _focusedContainer.Format.Tag(),
                     title:   _focusedContainer.CurrentTitle,
                     summary: _focusedContainer.CurrentSummary);
 

@@ -187,7 +187,7 @@ namespace FENVETIA.UI
                     string.IsNullOrWhiteSpace(activeSession)
                         ? (SessionReminder?.Text ?? SessionBox?.Text)
                         : activeSession,
-                    canModifyHistory: !string.IsNullOrWhiteSpace(activeSession));
+                    force: !string.IsNullOrWhiteSpace(activeSession));
                 _focusedContainer.UpdateIndexDisplay();
                 _focusedContainer.ForceDropdownRefreshAfterEdit();
                 _focusedContainer.RefreshPageTitlesAfterEdit();
@@ -242,13 +242,136 @@ namespace FENVETIA.UI
             }
 
             // Show preview
-            if (_recall.RecallAbsolute(fmt, 0, out var _, out var pl, highlight: false) && pl != null)
+            if (_recall.RecallAbsolute(fmt, 0, out var _, out var pl, copyToClipboard: false) && pl != null)
             {
                 Logger.Log($"CreateOrRefreshContainer: RecallAbsolute result - Format={fmt}, PayloadNull={pl == null}");
             }
 
             // pl is passed on even when the recall failed.
             cc.ShowPreview(MakePreview(pl));
+        }
+
+        /// <summary>
+        /// The preview pane for a payload, by its format tag. TXT is a raw TextBox and RTF a raw
+        /// RichTextBox, as the notepad toolbars and Apply expect, each with its clean Tag; HTML is
+        /// the HTML editor; pictures get their views with the Edit / New Pg buttons; URL, file,
+        /// sound and MIDI pages get their grids. A missing payload gives a note, so ShowPreview
+        /// always receives a pane.
+        /// </summary>
+        private UIElement MakePreview(FENVETIA.Core.Capture.ClipboardPayload? p)
+        {
+            if (p?.Bytes == null)
+                return new TextBlock { Text = "(nothing to show)", Margin = new Thickness(5) };
+
+            string fmt = (p.FormatTag ?? "").ToUpperInvariant();
+            string name = string.IsNullOrWhiteSpace(p.FilePath) ? fmt : System.IO.Path.GetFileName(p.FilePath);
+            try
+            {
+                switch (fmt)
+                {
+                    case "TXT":
+                    {
+                        string text = System.Text.Encoding.UTF8.GetString(p.Bytes);
+                        // The Tag keeps the loaded text: IsPaneEditableDirty compares against it.
+                        return new TextBox
+                        {
+                            Text = text, Tag = text, AcceptsReturn = true, AcceptsTab = true,
+                            TextWrapping = TextWrapping.Wrap, VerticalScrollBarVisibility = ScrollBarVisibility.Auto
+                        };
+                    }
+                    case "RTF":
+                    {
+                        var rtb = new RichTextBox { VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+                        var range = new System.Windows.Documents.TextRange(rtb.Document.ContentStart, rtb.Document.ContentEnd);
+                        using (var ms = new System.IO.MemoryStream(p.Bytes))
+                            range.Load(ms, DataFormats.Rtf);
+                        FENVETIA.UI.Preview.RtfFidelity.Restore(rtb.Document, System.Text.Encoding.ASCII.GetString(p.Bytes));
+                        rtb.Tag = false;   // clean until the RTF toolbar marks it edited
+                        return rtb;
+                    }
+                    case "HTML":
+                        return new FENVETIA.UI.Preview.HtmlEditPreview(System.Text.Encoding.UTF8.GetString(p.Bytes),
+                            _expandedContainer?.Format == ClipboardFormat.Html);
+                    case "PNG":
+                    case "BMP":
+                    case "JPEG":
+                    {
+                        var img = new FENVETIA.UI.Preview.ImagePreview();
+                        img.LoadBytes(p.Bytes, name);
+                        return WrapEditableImage(img, p, fmt);
+                    }
+                    case "GIF":
+                        return WrapEditableImage(BuildAnimatedGif(p.FilePath, p.Bytes), p, fmt);
+                    case "SVG":
+                        return BuildSvgView(p.FilePath, p.Bytes, MakeSvgEditButtons(p));
+                    case "PDF":
+                        return BuildPdfView(p.FilePath, p.Bytes);
+                    case "URL":
+                    {
+                        var urls = new FENVETIA.UI.Preview.UrlGroupPreview();
+                        urls.LoadBytes(p.Bytes, name);
+                        return urls;
+                    }
+                    case "FILECOLLECTION":
+                    {
+                        var files = new FENVETIA.UI.Preview.FileCollectionPreview();
+                        files.LoadBytes(p.Bytes, name);
+                        return files;
+                    }
+                    case "WAV":
+                    case "MP3":
+                        // Its tiles come from the sheet (LoadAudioTilesFromPayload) or the recall db.
+                        return new FENVETIA.UI.Preview.AudioPreview();
+                    case "MIDI":
+                        return MakeMidiGrid();
+                    default:
+                    {
+                        var textView = new FENVETIA.UI.Preview.TextPreview();
+                        textView.LoadBytes(p.Bytes, name);
+                        return textView;
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                Logger.Log($"[MakePreview] {fmt} preview failed: {ex.Message}");
+                return new TextBlock { Text = $"{fmt} preview error: {ex.Message}", Margin = new Thickness(5), TextWrapping = TextWrapping.Wrap };
+            }
+        }
+
+        /// <summary>
+        /// The MIDI page grid with its host hooks: the recall db, the session, delete, the render
+        /// to WAV pages, the page sync into SCT, page generation and the collection metadata.
+        /// </summary>
+        private FENVETIA.UI.Preview.MidiGroupPreview MakeMidiGrid()
+        {
+            var grid = new FENVETIA.UI.Preview.MidiGroupPreview
+            {
+                Db = _recDb,
+                GetCurrentSession = () => SessionBox.Text?.Trim() ?? "",
+                DeleteClip = id => _recDb.DeleteClipById(id) > 0,
+                SaveRenderedWavToFenvetia = SaveRenderedWavToFenvetiaPages,
+                // A MIDI collection title is keyed by the bare session; category and summary
+                // come from the session's newest MIDI row.
+                GetCollectionMeta = () =>
+                {
+                    var sess = SessionBox.Text?.Trim() ?? "";
+                    var anchor = _recDb.GetRecent("MIDI", 10000)
+                        .FirstOrDefault(r => string.Equals(r.Session ?? "", sess, StringComparison.OrdinalIgnoreCase));
+                    return (FENVETIA.Core.Config.MidiMeta.GetCollectionTitle(sess), anchor?.Category ?? "", anchor?.Summary ?? "");
+                },
+                UpdateCollectionMeta = (t, c, s) =>
+                {
+                    var sess = SessionBox.Text?.Trim() ?? "";
+                    if (sess.Length > 0 && !string.IsNullOrWhiteSpace(t))
+                        FENVETIA.Core.Config.MidiMeta.SetCollectionTitle(sess, t);
+                    return UpdateMidiCollectionMetadata(null, c, s);
+                }
+            };
+            grid.PageChanged = SyncMidiPageToSct;
+            grid.GeneratePage = (cls, scope, anchorPath, pagePaths) =>
+                GenerateMidiPage(cls, scope, anchorPath, pagePaths, grid.ConsumePreviewFlag());
+            return grid;
         }
 
         private void WarmCachesFromDatabaseSafe(string fmt, ClipRecord clip)

@@ -419,7 +419,7 @@ public partial class MainWindow
             try { before = _recDb.GetRecent("PNG", 100000).Count; } catch { }
             // The PNG goes through the ordinary capture path as if captured from the preview, so
             // the usual session and page rules apply.
-            await CaptureClipboardAsync(fromToolbarButton: true, capturedFromPreview: payload);
+            await CaptureClipboardAsync(userInitiated: true, injected: payload);
             int after = before;
             try { after = _recDb.GetRecent("PNG", 100000).Count; } catch { }
             Logger.Log($"[SvgEdit] PNG entry: {before} -> {after}");

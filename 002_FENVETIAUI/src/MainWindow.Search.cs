@@ -172,8 +172,8 @@ namespace FENVETIA.UI
             }
             var hit = _locateHits[_locatePos];
             var rec = hit.Record;
-            string badge = hit.Tier == StorageTier.Hot ? "[_]"
-                         : hit.Tier == StorageTier.Mid ? "[*]" : "[**]";
+            string badge = hit.Tier == StorageTier.Active ? "[_]"
+                         : hit.Tier == StorageTier.Archive1 ? "[*]" : "[**]";
             SessionBox.Text = rec.Session ?? "";
             CategoryBox.Text = rec.Category ?? "";
             SetTitleBoxFromCode(rec.Title ?? "");

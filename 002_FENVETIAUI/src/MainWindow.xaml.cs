@@ -345,6 +345,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         _idle = new IdlePasteDetector(5, () => Lamp.Background = Brushes.Green);
         // Initialize toggles from saved state
         FreezeBtn.IsChecked = _ui.FreezeOn;
+        // AutoSave left on at the last close listens to the clipboard again from the start.
+        AutoSaveToggle.IsChecked = _ui.AutoSaveOn;
         TooltipToggle.IsChecked = _ui.AssistanceEnabled;
         AssistanceEnabled = _ui.AssistanceEnabled;   // apply immediately (main-window tooltips)
         TooltipToggle.Content = _ui.AssistanceEnabled ? "ToolT ON" : "ToolT OFF";

@@ -16,6 +16,7 @@ using FENVETIA.Core.Services;
 using FENVETIA.Core.Storage;
 using FENVETIA.Core.Storage.Sqlite;
 using FENVETIA.Core.Utils;
+using FENVETIA.UI.Config;
 using FENVETIA.UI.Containers;
 
 namespace FENVETIA.UI
@@ -141,8 +142,8 @@ namespace FENVETIA.UI
             Logger.Log($"[MW] ResetContainerToDefaultSize: Cleared all Min/Max constraints");
 
             // Set to default width (350px for consistency)
-            container.Width = ContainerDefaults.Width;
-            Logger.Log($"[MW] ResetContainerToDefaultSize: Set Width to {ContainerDefaults.Width}");
+            container.Width = ContainerDefaults.DefaultWidth;
+            Logger.Log($"[MW] ResetContainerToDefaultSize: Set Width to {ContainerDefaults.DefaultWidth}");
 
             // Clear height to allow auto-sizing based on content
             container.ClearValue(FrameworkElement.HeightProperty);
@@ -159,6 +160,14 @@ namespace FENVETIA.UI
             Logger.Log($"[MW] ResetContainerToDefaultSize: After reset - W={container.Width} H={container.Height}");
             Logger.Log($"[MW] ResetContainerToDefaultSize: RULE 2 COMPLETE - {container.Format.Tag()} reset to default size");
             Logger.Log($"[MW] ResetContainerToDefaultSize EXIT: fmt={container.Format.Tag()}");
+        }
+
+        /// <summary>
+        /// Sizes the expanded container to fill MC (RULE 3); nothing when no container is expanded.
+        /// </summary>
+        private void ApplyExpansionSizing()
+        {
+            if (_expandedContainer != null) TryApplyExpansionWithRetries(_expandedContainer);
         }
 
         /// <summary>
@@ -236,8 +245,8 @@ namespace FENVETIA.UI
             Logger.Log($"[MW] ResetContainerSizing: Cleared MaxHeight");
 
             // Set to default width using canonical constant (RULE 2)
-            container.Width = ContainerDefaults.Width;
-            Logger.Log($"[MW] ResetContainerSizing: Set Width to {ContainerDefaults.Width} (using ContainerDefaults constant)");
+            container.Width = ContainerDefaults.DefaultWidth;
+            Logger.Log($"[MW] ResetContainerSizing: Set Width to {ContainerDefaults.DefaultWidth} (using ContainerDefaults constant)");
 
             // Clear height to allow auto-sizing based on content with vertical scroll
             container.ClearValue(FrameworkElement.HeightProperty);

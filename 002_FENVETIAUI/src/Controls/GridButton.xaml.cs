@@ -254,7 +254,7 @@ namespace FENVETIA.UI.Controls
             return summary;
         }
 
-        private Brush ColourForFormat(string fmt) => fmt.ToUpperInvariant() switch
+        internal static Brush ColourForFormat(string fmt) => fmt.ToUpperInvariant() switch
         {
             "TXT" => Brushes.Green,
             "RTF" => Brushes.Blue,

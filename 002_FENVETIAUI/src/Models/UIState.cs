@@ -20,6 +20,7 @@ namespace FENVETIA.UI.Models
         public double WindowHeight { get; set; } = 760;
 
         public bool FreezeOn { get; set; }
+        public bool AutoSaveOn { get; set; }
 
         public int GridPageIndex { get; set; } = 0;
 
