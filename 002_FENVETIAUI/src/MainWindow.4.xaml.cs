@@ -29,6 +29,51 @@ namespace FENVETIA.UI
 {
     public partial class MainWindow : Window, INotifyPropertyChanged
     {
+        /// <summary>The URL group's host hooks: session, sheet lookups, inspector ops and the
+        /// metadata echo into the left panel. MakePreview wires every URL group it makes.</summary>
+        private void WireUrlGroupHooks(UrlGroupPreview ugp)
+        {
+            // Each URL group's tile tools resolve against its OWN page.
+            ugp.GetCurrentSession = () => (SessionBox?.Text ?? "").Trim();
+            ugp.GetSessionSheetPaths = (sheetPath) =>
+            {
+                string sess = _recDb.GetSessionForPath(sheetPath);
+                // A sheet with no session yields an empty list. Pages with blank full paths
+                // are dropped from the result.
+                if (string.IsNullOrWhiteSpace(sess)) return new System.Collections.Generic.List<string>();
+                return _recDb.GetPagesForSession(sess, "URL")
+                    .Select(pg => pg.FullPath ?? "")
+                    .Where(fp => !string.IsNullOrWhiteSpace(fp))
+                    .ToList();
+            };
+            // ??= keeps a sheet-info resolver the preview already has and only installs this
+            // one when none is set.
+            ugp.GetSheetInfo ??= (sheetPath) =>
+            {
+                var rec = _recDb.GetClipByFullPath(sheetPath);
+                // A sheet with no record yields page 0 with an empty session and category.
+                return (rec?.PageNumber ?? 0, rec?.Session ?? "", rec?.Category ?? "");
+            };
+            WireUrlInspectorOps(ugp);
+            ugp.MetaShown += (t, c, s) =>
+            {
+
+                // The metadata table trains the title/category/
+                // comment boxes — an empty cell keeps the current
+                // values. The value is taken as stored.
+                if (!string.IsNullOrWhiteSpace(t)) SetTitleBoxFromCode(t);
+
+                if (!string.IsNullOrWhiteSpace(c)) CategoryBox.Text = c;
+                if (!string.IsNullOrWhiteSpace(s)) CommentsBox.Text = s;
+            };
+            ugp.MetaChanged += (t, c, s) =>
+            {
+                if (!string.IsNullOrWhiteSpace(t)) SetTitleBoxFromCode(t);
+                if (!string.IsNullOrWhiteSpace(c)) CategoryBox.Text = c;
+                if (!string.IsNullOrWhiteSpace(s)) CommentsBox.Text = s;
+            };
+        }
+
         private void OnClipboardSaved(ClipboardFormat fmt, string fileName, byte[] bytes)
         {
             // ========== DIAGNOSTIC LOGGING ==========
@@ -173,45 +218,6 @@ namespace FENVETIA.UI
             if (preview is UrlGroupPreview ugp)
             {
                 ugp.BackingFilePath = _currentClipPath;
-                // Each URL group's tile tools resolve against its OWN page.
-                ugp.GetCurrentSession = () => (SessionBox?.Text ?? "").Trim();
-                ugp.GetSessionSheetPaths = (sheetPath) =>
-                {
-                    string sess = _recDb.GetSessionForPath(sheetPath);
-                    // A sheet with no session yields an empty list. Pages with blank full paths
-                    // are dropped from the result.
-                    if (string.IsNullOrWhiteSpace(sess)) return new System.Collections.Generic.List<string>();
-                    return _recDb.GetPagesForSession(sess, "URL")
-                        .Select(pg => pg.FullPath ?? "")
-                        .Where(fp => !string.IsNullOrWhiteSpace(fp))
-                        .ToList();
-                };
-                // ??= keeps a sheet-info resolver the preview already has and only installs this
-                // one when none is set.
-                ugp.GetSheetInfo ??= (sheetPath) =>
-                {
-                    var rec = _recDb.GetClipByFullPath(sheetPath);
-                    // A sheet with no record yields page 0 with an empty session and category.
-                    return (rec?.PageNumber ?? 0, rec?.Session ?? "", rec?.Category ?? "");
-                };
-                WireUrlInspectorOps(ugp);
-                ugp.MetaShown += (t, c, s) =>
-                {
-
-                    // The metadata table trains the title/category/
-                    // comment boxes — an empty cell keeps the current
-                    // values. The value is taken as stored.
-                    if (!string.IsNullOrWhiteSpace(t)) SetTitleBoxFromCode(t);
-
-                    if (!string.IsNullOrWhiteSpace(c)) CategoryBox.Text = c;
-                    if (!string.IsNullOrWhiteSpace(s)) CommentsBox.Text = s;
-                };
-                ugp.MetaChanged += (t, c, s) =>
-                {
-                    if (!string.IsNullOrWhiteSpace(t)) SetTitleBoxFromCode(t);
-                    if (!string.IsNullOrWhiteSpace(c)) CategoryBox.Text = c;
-                    if (!string.IsNullOrWhiteSpace(s)) CommentsBox.Text = s;
-                };
                 // The pending group fields are cleared once this preview is wired, so they cannot
                 // carry into the next URL save.
                 _pendingGroupTitle = _pendingGroupCategory = _pendingGroupSummary = null;

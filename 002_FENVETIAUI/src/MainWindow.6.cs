@@ -153,7 +153,8 @@ namespace FENVETIA.UI
                     },
                     persistCollectionOrder: ordered => { },
                     undoAction: () => Apply1DUndo(undo1d, redo1d),
-                    redoAction: () => Apply1DRedo(undo1d, redo1d));
+                    redoAction: () => Apply1DRedo(undo1d, redo1d),
+                    session: session);
 
                 win.Owner = this;
                 // ShowDialog blocks until the Inspector closes, so the undo stacks are discarded

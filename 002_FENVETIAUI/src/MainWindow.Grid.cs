@@ -309,7 +309,10 @@ namespace FENVETIA.UI
                     case "URL":
                     {
                         var urls = new FENVETIA.UI.Preview.UrlGroupPreview();
+                        // A stored page backs its group, so edits and the sidecar go to that file.
+                        if (!string.IsNullOrWhiteSpace(p.FilePath)) urls.BackingFilePath = p.FilePath;
                         urls.LoadBytes(p.Bytes, name);
+                        WireUrlGroupHooks(urls);
                         return urls;
                     }
                     case "FILECOLLECTION":
@@ -350,6 +353,10 @@ namespace FENVETIA.UI
                 Db = _recDb,
                 GetCurrentSession = () => SessionBox.Text?.Trim() ?? "",
                 DeleteClip = id => _recDb.DeleteClipById(id) > 0,
+                // A tile's title and hash are stored on its clip's row, found by id.
+                UpdateTitle = (id, t) => MidiRowPath(id) is string fp && _recDb.UpdateClipTitleByFullPath(fp, t),
+                UpdateHash = (id, _) => MidiRowPath(id) is string fp
+                    && _recDb.UpdateHashByFullPath(fp, FENVETIA.Core.Security.MediaVault.ReadAllBytes(fp)) > 0,
                 SaveRenderedWavToFenvetia = SaveRenderedWavToFenvetiaPages,
                 // A MIDI collection title is keyed by the bare session; category and summary
                 // come from the session's newest MIDI row.
@@ -373,6 +380,8 @@ namespace FENVETIA.UI
                 GenerateMidiPage(cls, scope, anchorPath, pagePaths, grid.ConsumePreviewFlag());
             return grid;
         }
+
+        private string? MidiRowPath(long id) => _recDb.GetRecent("MIDI", 10000).FirstOrDefault(r => r.Id == id)?.FullPath;
 
         private void WarmCachesFromDatabaseSafe(string fmt, ClipRecord clip)
         {

@@ -61,8 +61,8 @@ namespace FENVETIA.Core.Services
                     bool expired = unfiled && (c.Created < cutoff || inFormat >= _maxClipsPerFormat || kept >= _maxTotalClips);
                     if (!missing && !expired)
                     {
-                        perFormat[c.Format] = inFormat + 1;
-                        kept++;
+                        // Only unfiled clips count towards the caps they are held to.
+                        if (unfiled) { perFormat[c.Format] = inFormat + 1; kept++; }
                         continue;
                     }
 

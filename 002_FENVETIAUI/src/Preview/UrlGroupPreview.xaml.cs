@@ -714,7 +714,9 @@ namespace FENVETIA.UI.Preview
 
             // Null bytes load as an empty page. "\r\n" and stray "\r" endings are normalised
             // before splitting.
-            string text = bytes == null ? "" : Encoding.UTF8.GetString(bytes);
+            // The sheet's BOM and the line end after its last line start no line of their own.
+            string text = bytes == null ? "" : Encoding.UTF8.GetString(bytes).TrimStart('\uFEFF');
+            if (text.EndsWith("\n")) text = text[..^1];
             var entries = ParseEntriesWithPlaceholders(
                 text.Replace("\r\n", "\n").Split('\n').Select(s => s?.TrimEnd('\r') ?? "").ToList());
 

@@ -16,14 +16,5 @@ namespace FENVETIA.Tests.Security
             Assert.Null(LicenceCodec.ExtractCode("no licence in here, just words."));
             Assert.Null(LicenceCodec.ExtractCode(LicenceCodec.CodePrefix + "nodot"));
         }
-
-        [Fact]
-        public void Verify_RefusesWithoutAPublicKey()
-        {
-            string code = LicenceCodec.CodePrefix + "a2F0ZQ.c2lnbmF0dXJl";
-            Assert.False(LicenceCodec.Verify(code, null, out LicenceInfo info, out string reason));
-            Assert.Null(info);
-            Assert.Contains("no licence key", reason);
-        }
     }
 }

@@ -86,21 +86,38 @@ namespace FENVETIA.Tests.Storage
             Save("PNG", "a", "alpha", "a1", 1);
             Save("PNG", "b", "alpha", "a2", 2);
             Save("PNG", "c", "beta", "b1", 1);
+            Save("PNG", "d", "beta", "b2", 2);
 
             var stats = _rec.GetAllSessionsWithStats();
             var alpha = stats.Single(s => s.SessionName == "alpha");
             Assert.Equal(("PNG", 2, 2, 2), (alpha.Format, alpha.PageCount, alpha.ItemCount, alpha.ClipIds.Count));
 
-            Assert.Equal(1, _rec.RenameSession("beta", "alpha"));
+            Assert.Equal(2, _rec.RenameSession("beta", "alpha"));
             Assert.Equal(new[] { "alpha" }, _rec.GetAllSessionsAllFormats());
             var pages = _rec.GetPagesForSession("alpha", "PNG");
-            Assert.Equal(new int?[] { 1, 2, 3 }, pages.Select(p => p.PageNumber).ToArray());
-            Assert.Equal("b1", pages[2].Title);
+            Assert.Equal(new int?[] { 1, 2, 3, 4 }, pages.Select(p => p.PageNumber).ToArray());
+            Assert.Equal("b2", pages[3].Title);
 
             // A deleted page leaves a gap that compaction closes.
             _rec.DeleteClipById(pages[0].Id);
-            Assert.Equal(2, _rec.RenumberSessionPages("alpha"));
-            Assert.Equal(new int?[] { 1, 2 }, _rec.GetPagesForSession("alpha", "PNG").Select(p => p.PageNumber).ToArray());
+            Assert.Equal(3, _rec.RenumberSessionPages("alpha"));
+            Assert.Equal(new int?[] { 1, 2, 3 }, _rec.GetPagesForSession("alpha", "PNG").Select(p => p.PageNumber).ToArray());
+        }
+
+        // Built as the main window builds it: only clips outside a session are swept past the
+        // caps (their files too), and a row whose file is gone goes whatever its session.
+        [Fact]
+        public void Maintenance_SweepsUnfiledClipsPastTheCap_AndRowsWithoutFiles()
+        {
+            string old = Save("TXT", "old", "", "old");
+            string kept = Save("TXT", "new", "", "new");
+            Save("TXT", "filed", "work", "filed");
+            File.Delete(Save("TXT", "gone", "work", "gone"));
+
+            Assert.Equal(2, new DatabaseMaintenanceService(_db.Connection, 1, 100, TimeSpan.FromDays(60)).PerformMaintenance());
+            Assert.Equal(new[] { "filed", "new" }, _rec.GetRecent("TXT", 10).Select(c => c.Title));
+            Assert.False(File.Exists(old));
+            Assert.True(File.Exists(kept));
         }
 
         [Fact]
@@ -135,11 +152,19 @@ namespace FENVETIA.Tests.Storage
             using (var keyed = new FenvetiaDb())
                 Assert.Equal("plain row", new RecallEngineSqlite(keyed.Connection).GetRecent("TXT", 1).Single().Title);
 
-            using var plain = new SqliteConnection("Data Source=" + Db.StoreDbPath + ";Pooling=False");
-            plain.Open();
-            using var cmd = plain.CreateCommand();
-            cmd.CommandText = "SELECT COUNT(*) FROM Clips;";
-            Assert.Throws<SqliteException>(() => cmd.ExecuteScalar());
+            object PlainCount()
+            {
+                using var plain = new SqliteConnection("Data Source=" + Db.StoreDbPath + ";Pooling=False");
+                plain.Open();
+                using var cmd = plain.CreateCommand();
+                cmd.CommandText = "SELECT COUNT(*) FROM Clips;";
+                return cmd.ExecuteScalar();
+            }
+            Assert.Throws<SqliteException>(PlainCount);
+
+            // Removing protection turns the file back into a plain database.
+            Db.DecryptToPlaintextInPlace(Db.StoreDbPath, StoreCrypto.DekHex);
+            Assert.Equal(1L, PlainCount());
         }
     }
 }

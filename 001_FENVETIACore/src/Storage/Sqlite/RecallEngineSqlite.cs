@@ -245,13 +245,17 @@ SELECT last_insert_rowid();",
         public int RenameSession(string oldName, string newName)
         {
             if (string.Equals(oldName, newName, StringComparison.Ordinal)) return 0;
-            return Exec(@"UPDATE Clips
-   SET Session = @new,
-       PageNumber = CASE WHEN PageNumber IS NULL THEN NULL
-                         ELSE PageNumber + (SELECT COALESCE(MAX(c2.PageNumber), 0) FROM Clips c2
-                                            WHERE c2.Session = @new AND c2.Format = Clips.Format) END,
-       LastModifiedUtc = datetime('now')
- WHERE Session = @old;", ("@new", newName ?? ""), ("@old", oldName ?? ""));
+            // Pages move first, while the target's rows are still the only ones named @new, so
+            // every moved page is offset by the same last page number.
+            using var tx = _cx.BeginTransaction();
+            Exec(@"UPDATE Clips
+   SET PageNumber = PageNumber + (SELECT COALESCE(MAX(c2.PageNumber), 0) FROM Clips c2
+                                  WHERE c2.Session = @new AND c2.Format = Clips.Format)
+ WHERE Session = @old AND PageNumber IS NOT NULL;", ("@new", newName ?? ""), ("@old", oldName ?? ""));
+            int n = Exec("UPDATE Clips SET Session = @new, LastModifiedUtc = datetime('now') WHERE Session = @old;",
+                ("@new", newName ?? ""), ("@old", oldName ?? ""));
+            tx.Commit();
+            return n;
         }
     }
 }
