@@ -108,7 +108,7 @@ namespace FENVETIA.UI
                 _autoSaveDebounce = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(350) };
                 // Stopping before the await means a change during a slow capture restarts the
                 // timer instead of re-firing this tick.
-                _autoSaveDebounce.Tick += async (_, __) => { _autoSaveDebounce.Stop(); await CaptureClipboardAsync(); };
+                _autoSaveDebounce.Tick += async (_, __) => { _autoSaveDebounce.Stop(); await CaptureClipboardAsync(userInitiated: false); };
             }
             // Each change restarts the 350 ms wait, so a burst of changes yields one capture, 350
             // ms after the last one.
