@@ -353,6 +353,29 @@ namespace FENVETIA.UI
                 Db = _recDb,
                 GetCurrentSession = () => SessionBox.Text?.Trim() ?? "",
                 DeleteClip = id => _recDb.DeleteClipById(id) > 0,
+                // An added .mid file is stored as a copied one is: the file under the current
+                // session with its original name, and its MIDI row.
+                AddMidiFile = f =>
+                {
+                    var sess = SessionBox.Text?.Trim() ?? "";
+                    if (sess.Length == 0) return false;
+                    try
+                    {
+                        var bytes = FENVETIA.Core.Security.MediaVault.ReadAllBytes(f);
+                        string ext = System.IO.Path.GetExtension(f).TrimStart('.');
+                        string title = System.IO.Path.GetFileNameWithoutExtension(f);
+                        string cat = CategoryBox.Text?.Trim() ?? "", sum = CommentsBox.Text?.Trim() ?? "";
+                        var saved = _saver.Save(bytes, ext, sess, cat, title, "", ImportanceBox.Text, sum);
+                        FENVETIA.Core.Config.MidiMeta.Set(saved, null, System.IO.Path.GetFileName(f));
+                        return _recDb.InsertClip(new ClipRecord
+                        {
+                            Session = sess, Category = cat, Title = title, Summary = sum, Importance = ImportanceBox.Text,
+                            Format = "MIDI", Ext = ext, Path = System.IO.Path.GetFileName(saved), FullPath = saved,
+                            Hash = System.Security.Cryptography.SHA1.HashData(bytes), CreatedAt = DateTime.UtcNow
+                        }) > 0;
+                    }
+                    catch (Exception ex) { Logger.Log("[MIDI] add '" + f + "' failed: " + ex.Message); return false; }
+                },
                 // A tile's title and hash are stored on its clip's row, found by id.
                 UpdateTitle = (id, t) => MidiRowPath(id) is string fp && _recDb.UpdateClipTitleByFullPath(fp, t),
                 UpdateHash = (id, _) => MidiRowPath(id) is string fp
