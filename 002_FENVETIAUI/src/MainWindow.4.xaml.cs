@@ -218,6 +218,8 @@ namespace FENVETIA.UI
             if (preview is UrlGroupPreview ugp)
             {
                 ugp.BackingFilePath = _currentClipPath;
+                // Reload with the sheet's sidecar, so each slot keeps its score, class and colour.
+                ugp.LoadBytes(bytes, fileName);
                 // The pending group fields are cleared once this preview is wired, so they cannot
                 // carry into the next URL save.
                 _pendingGroupTitle = _pendingGroupCategory = _pendingGroupSummary = null;

@@ -318,6 +318,7 @@ namespace FENVETIA.UI
                     case "FILECOLLECTION":
                     {
                         var files = new FENVETIA.UI.Preview.FileCollectionPreview();
+                        if (!string.IsNullOrWhiteSpace(p.FilePath)) files.BackingFilePath = p.FilePath;
                         files.LoadBytes(p.Bytes, name);
                         return files;
                     }
