@@ -149,7 +149,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             Db.Init();
             if (StoreCrypto.IsEncryptionEnabled)
             {
-                var unlocked = StoreCrypto.TryUnlockFromMachineCache();
+                // A store already unlocked by the machine-binding form above counts as unlocked.
+                var unlocked = StoreCrypto.IsUnlocked || StoreCrypto.TryUnlockFromMachineCache();
                 // The unlock window is shown only when the cached machine key fails. After the
                 // dialog, IsUnlocked is read again, because a true dialog result is not assumed to
                 // mean the key is now available.
@@ -208,7 +209,12 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                             // the flags - a failure leaves the toggle ON so the next
                             // start retries from a consistent state.
                             if (StoreCrypto.IsDbEncrypted)
+                            {
                                 Db.DecryptToPlaintextInPlace(dbPath, dekHex);
+                                // Recorded at once, so a stop before the vault is removed does not
+                                // retry the decrypt on a file that is already plaintext.
+                                StoreCrypto.MarkDbEncrypted(false);
+                            }
                             // This point is reached only after the db file is plaintext. The media
                             // flag is cleared before encryption is switched off, so a stop between
                             // the two calls still leaves protection on and the decrypt path is

@@ -17,10 +17,9 @@ namespace FENVETIA.UI.Dialogs
     /// </summary>
     public sealed class PageInspectorWindow : Window
     {
-        /// <summary>One page row: its database id, page number and file.</summary>
+        /// <summary>One page row: its page number and file.</summary>
         public sealed class PageRef
         {
-            public long Id { get; init; }
             public int Page { get; init; }
             public string FullPath { get; init; } = "";
             public string FileName => Path.GetFileName(FullPath);
@@ -179,7 +178,7 @@ namespace FENVETIA.UI.Dialogs
         private void Reload()
         {
             string keep = Selected?.FullPath;
-            _pages = _load().Select(p => new PageRef { Id = p.Id, Page = p.Page, FullPath = p.FullPath }).ToList();
+            _pages = _load().Select(p => new PageRef { Page = p.Page, FullPath = p.FullPath }).ToList();
             _list.ItemsSource = _pages;
             _list.SelectedItem = _pages.FirstOrDefault(p => p.FullPath == keep) ?? _pages.FirstOrDefault();
         }

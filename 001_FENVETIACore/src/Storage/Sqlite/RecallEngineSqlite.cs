@@ -13,7 +13,6 @@ namespace FENVETIA.Core.Storage.Sqlite
     public sealed class RecallEngineSqlite
     {
         private readonly SqliteConnection _cx;
-        private readonly string _dbPath;
 
         private const string Cols = @"Id, Session, Category, Title, Summary, TagsJson, Importance, Format, Ext, Path,
                FullPath, Hash, CreatedAt, PageNumber, ItemCount, IsPageComplete, MaxItems";
@@ -21,7 +20,6 @@ namespace FENVETIA.Core.Storage.Sqlite
         public RecallEngineSqlite(SqliteConnection connection)
         {
             _cx = connection;
-            _dbPath = connection.DataSource;
         }
 
         private SqliteCommand Cmd(string sql, params (string Name, object Value)[] args)
