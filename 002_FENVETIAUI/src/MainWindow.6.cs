@@ -508,23 +508,9 @@ namespace FENVETIA.UI
                             // empty title = revert to default, same rule as MIDI
                             if (!string.IsNullOrWhiteSpace(t))
                                 FENVETIA.Core.Config.MidiMeta.SetCollectionTitle("WAV::" + sess, t);
-                            using var conn = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={GetDbPath()}");
-                            FENVETIA.Core.Storage.Db.OpenKeyed(conn);
-                            using var cmd = conn.CreateCommand();
-                            // An empty $c or $s keeps the stored column, so a blank category or
-                            // summary cannot clear it. The session match uses SQLite's default
-                            // binary comparison, which is case-sensitive.
-                            cmd.CommandText = "UPDATE Clips SET Category = CASE WHEN $c = '' THEN Category ELSE $c END, " +
-                                              "Summary  = CASE WHEN $s = '' THEN Summary  ELSE $s END " +
-                                              "WHERE Format IN ('WAV','MP3') AND Session = $sess;";
-                            cmd.Parameters.AddWithValue("$c", c ?? "");
-                            cmd.Parameters.AddWithValue("$s", s ?? "");
-                            cmd.Parameters.AddWithValue("$sess", sess);
-                            var rows = cmd.ExecuteNonQuery();
-                            Logger.Log($"[AudioCollection] metadata -> {rows} row(s)");
                             // Returns false when no WAV or MP3 row matched, even if the title was
                             // already written above.
-                            return rows > 0;
+                            return UpdateMidiCollectionMetadata("WAV", c, s);
                         }
                         catch (Exception ex)
                         {

@@ -163,7 +163,7 @@ namespace FENVETIA.UI
                     // Delete all clips from this session
                     foreach (var clipId in selected.ClipIds)
                     {
-                        _db.DeleteClip(clipId);
+                        _db.DeleteClipById(clipId);
                     }
                     
                     Logger.Log($"[SessionManager] Deleted session: {selected.SessionName} ({selected.ClipIds.Count} clips)");

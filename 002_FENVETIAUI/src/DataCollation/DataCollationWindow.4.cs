@@ -263,14 +263,14 @@ public sealed partial class DataCollationWindow : Window
         return t;
     }
 
-    private static TextBlock Lbl(string s)
+    internal static TextBlock Lbl(string s)
     {
         var t = new TextBlock { Text = s, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 6, 0) };
         t.SetResourceReference(TextBlock.ForegroundProperty, "Kt.TextFg");
         return t;
     }
 
-    private static Button Btn(string text, string tip, string id, Action click)
+    internal static Button Btn(string text, string tip, string id, Action click)
     {
         var b = new Button
         {

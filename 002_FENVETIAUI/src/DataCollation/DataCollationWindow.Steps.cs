@@ -32,7 +32,7 @@ public sealed partial class DataCollationWindow
         var name = Box(d.Name, 310, $"DcOrgName_{di}", "Log name",
             "The name used for this log everywhere (tables, charts, the report)");
         // The model and the card heading get the trimmed name, but the box keeps what was typed.
-        name.TextChanged += (_, _) => { d.Name = name.Text.Trim(); title.Text = d.Name; Changed(); UpdateRepInfo(); };
+        name.TextChanged += (_, _) => { d.Name = name.Text.Trim(); title.Text = d.Name; MarkUnsaved(); UpdateRepInfo(); };
         Place(Lbl("Name"), 0, 0);
         Place(name, 0, 1);
 
@@ -148,7 +148,7 @@ public sealed partial class DataCollationWindow
             nm.TextChanged += (_, _) =>
             {
                 c.Name = nm.Text.Trim();
-                Changed(); UpdateRepInfo();
+                MarkUnsaved(); UpdateRepInfo();
             };
             Cell(nm, row, 1);
 

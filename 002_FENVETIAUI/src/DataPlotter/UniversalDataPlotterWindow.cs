@@ -11,6 +11,7 @@ using FENVETIA.Core.Utils;
 using FENVETIA.UI.DataCollation;
 using FENVETIA.UI.Services;
 using FENVETIA.UI.Statistics;
+using static FENVETIA.UI.DataCollation.DataCollationWindow;   // Btn, Lbl
 
 namespace FENVETIA.UI.DataPlotter;
 
@@ -316,23 +317,5 @@ public sealed class UniversalDataPlotterWindow : Window
         _status.Text = s;
         Notify.Warning(s, "Data Plotter");
         Logger.Log("[DataPlotter] " + s);
-    }
-
-    private static TextBlock Lbl(string s)
-    {
-        var t = new TextBlock { Text = s, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 6, 0) };
-        t.SetResourceReference(TextBlock.ForegroundProperty, "Kt.TextFg");
-        return t;
-    }
-
-    private static Button Btn(string text, string tip, string id, Action click)
-    {
-        var b = new Button { Content = text, MinWidth = 74, Height = 28, Margin = new Thickness(0, 0, 6, 0), Padding = new Thickness(10, 0, 10, 0), ToolTip = tip, VerticalAlignment = VerticalAlignment.Center };
-        // The app-wide "Btn3D" style is used when it exists; otherwise the default button look stays.
-        if (Application.Current?.TryFindResource("Btn3D") is Style st) b.Style = st;
-        AutomationProperties.SetAutomationId(b, id);
-        AutomationProperties.SetName(b, text.Replace("…", "").Trim());
-        b.Click += (_, _) => click();
-        return b;
     }
 }

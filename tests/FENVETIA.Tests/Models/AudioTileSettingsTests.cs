@@ -4,28 +4,17 @@ using FENVETIA.Core.Config;
 using FENVETIA.Core.Models;
 using FENVETIA.Core.Services;
 using FENVETIA.Core.Storage;
-using Microsoft.Data.Sqlite;
 using Xunit;
 
 namespace FENVETIA.Tests.Models
 {
     [Collection("DataRoot")]
-    public class AudioTileSettingsTests : IDisposable
+    public class AudioTileSettingsTests : DataRootTest
     {
-        private readonly string _root = Path.Combine(Path.GetTempPath(), "fenvetia-sound-" + Guid.NewGuid().ToString("N"));
-
         public AudioTileSettingsTests()
         {
-            DataRoot.UseTestRoot(_root);
             // presets.json lives under AppData, so the app data folders go to a sandbox here.
-            AppPaths.UseSandbox(Path.Combine(_root, "sandbox"));
-            Db.Init();
-        }
-
-        public void Dispose()
-        {
-            SqliteConnection.ClearAllPools();
-            try { Directory.Delete(_root, true); } catch { }
+            AppPaths.UseSandbox(Path.Combine(Root, "sandbox"));
         }
 
         private static AudioTileSettings Sample() => new AudioTileSettings

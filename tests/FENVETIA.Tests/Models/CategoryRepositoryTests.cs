@@ -1,30 +1,16 @@
 using System.IO;
-using FENVETIA.Core.Config;
 using FENVETIA.Core.Services;
 using FENVETIA.Core.Storage;
-using Microsoft.Data.Sqlite;
 using Xunit;
 
 namespace FENVETIA.Tests.Models
 {
     [Collection("DataRoot")]
-    public class CategoryRepositoryTests : IDisposable
+    public class CategoryRepositoryTests : DataRootTest
     {
-        private readonly string _root = Path.Combine(Path.GetTempPath(), "fenvetia-cat-" + Guid.NewGuid().ToString("N"));
         private readonly CategoryRepository _repo;
 
-        public CategoryRepositoryTests()
-        {
-            DataRoot.UseTestRoot(_root);
-            Db.Init();
-            _repo = new CategoryRepository(Db.StoreDbPath);
-        }
-
-        public void Dispose()
-        {
-            SqliteConnection.ClearAllPools();
-            try { Directory.Delete(_root, true); } catch { }
-        }
+        public CategoryRepositoryTests() => _repo = new CategoryRepository(Db.StoreDbPath);
 
         [Fact]
         public void AddedCategory_IsListed_SynonymsResolve_AndATypoGetsASuggestion()

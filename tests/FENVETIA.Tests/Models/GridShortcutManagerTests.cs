@@ -1,31 +1,21 @@
 using System.IO;
-using FENVETIA.Core.Config;
 using FENVETIA.Core.Services;
-using FENVETIA.Core.Storage;
 using FENVETIA.Core.Storage.Sqlite;
-using Microsoft.Data.Sqlite;
 using Xunit;
 
 namespace FENVETIA.Tests.Models
 {
     [Collection("DataRoot")]
-    public class GridShortcutManagerTests : IDisposable
+    public class GridShortcutManagerTests : DataRootTest
     {
-        private readonly string _root = Path.Combine(Path.GetTempPath(), "fenvetia-grid-" + Guid.NewGuid().ToString("N"));
         private readonly FenvetiaDb _db;
 
-        public GridShortcutManagerTests()
-        {
-            DataRoot.UseTestRoot(_root);
-            Db.Init();
-            _db = new FenvetiaDb();
-        }
+        public GridShortcutManagerTests() => _db = new FenvetiaDb();
 
-        public void Dispose()
+        public override void Dispose()
         {
             _db.Dispose();
-            SqliteConnection.ClearAllPools();
-            try { Directory.Delete(_root, true); } catch { }
+            base.Dispose();
         }
 
         // Built as the main window builds it, over the store's connection.
@@ -34,7 +24,7 @@ namespace FENVETIA.Tests.Models
         {
             var rec = new RecallEngineSqlite(_db.Connection);
             long id = rec.InsertClip(new ClipRecord { Session = "s", Title = "Plan", Summary = "first draft", Importance = "Normal",
-                Format = "TXT", Ext = "txt", Path = "a.txt", FullPath = Path.Combine(_root, "a.txt"), CreatedAt = DateTime.UtcNow });
+                Format = "TXT", Ext = "txt", Path = "a.txt", FullPath = Path.Combine(Root, "a.txt"), CreatedAt = DateTime.UtcNow });
             var grid = new GridShortcutManager(_db.Connection, rec);
 
             grid.Assign(1, 5, id, "TXT", "Plan", "first draft");

@@ -1,39 +1,32 @@
 using System.IO;
 using System.Linq;
 using System.Text;
-using FENVETIA.Core.Config;
 using FENVETIA.Core.Models;
 using FENVETIA.Core.Security;
 using FENVETIA.Core.Services;
-using FENVETIA.Core.Storage;
 using FENVETIA.Core.Storage.Sqlite;
-using Microsoft.Data.Sqlite;
 using Xunit;
 
 namespace FENVETIA.Tests.Models
 {
     [Collection("DataRoot")]
-    public class UrlSheetTests : IDisposable
+    public class UrlSheetTests : DataRootTest
     {
-        private readonly string _root = Path.Combine(Path.GetTempPath(), "fenvetia-url-" + Guid.NewGuid().ToString("N"));
         private readonly FenvetiaDb _db;
         private readonly RecallEngineSqlite _rec;
         private readonly string _txt;
 
         public UrlSheetTests()
         {
-            DataRoot.UseTestRoot(_root);
-            Db.Init();
             _db = new FenvetiaDb();
             _rec = new RecallEngineSqlite(_db.Connection);
-            _txt = Path.Combine(_root, "ClipboardStore", "txt");
+            _txt = Path.Combine(Root, "ClipboardStore", "txt");
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
             _db.Dispose();
-            SqliteConnection.ClearAllPools();
-            try { Directory.Delete(_root, true); } catch { }
+            base.Dispose();
         }
 
         // A page prepared empty ("Tile N<TAB>::EMPTY::" lines, as the main window writes it) takes the

@@ -1,7 +1,6 @@
 using System.IO;
 using System.Linq;
 using System.Text;
-using FENVETIA.Core.Config;
 using FENVETIA.Core.Recall;
 using FENVETIA.Core.Security;
 using FENVETIA.Core.Services;
@@ -13,27 +12,23 @@ using Xunit;
 namespace FENVETIA.Tests.Storage
 {
     [Collection("DataRoot")]
-    public class StoreTests : IDisposable
+    public class StoreTests : DataRootTest
     {
-        private readonly string _root = Path.Combine(Path.GetTempPath(), "fenvetia-store-" + Guid.NewGuid().ToString("N"));
         private readonly FenvetiaDb _db;
         private readonly RecallEngineSqlite _rec;
 
         public StoreTests()
         {
-            DataRoot.UseTestRoot(_root);
-            Db.Init();
             _db = new FenvetiaDb();
             _rec = new RecallEngineSqlite(_db.Connection);
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
             _db.Dispose();
             if (StoreCrypto.IsEncryptionEnabled) StoreCrypto.DisableEncryption();
             MediaVault.Refresh();
-            SqliteConnection.ClearAllPools();
-            try { Directory.Delete(_root, true); } catch { }
+            base.Dispose();
         }
 
         // Saves a clip the way the main window does: the file through FileSaver, then its row.
@@ -123,7 +118,7 @@ namespace FENVETIA.Tests.Storage
         [Fact]
         public void UpsertClipByPath_InsertsAMissingRow_ThenUpdatesIt()
         {
-            string sheet = Path.Combine(_root, "ClipboardStore", "txt", "urlsheet_1.txt");
+            string sheet = Path.Combine(Root, "ClipboardStore", "txt", "urlsheet_1.txt");
             _db.UpsertClipByPath(sheet, "links", "Reference", "Sites", "first");
             _db.UpsertClipByPath(sheet, "links", "Reference", "", "second");
 
@@ -140,7 +135,7 @@ namespace FENVETIA.Tests.Storage
             MediaVault.Refresh();
             Assert.True(MediaVault.Active);
 
-            string file = Path.Combine(_root, "note.txt");
+            string file = Path.Combine(Root, "note.txt");
             MediaVault.WriteAllText(file, "secret words");
             Assert.DoesNotContain("secret", File.ReadAllText(file));
             Assert.Equal("secret words", MediaVault.ReadAllText(file));

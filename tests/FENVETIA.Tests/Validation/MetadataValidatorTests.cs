@@ -1,9 +1,6 @@
 using System.IO;
 using System.Linq;
-using FENVETIA.Core.Config;
-using FENVETIA.Core.Storage;
 using FENVETIA.Core.Validation;
-using Microsoft.Data.Sqlite;
 using Xunit;
 
 namespace FENVETIA.Tests.Validation
@@ -11,22 +8,8 @@ namespace FENVETIA.Tests.Validation
     // The validators read rules.json, tagkeys.json and the other defaults ConfigurationManager
     // writes under <DataRoot>\Config, and the category list from <DataRoot>\fenvetia.db.
     [Collection("DataRoot")]
-    public class MetadataValidatorTests : IDisposable
+    public class MetadataValidatorTests : DataRootTest
     {
-        private readonly string _root = Path.Combine(Path.GetTempPath(), "fenvetia-meta-" + Guid.NewGuid().ToString("N"));
-
-        public MetadataValidatorTests()
-        {
-            DataRoot.UseTestRoot(_root);
-            Db.Init();
-        }
-
-        public void Dispose()
-        {
-            SqliteConnection.ClearAllPools();
-            try { Directory.Delete(_root, true); } catch { }
-        }
-
         [Fact]
         public void GoodMetadata_PassesUnchanged_AndItsTagsAreRead()
         {

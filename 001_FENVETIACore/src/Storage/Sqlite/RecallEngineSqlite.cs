@@ -210,8 +210,6 @@ SELECT last_insert_rowid();",
 
         public int DeleteClipById(long id) => Exec("DELETE FROM Clips WHERE Id = @id;", ("@id", id));
 
-        public int DeleteClip(long id) => DeleteClipById(id);
-
         /// <summary>Numbers the session's pages of this format 1..N again, in their current order.
         /// Returns how many rows changed number.</summary>
         public int CompactSessionPages(string session, string format)
