@@ -741,6 +741,7 @@ namespace FENVETIA.UI
                     "Change Session", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
                 return;
             _sessionLock.UnlockSession();
+            _activeUrlSession = null;
             SessionBox.Focus();
             SessionBox.IsDropDownOpen = true;
             StatusStrip.Text = "Session released: pick or type the next session.";

@@ -267,6 +267,9 @@ namespace FENVETIA.UI
                     Logger.Log($"MainWindow: URL lines before dedup={lines.Length}, after dedup={distinctLines.Count}");
 
                     UrlSheet? urlSheet = null;
+                    // The sheet is looked for in the session whose page record it goes to below.
+                    var urlTargetSession = !string.IsNullOrWhiteSpace(_activeUrlSession) ? _activeUrlSession!
+                        : _sessionLock.CanChangeSession(session, "URL") ? session : _sessionLock.LockedSession!;
 
                     // Check if duplicates are allowed
                     var allowDuplicates = AllowDuplicates?.IsChecked ?? false;
@@ -296,7 +299,7 @@ namespace FENVETIA.UI
                         {
                             try
                             {
-                                urlSheet = sheetManager.SaveUrl(label, url, comment, title, allowDuplicates);
+                                urlSheet = sheetManager.SaveUrl(label, url, comment, title, allowDuplicates, urlTargetSession);
                             }
                             catch (InvalidOperationException dupEx)
                             {
@@ -336,8 +339,8 @@ namespace FENVETIA.UI
                         }
 
                         // Once set, _activeUrlSession overrides the session for every URL save
-                        // until the page fills and it is cleared below. A different name typed in
-                        // the meantime therefore does not split the page.
+                        // until the page fills and it is cleared below, or Change… releases it. A
+                        // different name typed in the meantime therefore does not split the page.
                         if (string.IsNullOrWhiteSpace(_activeUrlSession) && !string.IsNullOrWhiteSpace(session))
                             _activeUrlSession = session;
 

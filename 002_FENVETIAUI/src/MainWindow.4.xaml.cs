@@ -55,6 +55,8 @@ namespace FENVETIA.UI
                 return (rec?.PageNumber ?? 0, rec?.Session ?? "", rec?.Category ?? "");
             };
             WireUrlInspectorOps(ugp);
+            // A delete or a page change re-flows the session's pages and refreshes their counts.
+            ugp.SheetStructureChanged ??= () => QueueSheetCompaction("URL");
             ugp.MetaShown += (t, c, s) =>
             {
 

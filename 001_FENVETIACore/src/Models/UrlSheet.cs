@@ -15,7 +15,8 @@ namespace FENVETIA.Core.Models
     /// </summary>
     public sealed class UrlSheet
     {
-        public const int MaxPairs = FenvetiaLimits.MaxUrlsPerPageRegistered;
+        /// <summary>As many pairs as a URL page shows.</summary>
+        public static int MaxPairs => FenvetiaLimits.MaxUrlPairs;
         public const string EmptyMarker = "::EMPTY::";
 
         public string FullPath { get; private set; } = string.Empty;

@@ -93,20 +93,19 @@ namespace FENVETIA.Core.Services
             foreach (var full in paths)
             {
                 var meta = UrlSheetMeta.LoadFor(full);
-                var lines = MediaVault.ReadAllLines(full);
+                var pairs = UrlSheet.FromFile(full).ReadPairs().ToList();
                 var tiles = new List<UrlTile>();
-                // Lines are read as label/URL pairs, and an odd trailing line with no URL is
-                // ignored. Cells holding the empty marker or a blank URL are dropped, so only real
-                // tiles take part in packing.
-                for (int i = 0; i + 1 < lines.Length; i += 2)
+                // Pairs are read as the page keeps them (label/URL lines, or the prepared page's
+                // "label<TAB>::EMPTY::" lines). Cells holding the empty marker or a blank URL are
+                // dropped, so only real tiles take part in packing.
+                for (int cell = 0; cell < pairs.Count; cell++)
                 {
-                    var label = lines[i] ?? "";
-                    var url = (lines[i + 1] ?? "").Trim();
+                    var label = pairs[cell].Label ?? "";
+                    var url = (pairs[cell].Url ?? "").Trim();
                     if (string.Equals(label, EmptyMarker, StringComparison.Ordinal)) continue;
                     if (string.IsNullOrWhiteSpace(url)) continue;
                     // Sidecar metadata is keyed by the cell's position in the old file. It must be
                     // looked up here, before the tile changes place.
-                    int cell = i / 2;
                     tiles.Add(new UrlTile
                     {
                         Label = label.Trim(),

@@ -23,7 +23,7 @@ namespace FENVETIA.Core.Services
             _db = db;
         }
 
-        public UrlSheet SaveUrl(string label, string url, string summary, string title, bool allowDuplicates = false)
+        public UrlSheet SaveUrl(string label, string url, string summary, string title, bool allowDuplicates = false, string session = null)
         {
             Logger.Log($"UrlSheetManager.SaveUrl: label={label}, url={url}, allowDuplicates={allowDuplicates}");
             // Only the 10 most recent URL entries are searched for room, so an older sheet with
@@ -32,6 +32,8 @@ namespace FENVETIA.Core.Services
             UrlSheet? currentSheet = null;
             foreach (var sheet in existingSheets)
             {
+                // Given a session, only that session's sheets are looked at.
+                if (session != null && sheet.Session != session) continue;
                 string? path = null;
                 // FullPath is used when that file exists. Otherwise Path is tried in the store
                 // root (the txt folder the caller passes), and an entry with neither file is skipped.

@@ -169,12 +169,13 @@ namespace FENVETIA.UI.Preview
             _setting = false;
         }
 
-        public void OpenUrl()
+        /// <summary>Opens the link; <paramref name="switching"/> (a single link, not a batch)
+        /// lets Close on switch close the one opened before.</summary>
+        public void OpenUrl(bool switching = false)
         {
             string url = (UrlBox.Text ?? "").Trim();
             if (url.Length == 0) return;
-            // An address typed without a scheme opens as https, as the Inspector reads it.
-            UrlNavigationService.OpenTracked(url.Contains("://") ? url : "https://" + url, _label);
+            UrlNavigationService.OpenTracked(url, _label, switching);
             _attention = true;
             ApplyLook();
         }
@@ -198,7 +199,7 @@ namespace FENVETIA.UI.Preview
                 foreach (var c in page.Children.OfType<UrlCell>()) c.OpenUrl();
                 return;
             }
-            OpenUrl();
+            OpenUrl(switching: true);
         }
 
         private void LabelText_MouseRightButtonUp(object sender, MouseButtonEventArgs e)

@@ -430,19 +430,26 @@ namespace FENVETIA.UI.Preview
         {
             if (oldIdx == newIdx) return;
             var vals = _cells.Select(c => c.GetValues()).ToList();
+            var looks = CellLooks();
             var moving = vals[oldIdx];
             // The target counts as empty when its URL is blank, even if a label remains.
             if (string.IsNullOrWhiteSpace(vals[newIdx].Item2))
             {
                 vals[newIdx] = moving;
                 vals[oldIdx] = ("", "", FENVETIA.Core.Models.UrlScore.Default());
+                looks[newIdx] = looks[oldIdx];
+                looks[oldIdx] = ("", "");
             }
             else
             {
                 (vals[oldIdx], vals[newIdx]) = (vals[newIdx], vals[oldIdx]);
+                (looks[oldIdx], looks[newIdx]) = (looks[newIdx], looks[oldIdx]);
             }
             for (int i = 0; i < _cells.Count; i++)
+            {
                 _cells[i].SetValues(vals[i].Item1, vals[i].Item2, vals[i].Item3);
+                SetCellLook(i, looks[i]);
+            }
             RefreshOrdinalsAndCombos();
             _dirty = true;
             DeferAutoSave();
@@ -456,8 +463,11 @@ namespace FENVETIA.UI.Preview
             // front and the tail padded with blanks, so every gap on the page closes. Example:
             // with MaxEntries 5, [A, -, B, C, -] with index 2 deleted becomes [A, C, -, -, -].
             var all = _cells.Select(c => c.GetValues()).ToList();
+            var looks = CellLooks();
             all.RemoveAt(index);
+            looks.RemoveAt(index);
             var filled = all.Where(v => !string.IsNullOrWhiteSpace(v.Item2)).ToList();
+            var filledLooks = looks.Where((_, i) => !string.IsNullOrWhiteSpace(all[i].Item2)).ToList();
             // all has one entry fewer than the cells; padding up to MaxEntries brings the list
             // back to full length.
             int blanks = MaxEntries - filled.Count;
@@ -466,11 +476,23 @@ namespace FENVETIA.UI.Preview
             compacted.AddRange(filled);
             compacted.AddRange(padding);
             for (int i = 0; i < _cells.Count; i++)
+            {
                 _cells[i].SetValues(compacted[i].Item1, compacted[i].Item2, compacted[i].Item3);
+                SetCellLook(i, i < filledLooks.Count ? filledLooks[i] : ("", ""));
+            }
             RefreshOrdinalsAndCombos();
             UpdateStatus(filled.Count);
             _dirty = true;
             DeferAutoSave();
+        }
+
+        // A link's classification and colour move with it.
+        private List<(string Cls, string Skin)> CellLooks() => _cells.Select(c => (c.Classification, c.SkinColour)).ToList();
+
+        private void SetCellLook(int i, (string Cls, string Skin) look)
+        {
+            _cells[i].Classification = look.Cls;
+            _cells[i].SkinColour = look.Skin;
         }
 
         private void RefreshOrdinalsAndCombos()
@@ -918,6 +940,8 @@ namespace FENVETIA.UI.Preview
             _cells[idx].SetValues("", "", FENVETIA.Core.Models.UrlScore.Default());
             UpdateStatus(_cells.Count(c => !c.IsEmpty));
             RecomputeCellWidths();
+            _cells[idx].BringIntoView();
+            _cells[idx].UrlBox.Focus();
         }
 
         private void SaveAllBtn_Click(object sender, RoutedEventArgs e)

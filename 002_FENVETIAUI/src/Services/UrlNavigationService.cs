@@ -26,6 +26,7 @@ public static class UrlNavigationService
     public static void Open(string url, Window owner, bool refreshCaptions)
     {
         if (string.IsNullOrWhiteSpace(url)) return;
+        url = WithScheme(url);
         if (UseEmbedded)
         {
             var v = Viewer(owner);
@@ -38,10 +39,12 @@ public static class UrlNavigationService
         _last = StartExternal(url);
     }
 
-    /// <summary>Open a link and remember it for CloseAllOpened.</summary>
-    public static void OpenTracked(string url, string label)
+    /// <summary>Open a link and remember it for CloseAllOpened. A <paramref name="switching"/>
+    /// open (one link, not a batch) closes the previous link's window first with CloseOnSwitch.</summary>
+    public static void OpenTracked(string url, string label, bool switching = false)
     {
         if (string.IsNullOrWhiteSpace(url)) return;
+        url = WithScheme(url);
         if (UseEmbedded)
         {
             string caption = string.IsNullOrWhiteSpace(label) ? url : label;
@@ -50,8 +53,16 @@ public static class UrlNavigationService
             v.Title = caption;
             return;
         }
+        if (switching && CloseOnSwitch) { CloseProcess(_last); _last = StartExternal(url); return; }
         var p = StartExternal(url);
         if (p != null) _tracked.Add(p);
+    }
+
+    // An address typed without a scheme opens as https.
+    private static string WithScheme(string url)
+    {
+        url = url.Trim();
+        return url.Contains("://") ? url : "https://" + url;
     }
 
     /// <summary>Closes the embedded viewer and every tracked browser window still open;
