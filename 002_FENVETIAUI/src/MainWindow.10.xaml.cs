@@ -208,7 +208,7 @@ namespace FENVETIA.UI
                 btnReset.Click += (s, e) => { web.ZoomFactor = 1.0; pct.Text = "100%"; };
                 // UseShellExecute is required to open a document with its associated application
                 // on .NET 6, where it defaults to false. Failures are ignored.
-                btnOpen.Click  += (s, e) => { try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(filePath) { UseShellExecute = true }); } catch { } };
+                btnOpen.Click  += (s, e) => { try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(MediaVault.PlainPath(filePath)) { UseShellExecute = true }); } catch { } };
 
                 var bar = new StackPanel
                 {
@@ -297,7 +297,7 @@ namespace FENVETIA.UI
                 btnOut.Click   += (s, e) => { web.ZoomFactor = Math.Max(0.10, web.ZoomFactor - 0.10); pct.Text = $"{(int)Math.Round(web.ZoomFactor * 100)}%"; };
                 btnIn.Click    += (s, e) => { web.ZoomFactor = Math.Min(5.00, web.ZoomFactor + 0.10); pct.Text = $"{(int)Math.Round(web.ZoomFactor * 100)}%"; };
                 btnReset.Click += (s, e) => { web.ZoomFactor = 1.0; pct.Text = "100%"; };
-                btnOpen.Click  += (s, e) => { try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(filePath) { UseShellExecute = true }); } catch { } };
+                btnOpen.Click  += (s, e) => { try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(MediaVault.PlainPath(filePath)) { UseShellExecute = true }); } catch { } };
                 // CoreWebView2 is null until the control finishes initialising; a click before
                 // then throws, and the catch turns it into a no-op.
                 btnPrint.Click += async (s, e) => {

@@ -143,11 +143,6 @@ namespace FENVETIA.UI {
                 if (SecNumberFound == null)
                     return;
 
-                // Captured once, before any flash colour is applied, so the restore always returns
-                // to the original foreground.
-                if (_searchHeaderDefaultBrush == null)
-                    _searchHeaderDefaultBrush = SecNumberFound.Foreground;
-
                 // Stops any pending restore so it cannot overwrite the colour set below. After a
                 // hit, lime stays until the next miss.
                 _searchHeaderTimer?.Stop();
@@ -166,7 +161,8 @@ namespace FENVETIA.UI {
                     _searchHeaderTimer.Tick += (_, __) =>
                     {
                         _searchHeaderTimer.Stop();
-                        SecNumberFound.Foreground = _searchHeaderDefaultBrush;
+                        // Back to the style's colour, which follows the theme.
+                        SecNumberFound.ClearValue(Control.ForegroundProperty);
                     };
                     _searchHeaderTimer.Start();
                 }
@@ -587,9 +583,9 @@ namespace FENVETIA.UI {
         {
             try
             {
-                // Only these seven formats are searched, each within its 1000 most recent clips,
-                // so an assigned clip outside them reports "not found".
-                var manualFormats = new[] { "TXT", "HTML", "RTF", "PNG", "WAV", "PDF", "URL" };
+                // Every format shown in a container is searched, each within its 1000 most recent
+                // clips.
+                var manualFormats = _live.Keys.ToList();
                 ClipRecord? record = null;
                 foreach (var fmt in manualFormats)
                 {

@@ -576,6 +576,7 @@ namespace FENVETIA.UI
 
                 // Create preview for the loaded content
                 var preview = MakePreview(payload);
+                if (preview is FENVETIA.UI.Preview.FileCollectionPreview fcp) fcp.BackingFilePath = mostRecent.FullPath;
                 FENVETIA.Core.Utils.Logger.Log("MainWindow: Created preview of type: " + (preview?.GetType().Name ?? "null"));
 
                 if (preview != null)

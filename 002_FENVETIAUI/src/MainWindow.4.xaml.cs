@@ -226,6 +226,8 @@ namespace FENVETIA.UI
                 // carry into the next URL save.
                 _pendingGroupTitle = _pendingGroupCategory = _pendingGroupSummary = null;
             }
+            // A file collection is backed by its stored list, so Rename Sel is saved to it.
+            else if (preview is FileCollectionPreview fcp) fcp.BackingFilePath = _currentClipPath;
 
             cc.InsertFront(fileName);
             var isAudioFormat = formatName == "WAV" || formatName == "MP3";

@@ -66,7 +66,7 @@ namespace FENVETIA.UI
                         // filter.
                         return pages
                             .Where(p => !string.IsNullOrWhiteSpace(p.FullPath))
-                            .Select(p => (p.Id, p.PageNumber ?? 0, p.FullPath!))
+                            .Select(p => (p.Id, p.PageNumber ?? 0, p.FullPath!, p.Title ?? ""))
                             .ToList();
                     },
                     addPage: (session_, fmt_) => CreatePageJson(session_, fmt_) != null,
@@ -82,11 +82,10 @@ namespace FENVETIA.UI
                             if (oldVal == d.NewText) return;
                             void Set(string val)
                             {
-                                // These format checks are case-sensitive, unlike setPage. Any
-                                // other format writes nothing, although the undo entry is still
-                                // pushed.
+                                // This format check is case-sensitive. Every other format's title
+                                // is its row's title.
                                 if (d.Fmt == "MIDI") UpdateNoteSheetTitleInDb(off.FullPath, val);
-                                else if (d.Fmt == "WAV") _recDb.UpdateClipTitleByFullPath(off.FullPath, val);
+                                else _recDb.UpdateClipTitleByFullPath(off.FullPath, val);
                             }
                             Set(d.NewText);
                             undo1d.Push((() => Set(oldVal), () => Set(d.NewText)));
@@ -97,19 +96,24 @@ namespace FENVETIA.UI
                     {
                         int oldPage = off.Page;
                         if (oldPage == target) return;
-                        void Set(int p)
-                        {
-                            // Formats are compared ignoring case here. Anything other than MIDI or
-                            // WAV writes nothing.
-                            if (string.Equals(fmt, "MIDI", StringComparison.OrdinalIgnoreCase))
-                                _recDb.UpdateClipPageNumberByFullPath(off.FullPath, p);
-                            else if (string.Equals(fmt, "WAV", StringComparison.OrdinalIgnoreCase))
-                                _recDb.UpdateClipPageNumberByFullPath(off.FullPath, p);
-                        }
+                        // Every format's page number is its row's page number.
+                        void Set(int p) => _recDb.UpdateClipPageNumberByFullPath(off.FullPath, p);
                         // The write happens first. The undo entry captures oldPage and target so
                         // the pair can replay in either direction.
                         Set(target);
                         undo1d.Push((() => Set(oldPage), () => Set(target)));
+                        redo1d.Clear();
+                    },
+                    // An Up/Down exchanges two page numbers as one undo step.
+                    swapPages: (a, b) =>
+                    {
+                        void Set(int pa, int pb)
+                        {
+                            _recDb.UpdateClipPageNumberByFullPath(a.FullPath, pa);
+                            _recDb.UpdateClipPageNumberByFullPath(b.FullPath, pb);
+                        }
+                        Set(b.Page, a.Page);
+                        undo1d.Push((() => Set(a.Page, b.Page), () => Set(b.Page, a.Page)));
                         redo1d.Clear();
                     },
                     setCollectionMeta: (off, title, d) =>

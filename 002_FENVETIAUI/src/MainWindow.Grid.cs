@@ -286,7 +286,8 @@ namespace FENVETIA.UI
                         using (var ms = new System.IO.MemoryStream(p.Bytes))
                             range.Load(ms, DataFormats.Rtf);
                         FENVETIA.UI.Preview.RtfFidelity.Restore(rtb.Document, System.Text.Encoding.ASCII.GetString(p.Bytes));
-                        rtb.Tag = false;   // clean until the RTF toolbar marks it edited
+                        rtb.Tag = false;   // clean until typed into or edited from the RTF toolbar
+                        rtb.TextChanged += (_, __) => rtb.Tag = true;
                         return rtb;
                     }
                     case "HTML":

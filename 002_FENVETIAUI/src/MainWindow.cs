@@ -115,10 +115,6 @@ namespace FENVETIA.UI
         private int _suggestedPage;   // lowest fully-empty page on this list; 0 = none
         private bool _legendComboLoading;  // while true, the legend combo is being repopulated (no slot jumping)
 
-        // Search-chip (+restore) header style, remembered the first time a search
-        // runs so the restore re-stamps EXACTLY the header's own appearance instead
-        // of the panel's darker ExpanderBorderBrush.
-        private Brush? _searchHeaderDefaultBrush;
         private DispatcherTimer? _searchHeaderTimer;
 
         // ===============================

@@ -354,7 +354,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         // AutoSave left on at the last close listens to the clipboard again from the start.
         AutoSaveToggle.IsChecked = _ui.AutoSaveOn;
         TooltipToggle.IsChecked = _ui.AssistanceEnabled;
-        AssistanceEnabled = _ui.AssistanceEnabled;   // apply immediately (main-window tooltips)
+        AssistanceEnabled = _ui.AssistanceEnabled;   // main-window tooltips, switched once they exist
+        Loaded += (_, __) => UpdateAssistanceVisibility();
         TooltipToggle.Content = _ui.AssistanceEnabled ? "ToolT ON" : "ToolT OFF";
         // When logging is not on from startup, the flag, the toggle and the Logger are all forced
         // off, even if logging was left on at the last close.
@@ -393,7 +394,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                 }
             }), priority: System.Windows.Threading.DispatcherPriority.ApplicationIdle);
         }
-        ViewToggleBtn.IsChecked = _ui.AuxAreasCollapsed;
+        // ApplyViewState sets the view toggle itself, without cycling the view.
         ApplyViewState(_ui.ViewState);
         OpenModeToggle.IsChecked = _ui.UrlUseEmbedded;
         OpenModeToggle.Content = _ui.UrlUseEmbedded ? "OPEN: Embedded" : "OPEN: External";

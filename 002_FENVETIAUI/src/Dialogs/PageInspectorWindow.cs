@@ -17,11 +17,12 @@ namespace FENVETIA.UI.Dialogs
     /// </summary>
     public sealed class PageInspectorWindow : Window
     {
-        /// <summary>One page row: its page number and file.</summary>
+        /// <summary>One page row: its page number, file and title.</summary>
         public sealed class PageRef
         {
             public int Page { get; init; }
             public string FullPath { get; init; } = "";
+            public string Title { get; init; } = "";
             public string FileName => Path.GetFileName(FullPath);
         }
 
@@ -55,11 +56,12 @@ namespace FENVETIA.UI.Dialogs
 
         private readonly string _fmt;
         private readonly string _session;
-        private readonly Func<List<(long Id, int Page, string FullPath)>> _load;
+        private readonly Func<List<(long Id, int Page, string FullPath, string Title)>> _load;
         private readonly Func<string, string, bool> _addPage;
         private readonly Func<PageRef, bool> _insertPageAfter;
         private readonly Action<PageRef, FieldEdit> _setTitle;
         private readonly Action<PageRef, int> _setPage;
+        private readonly Action<PageRef, PageRef> _swapPages;
         private readonly Action<PageRef, string, FieldEdit> _setCollectionMeta;
         private readonly Func<bool> _createNextSheet;
         private readonly Func<PageRef, bool> _deleteEmptyPage;
@@ -79,11 +81,12 @@ namespace FENVETIA.UI.Dialogs
         private List<PageRef> _pages = new();
 
         public PageInspectorWindow(string fmt,
-            Func<List<(long Id, int Page, string FullPath)>> load,
+            Func<List<(long Id, int Page, string FullPath, string Title)>> load,
             Func<string, string, bool> addPage,
             Func<PageRef, bool> insertPageAfter,
             Action<PageRef, FieldEdit> setTitle,
             Action<PageRef, int> setPage,
+            Action<PageRef, PageRef> swapPages,
             Action<PageRef, string, FieldEdit> setCollectionMeta,
             Func<bool> createNextSheet,
             Func<PageRef, bool> deleteEmptyPage,
@@ -96,7 +99,7 @@ namespace FENVETIA.UI.Dialogs
             _fmt = fmt ?? "";
             _session = session ?? "";
             _load = load ?? throw new ArgumentNullException(nameof(load));
-            _addPage = addPage; _insertPageAfter = insertPageAfter; _setTitle = setTitle; _setPage = setPage;
+            _addPage = addPage; _insertPageAfter = insertPageAfter; _setTitle = setTitle; _setPage = setPage; _swapPages = swapPages;
             _setCollectionMeta = setCollectionMeta; _createNextSheet = createNextSheet; _deleteEmptyPage = deleteEmptyPage;
             _getPageContent = getPageContent; _persistCollectionOrder = persistCollectionOrder;
             _undo = undoAction; _redo = redoAction;
@@ -178,7 +181,7 @@ namespace FENVETIA.UI.Dialogs
         private void Reload()
         {
             string keep = Selected?.FullPath;
-            _pages = _load().Select(p => new PageRef { Page = p.Page, FullPath = p.FullPath }).ToList();
+            _pages = _load().Select(p => new PageRef { Page = p.Page, FullPath = p.FullPath, Title = p.Title }).ToList();
             _list.ItemsSource = _pages;
             _list.SelectedItem = _pages.FirstOrDefault(p => p.FullPath == keep) ?? _pages.FirstOrDefault();
         }
@@ -209,7 +212,7 @@ namespace FENVETIA.UI.Dialogs
             var edit = new FieldEdit
             {
                 Fmt = _fmt, Session = _session, FieldName = "title",
-                Value = Path.GetFileNameWithoutExtension(p.FullPath), NewText = text,
+                Value = p.Title, NewText = text,
                 IntFmt = text.Length > 0 && text.All(char.IsDigit)
             };
             Run(() => { _setTitle(p, edit); return true; });
@@ -226,12 +229,11 @@ namespace FENVETIA.UI.Dialogs
         private void Swap(int step)
         {
             int i = _list.SelectedIndex, j = i + step;
-            if (i < 0 || j < 0 || j >= _pages.Count || _setPage == null) return;
+            if (i < 0 || j < 0 || j >= _pages.Count || _swapPages == null) return;
             PageRef a = _pages[i], b = _pages[j];
             Run(() =>
             {
-                _setPage(a, b.Page);
-                _setPage(b, a.Page);
+                _swapPages(a, b);
                 var order = _pages.ToList();
                 order[i] = b; order[j] = a;
                 _persistCollectionOrder?.Invoke(order);

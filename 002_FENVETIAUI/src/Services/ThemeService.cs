@@ -22,8 +22,8 @@ public static class ThemeService
     public static event Action<string> ThemeChanged;
 
     /// <summary>
-    /// Applies the saved theme at startup, before the main window loads, so its StaticResource
-    /// lookups (Window.Background) find the theme's keys.
+    /// Applies the saved theme at startup, before the main window loads, so its resource lookups
+    /// (Window.Background, Kt.TextFg) find the theme's keys.
     /// </summary>
     public static void Initialize(string theme) => Apply(theme);
 
