@@ -354,7 +354,23 @@ namespace FENVETIA.UI
             {
                 Db = _recDb,
                 GetCurrentSession = () => SessionBox.Text?.Trim() ?? "",
-                DeleteClip = id => _recDb.DeleteClipById(id) > 0,
+                // The row goes, then its file and the file's sidecar, as a sheet's empty-page
+                // delete removes its file.
+                DeleteClip = id =>
+                {
+                    var fp = MidiRowPath(id);
+                    if (_recDb.DeleteClipById(id) == 0) return false;
+                    try
+                    {
+                        foreach (var f in fp == null ? Array.Empty<string>() : new[] { fp, FENVETIA.Core.Config.MidiMeta.MetaPath(fp) })
+                            if (System.IO.File.Exists(f)) System.IO.File.Delete(f);
+                    }
+                    catch (Exception ex) { Logger.Log("[MIDI] delete '" + fp + "' failed: " + ex.Message); }
+                    return true;
+                },
+                // Group and the Inspector's swap, replace, insert and page exchange move the
+                // media between rows: afterwards the row current[i] holds what desired[i] held.
+                ApplyMediaPermutation = _recDb.PermuteMedia,
                 // An added .mid file is stored as a copied one is: the file under the current
                 // session with its original name, and its MIDI row.
                 AddMidiFile = f =>

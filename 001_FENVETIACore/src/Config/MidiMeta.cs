@@ -17,7 +17,7 @@ namespace FENVETIA.Core.Config
         /// <summary>
         /// "song.mid" gives "song.mid.meta.json".
         /// </summary>
-        private static string MetaPath(string midiPath) => midiPath + ".meta.json";
+        public static string MetaPath(string midiPath) => midiPath + ".meta.json";
 
         private static Dictionary<string, string> Read(string midiPath)
         {

@@ -183,17 +183,18 @@ public static class UniversalDataParser
         return text.Length != 0 ? text : "Unnamed channel";
     }
 
-    /// <summary>"Temperature (°C)" -> ("Temperature", "°C")</summary>
+    /// <summary>"Temperature (°C)", or "Temperature [°C]" as ColumnInfo.DisplayLabel writes it
+    /// -> ("Temperature", "°C")</summary>
     public static (string name, string unit) SplitEmbeddedUnit(string name)
     {
         name = CleanText(name);
-        // Only a final parenthesised group without nested brackets is taken. "Pressure (abs)
+        // Only a final bracketed group without nested brackets is taken. "Pressure (abs)
         // (kPa)" gives ("Pressure (abs)", "kPa"). Units longer than 20 characters are left in the
         // name.
-        var m = Regex.Match(name, @"^(.*?)\s*\(([^()]*)\)\s*$");
+        var m = Regex.Match(name, @"^(.*?)\s*(?:\(([^()]*)\)|\[([^\[\]]*)\])\s*$");
         if (m.Success)
         {
-            string bare = CleanText(m.Groups[1].Value), unit = CleanText(m.Groups[2].Value);
+            string bare = CleanText(m.Groups[1].Value), unit = CleanText(m.Groups[m.Groups[2].Success ? 2 : 3].Value);
             if (bare.Length > 0 && unit.Length > 0 && unit.Length <= 20) return (bare, unit);
         }
         return (name, "");

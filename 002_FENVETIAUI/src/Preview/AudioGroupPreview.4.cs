@@ -256,6 +256,18 @@ namespace FENVETIA.UI.Preview
         /// identity - title/category/summary unchanged, so only the Tiles payload
         /// changes. Returns the saved (= current) sheet, or null on
         /// failure. CurrentSheetPath is set by the host before a group opens.</summary>
+        /// <summary>What a sheet keeps of one tile.</summary>
+        private static FENVETIA.Core.Models.AudioTileState TileState(AudioTile t) => new FENVETIA.Core.Models.AudioTileState
+        {
+            Index = t.TileIndex, Label = t.UserLabel, Path = t.FilePath,
+            Volume = (float)t.Volume, Pan = (float)t.Pan,
+            Mute = t.IsMuted, Solo = t.IsSolo, OffsetMs = t.StartOffsetMs,
+            Class = t.Classification,
+            Skin = t.SkinColour,
+            // Persist the full per-tile setup alongside path and gain.
+            SettingsJson = t.GetSettings().ToJson()
+        };
+
         private FENVETIA.Core.Models.AudioSheet PersistGridToCurrentSheet()
         {
             try
@@ -290,16 +302,7 @@ namespace FENVETIA.UI.Preview
                 // Tiles with a blank path are left out, so empty grid slots never count toward the
                 // shrink comparison.
                 var tiles = _tiles.Where(t => !string.IsNullOrWhiteSpace(t.FilePath))
-                    .Select(t => new FENVETIA.Core.Models.AudioTileState
-                    {
-                        Index = t.TileIndex, Label = t.UserLabel, Path = t.FilePath,
-                        Volume = (float)t.Volume, Pan = (float)t.Pan,
-                        Mute = t.IsMuted, Solo = t.IsSolo, OffsetMs = t.StartOffsetMs,
-                        Class = t.Classification,
-                        Skin = t.SkinColour,
-                        // Persist the full per-tile setup alongside path and gain.
-                        SettingsJson = t.GetSettings().ToJson()
-                    }).ToList();
+                    .Select(TileState).ToList();
 
                 // Blank-path entries on disk are ignored, matching how the grid list is built.
                 var pendingOnDisk = (sheet.Tiles ?? new List<FENVETIA.Core.Models.AudioTileState>())

@@ -241,6 +241,7 @@ public partial class AudioGroupPreview : UserControl
                     tile.PosBoxPublic.Items.Add(new ComboBoxItem { Content = pos.ToString() });
                 tile.PosBoxPublic.SelectedIndex = i;
                 tile.MoveRequested += (from, to) => MoveTile(from, to);
+                tile.DuplicateRequested += DuplicateTile;
                 _tiles.Add(tile);
                 TilesHost.Children.Add(tile);
             }
@@ -736,6 +737,28 @@ public partial class AudioGroupPreview : UserControl
             if (!ext.Equals(".wav", StringComparison.OrdinalIgnoreCase) && !ext.Equals(".mp3", StringComparison.OrdinalIgnoreCase))
                 return false;
             return AddTileFromFile(path);
+        }
+
+        /// <summary>A copy of the tile (its file, label and settings) goes into the first empty
+        /// tile of the page, and the page is saved.</summary>
+        private void DuplicateTile(AudioTile src)
+        {
+            if (string.IsNullOrWhiteSpace(src.FilePath)) return;
+            if (!_tiles.Any(t => string.IsNullOrWhiteSpace(t.FilePath)))
+            {
+                LblStatus.Text = "Duplicate: this page has no empty tile.";
+                return;
+            }
+            // An add lands on a ticked tile first, so every tile is unticked, as the section save does.
+            _progSel = true;
+            foreach (var t in _tiles) t.IsSelected = false;
+            _progSel = false;
+            PendingLabelForNextAdd = src.UserLabel;
+            PendingStateForNextAdd = TileState(src);
+            if (!TryAddFromFile(src.FilePath)) { LblStatus.Text = "Duplicate: the copy could not be added."; return; }
+            PersistGridToCurrentSheet();
+            SheetStructureChanged?.Invoke();
+            LblStatus.Text = "Duplicated '" + src.UserLabel + "' into the first empty tile.";
         }
 
         private static bool IsAudio(string path)

@@ -485,7 +485,7 @@ namespace FENVETIA.UI.Preview
             var newIds = order.Select(k => rows[k].Id).ToArray();
             var oldIds = rows.Select(r => r.Id).ToArray();
             if (ApplyMediaPermutation == null) return "media permutation is not wired.";
-            if (!ApplyMediaPermutation(newIds, oldIds)) return "the database refused the move.";
+            if (!ApplyMediaPermutation(oldIds, newIds)) return "the database refused the move.";
             MidiReloadAfterOp();
             return null;
         }

@@ -1,5 +1,6 @@
 using System.Text;
 using FENVETIA.Core.DataCollation;
+using FENVETIA.Core.DataPlotter;
 using Xunit;
 
 namespace FENVETIA.Tests.DataTools
@@ -59,6 +60,21 @@ namespace FENVETIA.Tests.DataTools
             Assert.Throws<InvalidOperationException>(() => StudyImporter.FromFile(Temp("short.csv", Encoding.UTF8.GetBytes(Csv(9)))));
             Assert.Throws<InvalidDataException>(() => StudyImporter.FromFile(Temp("short.m70", Mi70(9))));
             Assert.Throws<FileNotFoundException>(() => StudyImporter.FromFile(Path.Combine(dir, "no-such-log.csv")));
+        }
+
+        // The Data Plotter keeps a table under its "Name [unit]" labels; read back, it keeps its units.
+        [Fact]
+        public void PlotterTable_KeptUnderItsLabels_ReadsBackWithItsUnits()
+        {
+            var lines = Csv(12).Split('\n');
+            var first = UniversalDataParser.ParseTextContent(Csv(12));
+            string kept = string.Join("\n", new[] { string.Join("\t", new[] { "Time" }.Concat(first.Columns.Select(c => c.DisplayLabel))) }
+                .Concat(lines.Skip(1).Select(l => l.Replace(',', '\t'))));
+
+            var back = UniversalDataParser.ParseTextContent(kept, "kept", "Saved table");
+
+            Assert.Contains(first.Columns, c => c.Unit == "°C");
+            Assert.Equal(first.Columns.Select(c => (c.Name, c.Unit)), back.Columns.Select(c => (c.Name, c.Unit)));
         }
     }
 }

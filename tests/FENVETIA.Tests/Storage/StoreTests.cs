@@ -115,6 +115,25 @@ namespace FENVETIA.Tests.Storage
             Assert.True(File.Exists(kept));
         }
 
+        // Rearranging MIDI moves each file between rows: the row at current[i] ends up with what
+        // desired[i] held, rows keep their place; a missing row refuses the whole move.
+        [Fact]
+        public void PermuteMedia_MovesFilesBetweenRows_OrRefusesAsAWhole()
+        {
+            foreach (var t in new[] { "a", "b", "c" }) Save("MIDI", t, "song", t, 1);
+            var rows = _rec.GetRecent("MIDI", 10).OrderBy(r => r.Id).ToList();
+            long[] ids = rows.Select(r => r.Id).ToArray();
+
+            Assert.True(_rec.PermuteMedia(ids, new[] { ids[1], ids[2], ids[0] }));
+            var moved = _rec.GetRecent("MIDI", 10).OrderBy(r => r.Id).ToList();
+            Assert.Equal(new[] { "b", "c", "a" }, moved.Select(r => r.Title));
+            Assert.Equal(new[] { rows[1].FullPath, rows[2].FullPath, rows[0].FullPath }, moved.Select(r => r.FullPath));
+            Assert.Equal(rows.Select(r => (r.Session, r.PageNumber, r.CreatedAt)), moved.Select(r => (r.Session, r.PageNumber, r.CreatedAt)));
+
+            Assert.False(_rec.PermuteMedia(new[] { ids[0], -1 }, new[] { ids[1], ids[0] }));
+            Assert.Equal(new[] { "b", "c", "a" }, _rec.GetRecent("MIDI", 10).OrderBy(r => r.Id).Select(r => r.Title));
+        }
+
         [Fact]
         public void UpsertClipByPath_InsertsAMissingRow_ThenUpdatesIt()
         {

@@ -210,6 +210,39 @@ SELECT last_insert_rowid();",
 
         public int DeleteClipById(long id) => Exec("DELETE FROM Clips WHERE Id = @id;", ("@id", id));
 
+        /// <summary>Moves each row's media (its file and what describes it) so that the row
+        /// current[i] then holds what the row desired[i] held. Rows keep their Id, session, format,
+        /// date and page. One transaction: false, with nothing written, when a row is missing or
+        /// the database refuses.</summary>
+        public bool PermuteMedia(long[] current, long[] desired)
+        {
+            if (current == null || desired == null || current.Length != desired.Length) return false;
+            string[] media = { "Category", "Title", "Summary", "TagsJson", "Importance", "Ext", "Path", "FullPath", "Hash" };
+            using var tx = _cx.BeginTransaction();
+            try
+            {
+                var taken = new List<object[]>();
+                foreach (long id in desired)
+                {
+                    using var read = Cmd("SELECT " + string.Join(", ", media) + " FROM Clips WHERE Id = @id;", ("@id", id));
+                    using var r = read.ExecuteReader();
+                    if (!r.Read()) return false;
+                    var values = new object[media.Length];
+                    r.GetValues(values);
+                    taken.Add(values);
+                }
+                string set = string.Join(", ", media.Select((c, k) => c + " = @v" + k));
+                for (int i = 0; i < current.Length; i++)
+                {
+                    var args = media.Select((_, k) => ("@v" + k, taken[i][k])).Append(("@id", (object)current[i])).ToArray();
+                    if (Exec("UPDATE Clips SET " + set + ", LastModifiedUtc = datetime('now') WHERE Id = @id;", args) != 1) return false;
+                }
+                tx.Commit();
+                return true;
+            }
+            catch (SqliteException) { return false; }
+        }
+
         /// <summary>Numbers the session's pages of this format 1..N again, in their current order.
         /// Returns how many rows changed number.</summary>
         public int CompactSessionPages(string session, string format)
