@@ -360,10 +360,11 @@ namespace FENVETIA.UI
                 {
                     var fp = MidiRowPath(id);
                     if (_recDb.DeleteClipById(id) == 0) return false;
+                    if (fp == null) return true;
                     try
                     {
-                        foreach (var f in fp == null ? Array.Empty<string>() : new[] { fp, FENVETIA.Core.Config.MidiMeta.MetaPath(fp) })
-                            if (System.IO.File.Exists(f)) System.IO.File.Delete(f);
+                        System.IO.File.Delete(fp);
+                        System.IO.File.Delete(FENVETIA.Core.Config.MidiMeta.MetaPath(fp));
                     }
                     catch (Exception ex) { Logger.Log("[MIDI] delete '" + fp + "' failed: " + ex.Message); }
                     return true;

@@ -251,11 +251,6 @@ namespace FENVETIA.UI.Preview
         }
 
 
-        /// <summary>Current grid tiles → the sheet file backing the page being shown.
-        /// Uses the AudioSheetManager.Save entry point with the LOADED sheet's own
-        /// identity - title/category/summary unchanged, so only the Tiles payload
-        /// changes. Returns the saved (= current) sheet, or null on
-        /// failure. CurrentSheetPath is set by the host before a group opens.</summary>
         /// <summary>What a sheet keeps of one tile.</summary>
         private static FENVETIA.Core.Models.AudioTileState TileState(AudioTile t) => new FENVETIA.Core.Models.AudioTileState
         {
@@ -268,6 +263,11 @@ namespace FENVETIA.UI.Preview
             SettingsJson = t.GetSettings().ToJson()
         };
 
+        /// <summary>Current grid tiles → the sheet file backing the page being shown.
+        /// Uses the AudioSheetManager.Save entry point with the LOADED sheet's own
+        /// identity - title/category/summary unchanged, so only the Tiles payload
+        /// changes. Returns the saved (= current) sheet, or null on
+        /// failure. CurrentSheetPath is set by the host before a group opens.</summary>
         private FENVETIA.Core.Models.AudioSheet PersistGridToCurrentSheet()
         {
             try
