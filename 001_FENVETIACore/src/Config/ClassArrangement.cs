@@ -22,6 +22,8 @@ using FENVETIA.Core.Security;
 
         private static Dictionary<string, Entry>? _map;
 
+        private static bool _loadFailed;
+
         private static string FilePath => Path.Combine(FENVETIA.Core.Config.DataRoot.Path, "class_arrangements.json");
 
         private static string KeyOf(string format, string classification)
@@ -45,14 +47,16 @@ using FENVETIA.Core.Security;
             }
             catch
             {
-                // An unreadable file yields an empty map, so the next Set writes a file holding
-                // only entries made since.
+                // An unreadable file yields an empty map; the file is then left untouched and
+                // changes are kept in memory only.
                 _map = new Dictionary<string, Entry>();
+                _loadFailed = true;
             }
         }
 
         private static void Persist()
         {
+            if (_loadFailed) return;
             try
             {
                 // Write failures are swallowed; the in-memory map keeps the change.
