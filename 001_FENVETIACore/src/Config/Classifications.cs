@@ -22,6 +22,8 @@ namespace FENVETIA.Core.Config
         /// </summary>
         public const string None = "NONE";
         private static readonly object _gate = new();
+        // Formats whose stored file could not be read; their file is left untouched on save.
+        private static readonly HashSet<string> _loadFailed = new(StringComparer.OrdinalIgnoreCase);
         /// <summary>
         /// Keys ignore case, so "img" and "IMG" share one collection. StorePath upper-cases, so
         /// they also share one file.
@@ -147,11 +149,12 @@ namespace FENVETIA.Core.Config
                     .Where(x => !string.IsNullOrWhiteSpace(x) && !string.Equals(x, None, StringComparison.OrdinalIgnoreCase))
                     .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
             }
-            catch { return new(); } // never break the shell
+            catch { _loadFailed.Add(fmt); return new(); } // never break the shell
         }
 
         private static void SaveToDisk(string fmt, IEnumerable<string> items)
         {
+            if (_loadFailed.Contains(fmt)) return;
             try
             {
                 Directory.CreateDirectory(DataRoot.Path);
