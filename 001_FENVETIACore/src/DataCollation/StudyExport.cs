@@ -77,7 +77,7 @@ namespace FENVETIA.Core.DataCollation
                 var d = c.Dataset; var s = c.Setup;
                 sb.AppendLine(string.Join(sep, new[]
                 {
-                    Csv(d.Name), Csv(d.Group), Csv(d.Location), Csv(s.Name), Csv(s.Position), Csv(s.Unit),
+                    CsvSep(d.Name, sep), CsvSep(d.Group, sep), CsvSep(d.Location, sep), CsvSep(s.Name, sep), CsvSep(s.Position, sep), CsvSep(s.Unit, sep),
                     c.N.ToString(Inv), c.NSetAside.ToString(Inv), N(c.Mean), N(c.Sd), N(c.Min), N(c.Max), N(c.P5), N(c.P95),
                     N(c.Typical), N(c.TypicalSd), N(c.CiHalf), N(c.NEff, "0"),
                     N(s.SetPoint), N(c.Offset), N(s.Low), N(s.High), N(c.InRangePct, "0.##"),
@@ -116,5 +116,9 @@ namespace FENVETIA.Core.DataCollation
         /// </summary>
         static string N(double v, string fmt = "0.######") => double.IsNaN(v) || double.IsInfinity(v) ? "" : v.ToString(fmt, Inv);
         static string N(double? v, string fmt = "0.######") => v.HasValue ? N(v.Value, fmt) : "";
+        /// <summary>
+        /// Like Csv, but also quotes a value that holds the given separator.
+        /// </summary>
+        static string CsvSep(string s, char sep) => s != null && s.IndexOf(sep) >= 0 ? "\"" + s.Replace("\"", "\"\"") + "\"" : Csv(s);
     }
 }
