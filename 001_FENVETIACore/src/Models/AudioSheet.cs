@@ -60,11 +60,13 @@ namespace FENVETIA.Core.Models
             string wavlistDir = Path.Combine(root ?? GetDefaultStoreRoot(), "wavlist");
             Directory.CreateDirectory(wavlistDir);
 
-            // The stamp has one-second resolution, so two sheets created within the same second
-            // get the same path, and the second save overwrites the first.
+            // The stamp has one-second resolution, so a numeric suffix is added when a sheet
+            // with the same name already exists.
             var stamp = DateTime.UtcNow.ToString("yyyyMMdd_HHmmss");
             var name = "AudioSheet_" + stamp + ".json";
             var full = Path.Combine(wavlistDir, name);
+            for (int n = 1; File.Exists(full); n++)
+                full = Path.Combine(wavlistDir, "AudioSheet_" + stamp + "_" + n + ".json");
 
             var sheet = new AudioSheet { FullPath = full };
             sheet.Save(); // write empty file to lock path
