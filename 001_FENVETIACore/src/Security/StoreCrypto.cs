@@ -361,9 +361,9 @@ public static class StoreCrypto
         if (v is null || _dek is null) { return false; }
         byte[] salt = RandomNumberGenerator.GetBytes(SaltLen);
         v.Salt = Convert.ToBase64String(salt);
-        // Iterations is shared by both wraps. Enable and regenerate also seal with Iters, so
-        // resetting it here keeps the recovery wrap readable. Changing Iters therefore means
-        // sealing the recovery wrap again too.
+        // Iterations is shared by both wraps. Enable also seals with Iters and regenerate seals
+        // with the stored count, so resetting it here keeps a recovery wrap sealed with Iters
+        // readable. Changing Iters therefore means sealing the recovery wrap again too.
         v.Iterations = Iters;
         v.PassWrap = Seal(Kek(newPassphrase, salt, Iters), _dek);
         // From here the old passphrase stops working. The recovery wrap is untouched, so the
@@ -381,7 +381,7 @@ public static class StoreCrypto
         byte[] rsalt = RandomNumberGenerator.GetBytes(SaltLen);
         string recoveryFormatted = NewRecoveryKey(out string normalized);
         v.RecoverySalt = Convert.ToBase64String(rsalt);
-        v.RecoveryWrap = Seal(Kek(normalized, rsalt, Iters), _dek);
+        v.RecoveryWrap = Seal(Kek(normalized, rsalt, v.Iterations <= 0 ? Iters : v.Iterations), _dek);
         // Once this is saved, the previous recovery key no longer unwraps the DEK.
         SaveVault(v);
         return recoveryFormatted;
