@@ -107,13 +107,9 @@ public static class AudioStudioPresets
 
     private static Store ReadStoreLocked()
     {
-        try
-        {
-            if (!System.IO.File.Exists(StorePath)) return new Store();
-            // A missing, unreadable or malformed file reads as an empty store.
-            return JsonConvert.DeserializeObject<Store>(System.IO.File.ReadAllText(StorePath)) ?? new Store();
-        }
-        catch { return new Store(); }
+        if (!System.IO.File.Exists(StorePath)) return new Store();
+        // A missing file reads as an empty store; an unreadable or malformed file throws.
+        return JsonConvert.DeserializeObject<Store>(System.IO.File.ReadAllText(StorePath)) ?? new Store();
     }
 
     private static bool WriteStoreLocked(Store store)
