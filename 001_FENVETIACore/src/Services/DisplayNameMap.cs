@@ -20,6 +20,7 @@ namespace FENVETIA.Core.Services
         /// </summary>
         private static Dictionary<string, string> _map = new(StringComparer.OrdinalIgnoreCase);
         private static bool _loaded = false;
+        private static string? _loadedPath;
 
         /// <summary>
         /// Always reflect the latest ClipboardStore path dynamically
@@ -29,8 +30,8 @@ namespace FENVETIA.Core.Services
             get
             {
                 var _ = AppPaths.AppData; // ensure migration logic is run
-                // The root is recomputed on every access. The map itself is read only once, so a
-                // later root change moves where Save writes but does not reload entries.
+                // The root is recomputed on every access. The map is read again whenever the
+                // root changes, so entries always match the store that Save writes to.
                 return Path.Combine(DataRoot.Path, "ClipboardStore");
             }
         }
@@ -41,21 +42,23 @@ namespace FENVETIA.Core.Services
         {
             // This check runs without the lock for speed, and it is repeated inside the lock
             // before loading.
-            if (_loaded)
+            if (_loaded && string.Equals(_loadedPath, MapPath, StringComparison.OrdinalIgnoreCase))
                 return;
 
             lock (_gate)
             {
-                if (_loaded)
+                var path = MapPath;
+                if (_loaded && string.Equals(_loadedPath, path, StringComparison.OrdinalIgnoreCase))
                     return;
 
                 try
                 {
+                    _map = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                     // Always use the current ClipboardStore path
                     Directory.CreateDirectory(RootDir);
-                    if (File.Exists(MapPath))
+                    if (File.Exists(path))
                     {
-                        var json = FENVETIA.Core.Security.MediaVault.ReadAllText(MapPath);
+                        var json = FENVETIA.Core.Security.MediaVault.ReadAllText(path);
                         var dict = JsonSerializer.Deserialize<Dictionary<string, string>>(json);
                         _map = dict != null
                             ? new Dictionary<string, string>(dict, StringComparer.OrdinalIgnoreCase)
@@ -64,11 +67,14 @@ namespace FENVETIA.Core.Services
                 }
                 catch
                 {
-                    // An unreadable or malformed file gives an empty map and still marks it
-                    // loaded. The next Set or migration writes this map over the file.
+                    // An unreadable or malformed file gives an empty map that is not marked
+                    // loaded, so it is read again later and Save does not write over the file.
                     _map = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                    _loaded = false;
+                    return;
                 }
 
+                _loadedPath = path;
                 _loaded = true;
             }
         }
@@ -78,6 +84,9 @@ namespace FENVETIA.Core.Services
             // Callers already hold _gate, so this re-entry is allowed by Monitor's re-entrancy.
             lock (_gate)
             {
+                if (!_loaded)
+                    return;
+
                 try
                 {
                     Directory.CreateDirectory(RootDir);
