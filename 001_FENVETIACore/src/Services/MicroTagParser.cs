@@ -46,7 +46,12 @@ public sealed class MicroTagParser
             // error tag.
             foreach (var expr in expressions.Where(e => !string.IsNullOrWhiteSpace(e)))
             {
-                var parsedTag = ParseSingleExpression(expr.Trim());
+                var trimmed = expr.Trim();
+                var parsedTag = ParseSingleExpression(trimmed);
+                if (strict && parsedTag != null && parsedTag.IsValid && TagExpressionRegex.Match(trimmed).Value.TrimStart('#', '@') != trimmed.TrimStart('#', '@'))
+                {
+                    parsedTag = CreateErrorTag(trimmed, "Invalid tag format");
+                }
                 // Null comes back only for blank text, which the filter above removes, so each
                 // expression adds exactly one entry, valid or error.
                 if (parsedTag != null)
