@@ -222,7 +222,7 @@ namespace FENVETIA.Core.Services
         /// </summary>
         private static int CountMatches(string text, EnhancedSearchOptions options)
         {
-            if (string.IsNullOrEmpty(text) || string.IsNullOrEmpty(options.Keyword))
+            if (string.IsNullOrEmpty(text) || string.IsNullOrWhiteSpace(options.Keyword))
                 return 0;
 
             string keyword = options.Keyword.Trim();
