@@ -194,10 +194,10 @@ public sealed class StatsTable
         }
         if (width > 1)
         {
-            // no top-row label is repeated in its own column below
+            // no top-row cell is a number, and no top-row label is repeated in its own column below
             bool allText = true;
             for (int c = 0; c < width && allText; c++)
-                if (rows.Skip(1).Any(r => string.Equals(r[c].Trim(), first[c].Trim(), StringComparison.OrdinalIgnoreCase))) allText = false;
+                if (TryNumber(first[c], out _) || rows.Skip(1).Any(r => string.Equals(r[c].Trim(), first[c].Trim(), StringComparison.OrdinalIgnoreCase))) allText = false;
             // This second test needs at least three rows.
             if (allText && rows.Count > 2) return true;
         }
