@@ -94,15 +94,15 @@ namespace FENVETIA.Core.Utils
             // 2) Керуючі слова-переноси і абзаци
             s = Regex.Replace(s, @"\\(par|line|sect|page|row)\b ?", "\n", IC, Limit);
             s = Regex.Replace(s, @"\\(tab|cell)\b ?", " ", IC, Limit);
-            // The byte value becomes the char directly, so \'e9 yields U+00E9 whatever code page
-            // the RTF declares.
-            s = Regex.Replace(s, @"\\'([0-9a-fA-F]{2})", m => ((char)Convert.ToInt32(m.Groups[1].Value, 16)).ToString(), RegexOptions.None, Limit);
-            s = Regex.Replace(s, @"\\u(-?\d+)\??", m =>
+            s = Regex.Replace(s, @"\\u(-?\d+) ?(?:\\'[0-9a-fA-F]{2}|\?)?", m =>
             {
                 int code = int.Parse(m.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
                 if (code < 0) code += 65536;
                 return ((char)code).ToString();
             }, RegexOptions.None, Limit);
+            // The byte value becomes the char directly, so \'e9 yields U+00E9 whatever code page
+            // the RTF declares.
+            s = Regex.Replace(s, @"\\'([0-9a-fA-F]{2})", m => ((char)Convert.ToInt32(m.Groups[1].Value, 16)).ToString(), RegexOptions.None, Limit);
             // 3) Інші керуючі слова і символи, що лишилися, та фігурні дужки
             s = Regex.Replace(s, @"\\[a-zA-Z]+-?\d* ?", "", RegexOptions.None, Limit);
             // Control symbols such as \~ or \- are dropped here. This must come after the \'hh
