@@ -62,7 +62,7 @@ namespace FENVETIA.Core.Validation
             // A key is 2–20 letters, digits, _ or -. The value is a run without spaces or quotes,
             // or a quoted phrase. The \b backtracks off trailing punctuation: "status:done." gives
             // "done".
-            var kvPattern = @"([a-z0-9_-]{2,20}):([^\s""]+|""[^""]+"")\b";
+            var kvPattern = @"([a-z0-9_-]{2,20}):([^\s""]+\b|""[^""]+"")";
             var kvMatches = Regex.Matches(summary, kvPattern, RegexOptions.IgnoreCase);
 
             foreach (Match match in kvMatches)
