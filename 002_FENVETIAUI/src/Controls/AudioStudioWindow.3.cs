@@ -478,7 +478,7 @@ namespace FENVETIA.UI.Controls
                 try
                 {
                     int value = (int)System.Math.Round(s.Value);
-                    b.Text = value.ToString();
+                    b.Text = (signedMagnitude && int.TryParse(b.Text?.Trim(), out int cur) && cur < 0 ? -value : value).ToString();
                     // The slider range grows as the user drags near its top: within 5% of Maximum
                     // it doubles, capped at AbsoluteCeiling. Example: Maximum 100 and value 96
                     // give Maximum 200.
