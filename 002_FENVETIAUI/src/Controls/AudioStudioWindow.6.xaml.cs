@@ -264,7 +264,12 @@ namespace FENVETIA.UI.Controls
                 double slV = Math.Max(sl.Minimum, Math.Min(sl.Maximum, v));
                 // When the typed value is already past the slider's end, the slider does not move
                 // and raises no ValueChanged, so the curves are redrawn here instead.
-                if (Math.Abs(sl.Value - slV) > 1e-9) sl.Value = slV; else RenderCurves();
+                if (Math.Abs(sl.Value - slV) > 1e-9)
+                {
+                    _syncingVal = true;
+                    try { sl.Value = slV; } finally { _syncingVal = false; }
+                }
+                else RenderCurves();
             };
             void Step(int dir)
             {
