@@ -282,6 +282,7 @@ namespace FENVETIA.UI.Controls
             IsAssigned = false;
             Format = "TXT";
             FormatColor = Brushes.LightGray;
+            Background = FormatColor;
             ClickCount = 1;
             UpdateVisualState();
             UpdateTooltip();
@@ -355,6 +356,7 @@ namespace FENVETIA.UI.Controls
             AssignedDate = DateTime.MinValue;
             IsAssigned = false;
             FormatColor = Brushes.LightGray;
+            Background = FormatColor;
             Format = "TXT";
             UpdateVisualState();
             UpdateTooltip();
