@@ -25,7 +25,7 @@ public sealed class StatusTooltipBehaviour
         if (d is not FrameworkElement root) return;
         // With handledEventsToo, a child that marks the mouse event handled still updates the
         // status line.
-        root.AddHandler(UIElement.MouseEnterEvent, new MouseEventHandler(OnHover), handledEventsToo: true);
+        root.AddHandler(UIElement.MouseMoveEvent, new MouseEventHandler(OnHover), handledEventsToo: true);
         root.AddHandler(UIElement.MouseLeaveEvent, new MouseEventHandler(OnLeave), handledEventsToo: true);
     }
 
@@ -34,10 +34,9 @@ public sealed class StatusTooltipBehaviour
         // Target is read at event time, so setting it back to null makes both handlers do nothing.
         var tb = GetTarget((DependencyObject)sender);
         if (tb == null) return;
-        // Use OriginalSource (pre-bubble event target) rather than Source:
-        // after bubbling, Source == sender == the root, which loses the control
-        // identity and falls through to the wrong ToolTip.
-        var src = e.OriginalSource as FrameworkElement;
+        // Source rather than OriginalSource: the mouse is over a part of a control's template,
+        // and Source names the control that carries the ToolTip.
+        var src = e.Source as FrameworkElement;
         // Only string tooltips are shown; other tooltip content leaves the text unchanged.
         // "Open|Ctrl+O" shows as two lines.
         if (src?.ToolTip is string tip)
