@@ -314,6 +314,10 @@ namespace FENVETIA.UI.Controls
                 await Task.Delay(200);
                 await Dispatcher.InvokeAsync(() =>
                 {
+                    // Focus moved into the suggestion list or back to the box, so keep it open;
+                    // the list runs this handler again when focus leaves it
+                    if (SuggestionsList.IsKeyboardFocusWithin || TagInputBox.IsKeyboardFocusWithin) return;
+                    
                     SuggestionsPopup.IsOpen = false;
                     
                     // Auto-add current input if it's not empty
