@@ -132,6 +132,7 @@ public sealed partial class DataCollationWindow : Window
         head.Children.Add(Lbl("Log"));
         var pick = new ComboBox { MinWidth = 340, Height = 26, Margin = new Thickness(0, 0, 10, 0) };
         AutomationProperties.SetAutomationId(pick, "DcValLog");
+        _valPick = pick;
         AutomationProperties.SetName(pick, "Log to show");
         foreach (var d in _study.Datasets) pick.Items.Add(new ComboBoxItem { Content = d.Name, Tag = d });
         // After the fallback above, _valDataset is always in the list, so the index is never -1.
@@ -329,7 +330,7 @@ public sealed partial class DataCollationWindow : Window
         if (_valChart == null) return;
         // The dataset is switched before focusing, because the offsets below are relative to that
         // dataset's own first reading.
-        if (!ReferenceEquals(_valDataset, d)) { _valDataset = d; RefreshValidateChart(false); }
+        if (!ReferenceEquals(_valDataset, d)) { _valDataset = d; _valSel = null; if (_valPick != null) _valPick.SelectedIndex = _study.Datasets.IndexOf(d); RefreshValidateChart(false); }
         // The chart's x axis is seconds since the first reading. For example, a stretch from
         // 10:05:00 with a first reading at 10:00:00 starts at 300 s. This needs a non-empty time
         // series.

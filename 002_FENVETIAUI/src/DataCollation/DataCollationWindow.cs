@@ -55,6 +55,7 @@ public sealed partial class DataCollationWindow : Window
     private ComboBox? _valSelReason;
     private TextBox? _valSelOther;
     private TextBlock? _valSelText;
+    private ComboBox? _valPick;
     // the "What the data shows" chart step
     private bool _visAxisHours;                   // draw the chart against elapsed time rather than the time of day
     private (DateTime From, DateTime To)? _visFocus; // set when a finding is opened on the chart - a colour box around it
