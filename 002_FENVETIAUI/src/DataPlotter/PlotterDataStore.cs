@@ -36,14 +36,17 @@ public static class PlotterDataStore
             Saved = now
         };
         // Load already sorts newest first; inserting at the front keeps that order.
-        var list = Load();
+        var list = Load(out bool readOk);
         list.Insert(0, e); // 최신이 위
-        WriteIndex(list);
+        if (readOk) WriteIndex(list);
         return e;
     }
 
-    public static List<SavedDataset> Load()
+    public static List<SavedDataset> Load() => Load(out _);
+
+    private static List<SavedDataset> Load(out bool readOk)
     {
+        readOk = true;
         var list = new List<SavedDataset>();
         try
         {
@@ -59,7 +62,7 @@ public static class PlotterDataStore
                 }
             }
         }
-        catch { /* 손상된 인덱스는 무시 */ }
+        catch { readOk = false; /* 손상된 인덱스는 무시 */ }
         return list.OrderByDescending(e => e.Saved).ToList();
     }
 
