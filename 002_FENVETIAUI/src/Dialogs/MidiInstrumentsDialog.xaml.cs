@@ -164,9 +164,9 @@ namespace FENVETIA.UI.Dialogs
                     DockPanel.SetDock(onBox, Dock.Right);
                     row.Children.Add(onBox);
                     var box = new ComboBox { ItemsSource = percItems, Height = 24 };
-                    // A note missing from the GM percussion map shows the map's first entry.
+                    // A note missing from the GM percussion map shows no selection and is kept.
                     int idx = percKeys.IndexOf(note);
-                    box.SelectedIndex = idx >= 0 ? idx : 0;
+                    box.SelectedIndex = idx;
                     box.ToolTip = $"Used {kv.Value.Count} time(s). Choosing a different sound remaps every occurrence.";
                     _percBoxes[note] = box;
                     row.Children.Add(box);
