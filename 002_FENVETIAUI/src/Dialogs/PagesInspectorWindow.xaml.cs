@@ -97,6 +97,10 @@ namespace FENVETIA.UI.Dialogs
         /// Rebuilt by every BuildRows; holds only the cells of the rows currently shown.
         /// </summary>
         private readonly Dictionary<(int page, int slot), Button> _cells = new Dictionary<(int page, int slot), Button>();
+        // The colours each cell was built with (skin accent, missing-file marking, row border,
+        // blackout), so an in-place repaint can return a cell to them.
+        private readonly Dictionary<(int page, int slot), (Brush back, Brush border, Thickness px, Brush fore, bool fixedFore, bool blackout)> _cellBase =
+            new Dictionary<(int page, int slot), (Brush back, Brush border, Thickness px, Brush fore, bool fixedFore, bool blackout)>();
         private InspectorTileRef _source;
         private InspectorTileRef _dest;
         private DispatcherTimer _animTimer;
@@ -295,6 +299,7 @@ namespace FENVETIA.UI.Dialogs
         {
             RowsHost.Children.Clear();
             _cells.Clear();
+            _cellBase.Clear();
             _rowCombos.Clear();
             _rowUButtons.Clear();
             _rowPascButtons.Clear();
@@ -653,6 +658,7 @@ namespace FENVETIA.UI.Dialogs
 
                     Brush back = style?.Back ?? (tile.HasContent ? BgDefault : BgEmpty);
                     Brush fore = style?.Fore ?? (isTicked ? FgTicked : Brushes.Black);
+                    Brush accentFore = null;
                     // A skin accent replaces the plain background unless a style set one. The text
                     // colour follows the weighted luma: an accent of #202020 gives about 32, under
                     // 140, so white text, while #FFD700 gives about 202, so black text.
@@ -661,8 +667,9 @@ namespace FENVETIA.UI.Dialogs
                     {
                         var col = (Color)ColorConverter.ConvertFromString(accent);
                         back = new SolidColorBrush(col);
+                        accentFore = 0.299 * col.R + 0.587 * col.G + 0.114 * col.B < 140 ? Brushes.White : Brushes.Black;
                         if (style?.Fore == null && !isTicked)
-                            fore = 0.299 * col.R + 0.587 * col.G + 0.114 * col.B < 140 ? Brushes.White : Brushes.Black;
+                            fore = accentFore;
                     }
 
                     var cell = new Button
@@ -711,6 +718,9 @@ namespace FENVETIA.UI.Dialogs
                         cell.Foreground = Brushes.White;
                         cell.BorderBrush = Brushes.White;
                     }
+                    bool fixedFore = blackout || (tile.MediaMissing && style?.Fore == null);
+                    _cellBase[key] = (cell.Background, cell.BorderBrush, cell.BorderThickness,
+                                      fixedFore ? cell.Foreground : accentFore ?? Brushes.Black, fixedFore, blackout);
                     cell.Click += Cell_Click;
                     _cells[key] = cell;
                     wrap.Children.Add(cell);
@@ -1578,24 +1588,25 @@ namespace FENVETIA.UI.Dialogs
                     isTicked = !string.IsNullOrWhiteSpace(label) && label != "(empty)" && set.Contains(label);
                 }
 
-                btn.Background = isSrc ? BgSource : isDst ? BgDest : tip.StartsWith("(empty)") ? BgEmpty : BgDefault;
-                btn.BorderBrush = isSrc || isDst ? Brushes.Black : Brushes.Gray;
-                btn.BorderThickness = new Thickness(isSrc || isDst ? 3 : 1);
+                _cellBase.TryGetValue((r.PageNumber, r.Slot), out var baseStyle);
+                btn.Background = isSrc ? BgSource : isDst ? BgDest : baseStyle.back ?? (tip.StartsWith("(empty)") ? BgEmpty : BgDefault);
+                btn.BorderBrush = isSrc || isDst ? Brushes.Black : baseStyle.border ?? Brushes.Gray;
+                btn.BorderThickness = isSrc || isDst ? new Thickness(3) : baseStyle.back != null ? baseStyle.px : new Thickness(1);
                 if (emph?.Fore != null)
                 {
-                    btn.Foreground = emph.Fore;
+                    btn.Foreground = baseStyle.blackout ? Brushes.White : emph.Fore;
                     btn.FontSize = emph.Big ? 16 : 12;
                     btn.FontWeight = FontWeights.Bold;
                 }
                 else if (isTicked)
                 {
-                    btn.Foreground = FgTicked;
+                    btn.Foreground = baseStyle.fixedFore ? baseStyle.fore : FgTicked;
                     btn.FontSize = 13;
                     btn.FontWeight = FontWeights.Bold;
                 }
                 else
                 {
-                    btn.Foreground = Brushes.Black;
+                    btn.Foreground = baseStyle.fore ?? Brushes.Black;
                     btn.FontSize = 12;
                     btn.FontWeight = FontWeights.SemiBold;
                 }
