@@ -213,6 +213,10 @@ namespace FENVETIA.UI.Dialogs
                 // A deleted looping section would keep playing a range no row shows, so the loop
                 // is stopped with the (-1,-1) signal.
                 if (_loopIdx == idx) { _loopIdx = -1; _startLoopMs(-1, -1); }
+                else if (_loopIdx > idx) _loopIdx--;
+                if (_jumpActive == idx) { _jumpActive = -1; _jumpPaused = false; }
+                else if (_jumpActive > idx) _jumpActive--;
+                if (_focusedIdx > idx) _focusedIdx--;
                 // Keeps focus on an existing row; an emptied list leaves -1, which every toolbox
                 // button treats as nothing focused.
                 if (_focusedIdx >= _sections.Count) _focusedIdx = _sections.Count - 1;
@@ -229,9 +233,10 @@ namespace FENVETIA.UI.Dialogs
                 // Checked again at click time because the list is shared with the tile and may
                 // have shrunk since the button was enabled.
                 if (idx >= _sections.Count - 1) return;
-                FocusIdx(idx);
+                FocusIdx(idx + 1);
                 // Only references are swapped; each mark keeps its own edges and name.
                 var t = _sections[idx]; _sections[idx] = _sections[idx + 1]; _sections[idx + 1] = t;
+                _loopIdx = Swapped(_loopIdx, idx, idx + 1); _precIdx = Swapped(_precIdx, idx, idx + 1); _jumpActive = Swapped(_jumpActive, idx, idx + 1);
                 _sectionsChanged(); RefreshRows();
                 _status!.Text = "Section moved down.";
             };
@@ -243,8 +248,9 @@ namespace FENVETIA.UI.Dialogs
             up.Click += (_, __) =>
             {
                 if (idx <= 0) return;
-                FocusIdx(idx);
+                FocusIdx(idx - 1);
                 var t = _sections[idx]; _sections[idx] = _sections[idx - 1]; _sections[idx - 1] = t;
+                _loopIdx = Swapped(_loopIdx, idx, idx - 1); _precIdx = Swapped(_precIdx, idx, idx - 1); _jumpActive = Swapped(_jumpActive, idx, idx - 1);
                 _sectionsChanged(); RefreshRows();
                 _status!.Text = "Section moved up.";
             };
@@ -787,6 +793,8 @@ namespace FENVETIA.UI.Dialogs
             // Ignored during a rebuild, so focus only moves on a real interaction.
             if (!_building) _focusedIdx = idx;
         }
+
+        private static int Swapped(int v, int a, int b) => v == a ? b : v == b ? a : v;
 
         /// <summary>Run a page-bin operation on the focused section.  Mode: 0=Cut, 1=Insert-at-start,
         /// 2=Insert-at-end.  Renders a NEW tile on the page (the source tile is never modified).</summary>
