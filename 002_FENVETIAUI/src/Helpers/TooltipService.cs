@@ -23,11 +23,11 @@ namespace FENVETIA.UI.Helpers
                 // resolves against the working directory.
                 _map = System.IO.File.ReadAllLines(tsv)
                     .Where(l => l.Contains('\t')).Select(l => l.Split('\t'))
-                    .ToDictionary(a => a[0].Trim(), a => a[1].Trim());
+                    .GroupBy(a => a[0].Trim()).ToDictionary(g => g.Key, g => g.Last()[1].Trim());
             }
             // Passing true also delivers events that inner controls have already marked handled.
-            win.AddHandler(UIElement.MouseEnterEvent, new MouseEventHandler(OnEnter), true);
-            win.AddHandler(UIElement.MouseLeaveEvent, new MouseEventHandler(OnLeave), true);
+            EventManager.RegisterClassHandler(typeof(FrameworkElement), UIElement.MouseEnterEvent, new MouseEventHandler(OnEnter), true);
+            EventManager.RegisterClassHandler(typeof(FrameworkElement), UIElement.MouseLeaveEvent, new MouseEventHandler(OnLeave), true);
         }
 
         private static void OnEnter(object s, MouseEventArgs e)
