@@ -223,6 +223,13 @@ namespace FENVETIA.UI
                 // Saved before loading, so the remembered session is updated even if
                 // LoadSessionContent logs failures.
                 PersistenceService.Save(_ui);
+                _deckSession = match;
+                CCCollection.Clear();
+                _live.Clear();
+                _recall.Clear();
+                _grid.Clear();
+                BuildContainers();
+                RepaintGrid();
                 LoadSessionContent(match);
                 StatusStrip.Text = "Session resumed: " + match;
                 FENVETIA.Core.Utils.Logger.Log($"[Session] Typed-resume: '{match}'");
@@ -623,9 +630,6 @@ namespace FENVETIA.UI
             {
                 FENVETIA.Core.Utils.Logger.Log($"MainWindow: Switching from '{_sessionLock.LockedSession}' to '{targetSession}'");
 
-                // Unlock current session
-                _sessionLock.UnlockSession();
-
                 // Find incomplete page for target session
                 var incompletePage = _recDb.GetIncompletePageForSession(targetSession, format);
 
@@ -640,9 +644,12 @@ namespace FENVETIA.UI
                         "Session Complete");
 
                     // Don't allow switching to a complete session
-                    SessionBox.Text = targetSession; // Restore display
+                    SessionBox.Text = _sessionLock.LockedSession ?? string.Empty; // Restore display
                     return;
                 }
+
+                // Unlock current session
+                _sessionLock.UnlockSession();
 
                 // Lock to new session and page
                 _sessionLock.LockSession(targetSession, format, incompletePage.FullPath);
