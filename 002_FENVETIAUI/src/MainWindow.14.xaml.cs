@@ -73,7 +73,7 @@ namespace FENVETIA.UI
                 if (previewInstance is FENVETIA.UI.Preview.AudioPreview direct)
                 {
                     // New preview: put in pill grid
-                    cc.ShowPreview(direct);
+                    cc?.ShowPreview(direct);
                     try { this.MoveCCToFront(cc); } catch { }
                     apill = direct;
 
