@@ -146,7 +146,7 @@ namespace FENVETIA.UI
             sb.AppendLine("  tr.innerHTML=`<td class='num'></td>`+");
             sb.AppendLine("    `<td><button class='btn b-play'>&#9654; Play</button></td>`+");
             sb.AppendLine("    `<td><span class='dtext'></span></td>`+");
-            sb.AppendLine("    `<td><a class='btn b-mid' href='${it.f}'>.mid</a></td>`+");
+            sb.AppendLine("    `<td><a class='btn b-mid'>.mid</a></td>`+");
             sb.AppendLine("    `<td class='dur'>--:--</td>`+");
             sb.AppendLine("    `<td class='left'>--:--</td>`+");
             sb.AppendLine("    `<td class='time'></td>`+");
@@ -155,7 +155,7 @@ namespace FENVETIA.UI
             sb.AppendLine("    `<td><button class='btn b-del'>Delete</button></td>`;");
             // The description is set as text, so markup in it is shown literally rather than
             // parsed.
-            sb.AppendLine("  tr.querySelector('.dtext').textContent=it.d;");
+            sb.AppendLine("  tr.querySelector('.dtext').textContent=it.d;tr.querySelector('.b-mid').setAttribute('href',it.f);");
             sb.AppendLine("  tr.querySelector('.time').textContent=fmt(r.t);");
             sb.AppendLine("  const ord=tr.querySelector('.ord'); ord.value=r.o;");
             sb.AppendLine("  ord.addEventListener('input',()=>{rec(it.f).o=parseInt(ord.value)||0;persist()});");
@@ -193,7 +193,7 @@ namespace FENVETIA.UI
             sb.AppendLine("}");
             sb.AppendLine("function stopTiming(){");
             sb.AppendLine("  if(!activeRow)return;");
-            sb.AppendLine("  const f=activeRow.dataset.f, el=(Date.now()-startTs)/1000;");
+            sb.AppendLine("  const f=activeRow.dataset.f, el=startTs?(Date.now()-startTs)/1000:0;");
             sb.AppendLine("  rec(f).t+=el; persist();");
             sb.AppendLine("  activeRow.querySelector('.time').textContent=fmt(rec(f).t);");
             sb.AppendLine("  const lc=activeRow.querySelector('.left'); if(lc)lc.textContent='--:--';");
@@ -219,7 +219,7 @@ namespace FENVETIA.UI
             sb.AppendLine("  if(!activeRow)return;");
             // Pausing banks the time so far. Continue resets startTs, so the paused interval is
             // never counted.
-            sb.AppendLine("  if(!paused){const f=activeRow.dataset.f;rec(f).t+=(Date.now()-startTs)/1000;persist();");
+            sb.AppendLine("  if(!paused){const f=activeRow.dataset.f;rec(f).t+=(Date.now()-startTs)/1000;startTs=0;persist();");
             sb.AppendLine("    activeRow.querySelector('.time').textContent=fmt(rec(f).t);");
             sb.AppendLine("    try{player.pause()}catch(e){};setPaused(true);}");
             sb.AppendLine("  else {startTs=Date.now();player.play().catch(()=>{});setPaused(false);}});");
