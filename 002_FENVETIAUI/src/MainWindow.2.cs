@@ -66,10 +66,15 @@ public partial class MainWindow : Window
             var s = slots[i];
             if (s.Slot != i)
             {
-                // The old slot is cleared before the shortcut is assigned to its new index.
+                // All old slots are cleared before any shortcut is assigned to its new index.
                 _gridShortcutManager.ClearSlot(page, s.Slot, s.FormatTag);
-                _gridShortcutManager.Assign(page, i, s.ClipId, s.FormatTag, s.Title, s.Summary);
             }
+        }
+        for (int i = 0; i < slots.Count; i++)
+        {
+            var s = slots[i];
+            if (s.Slot != i)
+                _gridShortcutManager.Assign(page, i, s.ClipId, s.FormatTag, s.Title, s.Summary);
         }
     }
     /// <summary>
