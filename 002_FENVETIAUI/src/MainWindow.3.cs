@@ -288,7 +288,7 @@ namespace FENVETIA.UI
                     // their original FullPath.
                     string mergedPath = ((relativePath.Length > 0) ? Path.Combine(destination, relativePath) : fullPath);
                     clip["FullPath"] = mergedPath;
-                    if (columns.Contains("Path", StringComparer.OrdinalIgnoreCase))
+                    if (!string.IsNullOrWhiteSpace(mergedPath) && columns.Contains("Path", StringComparer.OrdinalIgnoreCase))
                     {
                         clip["Path"] = mergedPath;
                     }
