@@ -712,6 +712,7 @@ namespace FENVETIA.UI
                     // No OnClipboardSaved call follows in stay mode, so the label would otherwise
                     // linger into the next audio save.
                     _pendingAudioLabel = null; // nothing will consume it
+                    _pendingQuickRenamePos = -1; // nor this position
                     // The tiles must follow the sheet: if the container
                     // still shows the sheet just updated, add the freshly
                     // filed clip to its tile set silently.
