@@ -126,7 +126,7 @@ namespace FENVETIA.UI
                             {
                                 // A MIDI collection title is keyed by the bare session, while WAV
                                 // uses the "WAV::" prefix that GetCollectionMeta reads.
-                                MidiMeta.SetCollectionTitle(d.Session, val);
+                                if (d.FieldName == "title") MidiMeta.SetCollectionTitle(d.Session, val);
                                 if (d.FieldName == "sum") UpdateMidiCollectionMetadata(null, null, val);
                             }
                             else if (d.Fmt == "WAV")
