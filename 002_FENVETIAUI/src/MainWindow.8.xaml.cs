@@ -512,7 +512,7 @@ namespace FENVETIA.UI
                     Logger.Log($"LoadGridMappingsFromDb: Found shortcut - Page={shortcut.Page}, Slot={shortcut.Slot}, Format={shortcut.FormatTag}");
                     
                     // Calculate absolute slot position
-                    int absoluteSlot = shortcut.Page * 36 + shortcut.Slot;
+                    int absoluteSlot = (shortcut.Page - 1 - _ui.GridPageIndex) * 36 + shortcut.Slot;
                     
                     // Configure button for this shortcut
                     if (absoluteSlot >= 0 && absoluteSlot < _gridButtons.Count)
