@@ -117,8 +117,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         try
         {
             // This gate runs before Db.Init, so a store bound to another machine is refused before
-            // anything in it is opened. If the check itself throws, the error is only logged and
-            // startup continues.
+            // anything in it is opened. If the check itself throws, the error is logged and the
+            // app closes.
             if (StoreLock.IsProtectionEnabled && !StoreLock.IsBoundToThisMachine)
             {
                 Logger.Log("[StoreLock] store bound to another machine - unlock form");
@@ -134,7 +134,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         }
         catch (Exception stoLockEx)
         {
-            Logger.Log("[StoreLock] gate error (continuing): " + stoLockEx.Message);
+            Logger.Log("[StoreLock] gate error - exiting: " + stoLockEx.Message);
+            Environment.Exit(0);
         }
 
         // Store protection: unlock the key and make sure the db + stored files
