@@ -65,20 +65,23 @@ namespace FENVETIA.UI.Preview
         private List<string> RedistributeAndSave(List<SessionSheet> sheets,
             List<(SessionSheet Sheet, FENVETIA.Core.Models.AudioTileState Tile)> flat)
         {
-            // Each sheet takes up to cap tiles in flat order and renumbers them from 1. Example:
+            // Each sheet takes up to cap tiles in flat order and renumbers them from 1; the last
+            // sheet also keeps any tiles beyond sheets.Count × cap. Example:
             // cap 8, 10 tiles over 2 sheets gives page 1 slots 1-8 and page 2 slots 1-2. A sheet
             // reached after flat runs out gets an empty batch and is saved empty if it held tiles.
             int cap = WavPerPage();
             var saved = new List<string>();
             int ti = 0;
+            int surplus = flat.Count - sheets.Count * cap;
             foreach (var s in sheets)
             {
+                bool isLast = sheets.IndexOf(s) == sheets.Count - 1;
                 // Persist only pages that actually changed.
                 var before = (s.Sheet.Tiles ?? new List<FENVETIA.Core.Models.AudioTileState>())
                     .Where(t => !string.IsNullOrWhiteSpace(t.Path)).OrderBy(t => t.Index)
                     .Select(t => Path.GetFileName(t.Path) + "|" + t.Index).ToList();
                 var batch = new List<FENVETIA.Core.Models.AudioTileState>();
-                for (int i = 0; i < cap && ti < flat.Count; i++, ti++)
+                for (int i = 0; (i < cap || isLast) && ti < flat.Count; i++, ti++)
                 {
                     // This rewrites Index on the same tile objects the sheets hold, so "before"
                     // for this page has to be built before this loop runs.
@@ -95,12 +98,12 @@ namespace FENVETIA.UI.Preview
                 }
             }
             // This is reached only when flat holds more than sheets.Count × cap tiles. The
-            // remainder gets no page in this pass, only the warning.
-            if (ti < flat.Count)
+            // remainder stays on the last page in this pass, with the warning.
+            if (surplus > 0)
                 // Should be unreachable. If it still happens, NEVER drop the
                 // rest - but say so loudly, the operator needs to know
                 // a page is not where it must be.
-                ForcePersistLog($"[INSPECTOR] WARNING: {flat.Count - ti} tile(s) did not fit the existing pages - " +
+                ForcePersistLog($"[INSPECTOR] WARNING: {surplus} tile(s) did not fit the existing pages - " +
                                 $"nothing was dropped, but a new page is needed.");
 
             // This reloads the grid only when the page being shown is among the saved paths.
