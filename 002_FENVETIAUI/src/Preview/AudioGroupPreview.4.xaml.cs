@@ -214,7 +214,7 @@ namespace FENVETIA.UI.Preview
             sb.AppendLine("  if(!activeRow)return;");
             // Listening time is wall-clock time since startTs, not the player position. That is
             // why pause, repeat and stop each bank the elapsed time before resetting startTs.
-            sb.AppendLine("  const f=activeRow.dataset.f, el=(Date.now()-startTs)/1000;");
+            sb.AppendLine("  const f=activeRow.dataset.f, el=paused?0:(Date.now()-startTs)/1000;");
             sb.AppendLine("  rec(f).t+=el; persist();");
             sb.AppendLine("  activeRow.querySelector('.time').textContent=fmt(rec(f).t);");
             sb.AppendLine("  const lc=activeRow.querySelector('.left'); if(lc)lc.textContent='--:--';");
@@ -245,8 +245,8 @@ namespace FENVETIA.UI.Preview
             // Setting curPlays this high makes the ended handler skip its repeat branch. The
             // synthetic 'ended' event then reuses the normal advance logic. Outside Auto-Play it
             // only stops timing.
-            sb.AppendLine("  if(!activeRow)return; setPaused(false); curPlays=1e9;");
-            sb.AppendLine("  player.dispatchEvent(new Event('ended'));});");
+            sb.AppendLine("  if(!activeRow)return; curPlays=1e9;");
+            sb.AppendLine("  player.dispatchEvent(new Event('ended'));setPaused(false);});");
             sb.AppendLine("");
             sb.AppendLine("// ── Auto-Play: Order sequence, advancing when each sound ENDS ──");
             sb.AppendLine("player.addEventListener('ended',()=>{");
@@ -305,17 +305,18 @@ namespace FENVETIA.UI.Preview
             sb.AppendLine("");
             sb.AppendLine("function delRow(tr){");
             sb.AppendLine("  if(tr===activeRow)stopAll();");
+            sb.AppendLine("  if(autoQueue){const qi=autoQueue.indexOf(tr);if(qi>=0){autoQueue.splice(qi,1);if(qi<autoIdx)autoIdx--;}}");
             // Each deleted row keeps its position at deletion time. Undo restores in last-in,
             // first-out order.
             sb.AppendLine("  deleted.push({tr:tr,idx:[...tb.rows].indexOf(tr)});");
-            sb.AppendLine("  tr.remove(); renum();");
+            sb.AppendLine("  tr.remove(); renum(); updLeft();");
             sb.AppendLine("}");
             sb.AppendLine("document.getElementById('undoBtn').addEventListener('click',()=>{");
             sb.AppendLine("  const d=deleted.pop(); if(!d)return;");
             // The saved position is clamped to the current row count. For example, index 5 in a
             // table now holding 3 rows re-inserts at the end.
             sb.AppendLine("  const at=Math.min(d.idx,tb.rows.length);");
-            sb.AppendLine("  tb.insertBefore(d.tr,tb.rows[at]||null); renum();");
+            sb.AppendLine("  tb.insertBefore(d.tr,tb.rows[at]||null); renum(); updLeft();");
             sb.AppendLine("});");
             sb.AppendLine("window.addEventListener('beforeunload',e=>{");
             sb.AppendLine("  stopTiming();");
