@@ -547,10 +547,10 @@ public partial class AudioGroupPreview : UserControl
             List<ClipRecord> wavClips = db.GetRecent("WAV", maxCount) ?? new List<ClipRecord>();
             List<ClipRecord> mp3Clips = db.GetRecent("MP3", maxCount) ?? new List<ClipRecord>();
             Logger.Log($"[AudioGroupPreview] LoadRecentFromRecallDb: Found WAV={wavClips.Count}, MP3={mp3Clips.Count}");
-            // Each type is capped at maxCount before merging, and the union is sorted by
-            // CreatedAt, oldest first. For example, maxCount 20 with 15 WAV and 12 MP3 gives 27
-            // records, of which the oldest 20 are kept.
-            List<ClipRecord> clips = wavClips.Concat(mp3Clips).OrderBy(cr => cr.CreatedAt).Take(maxCount).ToList();
+            // Each type is capped at maxCount before merging, the newest maxCount of the union
+            // are kept, and they are loaded oldest first. For example, maxCount 20 with 15 WAV and
+            // 12 MP3 gives 27 records, of which the newest 20 are kept.
+            List<ClipRecord> clips = wavClips.Concat(mp3Clips).OrderByDescending(cr => cr.CreatedAt).Take(maxCount).OrderBy(cr => cr.CreatedAt).ToList();
             Logger.Log($"[AudioGroupPreview] LoadRecentFromRecallDb: Processing {clips.Count} total clips");
 
             int added = 0;
@@ -768,13 +768,13 @@ public partial class AudioGroupPreview : UserControl
         }
 
         /// <summary>
-        /// Picks the first ticked tile and only falls back to the first empty one. Ticking
-        /// therefore works as the insertion cursor, and a ticked tile is chosen even if it already
-        /// holds a file.
+        /// Picks the first ticked empty tile and only falls back to the first empty one. Ticking
+        /// therefore works as the insertion cursor, and a tile that already holds a file is never
+        /// chosen.
         /// </summary>
         private bool AddTileFromFile(string path)
         {
-            AudioTile target = _tiles.FirstOrDefault(t => t.IsSelected)
+            AudioTile target = _tiles.FirstOrDefault(t => t.IsSelected && string.IsNullOrWhiteSpace(t.FilePath))
                 ?? _tiles.FirstOrDefault(t => string.IsNullOrWhiteSpace(t.FilePath));
 
             // While a bulk recall is running, a full page just makes the add fail. Only
