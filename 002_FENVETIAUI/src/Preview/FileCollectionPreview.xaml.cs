@@ -395,6 +395,9 @@ namespace FENVETIA.UI.Preview
             [DllImport("shell32.dll", CharSet = CharSet.Auto)]
             private static extern IntPtr SHGetFileInfo(string pszPath, uint dwFileAttributes, out SHFILEINFO psfi, uint cbFileInfo, uint uFlags);
 
+            [DllImport("user32.dll", SetLastError = true)]
+            private static extern bool DestroyIcon(IntPtr hIcon);
+
             private struct SHFILEINFO
             {
                 public IntPtr hIcon;
@@ -418,10 +421,17 @@ namespace FENVETIA.UI.Preview
 
                 SHGetFileInfo(path, FILE_ATTRIBUTE_NORMAL, out var shfi, (uint)Marshal.SizeOf(typeof(SHFILEINFO)), flags);
                 
-                return System.Windows.Interop.Imaging.CreateBitmapSourceFromHIcon(
-                    shfi.hIcon,
-                    System.Windows.Int32Rect.Empty,
-                    System.Windows.Media.Imaging.BitmapSizeOptions.FromWidthAndHeight(16, 16));
+                try
+                {
+                    return System.Windows.Interop.Imaging.CreateBitmapSourceFromHIcon(
+                        shfi.hIcon,
+                        System.Windows.Int32Rect.Empty,
+                        System.Windows.Media.Imaging.BitmapSizeOptions.FromWidthAndHeight(16, 16));
+                }
+                finally
+                {
+                    DestroyIcon(shfi.hIcon);
+                }
             }
         }
     }
