@@ -367,7 +367,8 @@ document.addEventListener('DOMContentLoaded',function(){{
             string v = px.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
             Exec($"document.execCommand('fontSize',false,'7');" +
                  $"var fs=document.querySelectorAll('font[size=\"7\"]');" +
-                 $"for(var k=0;k<fs.length;k++){{var f=fs[k];f.removeAttribute('size');f.style.fontSize='{v}px';}}");
+                 $"for(var k=0;k<fs.length;k++){{var f=fs[k];f.removeAttribute('size');f.style.fontSize='{v}px';}}" +
+                 $"try{{window.chrome.webview.postMessage('H:'+document.body.innerHTML);}}catch(e){{}}");
         }
 
         /// <summary>cssColour like "rgb(255,0,0)"; highlight → hiliteColor.</summary>
@@ -496,9 +497,10 @@ document.addEventListener('DOMContentLoaded',function(){{
         {
             var s = html.IndexOf("<html", StringComparison.OrdinalIgnoreCase); // real HTML markup, not .NET HTML-format envelope text
             var e = html.LastIndexOf("</html>", StringComparison.OrdinalIgnoreCase);
-            // The 7 is the length of "</html>", so the closing tag is kept. A full document wins
-            // over the fragment markers when both are present.
-            if (s >= 0 && e > s) return html.Substring(s, e - s + 7);
+            // The 7 is the length of "</html>", so the closing tag is kept. The fragment markers win
+            // over a full document when both are present.
+            if (s >= 0 && e > s && html.IndexOf("<!--StartFragment-->", StringComparison.OrdinalIgnoreCase) < 0)
+                return html.Substring(s, e - s + 7);
 
             var i = html.IndexOf("<!--StartFragment-->", StringComparison.OrdinalIgnoreCase); // .NET HTML-format-specific markers
             var j = html.LastIndexOf("<!--EndFragment-->", StringComparison.OrdinalIgnoreCase);
