@@ -223,7 +223,7 @@ namespace FENVETIA.UI.Preview
                 }
                 else if (cx == TextPointerContext.ElementStart && p.GetAdjacentElement(LogicalDirection.Forward) is LineBreak)
                 { _segs.Add(new Seg(sb.Length, 1, p, true)); sb.Append('\n'); }
-                else if (cx == TextPointerContext.ElementEnd && p.GetAdjacentElement(LogicalDirection.Backward) is Paragraph)
+                else if (cx == TextPointerContext.ElementEnd && p.GetAdjacentElement(LogicalDirection.Forward) is Paragraph)
                 { _segs.Add(new Seg(sb.Length, 1, p, true)); sb.Append('\n'); }
                 // Element tags other than LineBreak starts and Paragraph ends add nothing to
                 // _flat. For two paragraphs "ab" and "c", _flat is "ab\n" + "c\n" and the segments
@@ -235,9 +235,10 @@ namespace FENVETIA.UI.Preview
         }
 
         /// <summary>
-        /// The range check includes the segment end, and the first match wins. An index on a
-        /// run/synth boundary therefore maps to the end of the earlier segment, and any index
-        /// within a synth maps to its recorded pointer. Indexes past every segment map to
+        /// The range check includes the end of a text segment, and the first match wins. An index on a
+        /// run/synth boundary therefore maps to the end of the earlier run, an index at a synth's
+        /// end maps to the following segment, and any other index within a synth maps to its
+        /// recorded pointer. Indexes past every segment map to
         /// ContentEnd.
         /// </summary>
         private TextPointer PointerAt(int idx)
@@ -245,7 +246,7 @@ namespace FENVETIA.UI.Preview
             if (_doc == null) return null;
             if (idx <= 0) return _doc.ContentStart;
             foreach (var s in _segs)
-                if (idx >= s.Flat && idx <= s.Flat + s.Len)
+                if (idx >= s.Flat && (s.Synth ? idx < s.Flat + s.Len : idx <= s.Flat + s.Len))
                     return s.Synth ? s.Ptr : (s.Ptr.GetPositionAtOffset(idx - s.Flat, LogicalDirection.Forward) ?? s.Ptr);
             return _doc.ContentEnd;
         }
