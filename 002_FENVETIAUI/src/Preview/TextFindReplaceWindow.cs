@@ -397,7 +397,7 @@ namespace FENVETIA.UI.Preview
                     if (cur != null && cur.Success && cur.Index == tb.SelectionStart && cur.Length == tb.SelectionLength)
                     {
                         int at = tb.SelectionStart;
-                        string rep = cur.Result(_replace.Text ?? "");
+                        string rep = cur.Result(Prep(_replace.Text ?? ""));
                         tb.SelectedText = rep;
                         // The caret goes after the inserted text so the following Find Next
                         // searches past it. Without this, replacing "a" with "aa" would find the
@@ -444,7 +444,7 @@ namespace FENVETIA.UI.Preview
                     // as they are and not counted.
                     int n = 0;
                     string haystack = tb.Text ?? "";
-                    string pattern = _replace.Text ?? "";
+                    string pattern = Prep(_replace.Text ?? "");
                     // Each match expands $1 / ${name} through Result. Empty matches are returned
                     // unchanged, so they neither alter the text nor count.
                     string result = rx.Replace(haystack, m =>
