@@ -531,12 +531,18 @@ namespace FENVETIA.UI.Preview
                     json = _repo.Load(session, "TXT", pageNo);
                 // A page with no record of its own, or with no session or page number, takes the
                 // session-wide default.
-                if (json == null) json = _repo.LoadGlobal();
+                bool fromGlobal = false;
+                if (json == null) { json = _repo.LoadGlobal(); fromGlobal = true; }
                 if (json == null) return;
                 // A stored JSON null deserialises to null and is skipped. Any parse error is
                 // swallowed and the current display stays.
                 var s = System.Text.Json.JsonSerializer.Deserialize<NotepadPageSettings>(json);
-                if (s != null) ApplySettings(s);
+                if (s != null)
+                {
+                    // The session default carries no applied-delimiter state of its own page.
+                    if (fromGlobal) s.DelimApplied = false;
+                    ApplySettings(s);
+                }
             }
             catch { }
         }
@@ -835,21 +841,25 @@ namespace FENVETIA.UI.Preview
         {
             var tb = _tb;
             if (tb == null) return;
-            // TextBox.LineCount is -1 until layout has run; in that case treat the page as one
-            // line.
-            int total = tb.LineCount > 0 ? tb.LineCount : 1;
+            // Lines are counted as in the status line: 1 plus the LFs in the text, so wrapping
+            // does not change the numbering.
+            string text = tb.Text ?? "";
+            int total = 1;
+            foreach (char ch in text) if (ch == '\n') total++;
             var dlg = new GoToLineWindow(total) { Owner = Window.GetWindow(this) };
             if (dlg.ShowDialog() == true)
             {
-                // The requested line is clamped to 1..total. An index of -1 means layout is not
-                // ready, and then the caret is not moved.
+                // The requested line is clamped to 1..total. The view scrolls only when layout
+                // can map the caret to a visual line.
                 int line = Math.Max(1, Math.Min(dlg.Line, total));
-                int idx = tb.GetCharacterIndexFromLineIndex(line - 1);
+                int idx = 0;
+                for (int n = 1; n < line; n++) idx = text.IndexOf('\n', idx) + 1;
                 if (idx >= 0)
                 {
                     tb.Select(idx, 0);
                     tb.Focus();
-                    tb.ScrollToLine(line - 1);
+                    int visual = tb.GetLineIndexFromCharacterIndex(idx);
+                    if (visual >= 0) tb.ScrollToLine(visual);
                 }
             }
         }
