@@ -62,7 +62,9 @@ namespace FENVETIA.UI.Preview
             // The size is shown rounded to even, so opening with 10.5 and pressing OK without
             // editing returns 10.
             _sizes.Text = ((int)Math.Round(size)).ToString();
-            _sizes.SelectionChanged += (s, e) => UpdatePreview();
+            _sizes.SelectionChanged += (s, e) => Dispatcher.BeginInvoke(new Action(UpdatePreview));
+            _sizes.AddHandler(System.Windows.Controls.Primitives.TextBoxBase.TextChangedEvent,
+                              new TextChangedEventHandler((s, e) => UpdatePreview()));
             sizeRow.Children.Add(_sizes);
             System.Windows.Controls.Grid.SetRow(sizeRow, 1);
             root.Children.Add(sizeRow);
