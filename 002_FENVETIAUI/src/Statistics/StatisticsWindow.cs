@@ -835,9 +835,8 @@ public sealed class StatisticsWindow : Window
 
         var (groups, title, _, note) = built.Value;
         _bar.ShowBars(groups, title, built.Value.Measure);
-        // The note calls groups[0] the largest, so it relies on Group returning the groups largest
-        // first.
-        var top = groups[0];
+        // The note names the group with the highest value, whatever order the groups come in.
+        var top = groups.OrderByDescending(g => g.Value).First();
         _barInfo.Text = $"{groups.Count} bar(s). Largest: {top.Label} ({StatsText.Num(top.Value)}).{note}";
     }
 
