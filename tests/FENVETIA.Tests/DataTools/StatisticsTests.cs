@@ -41,6 +41,11 @@ namespace FENVETIA.Tests.DataTools
             Assert.Equal((1, true), (t.Columns[0].Empty, t.Columns[0].IsNumeric));
             Assert.False(t.Columns[1].IsNumeric);
 
+            // Labels beside numbers with no title row: the first row is data too.
+            var untitled = StatsTable.Parse("Apple\t3\nPear\t5\nFig\t7\n");
+            Assert.False(untitled.HasHeader);
+            Assert.Equal(new double?[] { 3, 5, 7 }, untitled.Columns[1].Numbers);
+
             // A constant x has no regression line.
             Assert.Null(StatsEngine.LinearRegression(new double?[] { 1, 1, 1 }, new double?[] { 1, 2, 3 }));
         }

@@ -73,6 +73,10 @@ namespace FENVETIA.Tests.Storage
             var byContent = SearchServiceEnhanced.Search(Db.StoreDbPath, new EnhancedSearchOptions { Keyword = "zebra", SearchContent = true });
             Assert.Equal(path, Assert.Single(byContent).Hit.Record.FullPath);
             Assert.Empty(SearchServiceEnhanced.Search(Db.StoreDbPath, new EnhancedSearchOptions { Keyword = "walrus", SearchContent = true }));
+            // A blank keyword with a session filter ends and lists that session's clips.
+            var inSession = Task.Run(() => SearchServiceEnhanced.Search(Db.StoreDbPath, new EnhancedSearchOptions { Keyword = " ", CurrentSessionFilter = "work" }));
+            Assert.True(inSession.Wait(TimeSpan.FromSeconds(30)));
+            Assert.Equal(path, Assert.Single(inSession.Result).Hit.Record.FullPath);
         }
 
         [Fact]

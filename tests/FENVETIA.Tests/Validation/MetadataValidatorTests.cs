@@ -13,7 +13,7 @@ namespace FENVETIA.Tests.Validation
         [Fact]
         public void GoodMetadata_PassesUnchanged_AndItsTagsAreRead()
         {
-            var r = new MetadataValidator().Validate("2025-03-04 • Survey • Site visit", "Quarterly report", "research", "status:done #field");
+            var r = new MetadataValidator().Validate("2025-03-04 • Survey • Site visit", "Quarterly report", "research", "status:done #field topic:\"site survey\"");
 
             Assert.True(r.IsValid);
             Assert.False(r.HasWarnings);
@@ -23,6 +23,7 @@ namespace FENVETIA.Tests.Validation
             // "status:done" is mapped to "status:complete" by the default tagsynonyms.json.
             Assert.Equal(new[] { "complete" }, r.TagsJson["status"]);
             Assert.Equal(new[] { "field" }, r.TagsJson["_hashtags"]);
+            Assert.Equal(new[] { "site survey" }, r.TagsJson["topic"]);
         }
 
         [Fact]
@@ -68,6 +69,7 @@ namespace FENVETIA.Tests.Validation
 
             var bad = v.ValidateTagsOnly("status:x = y");
             Assert.True(bad.HasTagErrors);
+            Assert.False(v.ValidateTagsOnly("draft!!").IsValid);
             Assert.False(bad.IsValid);
             Assert.Contains(bad.GetMessagesForField("Tags"), m => m.Message == "Invalid tag format");
         }
