@@ -115,7 +115,8 @@ namespace FENVETIA.UI.Controls
                 if (syncing) return;
                 syncing = true;
                 // Adding 0.5 before truncating rounds half up for the non-negative slider range.
-                b.Text = ((int)(s.Value + 0.5)).ToString(CultureInfo.InvariantCulture);
+                int dragged = (int)(s.Value + 0.5);
+                b.Text = (signedMagnitude && ParseIntSigned(b.Text) < 0 ? -dragged : dragged).ToString(CultureInfo.InvariantCulture);
                 syncing = false;
             };
             b.TextChanged += (_, __) =>
