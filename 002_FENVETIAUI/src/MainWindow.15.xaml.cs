@@ -173,9 +173,10 @@ namespace FENVETIA.UI
             sb.AppendLine("  } else { pb.disabled=true; pb.title='No rendered audio for this row'; }");
             sb.AppendLine("  tr.querySelector('.b-del').addEventListener('click',()=>{");
             sb.AppendLine("    if(tr===activeRow)stopAll();");
+            sb.AppendLine("    if(autoQueue){const qi=autoQueue.indexOf(tr);if(qi>=0){autoQueue.splice(qi,1);if(qi<autoIdx)autoIdx--;}}");
             // The row's position at deletion is saved. Undo restores the most recent deletion
             // first, at that position or at the end if the table is now shorter.
-            sb.AppendLine("    deleted.push({tr:tr,idx:[...tb.rows].indexOf(tr)});tr.remove();renum();});");
+            sb.AppendLine("    deleted.push({tr:tr,idx:[...tb.rows].indexOf(tr)});tr.remove();renum();updLeft();});");
             sb.AppendLine("  tb.appendChild(tr);");
             sb.AppendLine("});");
             sb.AppendLine("function renum(){[...tb.rows].forEach((r,i)=>r.cells[0].textContent=i+1)}");
@@ -278,7 +279,7 @@ namespace FENVETIA.UI
             sb.AppendLine("});");
             sb.AppendLine("document.getElementById('undoBtn').addEventListener('click',()=>{");
             sb.AppendLine("  const d=deleted.pop(); if(!d)return;");
-            sb.AppendLine("  tb.insertBefore(d.tr,tb.rows[Math.min(d.idx,tb.rows.length)]||null);renum();});");
+            sb.AppendLine("  tb.insertBefore(d.tr,tb.rows[Math.min(d.idx,tb.rows.length)]||null);renum();updLeft();});");
             sb.AppendLine("document.getElementById('arrangeBtn').addEventListener('click',()=>{");
             sb.AppendLine("  const rows=[...tb.rows];");
             sb.AppendLine("  rows.sort((a,b)=>(parseInt(a.querySelector('.ord').value)||1e9)-(parseInt(b.querySelector('.ord').value)||1e9));");
