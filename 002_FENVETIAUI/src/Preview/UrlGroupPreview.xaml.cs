@@ -2693,6 +2693,8 @@ namespace FENVETIA.UI.Preview
             sb.AppendLine("  let i=0; openLink(autoQueue[0]);");
             sb.AppendLine("  autoTimer=setInterval(()=>{");
             sb.AppendLine("    i++;");
+            // A row deleted since the start is skipped.
+            sb.AppendLine("    while(i<autoQueue.length&&!autoQueue[i].isConnected)i++;");
             sb.AppendLine("    if(i>=autoQueue.length){stopAll();return}");
             sb.AppendLine("    openLink(autoQueue[i]);");
             sb.AppendLine("  },dwell);");
