@@ -140,8 +140,8 @@ namespace FENVETIA.UI.Preview
             foreach (var d in new[] { ",", ";", "|", ":" }) _delimCombo.Items.Add(d);
             _delimCombo.Text = ",";
             // The delimiter is saved when a preset is picked or the box loses focus; typing alone
-            // does not save it.
-            _delimCombo.SelectionChanged += (s, e) => Persist();
+            // does not save it. A pick reaches the box text only after SelectionChanged.
+            _delimCombo.SelectionChanged += (s, e) => Dispatcher.BeginInvoke(new Action(Persist));
             _delimCombo.LostFocus += (s, e) => Persist();
 
             _colChk = new CheckBox { Content = "COL", VerticalAlignment = VerticalAlignment.Center,
