@@ -213,7 +213,7 @@ namespace FENVETIA.UI.Dialogs
                 // A deleted looping section would keep playing a range no row shows, so the loop
                 // is stopped with the (-1,-1) signal.
                 if (_loopIdx == idx) { _loopIdx = -1; _startLoopMs(-1, -1); }
-                else if (_loopIdx > idx) _loopIdx--;
+                else if (_loopIdx > idx) { _loopIdx--; AnnounceLoop(); }
                 if (_jumpActive == idx) { _jumpActive = -1; _jumpPaused = false; }
                 else if (_jumpActive > idx) _jumpActive--;
                 if (_focusedIdx > idx) _focusedIdx--;
@@ -237,6 +237,7 @@ namespace FENVETIA.UI.Dialogs
                 // Only references are swapped; each mark keeps its own edges and name.
                 var t = _sections[idx]; _sections[idx] = _sections[idx + 1]; _sections[idx + 1] = t;
                 _loopIdx = Swapped(_loopIdx, idx, idx + 1); _precIdx = Swapped(_precIdx, idx, idx + 1); _jumpActive = Swapped(_jumpActive, idx, idx + 1);
+                AnnounceLoop();
                 _sectionsChanged(); RefreshRows();
                 _status!.Text = "Section moved down.";
             };
@@ -251,6 +252,7 @@ namespace FENVETIA.UI.Dialogs
                 FocusIdx(idx - 1);
                 var t = _sections[idx]; _sections[idx] = _sections[idx - 1]; _sections[idx - 1] = t;
                 _loopIdx = Swapped(_loopIdx, idx, idx - 1); _precIdx = Swapped(_precIdx, idx, idx - 1); _jumpActive = Swapped(_jumpActive, idx, idx - 1);
+                AnnounceLoop();
                 _sectionsChanged(); RefreshRows();
                 _status!.Text = "Section moved up.";
             };
@@ -795,6 +797,15 @@ namespace FENVETIA.UI.Dialogs
         }
 
         private static int Swapped(int v, int a, int b) => v == a ? b : v == b ? a : v;
+
+        /// <summary>The tile keeps its own index of the looped section, found from the edges, so
+        /// it is told again when rows shift.</summary>
+        private void AnnounceLoop()
+        {
+            if (_loopIdx < 0) return;
+            var m = _sections[_loopIdx];
+            _startLoopMs(Math.Min(m.StartMs, m.EndMs), Math.Max(m.StartMs, m.EndMs));
+        }
 
         /// <summary>Run a page-bin operation on the focused section.  Mode: 0=Cut, 1=Insert-at-start,
         /// 2=Insert-at-end.  Renders a NEW tile on the page (the source tile is never modified).</summary>
