@@ -96,7 +96,7 @@ namespace FENVETIA.UI
                 // Render every file into mediaDir, plus an HTML5 <audio> row per
                 // file with the live per-channel MIDI-test toggles applied.
                 var work = new List<(string Title, string SrcPath, string DstName, string PreviewWav)>();
-                var pageRows = new List<(string Title, string Href, string Preview)>();
+                var pageRows = new List<(string Href, string Preview, string Title)>();
                 string outPath = Path.Combine(dstDir, "index.html");
 
                 GenerationProgress.Run("Generate MIDI page", progress =>
@@ -223,7 +223,7 @@ namespace FENVETIA.UI
                             File.Copy(previewWav, dstPreview, overwrite: true);
                             previewHref = "media/" + Path.GetFileName(dstPreview);
                         }
-                        pageRows.Add((title, "media/" + dstName, previewHref));
+                        pageRows.Add(("media/" + dstName, previewHref, title));
                     }
 
                     progress.SetPhase("Writing page file");
