@@ -34,7 +34,7 @@ namespace FENVETIA.Core.Services
             // Query database records
             var dbRows = QueryDatabase(dbPath, options);
             
-            // #26: dedupe by file path across DB and filesystem scans. Track both ids
+            // Dedupe by file path across DB and filesystem scans. Track both ids
             // and full paths so that a DB record and a file-scan hit pointing at the
             // same on-disk file are not double-counted.
             var seenIds = new HashSet<int>();
@@ -89,7 +89,7 @@ namespace FENVETIA.Core.Services
                     int count = CountMatches(record.Summary, options);
                     if (count > 0) { matchedFields.Add("Summary"); totalMatches += count; }
                 }
-                // #26: treat content hits as matching this row only when they line up
+                // Treat content hits as matching this row only when they line up
                 // with it (by id, or by path).
                 if (options.SearchContent && !string.IsNullOrWhiteSpace(options.Keyword))
                 {
@@ -360,7 +360,7 @@ namespace FENVETIA.Core.Services
                     searchParams.Add(new SqliteParameter("@imp", options.Importance.Trim()));
                 }
 
-                // #22: Load ALL rows with ordinals; tier computed from position
+                // Load ALL rows with ordinals; tier computed from position
                 // Sort by CreatedAt DESC for recency
                 using var cmd = con.CreateCommand();
                 cmd.CommandText = $@"
@@ -406,7 +406,7 @@ namespace FENVETIA.Core.Services
                 string searchDir = Path.Combine(FENVETIA.Core.Config.DataRoot.Path, "ClipboardStore");
                 if (!Directory.Exists(searchDir)) return results;
 
-                // #19/#20: besides these extensions, WAV/MIDI sidecars and URL cell/list
+                // Besides these extensions, WAV/MIDI sidecars and URL cell/list
                 // sheets (.json) are detected below so they are findable via content search.
                 var exts = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
                     { ".txt", ".rtf", ".html", ".htm" };
@@ -424,8 +424,8 @@ namespace FENVETIA.Core.Services
                     string name = Path.GetFileName(filePath);
                     string folderName = Path.GetDirectoryName(filePath) ?? "";
 
-                    // .json sidecars; #20: include UrlSheet*.json (url cells/lists) and
-                    // AudioSheet*.json; #19: include *.mid.meta.json MIDI sidecars.
+                    // .json sidecars; include UrlSheet*.json (url cells/lists) and
+                    // AudioSheet*.json; include *.mid.meta.json MIDI sidecars.
                     bool isCellListSidecar =
                         ext.Equals(".json", StringComparison.OrdinalIgnoreCase) &&
                         (name.StartsWith("UrlSheet", StringComparison.OrdinalIgnoreCase) ||
@@ -465,7 +465,7 @@ namespace FENVETIA.Core.Services
                             clipByPath.TryGetValue(tileGuess, out dbRow);
                         }
 
-                        // #27: respect the currently selected Session folder in content results.
+                        // Respect the currently selected Session folder in content results.
                         if (filterBySession)
                         {
                             // With a session filter, a file without a DB row has session "" and is
@@ -566,7 +566,7 @@ namespace FENVETIA.Core.Services
         }
 
         /// <summary>
-        /// Read searchable text from a file through the media vault (#25); RTF and HTML
+        /// Read searchable text from a file through the media vault; RTF and HTML
         /// markup is stripped, other extensions are returned as read.
         /// </summary>
         private static string ReadFileContent(string path, string ext)

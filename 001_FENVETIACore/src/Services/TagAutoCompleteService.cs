@@ -5,7 +5,7 @@ using System.Text.RegularExpressions;
 namespace FENVETIA.Core.Services;
 
 /// <summary>
-/// Phase C: Advanced auto-completion service for tag input
+/// Advanced auto-completion service for tag input
 /// Provides intelligent suggestions as users type tags
 /// </summary>
 public sealed class TagAutoCompleteService

@@ -9,7 +9,7 @@ using FENVETIA.Core.Utils;
 namespace FENVETIA.Core.Validation
 {
     /// <summary>
-    /// Phase 3.1: Enhanced metadata validator with micro tag support
+    /// Enhanced metadata validator with micro tag support
     /// Integrates micro tagging into the validation pipeline for clipboard capture workflows
     /// </summary>
     public class TaggedMetadataValidator

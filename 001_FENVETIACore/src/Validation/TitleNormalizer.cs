@@ -61,7 +61,7 @@ namespace FENVETIA.Core.Validation
                 title = title.Substring(0, _rules.Title.MaxLength);
             }
 
-            // Phase 7: Remove trailing stopwords
+            // Remove trailing stopwords
             if (_rules.Title.TrimStopwordsTail)
             {
                 var trimmed = TrimStopwords(title);
