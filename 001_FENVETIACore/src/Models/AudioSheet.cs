@@ -73,7 +73,7 @@ namespace FENVETIA.Core.Models
             return sheet;
         }
 
-        // Round Control API: Load / Save / SetTiles / GetTiles
+        // Load / Save / SetTiles / GetTiles
         public static AudioSheet Load(string fullPath)
         {
             if (string.IsNullOrWhiteSpace(fullPath))
@@ -107,7 +107,7 @@ namespace FENVETIA.Core.Models
             Security.MediaVault.WriteAllText(FullPath, json); // written via MediaVault
         }
 
-        // Round Control helpers
+        // Tile helpers
         public void SetTiles(IEnumerable<AudioTileState> tiles)
         {
             // OrderBy is stable, so tiles with equal Index keep their incoming order. A null

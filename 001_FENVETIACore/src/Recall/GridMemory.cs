@@ -3,7 +3,7 @@ namespace FENVETIA.Core.Recall;
 /// <summary>Fixed-size recall list: newest at 0, push-front, MRU path moves an existing entry up.</summary>
 public sealed class GridMemory
 {
-    /// <summary>Recall pages hold 36 cameras each.</summary>
+    /// <summary>Recall pages hold 36 slots each.</summary>
     private const int PAGE_SIZE = 36;
 
     /// <summary>Total recall slots, used by <c>GridMemory</c> to bound its recall buffer.</summary>

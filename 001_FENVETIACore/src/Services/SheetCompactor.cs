@@ -13,12 +13,12 @@ namespace FENVETIA.Core.Services
     /// <summary>
     /// Packs a grid-tile session's items leftwards so each page holds up to perPage tiles read
     /// in order (page 1 = tiles 1..perPage, page 2 = next perPage, ...). Holes / non-left-packed
-    /// gnsh2 sheets are re-packed. Pages that empty out are removed and the session's page
+    /// sheet files are re-packed. Pages that empty out are removed and the session's page
     /// numbering is compacted.
     /// Format-specific bits:
-    ///   URL : a page gnsh2 may hold "::EMPTY::" marker pairs for empty cells; tiles are only
-    ///         non-empty pairs in order, packed into gnsh2 pages of perPage*2 entries.
-    ///   WAV : a sheet gnsh2 IS a tile list; tiles = Tiles (index-ordered, non-empty path).
+    ///   URL : a page file may hold "::EMPTY::" marker pairs for empty cells; tiles are only
+    ///         non-empty pairs in order, packed into page files of perPage*2 entries.
+    ///   WAV : a sheet file IS a tile list; tiles = Tiles (index-ordered, non-empty path).
     /// </summary>
     public static class SheetCompactor
     {
@@ -73,7 +73,7 @@ namespace FENVETIA.Core.Services
             var pages = db.GetPagesForSession(session, "URL");
             if (pages.Count == 0) return r;
 
-            // 1) Resolve each page's gnsh2 path up front. If any page file is missing we bail
+            // 1) Resolve each page's file path up front. If any page file is missing we bail
             //    out BEFORE touching anything.
             var paths = new List<string>(pages.Count);
             foreach (var p in pages)
@@ -88,7 +88,7 @@ namespace FENVETIA.Core.Services
                 paths.Add(full);
             }
 
-            // 2) Collect every non-empty tile across the session, in page/cell order, carrying spider state.
+            // 2) Collect every non-empty tile across the session, in page/cell order, carrying sidecar state.
             var perPageTiles = new List<List<UrlTile>>(pages.Count);
             foreach (var full in paths)
             {
@@ -153,7 +153,7 @@ namespace FENVETIA.Core.Services
                     }
                     MediaVault.WriteAllLines(paths[pg], newLines, System.Text.Encoding.UTF8);
 
-                    // Rebuild the spider sidecar for this re-packed page: carry each non-empty tile's
+                    // Rebuild the meta sidecar for this re-packed page: carry each non-empty tile's
                     // band/class/skin to its new cell.
                     var meta = UrlSheetMeta.LoadFor(paths[pg]);
                     // The maps are cleared first so entries from the old cell layout don't stick

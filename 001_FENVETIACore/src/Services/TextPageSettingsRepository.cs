@@ -12,7 +12,7 @@ namespace FENVETIA.Core.Services
     /// </summary>
     public sealed class TextPageSettingsRepository
     {
-        /// <summary>Format-global helyhelydoboz beállítások — azonos minden session-hoz. Sentinel kulcs, nem keverendő ténylegesen létező formátumakkal.</summary>
+        /// <summary>Format-global helydoboz beállítások — azonos minden session-hoz. Sentinel kulcs, nem keverendő ténylegesen létező formátumakkal.</summary>
         public const string GlobalSession = "__GLOBAL__";
         private readonly string _dbPath;
         /// <summary>

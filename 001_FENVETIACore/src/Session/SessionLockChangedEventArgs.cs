@@ -18,7 +18,7 @@ public class SessionLockChangedEventArgs : EventArgs
     public string? Session { get; }
     
     /// <summary>
-    /// The session format (Mixed/Monolingual/null)
+    /// The locked format tag (e.g. URL, WAV; null if none)
     /// </summary>
     public string? Format { get; }
     
