@@ -282,11 +282,11 @@ public static class DataValidator
             if (flat1 > flat0)
             {
                 double secs = (s.T[flat1] - s.T[flat0]).TotalSeconds;
-                double slopes = LabSignal.Basic(v, 0, -1).Sd; // how much this reading really moved in the log
+                double sd = LabSignal.Basic(v, 0, -1).Sd; // how much this reading really moved in the log
                 // The run must last at least an hour and at least a quarter of the log, which is 2
                 // h for an 8 h log. The channel's SD must also exceed 5 resolution steps, so a
                 // channel that barely moves anywhere is not reported.
-                if (secs >= Math.Max(1 * 3600, durSec * 0.25) && slopes > 5 * Math.Max(res, 1e-9))
+                if (secs >= Math.Max(1 * 3600, durSec * 0.25) && sd > 5 * Math.Max(res, 1e-9))
                 {
                     issues.Add(new ValidationIssue
                     {
@@ -449,20 +449,20 @@ public static class DataValidator
     /// </summary>
     public static System.Collections.Generic.List<int> Spikes(double[] v, double res)
     {
-        var res0 = new System.Collections.Generic.List<int>();
+        var spikes = new System.Collections.Generic.List<int>();
         int n = v.Length;
         // At least 5 rows and 5 usable steps are needed before a robust SD means anything.
-        if (n < 5) return res0;
+        if (n < 5) return spikes;
         var steps = new System.Collections.Generic.List<double>(n);
         for (int i = 1; i < n; i++) if (!double.IsNaN(v[i]) && !double.IsNaN(v[i - 1])) steps.Add(v[i] - v[i - 1]);
-        if (steps.Count < 5) return res0;
+        if (steps.Count < 5) return spikes;
         double sd = CollationMath.RobustSd(steps);
         double p1 = LabSignal.Percentile(v, 1), p99 = LabSignal.Percentile(v, 99);
         // The threshold is the largest of 10 robust SDs of the reading-to-reading steps, 5
         // resolution steps, and 2 % of the 1..99 percentile span.
         double thr = Math.Max(Math.Max(10 * sd, 5 * res), 0.02 * (p99 - p1));
         // The negated test also returns on NaN, not only on 0.
-        if (!(thr > 0)) return res0;
+        if (!(thr > 0)) return spikes;
         for (int i = 1; i < n - 1; i++)
         {
             double a = v[i - 1], b = v[i], c = v[i + 1];
@@ -471,9 +471,9 @@ public static class DataValidator
             // Both steps must exceed thr in the same direction, and the neighbours must agree
             // within thr/2. With thr = 1, the values 20.0, 23.5, 20.2 give steps 3.5 and 3.3 and a
             // neighbour difference of 0.2, which counts as a spike.
-            if (Math.Abs(down) > thr && Math.Abs(up) > thr && Math.Sign(down) == Math.Sign(up) && Math.Abs(c - a) < thr / 2) res0.Add(i);
+            if (Math.Abs(down) > thr && Math.Abs(up) > thr && Math.Sign(down) == Math.Sign(up) && Math.Abs(c - a) < thr / 2) spikes.Add(i);
         }
-        return res0;
+        return spikes;
     }
 
     static (int Start, int End) LongestFlat(double[] v)

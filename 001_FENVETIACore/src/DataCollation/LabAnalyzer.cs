@@ -197,7 +197,7 @@ public static class LabAnalyzer
 
       // Holds come from the seated probe. When both are seated, they come from the probe with more
       // holds in the window, and a tie goes to probe 1.
-      var his = pr.Probe1NotSeated
+      var runHolds = pr.Probe1NotSeated
         ? h2.Where(h => h.I0 >= i0 && h.I1 <= i1).ToList()
         : pr.Probe2NotSeated
           ? h1.Where(h => h.I0 >= i0 && h.I1 <= i1).ToList()
@@ -206,7 +206,7 @@ public static class LabAnalyzer
           : h2.Where(h => h.I0 >= i0 && h.I1 <= i1).ToList();
 
       var cursor = i0;
-      foreach (var h in his)
+      foreach (var h in runHolds)
       {
         // The level is the median of the last three quarters of the hold, so the approach at its
         // start does not pull it.
@@ -253,7 +253,7 @@ public static class LabAnalyzer
     // Runs with an unseated probe have verdict Check, so they are excluded here and counted
     // separately.
     var differed = r.PairRuns.Count(x => x.Verdict >= Severity.Check && !NotSeated(x));
-    var unseen = r.PairRuns.Count(NotSeated);
+    var unseatedRuns = r.PairRuns.Count(NotSeated);
     // The probes' own offset is the median difference over the judged steps of passing runs only.
     // Runs that differ would otherwise shift it.
     var diffs = r.PairRuns.Where(x => x.Verdict == Severity.Pass).SelectMany(x => x.Steps.Where(st => st.Judged)).Select(st => st.Diff).ToList();
@@ -271,7 +271,7 @@ public static class LabAnalyzer
       new KeyNumber
       {
         Label = "Matched",
-        Value = $"{matched} of {r.PairRuns.Count - unseen}",
+        Value = $"{matched} of {r.PairRuns.Count - unseatedRuns}",
         Note = $"within ±{F(tol, 1)} °C at 55/75/95 °C holds",
         Severity = differed > 0 ? Severity.Check : Severity.Pass,
       }
@@ -289,9 +289,9 @@ public static class LabAnalyzer
       new KeyNumber
       {
         Label = "Probe not seated",
-        Value = unseen.ToString(Inv),
-        Note = unseen > 0 ? "runs to repeat" : "every probe was in its paste",
-        Severity = unseen > 0 ? Severity.Check : Severity.Pass,
+        Value = unseatedRuns.ToString(Inv),
+        Note = unseatedRuns > 0 ? "runs to repeat" : "every probe was in its paste",
+        Severity = unseatedRuns > 0 ? Severity.Check : Severity.Pass,
       }
     );
     if (diffs.Count > 0)
@@ -319,8 +319,8 @@ public static class LabAnalyzer
       why += $"{matched} matched within ±{F(tol, 1)} °C at every 55/75/95 °C hold. ";
     if (differed > 0)
       why += $"{differed} differed by more than that or settled slowly - the Peltier cell (or its thermal pad) under one of those wells needs a look. ";
-    if (unseen > 0)
-      why += $"{unseen} cannot be judged because a probe was not seated - repeat those positions.";
+    if (unseatedRuns > 0)
+      why += $"{unseatedRuns} cannot be judged because a probe was not seated - repeat those positions.";
     // This replaces the default headline. When no run is found the method returns earlier, and the
     // default is used instead.
     r.Headline = why.Trim();
@@ -593,7 +593,7 @@ public static class LabAnalyzer
     var n = s.Count;
 
     // A run: a stretch with the rotor turning, from acceleration to deceleration.
-    List<(int i0, int i1, double max, double sec, double stop, double cv, int full0, int full1)> runs = [];
+    List<(int i0, int i1, double max, double accelSec, double brakeSec, double cv, int full0, int full1)> runs = [];
     // A run stopped while the log is still going ends at the end of the log. The 30 s minimum
     // filters out short blips.
     var i = 0;
@@ -646,23 +646,23 @@ public static class LabAnalyzer
       return;
     }
 
-    var medAccel = LabSignal.Percentile(runs.Select(x => x.sec), 50);
-    var medStop = LabSignal.Percentile(runs.Select(x => x.stop), 50);
+    var medAccel = LabSignal.Percentile(runs.Select(x => x.accelSec), 50);
+    var medStop = LabSignal.Percentile(runs.Select(x => x.brakeSec), 50);
     var ri = 0;
     foreach (var run in runs)
     {
       ri++;
       var check = run.cv > p.StabilityPct ? Severity.Check : Severity.Pass;
       var detail =
-        $"{F(run.max, 0)} {speed.Unit} held for {Dur((run.full1 - run.full0) * dt)}; up to speed in {Dur(run.sec)}, braked in {Dur(run.stop)}; speed varied {F(run.cv, 2)} % (limit {F(p.StabilityPct, 1)} %).";
+        $"{F(run.max, 0)} {speed.Unit} held for {Dur((run.full1 - run.full0) * dt)}; up to speed in {Dur(run.accelSec)}, braked in {Dur(run.brakeSec)}; speed varied {F(run.cv, 2)} % (limit {F(p.StabilityPct, 1)} %).";
       // Runs are compared only when there are at least three. One sample of slack is allowed: with
       // a median of 20 s and dt = 1 s, more than 27 s is flagged. Braking wins the message when
       // both are slow.
-      if (runs.Count >= 3 && (run.sec > 1.3 * medAccel + dt || run.stop > 1.3 * medStop + dt))
+      if (runs.Count >= 3 && (run.accelSec > 1.3 * medAccel + dt || run.brakeSec > 1.3 * medStop + dt))
       {
         check = Severity.Check;
         detail +=
-          run.stop > 1.3 * medStop + dt
+          run.brakeSec > 1.3 * medStop + dt
             ? " Braking was clearly slower than the other runs: check the brake resistor / drive."
             : " Acceleration was clearly slower than the other runs: check the drive belt / motor.";
       }
@@ -741,18 +741,17 @@ public static class LabAnalyzer
         }
       var warm = Math.Min(n - 1, lastOut + 1);
       var warmUp = (s.T[warm] - s.T[0]).TotalSeconds;
-      var onEnd = v.Length;
-      var bb = LabSignal.Basic(v, warm, onEnd - 1);
+      var bb = LabSignal.Basic(v, warm, n - 1);
       var cv = bb.Mean != 0 ? bb.Sd / Math.Abs(bb.Mean) * 100 : 0;
-      var peakPeak = (LabSignal.Percentile(Slice(v, warm, onEnd - 1), 99.5) - LabSignal.Percentile(Slice(v, warm, onEnd - 1), 0.5)) / Math.Abs(final) * 100;
+      var peakPeak = (LabSignal.Percentile(Slice(v, warm, n - 1), 99.5) - LabSignal.Percentile(Slice(v, warm, n - 1), 0.5)) / Math.Abs(final) * 100;
       var drift = LabSignal.DriftPerHour(s.T, v, i => i >= warm);
       // True when the smoothed signal is still outside the 1 % band at the very last sample.
-      var settled = lastOut >= n - 1;
+      var neverSettled = lastOut >= n - 1;
       Add(
         r,
-        settled ? Severity.Check : Severity.Info,
-        settled ? ch.Name + " never settled" : ch.Name + " warmed up in " + Dur(warmUp),
-        settled ? "It was still changing by more than 1 % at the end of the log." : $"Within ±1 % of its final {F(final, 3)} {ch.Unit} from {Clock(s, warm)}.",
+        neverSettled ? Severity.Check : Severity.Info,
+        neverSettled ? ch.Name + " never neverSettled" : ch.Name + " warmed up in " + Dur(warmUp),
+        neverSettled ? "It was still changing by more than 1 % at the end of the log." : $"Within ±1 % of its final {F(final, 3)} {ch.Unit} from {Clock(s, warm)}.",
         ch.Name,
         0,
         warm
@@ -802,9 +801,9 @@ public static class LabAnalyzer
           new KeyNumber
           {
             Label = "Warm-up",
-            Value = settled ? "not settled" : Dur(warmUp),
+            Value = neverSettled ? "not neverSettled" : Dur(warmUp),
             Note = "to within ±1 %",
-            Severity = settled ? Severity.Check : Severity.Info,
+            Severity = neverSettled ? Severity.Check : Severity.Info,
           }
         );
         r.KeyNumbers.Add(new KeyNumber { Label = "Output", Value = F(final, 3) + " " + ch.Unit, Note = "after warm-up" });

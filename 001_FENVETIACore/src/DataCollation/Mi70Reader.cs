@@ -100,7 +100,7 @@ public static class Mi70Reader
         // OrderBy is a stable sort, so rows with equal timestamps keep their file order. Every
         // channel is reordered with this same permutation, so values stay paired with their times.
         var order = Enumerable.Range(0, times.Count).OrderBy(i => times[i]).ToArray();
-        double[] srt(int k) => order.Select(i => k < cols.Count ? cols[k][i] : double.NaN).ToArray();
+        double[] SortedColumn(int k) => order.Select(i => k < cols.Count ? cols[k][i] : double.NaN).ToArray();
 
         var series = new LabSeries
         {
@@ -117,7 +117,7 @@ public static class Mi70Reader
             while (!seen.Add(name)) name = $"{baseName} {suffix++}";
 
             var unit = units != null && k < units.Length ? units[k] : "";
-            var v = srt(k);
+            var v = SortedColumn(k);
             series.Channels.Add(new LabChannel
             {
                 Name = name,

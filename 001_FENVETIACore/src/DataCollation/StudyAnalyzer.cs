@@ -117,11 +117,11 @@ public static class StudyAnalyzer
         if (typ.Length < MinSamples) { typ = v.Where(x => !double.IsNaN(x)).ToArray(); for (var i = 0; i < v.Length; i++) calm[i] = !double.IsNaN(v[i]); }
         var bt = LabSignal.Basic(typ);
         cr.Typical = bt.Mean; cr.TypicalSd = bt.Sd;
-        var typ_eff = CollationMath.EffectiveN(v, calm);
-        cr.NEff = typ_eff.N;
+        var typEff = CollationMath.EffectiveN(v, calm);
+        cr.NEff = typEff.N;
         // The half-width uses the effective count, not the raw count, because consecutive readings
         // are not independent. Example: SD 0.2 with NEff 25 gives T95(24) × 0.2 / 5.
-        cr.CiHalf = bt.N > 1 ? CollationMath.T95(typ_eff.N - 1) * bt.Sd / Math.Sqrt(typ_eff.N) : double.NaN;
+        cr.CiHalf = bt.N > 1 ? CollationMath.T95(typEff.N - 1) * bt.Sd / Math.Sqrt(typEff.N) : double.NaN;
         if (c.SetPoint is { } sp) cr.Offset = cr.Typical - sp;
         if (c.HasRange) cr.InRangePct = CollationMath.TimeShare(s.T, v, dt, c.Inside);
         if (c.High is { } hi) cr.AbovePct = CollationMath.TimeShare(s.T, v, dt, x => x > hi);
@@ -320,8 +320,8 @@ public static class StudyAnalyzer
         var hi = temp ? "warmer" : "higher"; var lo = temp ? "colder" : "lower";
         var la = st.LabelOf(da, a.Setup); var lb = st.LabelOf(db, b.Setup);
         var limit = 3 * CollationMath.EventFloor(a.Setup.Quantity, unit, a.Median);
-        // Fewer than 10 pairs falls through to comparing the steady levels.
-        if (dd.Count >= 10)
+        // Fewer than MinSamples pairs falls through to comparing the steady levels.
+        if (dd.Count >= MinSamples)
         {
             r.Paired = true; r.T = tt.ToArray(); r.Diff = dd.ToArray();
             var bd = LabSignal.Basic(r.Diff);
@@ -350,12 +350,12 @@ public static class StudyAnalyzer
         {
         // The logs do not overlap enough to pair reading by reading: the two steady levels are
         // compared instead, each with its own scatter, and the words say so.
-        var va_ = a.TypicalSd * a.TypicalSd / Math.Max(1, a.NEff);
-        var vb_ = b.TypicalSd * b.TypicalSd / Math.Max(1, b.NEff);
-        var se = Math.Sqrt(va_ + vb_);
+        var varA = a.TypicalSd * a.TypicalSd / Math.Max(1, a.NEff);
+        var varB = b.TypicalSd * b.TypicalSd / Math.Max(1, b.NEff);
+        var se = Math.Sqrt(varA + varB);
         // Welch–Satterthwaite degrees of freedom. The 1e-300 floor avoids dividing by zero when
         // both scatters are zero.
-        var df = (va_ + vb_) * (va_ + vb_) / Math.Max(1e-300, va_ * va_ / Math.Max(1, a.NEff - 1) + vb_ * vb_ / Math.Max(1, b.NEff - 1));
+        var df = (varA + varB) * (varA + varB) / Math.Max(1e-300, varA * varA / Math.Max(1, a.NEff - 1) + varB * varB / Math.Max(1, b.NEff - 1));
         r.MeanDiff = a.Typical - b.Typical;
         r.CiHalf = CollationMath.T95(df) * se;
         r.NEff = df;

@@ -15,12 +15,12 @@ namespace FENVETIA.Core.DataCollation
             LabSeries s;
             var notes = new List<string>();
             // Only the generic path adds metadata lines (the first 20 non-blank), the
-            // repeated-time-stamp count and the first 10 parser warnings. All Mi70 warnings are
-            // kept.
+            // repeated-time-stamp count and the first 10 parser warnings. All Mi70 summary lines
+            // are kept.
             if (Mi70Reader.LooksLikeMi70(path))
             {
-                var (series, warnings) = Mi70Reader.Read(path);
-                s = series; notes.AddRange(warnings);
+                var (series, summary) = Mi70Reader.Read(path);
+                s = series; notes.AddRange(summary);
             }
             else
             {
@@ -62,8 +62,7 @@ namespace FENVETIA.Core.DataCollation
                     Key = c.Name, Name = c.Name, Unit = c.Unit, Quantity = c.Quantity,
                     Position = GuessPosition(c.Name),
                 });
-            var suggestion = LabProfiles.Suggest(s);
-            var profile = suggestion.Item1;
+            var profile = LabProfiles.Suggest(s).p;
 
             // serial naming like "Freezer_Minus20" tells more than the instrument type
             var guess = GuessFromName(name);
@@ -92,7 +91,7 @@ namespace FENVETIA.Core.DataCollation
             {
                 var lim = p.LimitsFor(ch.Quantity);
                 // Humidity gets no set-point, only Low and High limits.
-                ch.SetPoint = ch.Quantity == Quantity.Humidity ? (double?)null : lim.Target;
+                ch.SetPoint = ch.Quantity == Quantity.Humidity ? null : lim.Target;
                 ch.Low = lim.Low; ch.High = lim.High;
             }
         }
