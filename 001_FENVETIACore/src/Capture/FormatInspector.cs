@@ -271,7 +271,7 @@ namespace FENVETIA.Core.Capture
                             ".jpeg"        => "JPEG",
                             ".gif"         => "GIF",
                             ".mid" or ".midi" => "MIDI",
-                            _              => (string?)null
+                            _              => null
                         };
                         if (singleFmt != null)
                         {

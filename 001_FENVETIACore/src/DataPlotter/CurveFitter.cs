@@ -110,7 +110,7 @@ double pow = 1;
 for (int j = 0; j < p; j++) { X[r, j] = pow; pow *= x[r]; }
 Y[r] = y[r];
 }
-return SolveLinear(FitModel.Polynomial, order, X, Y, x, y, logResponse: false, logRegressor: false, eqPoly: c => EquationPoly(c));
+return SolveLinear(FitModel.Polynomial, order, X, Y, x, y, logResponse: false, logRegressor: false, formatEquation: c => EquationPoly(c));
 }
 public static FitResult FitExponential(IReadOnlyList<double> x, IReadOnlyList<double> y)
 {
@@ -121,7 +121,7 @@ if (n < 3) return Fail(FitModel.Exponential, 1, "Need at least 3 points.");
 var X = new double[n, 2];
 var Y = new double[n];
 for (int r = 0; r < n; r++) { X[r, 0] = 1; X[r, 1] = x[r]; Y[r] = Math.Log(y[r]); }
-return SolveLinear(FitModel.Exponential, 1, X, Y, x, y, logResponse: true, logRegressor: false, eqPoly: c => EquationExp(c));
+return SolveLinear(FitModel.Exponential, 1, X, Y, x, y, logResponse: true, logRegressor: false, formatEquation: c => EquationExp(c));
 }
 public static FitResult FitLogarithmic(IReadOnlyList<double> x, IReadOnlyList<double> y)
 {
@@ -131,7 +131,7 @@ if (n < 3) return Fail(FitModel.Logarithmic, 1, "Need at least 3 points.");
 var X = new double[n, 2];
 var Y = new double[n];
 for (int r = 0; r < n; r++) { X[r, 0] = 1; X[r, 1] = Math.Log(x[r]); Y[r] = y[r]; }
-return SolveLinear(FitModel.Logarithmic, 1, X, Y, x, y, logResponse: false, logRegressor: true, eqPoly: c => EquationLog(c));
+return SolveLinear(FitModel.Logarithmic, 1, X, Y, x, y, logResponse: false, logRegressor: true, formatEquation: c => EquationLog(c));
 }
 public static FitResult FitPower(IReadOnlyList<double> x, IReadOnlyList<double> y)
 {
@@ -142,7 +142,7 @@ var X = new double[n, 2];
 var Y = new double[n];
 for (int r = 0; r < n; r++) { X[r, 0] = 1; X[r, 1] = Math.Log(x[r]); Y[r] = Math.Log(y[r]); }
 // The power model is fitted as ln y = b0 + b1·ln x.
-return SolveLinear(FitModel.Power, 1, X, Y, x, y, logResponse: true, logRegressor: true, eqPoly: c => EquationPow(c)); }
+return SolveLinear(FitModel.Power, 1, X, Y, x, y, logResponse: true, logRegressor: true, formatEquation: c => EquationPow(c)); }
 public static FitResult FitAuto(IReadOnlyList<double> x, IReadOnlyList<double> y)
 {
 int n = Math.Min(x.Count, y.Count);
@@ -168,7 +168,7 @@ return cands.OrderByDescending(f => double.IsFinite(f.AdjR2) ? f.AdjR2 : double.
 /// </summary>
 private static FitResult SolveLinear(FitModel model, int order, double[,] X, double[] Yfit,
 IReadOnlyList<double> xOrig, IReadOnlyList<double> yOrig, bool logResponse, bool logRegressor,
-Func<double[], string> eqPoly)
+Func<double[], string> formatEquation)
 {
 int n = X.GetLength(0), p = X.GetLength(1);
 var XtX = new double[p, p];
@@ -190,7 +190,7 @@ var res = new FitResult
 {
 Ok = true, Model = model, Order = order, N = n, P = p,
 Beta = beta, XtXInv = inv, Sigma = sigma, Df = df, LogResponse = logResponse, LogRegressor = logRegressor,
-Equation = eqPoly(beta),
+Equation = formatEquation(beta),
 XMin = xOrig.Take(n).Min(), XMax = xOrig.Take(n).Max()
 };
 // coefficient of determination on ORIGINAL y

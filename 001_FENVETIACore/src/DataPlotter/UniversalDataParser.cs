@@ -673,7 +673,7 @@ public static class UniversalDataParser
     public static string DetectNumericDelimiter(IReadOnlyList<string> lines)
     {
         string best = null!;
-        int bestRows = -1, bestNums = -1, bestWidth = -1;
+        int bestRows = -1, bestNums = -1, bestRowsWithNum = -1;
         int limit = Math.Min(lines.Count, 12000);
         foreach (string delimiter in DelimiterCandidates)
         {
@@ -694,8 +694,8 @@ public static class UniversalDataParser
             // one. The first candidate always beats the −1 start values.
             if (rowsWithPair > bestRows ||
                 (rowsWithPair == bestRows && numCount > bestNums) ||
-                (rowsWithPair == bestRows && numCount == bestNums && rowsWithNum > bestWidth))
-            { bestRows = rowsWithPair; bestNums = numCount; bestWidth = rowsWithNum; best = delimiter; }
+                (rowsWithPair == bestRows && numCount == bestNums && rowsWithNum > bestRowsWithNum))
+            { bestRows = rowsWithPair; bestNums = numCount; bestRowsWithNum = rowsWithNum; best = delimiter; }
         }
         return best;
     }
@@ -785,7 +785,7 @@ public static class UniversalDataParser
         // Maps the whole X range onto 1,000,000 seconds after XEpoch. For X from 0 to 50 the scale
         // is 20000, so X = 25 becomes 500,000 s. The original value is XEncodeMin + seconds /
         // XEncodeScale.
-        double span = 1e6 / rawSpan;
+        double scale = 1e6 / rawSpan;
 
         var xEpoch = ParsedData.XEpoch;
         var timestamps = new List<DateTime>(orderIdx.Count);
@@ -798,7 +798,7 @@ public static class UniversalDataParser
             // In .NET 6, DateTime.AddSeconds rounds to the nearest millisecond. Over the 1,000,000
             // s range that is a resolution of about 1e-9 of the X span, so X values closer than
             // that land on the same timestamp.
-            timestamps.Add(xEpoch.AddSeconds((xv - rawMinAll) * span));
+            timestamps.Add(xEpoch.AddSeconds((xv - rawMinAll) * scale));
             rowsSorted.Add(normalizedRows[srcIdx]);
             foreach (int c in dataCols) dataByCol[c].Add(valuesByColumn[c][srcIdx]);
         }
@@ -866,7 +866,7 @@ public static class UniversalDataParser
             TimestampIndices = (xIdx, xIdx), SkippedLines = skipped,
             DuplicateTimestamps = 0, Warnings = warnings, MetadataLines = metadataLines,
             IsTimeSeries = false, XName = xName, XUnit = xUnit,
-            XEncodeMin = rawMinAll, XEncodeScale = span
+            XEncodeMin = rawMinAll, XEncodeScale = scale
         };
     }
 

@@ -550,11 +550,11 @@ namespace FENVETIA.Core.Recall
                         foreach (var h in dto.Midi) _midi.Add(h);
                         // normalise each key via DataRoot.FixPath; falls back to the raw string on any exception
                         _wav.Clear();
-                        int _srcCount = 0;
+                        int srcCount = 0;
                         foreach (var p in dto.Wav)
                         {
                             if (string.IsNullOrWhiteSpace(p)) continue;
-                            _srcCount++;
+                            srcCount++;
                             string normalised;
                             try { normalised = FENVETIA.Core.Config.DataRoot.FixPath(p); }
                             catch { normalised = p; }
@@ -563,8 +563,8 @@ namespace FENVETIA.Core.Recall
                         }
                         // For example, two stored keys that differ only in case give a source
                         // count of 2, which collapses to 1 set entry.
-                        if (_srcCount != _wav.Count)
-                            FENVETIA.Core.Utils.Logger.Log($"[TileSelectionStore] WAV keys normalised: {_srcCount} -> {_wav.Count} (mixed-key duplicates collapsed).");
+                        if (srcCount != _wav.Count)
+                            FENVETIA.Core.Utils.Logger.Log($"[TileSelectionStore] WAV keys normalised: {srcCount} -> {_wav.Count} (mixed-key duplicates collapsed).");
                         _url.Clear();
                         foreach (var kv in dto.Url)
                         {

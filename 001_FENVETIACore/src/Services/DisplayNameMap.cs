@@ -29,7 +29,7 @@ namespace FENVETIA.Core.Services
         {
             get
             {
-                var _ = AppPaths.AppData; // ensure migration logic is run
+                _ = AppPaths.AppData; // ensure migration logic is run
                 // The root is recomputed on every access. The map is read again whenever the
                 // root changes, so entries always match the store that Save writes to.
                 return Path.Combine(DataRoot.Path, "ClipboardStore");

@@ -22,8 +22,6 @@ namespace FENVETIA.Core.Services
     /// </summary>
     public static class SheetCompactor
     {
-        private const string EmptyMarker = "::EMPTY::";
-
         /// <summary>
         /// Error stays null unless a page file was missing or an exception was caught. After a
         /// caught exception the counts gathered so far are dropped and only Error comes back.
@@ -102,7 +100,7 @@ namespace FENVETIA.Core.Services
                 {
                     var label = pairs[cell].Label ?? "";
                     var url = (pairs[cell].Url ?? "").Trim();
-                    if (string.Equals(label, EmptyMarker, StringComparison.Ordinal)) continue;
+                    if (string.Equals(label, UrlSheet.EmptyMarker, StringComparison.Ordinal)) continue;
                     if (string.IsNullOrWhiteSpace(url)) continue;
                     // Sidecar metadata is keyed by the cell's position in the old file. It must be
                     // looked up here, before the tile changes place.
@@ -149,7 +147,7 @@ namespace FENVETIA.Core.Services
                     for (int slot = 0; slot < perPage; slot++)
                     {
                         if (slot < page.Count) { newLines.Add(page[slot].Label); newLines.Add(page[slot].Url); }
-                        else { newLines.Add(EmptyMarker); newLines.Add(""); }
+                        else { newLines.Add(UrlSheet.EmptyMarker); newLines.Add(""); }
                     }
                     MediaVault.WriteAllLines(paths[pg], newLines, System.Text.Encoding.UTF8);
 

@@ -91,7 +91,7 @@ public sealed class TagAutoCompleteService
         try
         {
             var allVocabularies = GetCachedVocabularies();
-            var matches = allVocabularies
+            return allVocabularies
                 .Where(v => v.VocabularyName.StartsWith(partialVocab, StringComparison.OrdinalIgnoreCase))
                 .Select(v => new TagSuggestion
                 {
@@ -105,8 +105,6 @@ public sealed class TagAutoCompleteService
                 .OrderByDescending(s => s.Relevance)
                 .Take(maxResults)
                 .ToList();
-
-            return matches;
         }
         catch (Exception ex)
         {
@@ -328,10 +326,10 @@ public sealed class TagAutoCompleteService
             var existingTagNames = context.ExistingTags?.ToHashSet(StringComparer.OrdinalIgnoreCase) ?? new HashSet<string>();
 
             // Add content-based contextual suggestions (limit to avoid too many suggestions)
-            var aiSuggestions = GetContentBasedSuggestions(context, 5)
+            var contentSuggestions = GetContentBasedSuggestions(context, 5)
                 .Where(s => !existingTagNames.Contains(ExtractTagName(s.CompletionText)));
             
-            suggestions.AddRange(aiSuggestions);
+            suggestions.AddRange(contentSuggestions);
         }
         catch (Exception ex)
         {
@@ -527,13 +525,11 @@ public sealed class TagAutoCompleteService
         try
         {
             // Calculate final scores for all suggestions
-            var rankedSuggestions = suggestions
+            return suggestions
                 .GroupBy(s => s.CompletionText) // Deduplicate by completion text
                 .Select(g => g.OrderByDescending(s => s.Relevance).First()) // Take highest relevance
                 .OrderByDescending(s => CalculateFinalScore(s, input, context))
                 .ToList();
-
-            return rankedSuggestions;
         }
         catch (Exception ex)
         {

@@ -411,7 +411,7 @@ namespace FENVETIA.Core.Services
 
             var matchedTags = new List<string>();
             double relevanceScore = 0.0;
-            int matchCount = filterTags.Count;
+            int filterTagCount = filterTags.Count;
 
             foreach (var filterTag in filterTags.Where(t => t.IsValid))
             {
@@ -430,7 +430,7 @@ namespace FENVETIA.Core.Services
             }
 
             // 関連度を正規化
-            var normalizedRelevance = matchCount > 0 ? relevanceScore / matchCount : 0.0;
+            var normalizedRelevance = filterTagCount > 0 ? relevanceScore / filterTagCount : 0.0;
             return (normalizedRelevance, matchedTags.Count, matchedTags.ToArray());
         }
 

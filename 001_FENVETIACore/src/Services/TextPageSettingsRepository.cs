@@ -119,8 +119,7 @@ ON CONFLICT(Session, Format, Page) DO UPDATE SET
                     cmd.Parameters.AddWithValue("@p", page);
                     // ExecuteScalar gives null when no row matches, and "as string" also maps any
                     // non-text value to null.
-                    var result = cmd.ExecuteScalar();
-                    return result as string;
+                    return cmd.ExecuteScalar() as string;
                 }
                 catch (Exception ex)
                 {

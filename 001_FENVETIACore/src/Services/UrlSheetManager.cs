@@ -50,7 +50,7 @@ namespace FENVETIA.Core.Services
                     var pairs = candidate.ReadPairs().ToList();
                     // A sheet has room when it holds fewer than MaxPairs pairs, or when any slot
                     // has a blank URL or the ::EMPTY:: label.
-                    if (pairs.Count < UrlSheet.MaxPairs || pairs.Any(p => string.IsNullOrWhiteSpace(p.Url) || string.Equals(p.Label, "::EMPTY::", StringComparison.Ordinal)))
+                    if (pairs.Count < UrlSheet.MaxPairs || pairs.Any(p => string.IsNullOrWhiteSpace(p.Url) || string.Equals(p.Label, UrlSheet.EmptyMarker, StringComparison.Ordinal)))
                     {
                         currentSheet = candidate;
                         break;
@@ -65,7 +65,7 @@ namespace FENVETIA.Core.Services
 
             // Free slots are dropped before the write, so saving compacts the sheet. Blank and
             // ::EMPTY:: entries disappear, and the new pair goes at the end.
-            var currentPairs = currentSheet.ReadPairs().Where(p => !string.IsNullOrWhiteSpace(p.Url) && !string.Equals(p.Label, "::EMPTY::", StringComparison.Ordinal)).ToList();
+            var currentPairs = currentSheet.ReadPairs().Where(p => !string.IsNullOrWhiteSpace(p.Url) && !string.Equals(p.Label, UrlSheet.EmptyMarker, StringComparison.Ordinal)).ToList();
             Logger.Log($"UrlSheetManager: Current sheet has {currentPairs.Count} non-empty pairs");
             // Duplicates are looked for only in this sheet, and the comparison ignores case.
             var isDuplicate = currentPairs.Any(p => string.Equals(p.Url, url, StringComparison.OrdinalIgnoreCase));
@@ -86,9 +86,8 @@ namespace FENVETIA.Core.Services
             else
             {
                 Logger.Log($"UrlSheetManager: Current sheet full ({currentPairs.Count}/{UrlSheet.MaxPairs}), creating new sheet");
-                var newSheet = UrlSheet.CreateNew(_storeRoot);
+                currentSheet = UrlSheet.CreateNew(_storeRoot);
                 currentPairs = new List<(string, string)> { (label, url) };
-                currentSheet = newSheet;
                 Logger.Log($"UrlSheetManager: Created new sheet {currentSheet.FileName}");
             }
 

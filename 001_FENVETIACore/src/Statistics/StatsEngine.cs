@@ -149,16 +149,16 @@ public static class StatsEngine
     /// at zero against rounding.</summary>
     public static double SumSquaredDeviations(IReadOnlyList<double> x, double mean)
     {
-        double sse = 0, sd = 0;
+        double sse = 0, sumDev = 0;
         for (int i = 0; i < x.Count; i++)
         {
             double d = x[i] - mean;
             sse += d * d;
-            sd += d;
+            sumDev += d;
         }
         // Σd is zero only when the mean is exact; subtracting (Σd)²/n removes the bias from a
         // slightly-off mean. Rounding can still make the difference negative, hence the clamp.
-        return Math.Max(0, sse - sd * sd / x.Count);
+        return Math.Max(0, sse - sumDev * sumDev / x.Count);
     }
 
     /// <summary>Excel QUARTILE.INC / PERCENTILE.INC: position p(n−1), linear interpolation.</summary>

@@ -192,7 +192,7 @@ public static class StatsGrouping
             // written back.
             acc[label] = st;
         }
-        var due = new List<CategoryGroup>();
+        var groups = new List<CategoryGroup>();
         foreach (string label in order)
         {
             var st = acc[label];
@@ -202,10 +202,10 @@ public static class StatsGrouping
                 GroupMeasure.Sum => StatsEngine.KahanSum(st.vals),
                 _ => st.vals.Count > 0 ? StatsEngine.Mean(st.vals) : double.NaN
             };
-            due.Add(new CategoryGroup { Label = label, Value = value, Rows = st.rows, ValuesUsed = st.used });
+            groups.Add(new CategoryGroup { Label = label, Value = value, Rows = st.rows, ValuesUsed = st.used });
         }
         // OrderByDescending is stable, so equal values keep their first-seen order.
-        return due.Where(g => !double.IsNaN(g.Value)).OrderByDescending(g => g.Value).ToList();
+        return groups.Where(g => !double.IsNaN(g.Value)).OrderByDescending(g => g.Value).ToList();
     }
 
     /// <summary>
@@ -250,8 +250,8 @@ public static class StatsGrouping
         if (other.OtherMembers == 1)
         {
             // Folding a single group changes nothing: keep that group named.
-            var drop = positive.First(g => !keep.Contains(g));
-            keep.Add(drop);
+            var lone = positive.First(g => !keep.Contains(g));
+            keep.Add(lone);
         }
         else if (other.OtherMembers > 1)
         {

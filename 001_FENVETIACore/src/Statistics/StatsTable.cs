@@ -123,8 +123,7 @@ public sealed class StatsTable
         // The invariant culture makes "." the decimal point. Without thousands styles "1,234"
         // fails, and the IsFinite check turns away "Infinity", "NaN" and values too large for a
         // double.
-        bool ok = double.TryParse(x, NumberStyles.Float, CultureInfo.InvariantCulture, out v) && double.IsFinite(v);
-        return ok;
+        return double.TryParse(x, NumberStyles.Float, CultureInfo.InvariantCulture, out v) && double.IsFinite(v);
     }
 
     private static bool Consistent(List<string> lines, char sep)
@@ -138,12 +137,12 @@ public sealed class StatsTable
 
     private static bool SpacesLookLikeColumns(List<string> lines)
     {
-        var counts = lines.Select(l => l.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries)).ToList();
-        if (counts.All(p => p.Length <= 1)) return false;   // one word per line is a single column
-        int mode = counts.GroupBy(p => p.Length).OrderByDescending(g => g.Count()).First().Key;
-        if (mode < 2 || counts.Count(p => p.Length == mode) < Math.Ceiling(0.8 * counts.Count)) return false;
+        var splits = lines.Select(l => l.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries)).ToList();
+        if (splits.All(p => p.Length <= 1)) return false;   // one word per line is a single column
+        int mode = splits.GroupBy(p => p.Length).OrderByDescending(g => g.Count()).First().Key;
+        if (mode < 2 || splits.Count(p => p.Length == mode) < Math.Ceiling(0.8 * splits.Count)) return false;
         // a real "two column" paste has numbers in there, not just any sentence that happens to have two words
-        var cells = counts.Skip(counts.Count > 1 ? 1 : 0).SelectMany(p => p).ToList();  // the header is allowed to be words
+        var cells = splits.Skip(splits.Count > 1 ? 1 : 0).SelectMany(p => p).ToList();  // the header is allowed to be words
         // The first line is not counted, as it may be a header. In "Name Age / Bob 31 / Ann 29", 2
         // of the 4 remaining cells are numbers, which meets the half needed.
         if (cells.Count > 0) return cells.Count(c => TryNumber(c, out _)) >= Math.Ceiling(0.5 * cells.Count);

@@ -15,7 +15,7 @@ namespace FENVETIA.Core.Utils
         { _cx = cx ?? throw new ArgumentNullException(nameof(cx)); _horizon = horizon < 1 ? 1 : horizon; }
 
         /// <summary>Шукає дубль серед останніх записів; повертає статус і Id знайденого запису.</summary>
-        public (DuplicateStatus Status, int Position) Check(byte[]? bytes, string? title, string? summary)
+        public (DuplicateStatus Status, int ClipId) Check(byte[]? bytes, string? title, string? summary)
         {
             // Null content is never a duplicate and skips the query. An empty array is still
             // hashed.

@@ -11,8 +11,7 @@ namespace FENVETIA.Core.Utils
     public static class Logger
     {
         private static readonly object _gate = new object();   // серіалізує запис між потоками
-        private static string _path => System.IO.Path.Combine(AppPaths.AppData, "CIMAdb", "fenvetia.log");
-        public static string LogPath => _path;
+        public static string LogPath => System.IO.Path.Combine(AppPaths.AppData, "CIMAdb", "fenvetia.log");
         public static bool Enabled { get; set; }
 
         /// <summary>Рядок із міткою часу UTC (ISO 8601), лише коли журнал увімкнено.</summary>
@@ -31,13 +30,13 @@ namespace FENVETIA.Core.Utils
             {
                 lock (_gate)
                 {
-                    Directory.CreateDirectory(System.IO.Path.GetDirectoryName(_path)!);
+                    Directory.CreateDirectory(System.IO.Path.GetDirectoryName(LogPath)!);
                     for (int attempt = 0; ; attempt++)
                     {
                         try
                         {
                             // FileShare.ReadWrite — щоб файл могли одночасно відкривати інші процеси.
-                            using var stream = new FileStream(_path, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
+                            using var stream = new FileStream(LogPath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
                             using var sw = new StreamWriter(stream);
                             sw.Write(line);
                             sw.Write(Environment.NewLine);

@@ -53,8 +53,7 @@ namespace FENVETIA.Core.Validation
 
             if (_rules.Session.RequireDatePrefix)
             {
-                var normalized = NormalizeSessionWithDate(session, result);
-                result.NormalizedSession = normalized;
+                result.NormalizedSession = NormalizeSessionWithDate(session, result);
             }
             else
             {

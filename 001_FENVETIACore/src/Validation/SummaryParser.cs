@@ -44,8 +44,7 @@ namespace FENVETIA.Core.Validation
                 summary = summary.Substring(0, _rules.Summary.MaxLength);
             }
 
-            var tags = ExtractTags(summary, result);
-            result.TagsJson = tags;
+            result.TagsJson = ExtractTags(summary, result);
 
             result.NormalizedSummary = summary;
         }

@@ -22,7 +22,7 @@ namespace FENVETIA.Core.Storage.Sqlite
 
         public FenvetiaDb()
         {
-            string dataDir = Path.Combine(DataRoot.Path);
+            string dataDir = DataRoot.Path;
             Directory.CreateDirectory(dataDir);
             string dbPath = Path.Combine(dataDir, "fenvetia.db");
             
