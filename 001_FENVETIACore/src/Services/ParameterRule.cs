@@ -1,4 +1,4 @@
-// src/FENVETIA.Core/Services/ParameterRules.cs
+// src/FENVETIA.Core/Services/ParameterRule.cs
 using System.Collections.Generic;
 
 namespace FENVETIA.Core.Services;

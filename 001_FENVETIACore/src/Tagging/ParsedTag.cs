@@ -1,4 +1,4 @@
-// src/FENVETIA.Core/Tagging/TagParser.cs
+// src/FENVETIA.Core/Tagging/ParsedTag.cs
 
 namespace FENVETIA.Core.Tagging;
 
