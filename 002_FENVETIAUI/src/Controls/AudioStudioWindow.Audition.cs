@@ -152,8 +152,8 @@ namespace FENVETIA.UI.Controls
             };
             // The steppers edit the box text, so they keep the sign and reach the slider through
             // TextChanged.
-            up.Click += (_, __) => b.Text = ((int)(ParseIntSigned(b.Text) + 1)).ToString(CultureInfo.InvariantCulture);
-            dn.Click += (_, __) => b.Text = ((int)(ParseIntSigned(b.Text) - 1)).ToString(CultureInfo.InvariantCulture);
+            up.Click += (_, __) => b.Text = (ParseIntSigned(b.Text) + 1).ToString(CultureInfo.InvariantCulture);
+            dn.Click += (_, __) => b.Text = (ParseIntSigned(b.Text) - 1).ToString(CultureInfo.InvariantCulture);
 
             if (int.TryParse(b.Text?.Trim(), out int ini))
             {

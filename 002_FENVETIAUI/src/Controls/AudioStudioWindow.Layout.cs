@@ -240,15 +240,15 @@ namespace FENVETIA.UI.Controls
 
         // ---------------- STATE ----------------
 
-        private double FileSeconds => _mediaDurationMs <= 0 ? 0 : _mediaDurationMs / EqfMid;
+        private double FileSeconds => _mediaDurationMs <= 0 ? 0 : _mediaDurationMs / 1000.0;
         /// <summary>
         /// A negative start trim counts as 0.
         /// </summary>
-        private double TrimStartSec => Math.Max(0, ParseInt(TTrimStart.Text)) / EqfMid;
+        private double TrimStartSec => Math.Max(0, ParseInt(TTrimStart.Text)) / 1000.0;
         /// <summary>
         /// The end trim counts the same whether it is typed as negative or positive.
         /// </summary>
-        private double TrimEndSec => Math.Abs(ParseIntSigned(TTrimEnd.Text)) / EqfMid;
+        private double TrimEndSec => Math.Abs(ParseIntSigned(TTrimEnd.Text)) / 1000.0;
         /// <summary>
         /// A 10 s file with 1.5 s trimmed from the start and 2 s from the end gives 6.5 s. Trims
         /// longer than the file give 0, never a negative length.
@@ -267,7 +267,7 @@ namespace FENVETIA.UI.Controls
                     // NOT auditioning. If a section scope is active, its slice START is the
                     // reference, so a section reads 0:00 at its start. Plain sessions stay 0.
                     return TglSectionScope?.IsChecked == true && _scopeTrimStartMs.HasValue
-                        ? _scopeTrimStartMs.Value / EqfMid
+                        ? _scopeTrimStartMs.Value / 1000.0
                         : 0;
                 return _renderStartSec;           // what was actually rendered
             }

@@ -11,7 +11,6 @@ using FENVETIA.Core.Security;
 using FENVETIA.UI.Audio;
 using FENVETIA.UI.Dialogs;
 using FENVETIA.UI.Services;
-using T = FENVETIA.Core.Models.AudioTileSettings;
 
 namespace FENVETIA.UI.Controls
 {
@@ -29,7 +28,7 @@ namespace FENVETIA.UI.Controls
             using var reader = new AudioFileReader(MediaVault.PlainPath(mediaPath));
             // This counts interleaved samples, so it is frames times channels.
             // MicroFadeSampleProvider needs it to know where the slice ends.
-            long totalSamples = (long)((bMs - aMs) / EqfMid * reader.WaveFormat.SampleRate)
+            long totalSamples = (long)((bMs - aMs) / 1000.0 * reader.WaveFormat.SampleRate)
                                 * reader.WaveFormat.Channels;
             // The edge fade is 5 ms of interleaved samples, capped at a quarter of the slice. At
             // 44100 Hz stereo that is 0.005 × 44100 × 2 = 441 samples. A 1000-sample slice gets at
@@ -77,8 +76,8 @@ namespace FENVETIA.UI.Controls
 
             // Spans are in frames per channel. They are multiplied by ch wherever interleaved
             // samples are needed.
-            long aSpan = (long)(aTakeMs / EqfMid * rate);
-            long bSpan = (long)(bTakeMs / EqfMid * rate);
+            long aSpan = (long)(aTakeMs / 1000.0 * rate);
+            long bSpan = (long)(bTakeMs / 1000.0 * rate);
             // The crossfade is 10 ms of frames but never longer than either part. At 44100 Hz that
             // is 441 frames. If either part is empty, fade is 0 and the two parts are simply
             // joined.
@@ -236,7 +235,7 @@ namespace FENVETIA.UI.Controls
                     // ahead, nextMs stays at MaxValue and no cue colour is applied.
                     double nextMs = double.MaxValue;
                     for (int i = 0; i < _points.Count; i++) {
-                        double p = _points[i].PositionMs / EqfMid;
+                        double p = _points[i].PositionMs / 1000.0;
                         const double Eps = 0.05;
                         // Eps keeps a point the playhead has just passed, by up to 0.05 s, as the
                         // "next" one. Then ahead is slightly negative and the white cue holds on
@@ -304,7 +303,7 @@ namespace FENVETIA.UI.Controls
                                 if (!_stopArmed.Contains(sec)) continue;
                                 foreach (double ep in new[] {
                                     Math.Min(sec.StartMs, sec.EndMs), Math.Max(sec.StartMs, sec.EndMs) }) {
-                                    double epR = FileToRender(ep / EqfMid);
+                                    double epR = FileToRender(ep / 1000.0);
                                     if (_lastStopScanPos < epR && engineSec >= epR
                                         && (stopAt < 0 || epR < stopAt))  // earliest of ties OR mixed section+oneshot
                                         stopAt = epR;
@@ -333,8 +332,8 @@ namespace FENVETIA.UI.Controls
                 if (_loopSectIdx >= 0 && _loopSectIdx < _sections.Count
                     && _auditionStarted && engine.IsPlaying && !engine.IsPaused) {
                     var lp = _sections[_loopSectIdx];
-                    double aFile = Math.Max(lp.StartMs, lp.EndMs) / EqfMid;
-                    double aF    = Math.Min(lp.StartMs, lp.EndMs) / EqfMid;
+                    double aFile = Math.Max(lp.StartMs, lp.EndMs) / 1000.0;
+                    double aF    = Math.Min(lp.StartMs, lp.EndMs) / 1000.0;
                     double aR    = FileToRender(aFile);
                     // The jump triggers 0.04 s before the end because ticks are periodic. Going
                     // through SeekFileTime also re-syncs the stop-scan origin, so the backward
@@ -367,7 +366,7 @@ namespace FENVETIA.UI.Controls
                 // The active point, when valid, wins over the current playhead as the place to
                 // resume.
                 double sec = _activePoint >= 0 && _activePoint < _points.Count
-                    ? _points[_activePoint].PositionMs / EqfMid
+                    ? _points[_activePoint].PositionMs / 1000.0
                     : RenderStartSec + engine.PositionSeconds;
                 RerenderAndPlayFrom(sec);
                 return;
@@ -458,7 +457,7 @@ namespace FENVETIA.UI.Controls
             }
             // 1) Picker selection.
             int comboIdx = CmbScopeSection?.SelectedIndex ?? -1;
-            T.SectionMark picked = null;
+            AudioTileSettings.SectionMark picked = null;
             // Sections under 1 ms wide, in either direction, are never chosen as a scope.
             if (comboIdx >= 0 && comboIdx < _sections.Count
                 && Math.Abs(_sections[comboIdx].EndMs - _sections[comboIdx].StartMs) >= 1) {
@@ -621,7 +620,7 @@ namespace FENVETIA.UI.Controls
             // 0.
             for (int i = 0; i < _points.Count; i++)
                 if (Math.Abs(_points[i].PositionMs - fileMs) < 50) return i;
-            var pt = new T.AdjustmentPoint { PositionMs = fileMs, Note = "" };
+            var pt = new AudioTileSettings.AdjustmentPoint { PositionMs = fileMs, Note = "" };
             // Points stay sorted by PositionMs. Asking for 2000 with points at 1000 and 3000
             // inserts at index 1.
             int at = _points.FindIndex(q => q.PositionMs > fileMs);
@@ -637,7 +636,7 @@ namespace FENVETIA.UI.Controls
             var engine = AudioEngineService.I;
             if (!_auditionStarted) { HeadSub.Text = "(press ▶ first — ⏸ pauses AND marks an adjustment point)"; return; }
             // The point is taken from the position at click time, before the pause is applied.
-            _activePoint = AddPoint((RenderStartSec + engine.PositionSeconds) * EqfMid);
+            _activePoint = AddPoint((RenderStartSec + engine.PositionSeconds) * 1000.0);
             try { if (engine.IsPlaying && !engine.IsPaused) engine.Pause(); } catch { }
             RebuildPointButtons(refreshNotes: true);
         }
@@ -648,7 +647,7 @@ namespace FENVETIA.UI.Controls
             var engine = AudioEngineService.I;
             if (!_auditionStarted) { HeadSub.Text = "(press ▶ first — \"o\" marks a point while playing)";
                                      return; }
-            _activePoint = AddPoint((RenderStartSec + engine.PositionSeconds) * EqfMid);
+            _activePoint = AddPoint((RenderStartSec + engine.PositionSeconds) * 1000.0);
             RebuildPointButtons(refreshNotes: true);
         }
 
@@ -670,7 +669,7 @@ namespace FENVETIA.UI.Controls
         {
             if (i < 0 || i >= _points.Count) return;
             var engine = AudioEngineService.I;
-            double sec = _points[i].PositionMs / EqfMid;
+            double sec = _points[i].PositionMs / 1000.0;
             // The same index runs through three states: select and play, then pause and park, then
             // resume.
             if (_activePoint != i) {

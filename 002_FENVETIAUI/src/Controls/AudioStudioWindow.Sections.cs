@@ -236,14 +236,14 @@ namespace FENVETIA.UI.Controls
             }
             string title = HeadSub?.Text ?? "tile";
             _sectWin = new SectionsWindow(title, _sections, SectionsChanged,
-                ms => EnsureAudition(() => SeekFileTime(ms / EqfMid)),
+                ms => EnsureAudition(() => SeekFileTime(ms / 1000.0)),
                 (a, b) =>
                 {
                     // A negative start clears the loop. Otherwise the looped section is the one
                     // whose edges both match within 1 ms, or -1 when none does.
                     _loopSectIdx = a < 0d ? -1 : _sections.FindIndex(x => Math.Abs(x.StartMs - a) < 1d && Math.Abs(x.EndMs - b) < 1d);
                 },
-                () => (RenderStartSec + (_auditionStarted ? AudioEngineService.I.PositionSeconds : 0d)) * EqfMid,
+                () => (RenderStartSec + (_auditionStarted ? AudioEngineService.I.PositionSeconds : 0d)) * 1000.0,
                 ExportSectionAt,
                 () =>
                 {
@@ -291,7 +291,7 @@ namespace FENVETIA.UI.Controls
                 () => StartBitSec,
                 () => EndBitSec,
                 SectionsChanged,
-                () => (RenderStartSec + (_auditionStarted ? AudioEngineService.I.PositionSeconds : 0d)) * EqfMid,
+                () => (RenderStartSec + (_auditionStarted ? AudioEngineService.I.PositionSeconds : 0d)) * 1000.0,
                 PreRollToEdge,
                 PlaySectionRegion,
                 on => LoopSectionRegion(i, on))
@@ -325,9 +325,9 @@ namespace FENVETIA.UI.Controls
             {
                 double start = Math.Max(0d, ordered[k].PositionMs);
                 // A span ends at the next mark. The last one runs to the end of the media, or
-                // EqfMid past its start when the duration is unknown. For example, marks at 1000,
+                // 1000 ms past its start when the duration is unknown. For example, marks at 1000,
                 // 4000 and 2500 with a 6000 ms duration give 1000-2500, 2500-4000 and 4000-6000.
-                double end = k + 1 < ordered.Count ? ordered[k + 1].PositionMs : total > 0d ? total : start + EqfMid;
+                double end = k + 1 < ordered.Count ? ordered[k + 1].PositionMs : total > 0d ? total : start + 1000.0;
                 if (total > 0d) end = Math.Min(end, total);
                 // Marks at the same position, or at or past the end, give empty spans and are
                 // skipped, so built can be less than the mark count.
@@ -366,7 +366,7 @@ namespace FENVETIA.UI.Controls
         {
             EnsureAudition(() =>
             {
-                double edgeSec = Math.Max(0d, edgeMs / EqfMid);
+                double edgeSec = Math.Max(0d, edgeMs / 1000.0);
                 // Playback starts half a second before the edge but never before RenderStartSec.
                 // For example, an edge at 3.2 s with RenderStartSec 3.0 plays from 3.0.
                 // _oneShotStopSec marks where it ends.
@@ -381,9 +381,9 @@ namespace FENVETIA.UI.Controls
         {
             EnsureAudition(() =>
             {
-                double fromSec = Math.Max(0d, aMs / EqfMid);
+                double fromSec = Math.Max(0d, aMs / 1000.0);
                 // At least 20 ms is played, even when the end lies before the start.
-                double toSec = Math.Max(fromSec + 0.02, bMs / EqfMid);
+                double toSec = Math.Max(fromSec + 0.02, bMs / 1000.0);
                 // Any section loop is cleared so only the one-shot stop applies.
                 _loopSectIdx = -1;
                 _oneShotStopSec = toSec;
@@ -407,7 +407,7 @@ namespace FENVETIA.UI.Controls
                     if (i < 0 || i >= _sections.Count) return;
                     // Playback starts at the smaller edge so reversed marks still loop from their
                     // start.
-                    double startSec = Math.Min(_sections[i].StartMs, _sections[i].EndMs) / EqfMid;
+                    double startSec = Math.Min(_sections[i].StartMs, _sections[i].EndMs) / 1000.0;
                     SeekFileTime(startSec);
                     try { AudioEngineService.I.Play(); } catch { }
                 });

@@ -49,12 +49,12 @@ namespace FENVETIA.UI.Controls
                 var violetB = Tb("Kt.Studio.Violet", "#9E6BD9");
                 for (int i = 0; i < _points.Count; i++)
                 {
-                    string tip = Fmt(_points[i].PositionMs / EqfMid)
+                    string tip = Fmt(_points[i].PositionMs / 1000.0)
                         + (string.IsNullOrWhiteSpace(_points[i].Note) ? "" : " — " + _points[i].Note)
                         + "\nClick: play from here · again: snap here + pause (violet) · again: continue";
                     if (overflow)
                     {
-                        CmbPoints.Items.Add($"{i + 1} @ {Fmt(_points[i].PositionMs / EqfMid)}");
+                        CmbPoints.Items.Add($"{i + 1} @ {Fmt(_points[i].PositionMs / 1000.0)}");
                         continue;
                     }
                     var fg = fgB; var border = bdrB;
@@ -134,17 +134,17 @@ namespace FENVETIA.UI.Controls
             SEqMid.Value = Clamp(s.EqMidDb, -12, 12);
             SEqHigh.Value = Clamp(s.EqHighDb, -12, 12);
             // Low-band and high-pass maxima and high-band and low-pass minima all meet at EqfMid.
-            SEqLowF.Value = Clamp(s.EqLowFreq, 40, EqfMid);
+            SEqLowF.Value = Clamp(s.EqLowFreq, 40, 1000.0);
             SEqLowQ.Value = Clamp(s.EqLowQ, 0.3f, 1.5);
             SEqMidF.Value = Clamp(s.EqMidFreq, 100, 8000);
             SEqMidQ.Value = Clamp(s.EqMidQ, 0.3f, 10);
-            SEqHighF.Value = Clamp(s.EqHighFreq, EqfMid, 16000);
+            SEqHighF.Value = Clamp(s.EqHighFreq, 1000.0, 16000);
             SEqHighQ.Value = Clamp(s.EqHighQ, 0.3f, 1.5);
-            CHp.IsChecked = s.HpEnabled; SHpF.Value = Clamp(s.HpFreq, 20, EqfMid); SHpQ.Value = Clamp(s.HpQ, 0.5, 2);
-            CLp.IsChecked = s.LpEnabled; SLpF.Value = Clamp(s.LpFreq, EqfMid, 20000); SLpQ.Value = Clamp(s.LpQ, 0.5, 2);
+            CHp.IsChecked = s.HpEnabled; SHpF.Value = Clamp(s.HpFreq, 20, 1000.0); SHpQ.Value = Clamp(s.HpQ, 0.5, 2);
+            CLp.IsChecked = s.LpEnabled; SLpF.Value = Clamp(s.LpFreq, 1000.0, 20000); SLpQ.Value = Clamp(s.LpQ, 0.5, 2);
             CComp.IsChecked = s.CompEnabled;
             SThr.Value = Clamp(s.CompThresholdDb, -60, 0); SRatio.Value = Clamp(s.CompRatio, 1, 20);
-            SAtk.Value = Clamp(s.CompAttackMs, 0.1f, EqfLow); SRel.Value = Clamp(s.CompReleaseMs, 5, 2000);
+            SAtk.Value = Clamp(s.CompAttackMs, 0.1f, 200.0); SRel.Value = Clamp(s.CompReleaseMs, 5, 2000);
             SMakeup.Value = Clamp(s.CompMakeupDb, 0, 24);
             CPolarity.IsChecked = s.InvertPolarity; SPhase.Value = Clamp(s.PhaseDelaySamples, -480, 480);
             CMute.IsChecked = s.Mute; CSolo.IsChecked = s.Solo;
@@ -180,13 +180,13 @@ namespace FENVETIA.UI.Controls
                 TrimEndMs = teRaw < 0 ? -te : te,
                 EqEnabled = CEq.IsChecked == true,
                 EqLowDb = ValOf(LEqLow, SEqLow, -12, 12), EqMidDb = ValOf(LEqMid, SEqMid, -12, 12), EqHighDb = ValOf(LEqHigh, SEqHigh, -12, 12),
-                EqLowFreq = ValOf(LEqLowF, SEqLowF, 40, EqfMid), EqLowQ = ValOf(LEqLowQ, SEqLowQ, 0.3, 1.5), EqMidFreq = ValOf(LEqMidF, SEqMidF, 100, 8000),
-                EqMidQ = ValOf(LEqMidQ, SEqMidQ, 0.3, 10), EqHighFreq = ValOf(LEqHighF, SEqHighF, EqfMid, 16000), EqHighQ = ValOf(LEqHighQ, SEqHighQ, 0.3, 1.5),
-                HpEnabled = CHp.IsChecked == true, HpFreq = ValOf(LHpF, SHpF, 20, EqfMid), HpQ = ValOf(LHpQ, SHpQ, 0.5, 2),
-                LpEnabled = CLp.IsChecked == true, LpFreq = ValOf(LLpF, SLpF, EqfMid, 20000), LpQ = ValOf(LLpQ, SLpQ, 0.5, 2),
+                EqLowFreq = ValOf(LEqLowF, SEqLowF, 40, 1000.0), EqLowQ = ValOf(LEqLowQ, SEqLowQ, 0.3, 1.5), EqMidFreq = ValOf(LEqMidF, SEqMidF, 100, 8000),
+                EqMidQ = ValOf(LEqMidQ, SEqMidQ, 0.3, 10), EqHighFreq = ValOf(LEqHighF, SEqHighF, 1000.0, 16000), EqHighQ = ValOf(LEqHighQ, SEqHighQ, 0.3, 1.5),
+                HpEnabled = CHp.IsChecked == true, HpFreq = ValOf(LHpF, SHpF, 20, 1000.0), HpQ = ValOf(LHpQ, SHpQ, 0.5, 2),
+                LpEnabled = CLp.IsChecked == true, LpFreq = ValOf(LLpF, SLpF, 1000.0, 20000), LpQ = ValOf(LLpQ, SLpQ, 0.5, 2),
                 CompEnabled = CComp.IsChecked == true,
                 CompThresholdDb = ValOf(LThr, SThr, -60, 0), CompRatio = ValOf(LRatio, SRatio, 1, 20),
-                CompAttackMs = ValOf(LAtk, SAtk, 0.1, EqfLow), CompReleaseMs = ValOf(LRel, SRel, 5, 2000),
+                CompAttackMs = ValOf(LAtk, SAtk, 0.1, 200.0), CompReleaseMs = ValOf(LRel, SRel, 5, 2000),
                 CompMakeupDb = ValOf(LMakeup, SMakeup, 0, 24),
                 InvertPolarity = CPolarity.IsChecked == true,
                 PhaseDelaySamples = ValOf(LPhase, SPhase, -480, 480),

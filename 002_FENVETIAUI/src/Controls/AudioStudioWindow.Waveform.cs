@@ -40,12 +40,12 @@ namespace FENVETIA.UI.Controls
             // Clamped to the canvas. With fileSec 120 and w 600, 30 s maps to 150 px and 150 s
             // pins to 600 px.
             double X(double sec) => Math.Max(0, Math.Min(1, sec / fileSec)) * w; // #103: relative to the file
-            var brush = new System.Windows.Media.BrushConverter();
-            var waveBrush = (Brush)brush.ConvertFromString("#4AA3FF")!;
-            var gridBrush = (Brush)brush.ConvertFromString("#2A3240")!;
-            var trimBrush = (Brush)brush.ConvertFromString("#66B00020")!; // #103: red-tinted out-of-box
-            var axisBrush = (Brush)brush.ConvertFromString("#39434F")!;
-            var txtBrush = (Brush)brush.ConvertFromString("#9AA7B4")!;
+            var brushConverter = new System.Windows.Media.BrushConverter();
+            var waveBrush = (Brush)brushConverter.ConvertFromString("#4AA3FF")!;
+            var gridBrush = (Brush)brushConverter.ConvertFromString("#2A3240")!;
+            var trimBrush = (Brush)brushConverter.ConvertFromString("#66B00020")!; // #103: red-tinted out-of-box
+            var axisBrush = (Brush)brushConverter.ConvertFromString("#39434F")!;
+            var txtBrush = (Brush)brushConverter.ConvertFromString("#9AA7B4")!;
             // Stereo needs both right-channel peak arrays. Without them, a two-channel file is
             // drawn as mono.
             bool stereo = _waveChannels >= 2 && _peakMinR != null && _peakMaxR != null;
@@ -74,20 +74,20 @@ namespace FENVETIA.UI.Controls
                 {
                     var rMin = _peakMinR!; var rMax = _peakMaxR!;
                     // A peak of 1 reaches 8 px short of the lane's outer edge.
-                    double rHalh = h * 0.25 - 8;
+                    double laneHalf = h * 0.25 - 8;
                     // LEFT lane, around the line at h*0.25
                     var pl = new PointCollection();
                     // Maximum peaks run forward and minimum peaks run back, so one polygon closes
                     // around the whole band. Column x is i * w / (WaveColumns - 1), so the first
                     // column sits at 0 and the last at w. This needs at least two columns and peak
                     // arrays at least WaveColumns long.
-                    for (int i = 0; i < WaveColumns; i++) pl.Add(new System.Windows.Point(i * w / (WaveColumns - 1), h * 0.25 - _peakMax[i] * rHalh));
-                    for (int i = WaveColumns - 1; i >= 0; i--) pl.Add(new System.Windows.Point(i * w / (WaveColumns - 1), h * 0.25 - _peakMin[i] * rHalh));
+                    for (int i = 0; i < WaveColumns; i++) pl.Add(new System.Windows.Point(i * w / (WaveColumns - 1), h * 0.25 - _peakMax[i] * laneHalf));
+                    for (int i = WaveColumns - 1; i >= 0; i--) pl.Add(new System.Windows.Point(i * w / (WaveColumns - 1), h * 0.25 - _peakMin[i] * laneHalf));
                     WaveCanvas.Children.Add(new System.Windows.Shapes.Polygon { Points = pl, Fill = waveBrush, Opacity = 0.85 });
                     // RIGHT lane, drawn the same way around the line at h*0.75
                     var pr = new PointCollection();
-                    for (int i = 0; i < WaveColumns; i++) pr.Add(new System.Windows.Point(i * w / (WaveColumns - 1), h * 0.75 - rMax[i] * rHalh));
-                    for (int i = WaveColumns - 1; i >= 0; i--) pr.Add(new System.Windows.Point(i * w / (WaveColumns - 1), h * 0.75 - rMin[i] * rHalh));
+                    for (int i = 0; i < WaveColumns; i++) pr.Add(new System.Windows.Point(i * w / (WaveColumns - 1), h * 0.75 - rMax[i] * laneHalf));
+                    for (int i = WaveColumns - 1; i >= 0; i--) pr.Add(new System.Windows.Point(i * w / (WaveColumns - 1), h * 0.75 - rMin[i] * laneHalf));
                     WaveCanvas.Children.Add(new System.Windows.Shapes.Polygon { Points = pr, Fill = waveBrush, Opacity = 0.85 });
                     // channel labels sit INSIDE each half, at the left edge
                     var lblL = new TextBlock { Text = "L", FontSize = 10, FontWeight = System.Windows.FontWeights.Bold, Foreground = txtBrush };
@@ -131,17 +131,17 @@ namespace FENVETIA.UI.Controls
                 _sectPx = new();
                 // -1 means nothing is selected, including before the dropdown exists.
                 int selSec = CmbScopeSection?.SelectedIndex ?? -1;   // #102: highlight the selected section's boundaries
-                var bandBrush   = (Brush)brush.ConvertFromString("#2245C86B")!;
-                var bandBrushSel= (Brush)brush.ConvertFromString("#5545C86B")!;
-                var boundBrush  = (Brush)brush.ConvertFromString("#45C86B")!;
-                var boundBrushSel=(Brush)brush.ConvertFromString("#8CF0B0")!;
+                var bandBrush   = (Brush)brushConverter.ConvertFromString("#2245C86B")!;
+                var bandBrushSel= (Brush)brushConverter.ConvertFromString("#5545C86B")!;
+                var boundBrush  = (Brush)brushConverter.ConvertFromString("#45C86B")!;
+                var boundBrushSel=(Brush)brushConverter.ConvertFromString("#8CF0B0")!;
                 for (int i = 0; i < _sections.Count; i++)
                 {
                     bool isSel = i == selSec;
-                    // StartMs / EqfMid is compared against fileSec, so this fraction is in file
+                    // StartMs / 1000.0 is compared against fileSec, so this fraction is in file
                     // seconds, the same axis as the trims and fades.
-                    double xa = Math.Max(0, Math.Min(1, _sections[i].StartMs / EqfMid / fileSec)) * w;  // #103: file seconds
-                    double xb = Math.Max(0, Math.Min(1, _sections[i].EndMs   / EqfMid / fileSec)) * w;
+                    double xa = Math.Max(0, Math.Min(1, _sections[i].StartMs / 1000.0 / fileSec)) * w;  // #103: file seconds
+                    double xb = Math.Max(0, Math.Min(1, _sections[i].EndMs   / 1000.0 / fileSec)) * w;
                     // While an edge is being dragged, EndMs can pass StartMs, and order is
                     // restored only on mouse-up. Swapping here keeps the band width positive.
                     if (xb < xa) (xa, xb) = (xb, xa);
@@ -171,12 +171,12 @@ namespace FENVETIA.UI.Controls
             if (fileSec > 0)   // #103: the fade/trim handles live on the FILE's time axis
             {
                 // Negative fade values are treated as no fade.
-                double fi = Math.Max(0, ParseInt(TFadeIn.Text)) / EqfMid, fo = Math.Max(0, ParseInt(TFadeOut.Text)) / EqfMid;
+                double fi = Math.Max(0, ParseInt(TFadeIn.Text)) / 1000.0, fo = Math.Max(0, ParseInt(TFadeOut.Text)) / 1000.0;
                 // Trim end counts back from the end of the file. With fileSec 60 and trim end 5,
                 // endT is 55 s.
                 double trSt = TrimStartSec, trEn = TrimEndSec, endT = fileSec - trEn;   // FILE seconds
                 // Fade envelopes (drawn UNDER the handles): a ramp from 0 to peak over fade-in; peak to 0 over fade-out
-                var fadeBrush = (Brush)brush.ConvertFromString("#7FE0C24A")!;
+                var fadeBrush = (Brush)brushConverter.ConvertFromString("#7FE0C24A")!;
                 if (fi > 0)
                 {
                     var pl = new System.Windows.Media.PointCollection { new System.Windows.Point(X(trSt), h - 1) };
@@ -203,9 +203,9 @@ namespace FENVETIA.UI.Controls
                 {
                     if (double.IsNaN(_handlePx[idx])) continue;
                     var hl = new System.Windows.Shapes.Line { X1 = _handlePx[idx], X2 = _handlePx[idx], Y1 = 0, Y2 = h,
-                        Stroke = (Brush)brush.ConvertFromString(col)!, StrokeThickness = 1.5 };
+                        Stroke = (Brush)brushConverter.ConvertFromString(col)!, StrokeThickness = 1.5 };
                     WaveCanvas.Children.Add(hl);
-                    var dot = new System.Windows.Shapes.Ellipse { Width = 9, Height = 9, Fill = (Brush)brush.ConvertFromString(col)! };
+                    var dot = new System.Windows.Shapes.Ellipse { Width = 9, Height = 9, Fill = (Brush)brushConverter.ConvertFromString(col)! };
                     Canvas.SetLeft(dot, _handlePx[idx] - 4.5);
                     // Trim dots sit near the bottom and fade dots at the top, so handles at the
                     // same x can still be told apart.
@@ -267,7 +267,7 @@ namespace FENVETIA.UI.Controls
                     // Shift+click → start a new section at that file position (#103: not a preview seek)
                     if (Keyboard.Modifiers.HasFlag(ModifierKeys.Shift))
                     {
-                        double ms = mx / w * fileSec * EqfMid;
+                        double ms = mx / w * fileSec * 1000.0;
                         _sections.Add(new SectionMark { StartMs = ms, EndMs = ms });
                         // The new section starts with zero length and its end edge is already
                         // grabbed. If it is released under 50 units long, MouseUp removes it.
@@ -301,10 +301,10 @@ namespace FENVETIA.UI.Controls
                 if (w <= 0 || fileSec <= 0) return;
                 // Clamped to the file, so an edge dragged past the canvas stops at 0 or at the
                 // file end.
-                double ms = Math.Max(0, Math.Min(fileSec, e.GetPosition(WaveCanvas).X / w * fileSec)) * EqfMid;
+                double ms = Math.Max(0, Math.Min(fileSec, e.GetPosition(WaveCanvas).X / w * fileSec)) * 1000.0;
                 var sm = _sections[_sectDragIdx];
                 // Snap to a neighbour section's boundary within ~5 px (#102)
-                double snapTol = (5.0 / w) * fileSec * EqfMid;
+                double snapTol = (5.0 / w) * fileSec * 1000.0;
                 for (int i = 0; i < _sections.Count; i++)
                 {
                     if (i == _sectDragIdx) continue;
@@ -321,19 +321,19 @@ namespace FENVETIA.UI.Controls
             if (w2 <= 0 || totalSec <= 0) return;
             // Handles live on the FILE's time axis (as RenderWave draws them), not on the trimmed render length.
             double sec = Math.Max(0, Math.Min(totalSec, e.GetPosition(WaveCanvas).X / w2 * totalSec));
-            int ms2 = (int)Math.Round(sec * EqfMid);
+            int ms2 = (int)Math.Round(sec * 1000.0);
             switch (_waveDrag)
             {
                 case 0: TTrimStart.Text = Math.Max(0, ms2).ToString(); break;
                 // The handle position is turned back into a distance from the file end. Dragging
                 // to 50 s in a 60 s file gives a trim end of 10 s.
-                case 1: TTrimEnd.Text = Math.Max(0, (int)Math.Round((totalSec - sec) * EqfMid)).ToString(); break;   // sec from the END — convert to trim-end
+                case 1: TTrimEnd.Text = Math.Max(0, (int)Math.Round((totalSec - sec) * 1000.0)).ToString(); break;   // sec from the END — convert to trim-end
                 // The fade-in is anchored at the trim start. Dragging left of the trim start
                 // clamps to 0.
-                case 2: TFadeIn.Text = Math.Max(0, ms2 - (int)Math.Round(TrimStartSec * EqfMid)).ToString(); break;   // ms2 is file-mapped; a fade is trim-anchored — subtract the start trim
+                case 2: TFadeIn.Text = Math.Max(0, ms2 - (int)Math.Round(TrimStartSec * 1000.0)).ToString(); break;   // ms2 is file-mapped; a fade is trim-anchored — subtract the start trim
                 // The fade-out is measured back from the trimmed end point, the same endT that
                 // RenderWave uses.
-                case 3: { double endMs = totalSec - TrimEndSec; TFadeOut.Text = Math.Max(0, (int)Math.Round((endMs - sec) * EqfMid)).ToString(); } break;
+                case 3: { double endMs = totalSec - TrimEndSec; TFadeOut.Text = Math.Max(0, (int)Math.Round((endMs - sec) * 1000.0)).ToString(); } break;
             }
         }
 
@@ -369,7 +369,7 @@ namespace FENVETIA.UI.Controls
                     {   // sections on the FILE axis, 1-based tags
                         string name = string.IsNullOrWhiteSpace(sm.Name) ? $"S{i + 1}" : sm.Name;
                         // Min and Max keep the label ordered while a drag has the edges reversed.
-                        return $"{name} {Fmt(Math.Min(sm.StartMs, sm.EndMs) / EqfMid)}–{Fmt(Math.Max(sm.StartMs, sm.EndMs) / EqfMid)}";
+                        return $"{name} {Fmt(Math.Min(sm.StartMs, sm.EndMs) / 1000.0)}–{Fmt(Math.Max(sm.StartMs, sm.EndMs) / 1000.0)}";
                     }));
             }
             catch { }

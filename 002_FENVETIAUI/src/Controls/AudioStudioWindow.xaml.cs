@@ -24,7 +24,6 @@ using FENVETIA.Core.Config;
 using FENVETIA.Core.Services;
 using FENVETIA.Core.Models;
 using FENVETIA.Core.Utils;
-using s = FENVETIA.Core.Models.AudioTileSettings;
 
 namespace FENVETIA.UI.Controls
 {
@@ -52,9 +51,9 @@ namespace FENVETIA.UI.Controls
 
         private DispatcherTimer _tpTimer;
 
-        private readonly List<s.SectionMark> _sections = new();
+        private readonly List<AudioTileSettings.SectionMark> _sections = new();
         private int _loopSectIdx = -1;                 // index of the section being looped (-1 = none)
-        private readonly HashSet<s.SectionMark> _stopArmed = new();
+        private readonly HashSet<AudioTileSettings.SectionMark> _stopArmed = new();
 
         private int _sectDragIdx = -1;                  // section index being dragged (-1 = none)
         private float[] _peakMin, _peakMax, _peakMinR, _peakMaxR;  // per-channel column extremes
@@ -104,7 +103,7 @@ namespace FENVETIA.UI.Controls
         private readonly string _sourceFriendly = "audio";
         private AudioTileSettings _original = new AudioTileSettings();
         private int _activePoint = -1;
-        private readonly List<s.AdjustmentPoint> _points = new();
+        private readonly List<AudioTileSettings.AdjustmentPoint> _points = new();
         private string _savedStudioMode = "";
         private int _maxPointButtons = 24;
         private int _mediaDurationMs = -1;
@@ -118,11 +117,11 @@ namespace FENVETIA.UI.Controls
         private int _waveDrag = -1;
         private double _oneShotStopSec = -1;
         private double _lastStopScanPos = -1;
-        private readonly List<(List<s.SectionMark>, List<s.AdjustmentPoint>, string)> _undo = new();
+        private readonly List<(List<AudioTileSettings.SectionMark>, List<AudioTileSettings.AdjustmentPoint>, string)> _undo = new();
         /// <summary>
         /// The cast selects the constructor overload that takes IEnumerable&lt;ParameterRule&gt;.
         /// </summary>
-        private readonly AudioAdvisorProfile _advisorProfile = new AudioAdvisorProfile((IEnumerable<ParameterRule>)null);
+        private readonly AudioAdvisorProfile _advisorProfile = new AudioAdvisorProfile(null);
 
         /// <summary>
         /// Serialized layout. Properties missing from the JSON keep these defaults. NaN Left and
@@ -159,13 +158,13 @@ namespace FENVETIA.UI.Controls
 
             // Each point is rebuilt from PositionMs and Note only, so edits here never touch the
             // caller's list. A null list counts as empty.
-            foreach (var p in src.AdjustmentPoints ?? new List<s.AdjustmentPoint>())
-                _points.Add(new s.AdjustmentPoint { PositionMs = p.PositionMs, Note = p.Note });
+            foreach (var p in src.AdjustmentPoints ?? new List<AudioTileSettings.AdjustmentPoint>())
+                _points.Add(new AudioTileSettings.AdjustmentPoint { PositionMs = p.PositionMs, Note = p.Note });
             // List.Sort is not stable, so points at the same position may swap order.
             _points.Sort((a, b) => a.PositionMs.CompareTo(b.PositionMs));
 
-            foreach (var x in src.Sections ?? new List<s.SectionMark>())
-                _sections.Add(new s.SectionMark { StartMs = x.StartMs, EndMs = x.EndMs, Name = x.Name ?? "", Colour = x.Colour ?? "" });
+            foreach (var x in src.Sections ?? new List<AudioTileSettings.SectionMark>())
+                _sections.Add(new AudioTileSettings.SectionMark { StartMs = x.StartMs, EndMs = x.EndMs, Name = x.Name ?? "", Colour = x.Colour ?? "" });
             UpdateSectLabel();
 
             _maxPointButtons = src.MaxPointButtons;
