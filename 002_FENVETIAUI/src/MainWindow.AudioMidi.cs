@@ -105,11 +105,11 @@ namespace FENVETIA.UI
 
                 // Label precedence is the pending label, then the original file name without
                 // extension (for example "C:\clips\song.mp3" gives "song"), then
-                // GethhMinussZhZmYYYz().
+                // TimestampLabel().
                 gp.PendingLabelForNextAdd =
                     _pendingAudioLabel
                     ?? (!string.IsNullOrWhiteSpace(originalPathIfAny) ? Path.GetFileNameWithoutExtension(originalPathIfAny) : null)
-                    ?? GethhMinussZhZmYYYz();
+                    ?? TimestampLabel();
 
                 // Prefer: we know the file path (post-save), so load from disk
                 if (!string.IsNullOrWhiteSpace(originalPathIfAny) && File.Exists(originalPathIfAny) && IsAudioExt(originalPathIfAny))
@@ -176,7 +176,7 @@ namespace FENVETIA.UI
         }
 
         /// <summary>The last-resort label of a new audio tile: the time it was added.</summary>
-        private static string GethhMinussZhZmYYYz() => DateTime.Now.ToString("yyyyMMdd_HHmmss");
+        private static string TimestampLabel() => DateTime.Now.ToString("yyyyMMdd_HHmmss");
 
         // ── MIDI view ──────────────────────────────
         // Opening a recalled .mid shows an identification view with a player

@@ -85,8 +85,8 @@ public partial class MainWindow : Window
     private int AskSimplePageDeleteScope(string fmtTag, List<ClipRecord> pages, out int fromPage, out int toPage)
     {
         fromPage = 1; toPage = 1;
-        int minPage = pages.Min(p => (int?)p.PageNumber ?? 1);
-        int maxPage = pages.Max(p => (int?)p.PageNumber ?? 1);
+        int minPage = pages.Min(p => p.PageNumber ?? 1);
+        int maxPage = pages.Max(p => p.PageNumber ?? 1);
 
         var sp = new StackPanel { Margin = new Thickness(16) };
         sp.Children.Add(new TextBlock

@@ -247,7 +247,7 @@ namespace FENVETIA.UI
                     // receives each click.
                     var srcType = e.Source?.GetType().Name ?? "null";
                     var origType = e.OriginalSource?.GetType().Name ?? "null";
-                    var handled = ((System.Windows.RoutedEventArgs)e).Handled;
+                    var handled = e.Handled;
                     Logger.Log($"[FocusIt] ═══ ENTRY ═══ routed={e.RoutedEvent?.Name} fmt={cc.Format} idx={cc.Index} src={srcType} orig={origType} handledBefore={handled}");
 
                     // Check if the click is within the PreviewHost (the box itself)
@@ -304,8 +304,8 @@ namespace FENVETIA.UI
 
                     StatusStrip.Text = $"Focused on {cc.Format} format - {cc.Count} items";
                     // MUST NOT mark as handled - let native controls like grids and editors receive the click
-                    ((System.Windows.RoutedEventArgs)e).Handled = false;
-                    Logger.Log($"[FocusIt] ═══ EXIT ═══ fmt={cc.Format} idx={cc.Index} handledAfter={((System.Windows.RoutedEventArgs)e).Handled}");
+                    e.Handled = false;
+                    Logger.Log($"[FocusIt] ═══ EXIT ═══ fmt={cc.Format} idx={cc.Index} handledAfter={e.Handled}");
                 }), false);  // handledEventsToo = false
             Logger.Log($"[AttachFocusHandlers] EXIT: Handlers attached to container {cc.Format}");
         }

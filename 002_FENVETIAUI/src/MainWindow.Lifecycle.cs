@@ -105,7 +105,7 @@ namespace FENVETIA.UI
             {
                 // The timer and its Tick handler are created once, so repeated clipboard events
                 // never stack handlers.
-                _autoSaveDebounce = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(350) };
+                _autoSaveDebounce = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(AutoSaveQuietMs) };
                 // Stopping before the await means a change during a slow capture restarts the
                 // timer instead of re-firing this tick.
                 _autoSaveDebounce.Tick += async (_, __) => { _autoSaveDebounce.Stop(); await CaptureClipboardAsync(userInitiated: false); };

@@ -469,7 +469,7 @@ namespace FENVETIA.UI
             if (string.IsNullOrWhiteSpace(fileName)) return null;
             // With no focused container the lookup uses the tag "*".
             var tag = _focusedContainer?.Format.Tag() ?? "*";
-            var recs = _recDb.GetRecent(tag, SuggestMaxChars);
+            var recs = _recDb.GetRecent(tag, 48);
             return recs.FirstOrDefault(r =>
                 string.Equals(Path.GetFileName(r.FullPath ?? ""), fileName, StringComparison.OrdinalIgnoreCase)
                 || string.Equals(r.Path ?? "", fileName, StringComparison.OrdinalIgnoreCase));

@@ -428,7 +428,7 @@ namespace FENVETIA.UI
             int taken = 0;
             foreach (string w in words)
             {
-                if (taken >= 6) break;
+                if (taken >= SuggestMaxWords) break;
                 int extra = (sb.Length > 0 ? 1 : 0) + w.Length;
                 // A word that would push the total past SuggestMaxChars ends the suggestion. The
                 // first word is always kept, cut to SuggestMaxChars.

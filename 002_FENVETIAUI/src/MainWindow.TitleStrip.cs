@@ -45,7 +45,7 @@ namespace FENVETIA.UI
                 // Any activity in the strip restarts the idle countdown.
                 _titleStrip.Activity += () => _stripLastActivity = DateTime.Now;
                 var layer = EnsureStripLayer();
-                var slot = new Border { Padding = new Thickness(8) };
+                var slot = new Border { Padding = new Thickness(StripShadowMargin) };
                 slot.Child = _titleStrip;
                 layer.Content = slot;
             }
@@ -107,16 +107,15 @@ namespace FENVETIA.UI
                 // PointToScreen gives device pixels, but Left and Top are in device-independent
                 // units. For example, at 150% scaling, 300 px becomes 200.
                 var devicePt = source.CompositionTarget.TransformFromDevice.Transform(hostTopLeft);
-                double layerW = 8; // matches the strip slot's padding
                 double layerH = _stripLayer.ActualHeight;
 
                 // Moving left by the slot padding lines the strip up with the host's left edge.
                 // For example, host left 200 gives Left 192.
-                double x = devicePt.X - layerW;
+                double x = devicePt.X - StripShadowMargin;
                 // The layer's bottom overlaps the host's top by the slot padding of 8, so the
                 // strip itself sits on the host's top edge. For example, host top 500 and layer
                 // height 60 give Top 448.
-                double y = devicePt.Y - layerH + 8;
+                double y = devicePt.Y - layerH + StripShadowMargin;
                 // Changes of half a unit or less are skipped, so the 1 s idle tick and the move
                 // and resize handlers don't keep re-setting the window over rounding noise.
                 if (Math.Abs(_stripLayer.Left - x) > 0.5)
@@ -270,7 +269,7 @@ namespace FENVETIA.UI
         {
             _stripDoneTimer?.Stop();
             // A fresh timer is made on each call so that its tick uses this call's afterSummary.
-            _stripDoneTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(1200) };
+            _stripDoneTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(StripDoneCloseMs) };
             _stripDoneTimer.Tick += (_, __) =>
             {
                 // DispatcherTimer repeats, so stopping it first makes each close check run only
@@ -587,7 +586,7 @@ namespace FENVETIA.UI
 
                 bool sideways = Keyboard.Modifiers.HasFlag(ModifierKeys.Shift);
                 // A roll smaller than one step still counts as one step.
-                int steps = Math.Max(1, Math.Abs(e.Delta) / (int)DeckWheelStepPx);
+                int steps = Math.Max(1, Math.Abs(e.Delta) / Mouse.MouseWheelDeltaForOneLine);
                 bool up = e.Delta > 0;
                 // Inner viewers scroll by lines, that many lines for each step.
                 int linesPerNotch = Math.Max(1, SystemParameters.WheelScrollLines);

@@ -349,7 +349,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         SizeChanged += (_, __) => EnsureCccHeadersFullyVisible();
         _gridShortcutManager = new GridShortcutManager(fenvetiaDb.Connection, _recDb);            _fileSheetManager = new FileSheetManager(fenvetiaDb.Connection);
         // Idle paste lamp
-        _idle = new IdlePasteDetector(5, () => Lamp.Background = Brushes.Green);
+        _idle = new IdlePasteDetector(IDLE_TIMEOUT_SECONDS, () => Lamp.Background = Brushes.Green);
         // Initialize toggles from saved state
         FreezeBtn.IsChecked = _ui.FreezeOn;
         // AutoSave left on at the last close listens to the clipboard again from the start.
