@@ -281,7 +281,7 @@ namespace FENVETIA.UI.Audio
                 long floatTotal = relFrames * 2;
                 // The bound is in samples: two per stereo frame, e.g. 96000 frames → 192000
                 // samples.
-                ISampleProvider src48 = new BoundedChannelProvider(ch, floatTotal, WaveFormat.CreateIeeeFloatWaveFormat(MixRate, 2));
+                ISampleProvider src48 = new BoundedChannelProvider(ch, floatTotal, WaveFormat.CreateIeeeFloatWaveFormat(MixRate, MixChannels));
 
                 // Resample-Kette: Rate aendern → 16/24-Bit-Quantisierung im Zielformat.
                 // 32f → kein Quantize (Float bleibt float).
@@ -804,7 +804,7 @@ namespace FENVETIA.UI.Audio
                 string? dir = Path.GetDirectoryName(outWavPath);
                 if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
 
-                var fmt = WaveFormat.CreateIeeeFloatWaveFormat(MixRate, 2);
+                var fmt = WaveFormat.CreateIeeeFloatWaveFormat(MixRate, MixChannels);
                 using (var writer = new WaveFileWriter(outWavPath, fmt))
                 {
                     // One second of stereo audio is rendered per block; the last block is shorter.
@@ -952,7 +952,7 @@ namespace FENVETIA.UI.Audio
                     Directory.CreateDirectory(dir);
                     string stamp = $"{DateTime.Now:yyyyMMdd_HHmmss}";
                     string path = Path.Combine(dir, "EngineTap_" + stamp + ".wav");
-                    _tapWriter = new WaveFileWriter(path, WaveFormat.CreateIeeeFloatWaveFormat(MixRate, 2));
+                    _tapWriter = new WaveFileWriter(path, WaveFormat.CreateIeeeFloatWaveFormat(MixRate, MixChannels));
                     _tapFramesLeft = (long)TapSeconds * MixRate;
                     Logger.Log($"[AudioEngine] Debug tap OPEN (first {TapSeconds}s of this playback) → '{path}'");
                     _tapPath = path;
@@ -1001,7 +1001,7 @@ namespace FENVETIA.UI.Audio
                     // becomes '_'.
                     foreach (char bad in Path.GetInvalidFileNameChars()) safeId = safeId.Replace(bad, '_');
                     string path = Path.Combine(dir, $"DecodeTap_{stamp}_{safeId}.wav");
-                    using (var writer = new WaveFileWriter(path, WaveFormat.CreateIeeeFloatWaveFormat(MixRate, 2)))
+                    using (var writer = new WaveFileWriter(path, WaveFormat.CreateIeeeFloatWaveFormat(MixRate, MixChannels)))
                     {
                         writer.WriteSamples(pcm, 0, samples);
                     }
@@ -1135,7 +1135,7 @@ namespace FENVETIA.UI.Audio
             Logger.Log(message);
         }
 
-        public WaveFormat TargetWaveFormat => WaveFormat.CreateIeeeFloatWaveFormat(MixRate, 2);
+        public WaveFormat TargetWaveFormat => WaveFormat.CreateIeeeFloatWaveFormat(MixRate, MixChannels);
 
         // ---- Locked helpers ----
 
@@ -1200,7 +1200,7 @@ namespace FENVETIA.UI.Audio
 
         private sealed class WarmSilence : ISampleProvider
         {
-            public WaveFormat WaveFormat { get; } = WaveFormat.CreateIeeeFloatWaveFormat(MixRate, 2);
+            public WaveFormat WaveFormat { get; } = WaveFormat.CreateIeeeFloatWaveFormat(MixRate, MixChannels);
 
             public int Read(float[] buffer, int offset, int count)
             {
@@ -1304,7 +1304,7 @@ namespace FENVETIA.UI.Audio
             private int _healthReads;
             private long _healthClips;
 
-            public WaveFormat WaveFormat { get; } = WaveFormat.CreateIeeeFloatWaveFormat(MixRate, 2);
+            public WaveFormat WaveFormat { get; } = WaveFormat.CreateIeeeFloatWaveFormat(MixRate, MixChannels);
 
             public MasterTransport(AudioEngineService e)
             {
@@ -2089,7 +2089,7 @@ namespace FENVETIA.UI.Audio
                     }
                     else
                     {
-                        var fmt = WaveFormat.CreateIeeeFloatWaveFormat(MixRate, 2);
+                        var fmt = WaveFormat.CreateIeeeFloatWaveFormat(MixRate, MixChannels);
                         // 60 is the highest quality setting of MediaFoundationResampler.
                         resampler = new MediaFoundationResampler(reader, fmt) { ResamplerQuality = 60 };
                         source = resampler.ToSampleProvider();

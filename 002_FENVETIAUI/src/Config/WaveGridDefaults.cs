@@ -100,7 +100,7 @@ public static class WaveGridDefaults
                 5 => Preset5_36Tiles.TileHeight,
                 6 => Preset6_40Tiles.TileHeight,
                 7 => Preset7_48Tiles.TileHeight,
-                _ => MinTileWidth
+                _ => 180d
             };
             return tileHeight;
         }

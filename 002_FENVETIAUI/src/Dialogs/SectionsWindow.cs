@@ -188,7 +188,7 @@ namespace FENVETIA.UI.Dialogs
                           "precision editor (±1 ms nudge, exact typing, weld, edge audition).",
             };
             // DockPanel order: first child takes its edge first (X .. X .. head), remainder = name text.
-            ((UIElement)head).MouseLeftButtonUp += (_, __) =>
+            head.MouseLeftButtonUp += (_, __) =>
             {
                 FocusIdx(idx);
                 // Edges are put in order before the editor opens because setIn clamps to [0,
@@ -227,7 +227,7 @@ namespace FENVETIA.UI.Dialogs
             wrap.Children.Add(del);
 
             var down = MkBtn("↓", 24, "Move this section down one position");
-            ((UIElement)down).IsEnabled = idx < _sections.Count - 1;
+            down.IsEnabled = idx < _sections.Count - 1;
             down.Click += (_, __) =>
             {
                 // Checked again at click time because the list is shared with the tile and may
@@ -245,7 +245,7 @@ namespace FENVETIA.UI.Dialogs
             wrap.Children.Add(down);
 
             var up = MkBtn("↑", 24, "Move this section up one position");
-            ((UIElement)up).IsEnabled = idx > 0;
+            up.IsEnabled = idx > 0;
             up.Click += (_, __) =>
             {
                 if (idx <= 0) return;
@@ -332,7 +332,7 @@ namespace FENVETIA.UI.Dialogs
 
             // — stretch into the per-section zoom window (the big waveform with edge-precision + vari-speed) —
             var stretch = MkBtn("⤢", 26, "Stretch this section into its own resizable window — the waveform expands so you can place the In/Out edges precisely.");
-            ((UIElement)stretch).IsEnabled = _openZoomAt != null;
+            stretch.IsEnabled = _openZoomAt != null;
             stretch.Click += (_, __) => { FocusIdx(idx); _openZoomAt?.Invoke(idx); };
             DockPanel.SetDock(stretch, Dock.Right);
             wrap.Children.Add(stretch);
@@ -518,7 +518,7 @@ namespace FENVETIA.UI.Dialogs
             bar.Children.Add(MkNudge(setOut, () => sm.EndMs, end, +1));
 
             var weld = MkBtn("⛓ prev", 56, "WELD: set this In EXACTLY equal to the previous section's end — one shared boundary; no gap, no overlap, no lost material.");
-            ((UIElement)weld).IsEnabled = idx > 0;
+            weld.IsEnabled = idx > 0;
             weld.Margin = new Thickness(10,0,4,0);
             weld.Click += (_, __) =>
             {

@@ -169,7 +169,7 @@ public partial class AudioGroupPreview : UserControl
             InitializeComponent();
             LoadAutoRig();
 
-            GenClassBox.ItemsSource = (IEnumerable)Classifications.For("WAV");
+            GenClassBox.ItemsSource = Classifications.For("WAV");
             // Set before SelectionChanged is hooked so this initial selection does not rewrite
             // _stickyClass. The class "NONE" is stored as an empty sticky class.
             GenClassBox.SelectedItem = string.IsNullOrWhiteSpace(_stickyClass) ? "NONE" : Classifications.Add("WAV", _stickyClass);

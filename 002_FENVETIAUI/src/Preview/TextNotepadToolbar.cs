@@ -927,10 +927,10 @@ namespace FENVETIA.UI.Preview
             }
             else newRest = rest;   // nothing to do
 
-            string neu = first + restSep + newRest;
+            string newText = first + restSep + newRest;
             // SelectAll followed by SelectedText keeps the whole rewrite as one undoable edit.
             tb.SelectAll();
-            tb.SelectedText = neu;
+            tb.SelectedText = newText;
             tb.Focus();
 
             // unselect both after every outcome

@@ -71,7 +71,7 @@ namespace FENVETIA.UI.Services
         /// handled and which end UndoLast removes from. Values are clamped: minLen to at least 0,
         /// maxItems to at least 1, maxBytes to at least 1024.
         /// </summary>
-        public void Configure(bool append, bool splitMultiline, bool dedup, int minLen, DelimKind delim, string? customDelimiter, int maxItems = 500, int maxBytes = 1_000_000)
+        public void Configure(bool append, bool splitMultiline, bool dedup, int minLen, DelimKind delim, string? customDelimiter, int maxItems = MAX_ITEMS_DEFAULT, int maxBytes = MAX_TEXT_BYTES_DEFAULT)
         {
             _append = append;
             _splitMultiline = splitMultiline;
