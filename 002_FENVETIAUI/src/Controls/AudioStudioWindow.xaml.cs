@@ -118,9 +118,6 @@ namespace FENVETIA.UI.Controls
         private double _oneShotStopSec = -1;
         private double _lastStopScanPos = -1;
         private readonly List<(List<AudioTileSettings.SectionMark>, List<AudioTileSettings.AdjustmentPoint>, string)> _undo = new();
-        /// <summary>
-        /// The cast selects the constructor overload that takes IEnumerable&lt;ParameterRule&gt;.
-        /// </summary>
         private readonly AudioAdvisorProfile _advisorProfile = new AudioAdvisorProfile(null);
 
         /// <summary>
