@@ -28,7 +28,7 @@ namespace FENVETIA.UI
 {
     public partial class MainWindow : Window, INotifyPropertyChanged
     {
-        // ---- Commit-on-leave control mode (WP#B-followup) ---------------
+        // ---- Commit-on-leave control mode ---------------
         // The user's edits on a clip's preview must not be lost when they
         // move to another clip. Off = silently drop; AutoApply = save to
         // the CURRENT clip first; Ask = prompt each time.
@@ -89,7 +89,7 @@ namespace FENVETIA.UI
         /// user's dismissal of that window is an OK - not "unsaved edits".</summary>
         private static bool IsPaneEditableDirty(object? pane)
         {
-            // CodeRabbit #122: TextBox = plain text/JSON/URL. RichTextBox =
+            // TextBox = plain text/JSON/URL. RichTextBox =
             // RTF editor. Both mark themselves dirty by tagging the current
             // string (TextBox) or the special true/false (RichTextBox) on
             // the FrameworkElement.Tag; unchanged content keeps the tag
@@ -266,11 +266,11 @@ namespace FENVETIA.UI
                         using (var shaBefore = SHA1.Create())
                             h = shaBefore.ComputeHash(currentPayload.Bytes);
                         using var con = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={GetDbPath()}");
-                        // CodeRabbit #213: open with the key like every other database
+                        // Open with the key like every other database
                         // read - a plain open threw "file is not a database" over the
                         // ciphertext and blocked the hash fallback.
                         Db.OpenKeyed(con);
-                        // CodeRabbit #181: check whether more than one row shares
+                        // Check whether more than one row shares
                         // this content hash before trusting the fallback.
                         using (var chk = con.CreateCommand())
                         {
@@ -333,7 +333,7 @@ namespace FENVETIA.UI
 
                 // Update DB metadata. ONE statement covers everything the
                 // preview actually edits - the hash AND empty-only metadata
-                // (CodeRabbit #218: the old path never wrote metadata back).
+                // (the old path never wrote metadata back).
                 string session = SessionBox.Text?.Trim() ?? "";
                 string category = CategoryBox.Text?.Trim() ?? "";
                 string title = TitleBox.Text?.Trim() ?? "";
@@ -343,7 +343,7 @@ namespace FENVETIA.UI
                 int rows;
                 using (var con = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={dbPath}"))
                 {
-                    // CodeRabbit #213: open with the key (plain open threw on the
+                    // Open with the key (plain open threw on the
                     // encrypted file and the UPDATE silently affected 0 rows).
                     Db.OpenKeyed(con);
                     using var cmdUpdate = con.CreateCommand();
@@ -477,7 +477,7 @@ namespace FENVETIA.UI
             int page1 = _ui.GridPageIndex + 1;
             _gridShortcutManager.RefreshForPage(page1);
             PageCombo.SelectedItem = page1;
-            if (SlotCombo.Items.Count > 0) SlotCombo.SelectedIndex = 0; // first FREE slot (#256)
+            if (SlotCombo.Items.Count > 0) SlotCombo.SelectedIndex = 0; // first FREE slot
         }
 
         private void PageCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -492,7 +492,7 @@ namespace FENVETIA.UI
                 OnPropertyChanged(nameof(GridPageLabel));
                 UpdateGridPage();
                 _gridShortcutManager.RefreshForPage(p);
-                if (SlotCombo.Items.Count > 0) SlotCombo.SelectedIndex = 0; // first FREE slot (#256)
+                if (SlotCombo.Items.Count > 0) SlotCombo.SelectedIndex = 0; // first FREE slot
             }
         }
 

@@ -102,7 +102,7 @@ namespace FENVETIA.UI
                     NewPictureBar_More.SetResourceReference(System.Windows.Controls.Control.ForegroundProperty, "Kolate.Fg.Primary");
                     NewPictureBar_More.BorderBrush = EmojiModeButton.BorderBrush;
                     NewPictureBar_More.BorderThickness = new Thickness(1);
-                    // S7: ONE place to set the button. HorizontalContentAlignment stretches the text across; the
+                    // ONE place to set the button. HorizontalContentAlignment stretches the text across; the
                     // ContentPresenter's HorizontalAlignment pins the text block to the LEFT or RIGHT edge of that
                     // stretched area. Both live here and nowhere else. (The previous arrangement used plain
                     // presenter HorizontalAlignment="Left"/"Right", which decides nothing while the content already
@@ -216,15 +216,15 @@ namespace FENVETIA.UI
         private void CanvasSizeButton_Click(object sender, RoutedEventArgs e) => MakeNewPictureMenu_Click(sender, e);
 
         /// <summary>
-        /// Transparency is a property the user chooses AT CREATION (v1.0.6.9.9): a format either has native
+        /// Transparency is a property the user chooses AT CREATION: a format either has native
         /// alpha the editor keeps (PNG, GIF - transparent from the first effect to export) or it is opaque-only
         /// (JPG/JPEG, BMP, PDF), in which case the NEW PICTURE arrives as a solid white canvas and offers
         /// Transparent. This helper is the menu's enable rule; there is no runtime alpha flip anymore.
         /// </summary>
         private bool CanFreeTransparent(string fmt)
         {
-            // Formats that can HOLD an alpha channel. PDF united with the opaque-only set at 0.8.4 (no page
-            // background was drawn at all; v1.0.7.7 restores the white background for the off-clip margin).
+            // Formats that can HOLD an alpha channel. PDF is opaque-only, with a white background for the
+            // off-clip margin.
             string f = fmt ?? "";
             // The comparison ignores case, and a null format counts as empty, so only PNG and GIF
             // return true.
@@ -235,7 +235,7 @@ namespace FENVETIA.UI
 
 
 
-        /// <summary>UI-truth layer (v1.0.6.3): the abbreviation SHOWN in the right panel. Input accepts both codes and full names; this resolves either to the friendly code.</summary>
+        /// <summary>UI-truth layer: the abbreviation SHOWN in the right panel. Input accepts both codes and full names; this resolves either to the friendly code.</summary>
         public static string DisplayFormatCode(string? code)
         {
             // Null becomes "". The value is trimmed and upper-cased with the invariant culture, so
@@ -248,7 +248,7 @@ namespace FENVETIA.UI
             return c;
         }
 
-        /// <summary>UI-truth layer (v1.0.6.3): the exact size string shown in the right panel - "1280x720" (ASCII x, no spaces); "" when no picture is open.</summary>
+        /// <summary>UI-truth layer: the exact size string shown in the right panel - "1280x720" (ASCII x, no spaces); "" when no picture is open.</summary>
         public static string DisplaySizeText(int w, int h) => (w > 0 && h > 0) ? w + "x" + h : "";
 
         // ── The New Pg chevron being set up (MakeNewPictureButton) ──────────

@@ -30,7 +30,7 @@ using SWD = System.Windows.Documents;
 using SWM = System.Windows.Media;
 using Newtonsoft.Json;
 using FENVETIA.UI.Services;
-// Phase A-2: MIDI and Audio sheet processing (reusing existing components)
+// MIDI and Audio sheet processing (reusing existing components)
 
 namespace FENVETIA.UI
 {
@@ -307,7 +307,7 @@ namespace FENVETIA.UI
 
                 Logger.Log($"[MW.LoadAudioTilesFromPayload] Parsed AudioSheet with {audioSheet.Tiles.Count} tiles");
 
-                // W4.1 DATA-BIND: bind the grid to this sheet FIRST so its
+                // DATA-BIND: bind the grid to this sheet FIRST so its
                 // page number is resolved BEFORE any paste/add below.
                 // Previously this was set AFTER ClearAllTiles + the per-tile
                 // add loop, so ContainerAudioPage.AddFromControl re-derived a
@@ -343,7 +343,7 @@ namespace FENVETIA.UI
                         Logger.Log($"[MW.LoadAudioTilesFromPayload] Skipped tile with no path");
                         continue;
                     }
-                    // Cross-folder rebind (2026-07-24): DB holds a stale
+                    // Cross-folder rebind: DB holds a stale
                     // ...\Archives\5 \5\... path after the 5-folder move.
                     tileState.Path = DataRoot.FixPath(tileState.Path);
                     

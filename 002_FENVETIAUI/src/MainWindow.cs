@@ -25,14 +25,14 @@ namespace FENVETIA.UI
     public partial class MainWindow : Window, INotifyPropertyChanged
     {
         // ===============================
-        // HOTFIX: IDLE TIMER TIMEOUT - Window scope
+        // IDLE TIMER TIMEOUT - Window scope
         // ===============================
         private const int IDLE_TIMEOUT_SECONDS = 5;
 
         // ===============================
         // METADATA VALIDATION
         // ===============================
-        private MetadataValidator _metadataValidator; // Task A3h.5
+        private MetadataValidator _metadataValidator;
         private ValidationResult _lastValidationResult;
 
         // --- LEFT SIDEBAR EXPANDER (sidebar width cycling: default -> C (collapse) -> default) ---
@@ -50,13 +50,13 @@ namespace FENVETIA.UI
         private readonly IdlePasteDetector _idle;
         private int _archiveSetOffset = 0; // 0 = newest 50, 1 = next 50, etc.
 
-        // Task B5: Duplicate Detection
+        // Duplicate Detection
         private readonly DuplicateDetector _dupDetector;
 
-        // Task A3h.3: Grid Shortcut System
+        // Grid Shortcut System
         private readonly GridShortcutManager _gridShortcutManager;
 
-        // Task A3h.3: FileSheet Management
+        // FileSheet Management
         private readonly FileSheetManager _fileSheetManager;
 
         // Bridge button to connect CopyButtonControl Save to SaveButton_Click
@@ -69,7 +69,7 @@ namespace FENVETIA.UI
         private bool _clearComment = false;
 
         private FENVETIA.UI.AutoCopy.AutoCopyHud? _autoCopyHud; // AUTO COPY HUD (Kolate Addition)
-        private int _saveCounter = 0; // Task A3h.5: Save Counter Feature
+        private int _saveCounter = 0; // Save Counter Feature
         private string _pendingGroupTitle;
         private string _pendingGroupCategory;
         private string _pendingGroupSummary;
@@ -83,7 +83,7 @@ namespace FENVETIA.UI
         private string? _activeUrlSession;  // Tracks URL/PowerPoint session for auto-reload
         private string? _activeAudioSession; // Tracks Audio session for auto-reload
         private string? _pendingAudioLabel;  // label edited in the audio row, applied on the new grid/on move
-        private SearchHistoryManager _searchHistory;  // Task A3h.5: Search History Dropdown
+        private SearchHistoryManager _searchHistory;  // Search History Dropdown
         private string _lastLockedSession;
         private bool _sessionChangeConfirmed;
         private bool _freshAwaitingName;   // NEW chrome: waiting for the new session's name

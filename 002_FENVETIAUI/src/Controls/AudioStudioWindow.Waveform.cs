@@ -18,12 +18,12 @@ namespace FENVETIA.UI.Controls
         {
             if (WaveCanvas == null) return;
             WaveCanvas.Children.Clear();
-            // #138: show a "drawing…" state while the off-thread peak extraction runs, instead of an empty black wave.
+            // show a "drawing…" state while the off-thread peak extraction runs, instead of an empty black wave.
             if (_waveLoading && _peakMin == null)
             {
                 var loading = new TextBlock { Text = "Drawing the waveform…",
                     Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(0x9A, 0xA7, 0xB4)),
-                    // #138: a bit larger so it is actually legible on the dark wave background.
+                    // a bit larger so it is actually legible on the dark wave background.
                     FontSize = 13 };
                 Canvas.SetLeft(loading, 12); Canvas.SetTop(loading, 10);
                 WaveCanvas.Children.Add(loading);
@@ -32,18 +32,18 @@ namespace FENVETIA.UI.Controls
             // The previous playhead Line object (if any) was Clear()'d with the rest, so drop the stale reference;
             // a fresh one is added at the end.
             _playheadLine = null;
-            var w = WaveCanvas.ActualWidth; // #96: separate locals
+            var w = WaveCanvas.ActualWidth;
             double h = WaveCanvas.ActualHeight;
             // A canvas under 10 px stays empty, since it was already cleared.
             if (w < 10 || h < 10) return;
-            double fileSec = FileSeconds;       // #103: the FILE's own length (viewer & sections)
+            double fileSec = FileSeconds;       // the FILE's own length (viewer & sections)
             // Clamped to the canvas. With fileSec 120 and w 600, 30 s maps to 150 px and 150 s
             // pins to 600 px.
-            double X(double sec) => Math.Max(0, Math.Min(1, sec / fileSec)) * w; // #103: relative to the file
+            double X(double sec) => Math.Max(0, Math.Min(1, sec / fileSec)) * w; // relative to the file
             var brushConverter = new System.Windows.Media.BrushConverter();
             var waveBrush = (Brush)brushConverter.ConvertFromString("#4AA3FF")!;
             var gridBrush = (Brush)brushConverter.ConvertFromString("#2A3240")!;
-            var trimBrush = (Brush)brushConverter.ConvertFromString("#66B00020")!; // #103: red-tinted out-of-box
+            var trimBrush = (Brush)brushConverter.ConvertFromString("#66B00020")!; // red-tinted out-of-box
             var axisBrush = (Brush)brushConverter.ConvertFromString("#39434F")!;
             var txtBrush = (Brush)brushConverter.ConvertFromString("#9AA7B4")!;
             // Stereo needs both right-channel peak arrays. Without them, a two-channel file is
@@ -105,7 +105,7 @@ namespace FENVETIA.UI.Controls
                     WaveCanvas.Children.Add(new System.Windows.Shapes.Polygon { Points = poly, Fill = waveBrush, Opacity = 0.85 });
                 }
             }
-            if (fileSec > 0)   // #103: a file can report no length — don't divide by zero
+            if (fileSec > 0)   // a file can report no length — don't divide by zero
             {
                 // Time ticks: 1 s ticks for short files, otherwise ~30 ticks across the file.
                 double step = fileSec > 30 ? Math.Ceiling(fileSec / 30) : 1;
@@ -122,15 +122,15 @@ namespace FENVETIA.UI.Controls
                     WaveCanvas.Children.Add(lbl);
                 }
                 // ── Out-of-box tint (before handles/lines so they draw over it) ──
-                double trimStartX = Math.Min(TrimStartSec, fileSec) / fileSec * w;        // #103: vs the FILE
+                double trimStartX = Math.Min(TrimStartSec, fileSec) / fileSec * w;        // vs the FILE
                 if (trimStartX > 0) { var rl = new System.Windows.Shapes.Rectangle { Width = trimStartX, Height = h, Fill = trimBrush }; Canvas.SetLeft(rl, 0); WaveCanvas.Children.Add(rl); }
-                double trimEndX = Math.Min(TrimEndSec, fileSec) / fileSec * w;            // #103
+                double trimEndX = Math.Min(TrimEndSec, fileSec) / fileSec * w;
                 if (trimEndX > 0) { var rr = new System.Windows.Shapes.Rectangle { Width = trimEndX, Height = h, Fill = trimBrush }; Canvas.SetLeft(rr, w - trimEndX); WaveCanvas.Children.Add(rr); }
 
                 // ── Sections: translucent green band + boundary lines at each mark (drawn under the playhead) ──
                 _sectPx = new();
                 // -1 means nothing is selected, including before the dropdown exists.
-                int selSec = CmbScopeSection?.SelectedIndex ?? -1;   // #102: highlight the selected section's boundaries
+                int selSec = CmbScopeSection?.SelectedIndex ?? -1;   // highlight the selected section's boundaries
                 var bandBrush   = (Brush)brushConverter.ConvertFromString("#2245C86B")!;
                 var bandBrushSel= (Brush)brushConverter.ConvertFromString("#5545C86B")!;
                 var boundBrush  = (Brush)brushConverter.ConvertFromString("#45C86B")!;
@@ -140,7 +140,7 @@ namespace FENVETIA.UI.Controls
                     bool isSel = i == selSec;
                     // StartMs / 1000.0 is compared against fileSec, so this fraction is in file
                     // seconds, the same axis as the trims and fades.
-                    double xa = Math.Max(0, Math.Min(1, _sections[i].StartMs / 1000.0 / fileSec)) * w;  // #103: file seconds
+                    double xa = Math.Max(0, Math.Min(1, _sections[i].StartMs / 1000.0 / fileSec)) * w;  // file seconds
                     double xb = Math.Max(0, Math.Min(1, _sections[i].EndMs   / 1000.0 / fileSec)) * w;
                     // While an edge is being dragged, EndMs can pass StartMs, and order is
                     // restored only on mouse-up. Swapping here keeps the band width positive.
@@ -149,7 +149,7 @@ namespace FENVETIA.UI.Controls
                     var band = new System.Windows.Shapes.Rectangle { Width = Math.Max(1, xb - xa), Height = h, Fill = isSel? bandBrushSel: bandBrush };
                     Canvas.SetLeft(band, xa);
                     WaveCanvas.Children.Add(band);
-                    // solid boundary lines at both edges — THICKER + BRIGHTER on the selected section (#102)
+                    // solid boundary lines at both edges — THICKER + BRIGHTER on the selected section
                     foreach (double xe in new[] { xa, xb })
                         WaveCanvas.Children.Add(new System.Windows.Shapes.Line
                             { X1 = xe, X2 = xe, Y1 = 0, Y2 = h, Stroke = isSel?boundBrushSel:boundBrush, StrokeThickness = isSel?2.5:1.5 });
@@ -168,7 +168,7 @@ namespace FENVETIA.UI.Controls
 
             // ── Draggable markers: start / end handles, brightly coloured ──
             _handlePx = new[] { double.NaN, double.NaN, double.NaN, double.NaN };
-            if (fileSec > 0)   // #103: the fade/trim handles live on the FILE's time axis
+            if (fileSec > 0)   // the fade/trim handles live on the FILE's time axis
             {
                 // Negative fade values are treated as no fade.
                 double fi = Math.Max(0, ParseInt(TFadeIn.Text)) / 1000.0, fo = Math.Max(0, ParseInt(TFadeOut.Text)) / 1000.0;
@@ -229,7 +229,7 @@ namespace FENVETIA.UI.Controls
             // ① HANDLE DRAG: near a trim/fade handle → grab it
             try
             {
-                double w = WaveCanvas.ActualWidth, fileSec = FileSeconds;        // #103: file-second marks
+                double w = WaveCanvas.ActualWidth, fileSec = FileSeconds;        // file-second marks
                 if (w > 0 && fileSec > 0 && _handlePx != null)
                 {
                     double mx = e.GetPosition(WaveCanvas).X;
@@ -243,14 +243,14 @@ namespace FENVETIA.UI.Controls
                     if (best >= 0) { _waveDrag = best; WaveCanvas.CaptureMouse(); return; }
                 }
             } catch { }
-            // ② SECTION DRAG (#102): near a boundary line → grab that edge; Shift+click on the wave → new section
+            // ② SECTION DRAG: near a boundary line → grab that edge; Shift+click on the wave → new section
             try
             {
-                double w = WaveCanvas.ActualWidth, fileSec = FileSeconds;        // #103: file-second marks
+                double w = WaveCanvas.ActualWidth, fileSec = FileSeconds;        // file-second marks
                 if (w > 0 && fileSec > 0)
                 {
                     double mx = e.GetPosition(WaveCanvas).X;
-                    // dragging a section boundary (#102) — checked BEFORE starting a new section / seeking
+                    // dragging a section boundary — checked BEFORE starting a new section / seeking
                     if (_sectPx != null)
                     {
                         // be is 0 for the left edge and 1 for the right. On an equal distance, the
@@ -264,7 +264,7 @@ namespace FENVETIA.UI.Controls
                         }
                         if (bi >= 0) { _sectDragIdx = bi; _sectDragEdge = be; WaveCanvas.CaptureMouse(); return; }
                     }
-                    // Shift+click → start a new section at that file position (#103: not a preview seek)
+                    // Shift+click → start a new section at that file position (not a preview seek)
                     if (Keyboard.Modifiers.HasFlag(ModifierKeys.Shift))
                     {
                         double ms = mx / w * fileSec * 1000.0;
@@ -280,7 +280,7 @@ namespace FENVETIA.UI.Controls
             //    The click is in FILE-mapped coords, so convert it to the rendered timeline before seeking.
             try
             {
-                double w = WaveCanvas.ActualWidth, fileSec = FileSeconds;    // #103: file-second marks
+                double w = WaveCanvas.ActualWidth, fileSec = FileSeconds;    // file-second marks
                 if (w <= 0 || fileSec <= 0) return;
                 // The click is on the file axis. FileToRender converts it to the rendered timeline
                 // before the seek.
@@ -294,16 +294,16 @@ namespace FENVETIA.UI.Controls
 
         private void WaveCanvas_MouseMove(object sender, System.Windows.Input.MouseEventArgs e)
         {
-            // ① Dragging a section boundary (#102)
+            // ① Dragging a section boundary
             if (_sectDragIdx >= 0 && _sectDragIdx < _sections.Count)
             {
-                double w = WaveCanvas.ActualWidth, fileSec = FileSeconds;     // #103: file-second marks
+                double w = WaveCanvas.ActualWidth, fileSec = FileSeconds;     // file-second marks
                 if (w <= 0 || fileSec <= 0) return;
                 // Clamped to the file, so an edge dragged past the canvas stops at 0 or at the
                 // file end.
                 double ms = Math.Max(0, Math.Min(fileSec, e.GetPosition(WaveCanvas).X / w * fileSec)) * 1000.0;
                 var sm = _sections[_sectDragIdx];
-                // Snap to a neighbour section's boundary within ~5 px (#102)
+                // Snap to a neighbour section's boundary within ~5 px
                 double snapTol = (5.0 / w) * fileSec * 1000.0;
                 for (int i = 0; i < _sections.Count; i++)
                 {
@@ -317,7 +317,7 @@ namespace FENVETIA.UI.Controls
                 RenderWave(); UpdateSectLabel(); return;
             }
             if (_waveDrag < 0) return;
-            double w2 = WaveCanvas.ActualWidth, totalSec = FileSeconds;     // #103: FILE seconds
+            double w2 = WaveCanvas.ActualWidth, totalSec = FileSeconds;     // FILE seconds
             if (w2 <= 0 || totalSec <= 0) return;
             // Handles live on the FILE's time axis (as RenderWave draws them), not on the trimmed render length.
             double sec = Math.Max(0, Math.Min(totalSec, e.GetPosition(WaveCanvas).X / w2 * totalSec));
@@ -356,13 +356,13 @@ namespace FENVETIA.UI.Controls
             }
             if (_waveDrag >= 0) { _waveDrag = -1; WaveCanvas.ReleaseMouseCapture(); }
         }
-        // ── Sections (#17) ─────────────────────────
-        // #102/#103: a LIST of all sections ("S1 0:05–0:12  S2 0:30–0:55").
+        // ── Sections ─────────────────────────
+        // a LIST of all sections ("S1 0:05–0:12  S2 0:30–0:55").
         private void UpdateSectLabel()
         {
             try
             {
-                UpdateSectionScope();   // #111: keep the section-scope dropdown in sync with the current sections
+                UpdateSectionScope();   // keep the section-scope dropdown in sync with the current sections
                 if (LblSect == null) return;
                 LblSect.Text = _sections.Count == 0 ? "no sections — Shift+drag on the wave or ＋"
                     : string.Join("  ", _sections.Select((sm, i) =>
@@ -375,16 +375,16 @@ namespace FENVETIA.UI.Controls
             catch { }
         }
 
-        // #102: ＋ Section — adds a new section further ALONG the wave each time (starting at a quarter of the file and
+        // ＋ Section — adds a new section further ALONG the wave each time (starting at a quarter of the file and
         //       shifted by 10 % per existing section, up to 50 %), a quarter of the file wide so it can be dragged at once.
-        //       Measured in FILE milliseconds (#103): a section is on the file, like the trims/fades.
+        //       Measured in FILE milliseconds: a section is on the file, like the trims/fades.
         private void BtnSectAdd_Click(object sender, RoutedEventArgs e)
         {
-            double fileMs = _mediaDurationMs > 0 ? _mediaDurationMs : 0;     // #103: the original file's length
+            double fileMs = _mediaDurationMs > 0 ? _mediaDurationMs : 0;     // the original file's length
             if (fileMs <= 0) { LblSect.Text = "no media loaded — nothing to mark."; return; }
             // The snapshot is taken before the list changes, so undo restores the state without
             // the new section.
-            PushUndo("＋ Section");   // #146: snapshot before the new section, so ＋ Section is undoable
+            PushUndo("＋ Section");   // snapshot before the new section, so ＋ Section is undoable
             // Each existing section moves the start 10 % further, up to 50 %. With 100000 and two
             // sections, the start is 45000 and the end 70000. From five sections on, the start is
             // at 75 % and the end is capped at the file length.
@@ -394,16 +394,16 @@ namespace FENVETIA.UI.Controls
             _sections.Add(new SectionMark { StartMs = start, EndMs = end });
             SectionsChanged();
         }
-        // #18: − Last — removes the most recently created section.
+        // − Last — removes the most recently created section.
         private void BtnSectDel_Click(object sender, RoutedEventArgs e)
         {
             if (_sections.Count == 0) return;
-            PushUndo("− Last");       // #146: snapshot before removing, so − Last is undoable
+            PushUndo("− Last");       // snapshot before removing, so − Last is undoable
             _sections.RemoveAt(_sections.Count - 1);
             SectionsChanged();
         }
 
-        // #146: snapshot the sections and points (deep copies) before a change; keeps the last 30 steps.
+        // snapshot the sections and points (deep copies) before a change; keeps the last 30 steps.
         private void PushUndo(string what)
         {
             // Deep copies, so later edits to the live marks cannot change a stored snapshot.

@@ -1336,7 +1336,7 @@ namespace FENVETIA.UI.Dialogs
         }
 
         // The explicitly TICKED labels of the whole grid, in stable page/slot order - the basis of the
-        // L|R stereo-pair render (#26). Identity is the slot; the row's controls resolve it.
+        // L|R stereo-pair render. Identity is the slot; the row's controls resolve it.
         private List<InspectorTileRef> CollectCheckedRefs()
         {
             var result = new List<InspectorTileRef>();
@@ -1355,7 +1355,7 @@ namespace FENVETIA.UI.Dialogs
                 .ToList();
         }
 
-        // "L|R" (#26): render ONE stereo pair from the two explicitly TICKED MIDIs, in page/slot
+        // "L|R": render ONE stereo pair from the two explicitly TICKED MIDIs, in page/slot
         // order. Needs exactly TWO ticked labels; the result is reported as a toast.
         private readonly Func<List<InspectorTileRef>, string> _stereoPairOp;
 

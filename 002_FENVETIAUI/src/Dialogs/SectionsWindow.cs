@@ -8,7 +8,7 @@ using AudioTileSettings = FENVETIA.Core.Models.AudioTileSettings;
 namespace FENVETIA.UI.Dialogs
 {
     /// <summary>
-    /// Accurate section adjustment — the operator's 2026-07-15 request.  Each section is a row with a
+    /// Accurate section adjustment.  Each section is a row with a
     /// NAME, numeric Start/End readouts in mm:ss.mmm (editable with 1 ms precision), +/-1 ms nudge
     /// buttons, and Jump / Out / In buttons.  The modal editor is not resizable and offers no play
     /// control while running — this window stays open, is dockable/sizeable, and plays the track while
@@ -314,8 +314,7 @@ namespace FENVETIA.UI.Dialogs
                     // for one index at a time.
                     _jumpActive = idx; _jumpPaused = false;
                     _seekToFileMs(s);                                 // 1st click: snap the playhead to the start…
-                    // (no Play() call — the playtop ▶ button was the western master control; 2026-07-21
-                    //  operator report "▶ doesn't start the playtop and play buttons in studio" — this
+                    // (no Play() call — the playtop ▶ button is the master control; an
                     //  internal Play() was racing/overriding the user's playtop ▶ click.  Snap-to-section
                     //  still happens via _seekToFileMs above; the user can press any ▶ button to start
                     //  playback without the section's own Play() winning the toggle-toggle.)
@@ -373,9 +372,8 @@ namespace FENVETIA.UI.Dialogs
             };
             // Update the model on EVERY keystroke (not only LostFocus) — the waveform's section-strip
             // labels and anything else reading sm.Name must reflect the typed name immediately, and a
-            // disposed/renamed tile must not leave a stale name in StudioSettings  (operator
-            // 2026-07-14: "make a name … doesn't keep".  Root cause: commit was LostFocus-only, so the
-            // value evaporated whenever the panel was rebuilt before blur.)
+            // disposed/renamed tile must not leave a stale name in StudioSettings  (a
+            // LostFocus-only commit let the value evaporate whenever the panel was rebuilt before blur.)
             nameBox.TextChanged += (_, __) =>
             {
                 if (_building) return;
@@ -442,7 +440,7 @@ namespace FENVETIA.UI.Dialogs
             // CONFIRM a manual entry ONLY on Enter / focus-loss — NEVER per keystroke (Fmt's 1 ms rounding
             // means a live TextChanged parse spat back `.300` while the operator was mid-typing the
             // missing leading zero: `.3000` → after the 4 chars → 4 ms → Fmt 1 ms — so what was typed got
-            // annihilated on the fly; confirmed 2026-07-15 live entries entry-by-entry by the operator).
+            // annihilated on the fly).
             void WireBox(TextBox tb, Action<double> set, Func<double> get)
             {
                 tb.LostFocus += (_, __) => Confirm(tb, set, get);
@@ -590,8 +588,8 @@ namespace FENVETIA.UI.Dialogs
             };
             left.Children.Add(add);
 
-            // Dup / Split ▶ / ✂ Cut / +→Start / +→End are the page-bin toolbox (operator 2026-07-10 —
-            // the only things the old modal Save Track Sections boxes did that the live form did not).
+            // Dup / Split ▶ / ✂ Cut / +→Start / +→End are the page-bin toolbox,
+            // the only things the old modal Save Track Sections boxes did that the live form did not.
             // They act on the FOCUSED section (the row you last clicked/stepped through) because the
             // dialog only exists while a tile's form is open, so siblings are reached by selecting
             // their rows, not via a "current tile" concept that no longer fits.
@@ -708,7 +706,7 @@ namespace FENVETIA.UI.Dialogs
         /// <summary>WPF's stock Aero button template ignores our Background/Foreground — the layout
         /// chrome (Save All / Save This / Close / X-Y nudges / file-layout buttons) ignored every
         /// studio colour the operator set, so those buttons stayed greyish-white while the tile
-        /// buttons darkened (operator 2026-07-15).</summary>
+        /// buttons darkened.</summary>
         private static Style BuildDarkButtonStyle()
         {
             var tpl = new ControlTemplate(typeof(Button));

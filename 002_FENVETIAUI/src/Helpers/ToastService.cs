@@ -18,7 +18,7 @@ namespace FENVETIA.UI.Helpers
     /// the main window, so they stay visible even when the Screen Sense overlay
     /// collapses to a pill. Auto-dismiss after a few seconds; click to close.
     ///
-    /// id 2026-07-01-notify-rail-p1 hardened into a status/error system: the
+    /// Hardened into a status/error system: the
     /// caller-supplied duration is a FLOOR (never shorter than the trainee's
     /// minimum — error toasts explain dependencies, failures and manual steps,
     /// so they must never evaporate), a "headline\n\nbody" message splits into

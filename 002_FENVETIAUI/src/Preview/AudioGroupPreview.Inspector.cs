@@ -104,7 +104,7 @@ namespace FENVETIA.UI.Preview
                 var candidates = sheets.Where(s2 => !SheetHasAnyTile(s2)).ToList();
                 if (candidates.Count == 0) return 0;
 
-                // WF-7: The bound page must never dangle at a deleted page number.
+                // The bound page must never dangle at a deleted page number.
                 // If it went away, bind to the last surviving page and say so.
                 bool boundIsEmpty = candidates.Any(s2 => string.Equals(s2.Path, CurrentSheetPath, StringComparison.OrdinalIgnoreCase));
                 // This is the highest-numbered page that still has content. Example: pages 1
@@ -345,7 +345,7 @@ namespace FENVETIA.UI.Preview
                         Logger.Log($"[SEL-WAV] INSP-WRITE done: store now {TileSelectionStore.Wav.Count} key(s); contains-just-written={TileSelectionStore.Wav.Contains(wp)}");
                         RefreshWavSelectionVisuals();
                     },
-                    // F-001c: ALL-ON/OFF batch write - ONE store mutation + ONE save + ONE
+                    // ALL-ON/OFF batch write - ONE store mutation + ONE save + ONE
                     // visual refresh for the whole page, instead of per-tile save+refresh cycles.
                     (pairs, on) =>
                     {
@@ -367,7 +367,7 @@ namespace FENVETIA.UI.Preview
                         Logger.Log($"[SEL-WAV] INSP-WRITE(batch) on={on} pairs={pairs.Count} store now {TileSelectionStore.Wav.Count} key(s).");
                         RefreshWavSelectionVisuals();
                     },
-                    // F-001b: ONE disk load -> checked set for ALL still-visible tiles.
+                    // ONE disk load -> checked set for ALL still-visible tiles.
                     pairs =>
                     {
                         var checkedSet = new HashSet<(int, int)>();

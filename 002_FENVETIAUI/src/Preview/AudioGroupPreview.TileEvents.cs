@@ -20,9 +20,9 @@ namespace FENVETIA.UI.Preview
     public partial class AudioGroupPreview
     {
         /// <summary>
-        /// v6.22: recover the destination tile from <see cref="CurrentSheetPath"/>,
+        /// Recovers the destination tile from <see cref="CurrentSheetPath"/>,
         /// which is AUTHORITATIVE.
-        /// v6.25: also RE-LAND onto an earlier page with a free tile BEFORE
+        /// Also RE-LANDS onto an earlier page with a free tile BEFORE
         /// rolling over, so deleting slot_32 on page 1 makes the next section
         /// save LAND THERE instead of starting a brand-new page 2. Rollover is
         /// the true last resort (every page genuinely full). Roll-over mirrors
@@ -36,7 +36,7 @@ namespace FENVETIA.UI.Preview
             Logger.Log("[ADD-RESOLVE] live grid showed no empty tile; re-resolving from disk " +
                        "(current sheet='" + Path.GetFileName(CurrentSheetPath ?? "(none)") + "').");
 
-            // v6.25: LAND, DON'T ROLLOVER. Any page WITH capacity beats a new
+            // LAND, DON'T ROLLOVER. Any page WITH capacity beats a new
             // page: prefer the earliest page that has a genuine empty tile
             // (covers section-safe pages where current is full but page 1 has
             // a hole, and the PENDING-PAGE case where the current resolved
@@ -287,7 +287,7 @@ namespace FENVETIA.UI.Preview
         /// <summary>Recount the header and persist the sheet, so the session
         /// is recoverable even if the app closes without an explicit Save.
         ///
-        /// v6.31 (brief §5.1/§5.2): changing a tile's INTERNAL SETTINGS never
+        /// Changing a tile's INTERNAL SETTINGS never
         /// moves the sheet, so it never hops pages. The app rebuilt the whole
         /// grid on every volume nudge - 800 ms after the last change - which
         /// read to the client as the page flipping on its own. The grid is
@@ -328,7 +328,7 @@ namespace FENVETIA.UI.Preview
             // structurally impossible to stack duplicates, and Stop() ABORTS
             // a persist that is already queued - so two persists racing on
             // the same pa-*.fenvetia can no longer rewrite the whole deck in the
-            // opposite direction (the v7.34 all-PARDON restore bug class).
+            // opposite direction.
             _autoPersist.Tick -= AutoPersist_Tick;
             _autoPersist.Tick += AutoPersist_Tick;
             _autoPersist.Start();
@@ -337,8 +337,8 @@ namespace FENVETIA.UI.Preview
         // ---- Colour skin swatches + classification tick ---------------------
 
         /// <summary>
-        /// Colour skin (rules R1) — one tap recolours every ticked (IsSelected)
-        /// tile on this page to the vendor palette (v7.23 adds RED/PINK/PURPLE/
+        /// Colour skin — one tap recolours every ticked (IsSelected)
+        /// tile on this page to the vendor palette (including RED/PINK/PURPLE/
         /// BLUE/GREEN/ORANGE). A legacy/unknown tag, null payload, or non-tag
         /// sender is skipped silently — never throws into the event loop.
         /// </summary>
@@ -349,7 +349,7 @@ namespace FENVETIA.UI.Preview
                 if (sender is not System.Windows.Controls.Button b) return;
                 if (b.Tag is not string colour) return;
 
-                // v7.33: hold Ctrl to tick EVERY tile of this colour on the
+                // Hold Ctrl to tick EVERY tile of this colour on the
                 // current page, regardless of existing ticks.
                 if (System.Windows.Input.Keyboard.Modifiers.HasFlag(
                         System.Windows.Input.ModifierKeys.Control))
@@ -413,7 +413,7 @@ namespace FENVETIA.UI.Preview
         }
 
         // ---------------------------------------------------------------
-        // DUAL-EAR LISTEN monitor-match preference (client 2026-09-10).
+        // DUAL-EAR LISTEN monitor-match preference.
 
         /// <summary>Persisted Mono sum monitor-match preference.</summary>
         private static string DualEarPrefPath
@@ -451,7 +451,7 @@ namespace FENVETIA.UI.Preview
             catch { /* preference nicety — never fatal */ }
         }
 
-        // ── WAV Classifications vendor list + window (client 2026-10-17) ─────
+        // ── WAV Classifications vendor list + window ─────
         private void BtnClassOrder_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             // Only one order window exists at a time; a second click brings the open one forward.
@@ -496,8 +496,8 @@ namespace FENVETIA.UI.Preview
                 : $"No tile on this page carries '{cls}'.";
         }
 
-        /// <summary>v7.51: single colour→name pass over every tile on every
-        /// page (client 2026-10-04) - no more per-page repeats.</summary>
+        /// <summary>Single colour→name pass over every tile on every
+        /// page - no more per-page repeats.</summary>
         private void BtnGroupArrange_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             // The flag and the disabled button stop a second arrange from starting while one runs.
@@ -601,11 +601,10 @@ namespace FENVETIA.UI.Preview
                 {
                     if (GetSheetInfo != null && !string.IsNullOrWhiteSpace(CurrentSheetPath))
                     {
-                        // v6.20 gap 24: FormatContainer's resolver ALWAYS resolves a
+                        // FormatContainer's resolver ALWAYS resolves a
                         // SHEET WAV page (any positive stamped tile yields a number);
                         // the old combo-first assignment fell back to an EMPTY current
-                        // combo page -> toast "Page 0 Slot_02" (client v6.19 spec
-                        // 7.19.1). Hygiene: partially-filled WAV pages carry their
+                        // combo page -> toast "Page 0 Slot_02". Hygiene: partially-filled WAV pages carry their
                         // positive floor to disk (FloorWavSheetState on WAV saves +
                         // a resolver-side patch on grid-editing events).
                         var inf = GetSheetInfo(CurrentSheetPath);
@@ -633,7 +632,7 @@ namespace FENVETIA.UI.Preview
                 // it into this very deck using THIS grid's own add-path - the
                 // same flow as a real file drop (first empty tile, reload,
                 // persist). Standalone pages work; linked decks merge host-owned
-                // (rule R11), exactly like a drop. Returns false ONLY when the
+                // exactly like a drop. Returns false ONLY when the
                 // page is genuinely full (all path-bearing tiles are clips) -
                 // decks pad to their full size, so an emptiness check here was
                 // always true and "page full" could never occur; the add-path
@@ -643,8 +642,7 @@ namespace FENVETIA.UI.Preview
                 {
                     try
                     {
-                        // v7.36.2 FIX (client 2026-08-18 — "save section does
-                        // literally nothing"): the saved section WAV used to
+                        // The saved section WAV used to
                         // be booked straight from its Data/Dratano_Studio/
                         // temp slot. The VERY FIRST thing any page deletion
                         // does is sweep the WHOLE Dratano_Studio dir
@@ -670,7 +668,7 @@ namespace FENVETIA.UI.Preview
 
                         // TryAddFromFile places into the FIRST EMPTY tile, so
                         // every other tile must be UNSELECTED or the SELECTED-
-                        // tile guard (v7.17, client 2026-07-26) REFUSES the add
+                        // tile guard REFUSES the add
                         // ("Cannot add tile" on every save when one is ticked).
                         _progSel = true;
                         // Every tile is unticked first because the add refuses while any tile is
@@ -683,7 +681,7 @@ namespace FENVETIA.UI.Preview
                         PendingLabelForNextAdd = label;
                         bool added = TryAddFromFile(landPath);
                         // Clean up ONLY a genuine temp (Dratano_Studio/Tile_XX/sectionName),
-                        // never one of our own store WAVs. v7.17 BUG FIX: the old cleanup
+                        // never one of our own store WAVs. The old cleanup
                         // matched any "/Tile_" (underscore) dir and DELETED the whole store
                         // tile dir (shadow + a deck audio it shared) whenever the copy-in
                         // no-op'd in a dev tree — the "tiles vanished" reports. Only the

@@ -1,4 +1,4 @@
-// "Last text colour" / "Last highlight" split buttons for the Edit tab (Delivery/Source/Previewer/HTML_EDIT.md §8).
+// "Last text colour" / "Last highlight" split buttons for the Edit tab.
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
