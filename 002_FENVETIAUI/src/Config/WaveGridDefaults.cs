@@ -36,7 +36,7 @@ public static class WaveGridDefaults
     // Preset-driven dimensions
     public static int GridColumns {
         get {
-            int cols = ACTIVE_PRESET switch
+            return ACTIVE_PRESET switch
             {
                 1 => Preset1_12Tiles.GridColumns,
                 2 => Preset2_16Tiles.GridColumns,
@@ -47,13 +47,12 @@ public static class WaveGridDefaults
                 7 => Preset7_48Tiles.GridColumns,
                 _ => DEFAULT_COLUMNS
             };
-            return cols;
         }
     }
     
     public static int GridRows {
         get {
-            int rows = ACTIVE_PRESET switch
+            return ACTIVE_PRESET switch
             {
                 1 => Preset1_12Tiles.GridRows,
                 2 => Preset2_16Tiles.GridRows,
@@ -64,7 +63,6 @@ public static class WaveGridDefaults
                 7 => Preset7_48Tiles.GridRows,
                 _ => DEFAULT_ROWS
             };
-            return rows;
         }
     }
     
@@ -74,7 +72,7 @@ public static class WaveGridDefaults
     // Each tile dimensions - strictly from active preset
     public static double TileWidth {
         get {
-            double tileWidth = ACTIVE_PRESET switch
+            return ACTIVE_PRESET switch
             {
                 1 => Preset1_12Tiles.TileWidth,
                 2 => Preset2_16Tiles.TileWidth,
@@ -85,13 +83,12 @@ public static class WaveGridDefaults
                 7 => Preset7_48Tiles.TileWidth,
                 _ => 320d
             };
-            return tileWidth;
         }
     }
     
     public static double TileHeight {
         get {
-            double tileHeight = ACTIVE_PRESET switch
+            return ACTIVE_PRESET switch
             {
                 1 => Preset1_12Tiles.TileHeight,
                 2 => Preset2_16Tiles.TileHeight,
@@ -102,7 +99,6 @@ public static class WaveGridDefaults
                 7 => Preset7_48Tiles.TileHeight,
                 _ => 180d
             };
-            return tileHeight;
         }
     }
     public const double MinTileWidth = 180;
@@ -111,7 +107,7 @@ public static class WaveGridDefaults
     // Header box height (interactiv title) - from active preset
     public static double TitleBoxHeight {
         get {
-            double boxHeight = ACTIVE_PRESET switch
+            return ACTIVE_PRESET switch
             {
                 1 => Preset1_12Tiles.TitleBoxHeight,
                 2 => Preset2_16Tiles.TitleBoxHeight,
@@ -122,13 +118,12 @@ public static class WaveGridDefaults
                 7 => Preset7_48Tiles.TitleBoxHeight,
                 _ => 24d
             };
-            return boxHeight;
         }
     }
     
     public static double TitleFontSize {
         get {
-            double fontSize = ACTIVE_PRESET switch
+            return ACTIVE_PRESET switch
             {
                 1 => Preset1_12Tiles.TitleFontSize,
                 2 => Preset2_16Tiles.TitleFontSize,
@@ -139,14 +134,13 @@ public static class WaveGridDefaults
                 7 => Preset7_48Tiles.TitleFontSize,
                 _ => 11d
             };
-            return fontSize;
         }
     }
 
     // Header subcontrols / pattern 'EV', for example - from active preset
     public static double PositionDropdownHeight {
         get {
-            double dropdownHeight = ACTIVE_PRESET switch
+            return ACTIVE_PRESET switch
             {
                 1 => Preset1_12Tiles.PositionDropdownHeight,
                 2 => Preset2_16Tiles.PositionDropdownHeight,
@@ -157,13 +151,12 @@ public static class WaveGridDefaults
                 7 => Preset7_48Tiles.PositionDropdownHeight,
                 _ => 26d
             };
-            return dropdownHeight;
         }
     }
     
     public static double PositionDropdownWidth {
         get {
-            double dropdownWidth = ACTIVE_PRESET switch
+            return ACTIVE_PRESET switch
             {
                 1 => Preset1_12Tiles.PositionDropdownWidth,
                 2 => Preset2_16Tiles.PositionDropdownWidth,
@@ -174,14 +167,13 @@ public static class WaveGridDefaults
                 7 => Preset7_48Tiles.PositionDropdownWidth,
                 _ => 60d
             };
-            return dropdownWidth;
         }
     }
 
     // Function buttons: [X] [I] [A] - from active preset
     public static double ButtonHeight {
         get {
-            double buttonHeight = ACTIVE_PRESET switch
+            return ACTIVE_PRESET switch
             {
                 1 => Preset1_12Tiles.ButtonHeight,
                 2 => Preset2_16Tiles.ButtonHeight,
@@ -192,13 +184,12 @@ public static class WaveGridDefaults
                 7 => Preset7_48Tiles.ButtonHeight,
                 _ => 24d
             };
-            return buttonHeight;
         }
     }
     
     public static double ButtonWidth {
         get {
-            double buttonWidth = ACTIVE_PRESET switch
+            return ACTIVE_PRESET switch
             {
                 1 => Preset1_12Tiles.ButtonWidth,
                 2 => Preset2_16Tiles.ButtonWidth,
@@ -209,13 +200,12 @@ public static class WaveGridDefaults
                 7 => Preset7_48Tiles.ButtonWidth,
                 _ => 75d
             };
-            return buttonWidth;
         }
     }
     
     public static double ButtonFontSize {
         get {
-            double fontSize = ACTIVE_PRESET switch
+            return ACTIVE_PRESET switch
             {
                 1 => Preset1_12Tiles.ButtonFontSize,
                 2 => Preset2_16Tiles.ButtonFontSize,
@@ -226,14 +216,13 @@ public static class WaveGridDefaults
                 7 => Preset7_48Tiles.ButtonFontSize,
                 _ => 10d
             };
-            return fontSize;
         }
     }
 
     // Waveform area (very important for frequency resolution) - from active preset
     public static double WaveformHeight {
         get {
-            double height = ACTIVE_PRESET switch
+            return ACTIVE_PRESET switch
             {
                 1 => Preset1_12Tiles.WaveformHeight,
                 2 => Preset2_16Tiles.WaveformHeight,
@@ -244,14 +233,13 @@ public static class WaveGridDefaults
                 7 => Preset7_48Tiles.WaveformHeight,
                 _ => 40d
             };
-            return height;
         }
     }
 
     // Sliders: [I][A] GAIN - from active preset
     public static double SliderHeight {
         get {
-            double height = ACTIVE_PRESET switch
+            return ACTIVE_PRESET switch
             {
                 1 => Preset1_12Tiles.SliderHeight,
                 2 => Preset2_16Tiles.SliderHeight,
@@ -262,13 +250,12 @@ public static class WaveGridDefaults
                 7 => Preset7_48Tiles.SliderHeight,
                 _ => 20d
             };
-            return height;
         }
     }
     
     public static double SliderWidth {
         get {
-            double width = ACTIVE_PRESET switch
+            return ACTIVE_PRESET switch
             {
                 1 => Preset1_12Tiles.SliderWidth,
                 2 => Preset2_16Tiles.SliderWidth,
@@ -279,13 +266,12 @@ public static class WaveGridDefaults
                 7 => Preset7_48Tiles.SliderWidth,
                 _ => 45d
             };
-            return width;
         }
     }
     // Checkboxes [ ]I [ ]A - from active preset
     public static double CheckboxSize {
         get {
-            double size = ACTIVE_PRESET switch
+            return ACTIVE_PRESET switch
             {
                 1 => Preset1_12Tiles.CheckboxSize,
                 2 => Preset2_16Tiles.CheckboxSize,
@@ -296,14 +282,13 @@ public static class WaveGridDefaults
                 7 => Preset7_48Tiles.CheckboxSize,
                 _ => 16d
             };
-            return size;
         }
     }
 
     // Layout controls - from active preset
     public static double ControlSpacing {
         get {
-            double spacing = ACTIVE_PRESET switch
+            return ACTIVE_PRESET switch
             {
                 1 => Preset1_12Tiles.ControlSpacing,
                 2 => Preset2_16Tiles.ControlSpacing,
@@ -314,13 +299,12 @@ public static class WaveGridDefaults
                 7 => Preset7_48Tiles.ControlSpacing,
                 _ => 4d
             };
-            return spacing;
         }
     }
     
     public static double SmallFontSize {
         get {
-            double fontSize = ACTIVE_PRESET switch
+            return ACTIVE_PRESET switch
             {
                 1 => Preset1_12Tiles.SmallFontSize,
                 2 => Preset2_16Tiles.SmallFontSize,
@@ -331,7 +315,6 @@ public static class WaveGridDefaults
                 7 => Preset7_48Tiles.SmallFontSize,
                 _ => 9d
             };
-            return fontSize;
         }
     }
     
@@ -339,7 +322,7 @@ public static class WaveGridDefaults
     
     public static double TileMarginHorizontal {
         get {
-            double margin = ACTIVE_PRESET switch
+            return ACTIVE_PRESET switch
             {
                 1 => Preset1_12Tiles.TileMarginHorizontal,
                 2 => Preset2_16Tiles.TileMarginHorizontal,
@@ -350,13 +333,12 @@ public static class WaveGridDefaults
                 7 => Preset7_48Tiles.TileMarginHorizontal,
                 _ => 4d
             };
-            return margin;
         }
     }
     
     public static double TileMarginVertical {
         get {
-            double margin = ACTIVE_PRESET switch
+            return ACTIVE_PRESET switch
             {
                 1 => Preset1_12Tiles.TileMarginVertical,
                 2 => Preset2_16Tiles.TileMarginVertical,
@@ -367,14 +349,13 @@ public static class WaveGridDefaults
                 7 => Preset7_48Tiles.TileMarginVertical,
                 _ => 4d
             };
-            return margin;
         }
     }
     
     // Border thickness around all tiles - from active preset
     public static double GridPadding {
         get {
-            double padding = ACTIVE_PRESET switch
+            return ACTIVE_PRESET switch
             {
                 1 => Preset1_12Tiles.GridPadding,
                 2 => Preset2_16Tiles.GridPadding,
@@ -385,7 +366,6 @@ public static class WaveGridDefaults
                 7 => Preset7_48Tiles.GridPadding,
                 _ => 6d
             };
-            return padding;
         }
     }
 
