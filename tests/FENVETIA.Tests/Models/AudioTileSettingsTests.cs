@@ -46,6 +46,11 @@ namespace FENVETIA.Tests.Models
             Assert.True(AudioStudioPresets.Save("Warm voice", s, "note"));
             AssertSame(s, AudioStudioPresets.Get("warm voice").Settings);
             Assert.Equal(new[] { "Warm voice" }, AudioStudioPresets.Names());
+
+            // A store that cannot be read is kept, not replaced by one holding only the new preset.
+            File.WriteAllText(AudioStudioPresets.StorePath, "{ not json");
+            Assert.False(AudioStudioPresets.Save("Bright", s));
+            Assert.Equal("{ not json", File.ReadAllText(AudioStudioPresets.StorePath));
         }
     }
 }
