@@ -5,13 +5,13 @@ namespace FENVETIA.Core.DataCollation
     public static class StudyExport
     {
         /// <summary>
-        /// Null becomes an empty cell. A value is quoted only if it holds a comma, quote, CR or LF,
-        /// and inner quotes are doubled: a"b,c becomes "a""b,c".
+        /// Null becomes an empty cell. A value is quoted only if it holds a comma, the separator, a
+        /// quote, CR or LF, and inner quotes are doubled: a"b,c becomes "a""b,c".
         /// </summary>
-        public static string Csv(string s)
+        public static string Csv(string s, char sep = ',')
         {
             if (s == null) s = "";
-            if (s.IndexOfAny(new[] { ',', '"', '\n', '\r' }) < 0) return s;
+            if (s.IndexOfAny(new[] { ',', sep, '"', '\n', '\r' }) < 0) return s;
             return "\"" + s.Replace("\"", "\"\"") + "\"";
         }
 
@@ -77,7 +77,7 @@ namespace FENVETIA.Core.DataCollation
                 var d = c.Dataset; var s = c.Setup;
                 sb.AppendLine(string.Join(sep, new[]
                 {
-                    CsvSep(d.Name, sep), CsvSep(d.Group, sep), CsvSep(d.Location, sep), CsvSep(s.Name, sep), CsvSep(s.Position, sep), CsvSep(s.Unit, sep),
+                    Csv(d.Name, sep), Csv(d.Group, sep), Csv(d.Location, sep), Csv(s.Name, sep), Csv(s.Position, sep), Csv(s.Unit, sep),
                     c.N.ToString(Inv), c.NSetAside.ToString(Inv), N(c.Mean), N(c.Sd), N(c.Min), N(c.Max), N(c.P5), N(c.P95),
                     N(c.Typical), N(c.TypicalSd), N(c.CiHalf), N(c.NEff, "0"),
                     N(s.SetPoint), N(c.Offset), N(s.Low), N(s.High), N(c.InRangePct, "0.##"),
@@ -116,9 +116,5 @@ namespace FENVETIA.Core.DataCollation
         /// </summary>
         static string N(double v, string fmt = "0.######") => double.IsNaN(v) || double.IsInfinity(v) ? "" : v.ToString(fmt, Inv);
         static string N(double? v, string fmt = "0.######") => v.HasValue ? N(v.Value, fmt) : "";
-        /// <summary>
-        /// Like Csv, but also quotes a value that holds the given separator.
-        /// </summary>
-        static string CsvSep(string s, char sep) => s != null && s.IndexOf(sep) >= 0 ? "\"" + s.Replace("\"", "\"\"") + "\"" : Csv(s);
     }
 }
