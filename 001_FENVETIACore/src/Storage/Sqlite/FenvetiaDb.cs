@@ -57,7 +57,8 @@ namespace FENVETIA.Core.Storage.Sqlite
                     // On a new file this creates Clips with every column that the later ALTER
                     // steps look for, so those steps find the columns present and do nothing.
                     // CREATE TABLE IF NOT EXISTS never changes an existing Clips table, so older
-                    // files rely on the steps below for new columns.
+                    // files rely on the steps below for new columns, and the indexes on those
+                    // columns are made there, once the columns exist.
                     cmd.CommandText = @"
     CREATE TABLE IF NOT EXISTS Clips (
         Id              INTEGER PRIMARY KEY AUTOINCREMENT,
@@ -88,19 +89,9 @@ namespace FENVETIA.Core.Storage.Sqlite
 
     CREATE INDEX IF NOT EXISTS idx_clips_importance
         ON Clips (Importance);
-        
-    CREATE INDEX IF NOT EXISTS idx_clips_lastmodified
-        ON Clips (LastModifiedUtc DESC);
     
     CREATE INDEX IF NOT EXISTS idx_clips_tagsjson
         ON Clips (TagsJson);
-    
-    CREATE INDEX IF NOT EXISTS idx_clips_format_session_page
-        ON Clips(Format, Session, PageNumber);
-    
-    CREATE INDEX IF NOT EXISTS idx_clips_incomplete_pages
-        ON Clips(Format, Session, IsPageComplete, PageNumber)
-     WHERE IsPageComplete = 0;
     
     CREATE INDEX IF NOT EXISTS idx_clips_session_pattern
         ON Clips(Format, Session);
@@ -407,8 +398,8 @@ namespace FENVETIA.Core.Storage.Sqlite
             if (!ColumnExists(Connection, "Clips", "LastModifiedUtc"))
             {
                 // The column is added without a default, then filled from CreatedAt so untouched
-                // rows sort by their creation time. The index name matches the one in the base
-                // script, so IF NOT EXISTS stops a duplicate.
+                // rows sort by their creation time. The index name matches the one made after the
+                // page columns below, so IF NOT EXISTS stops a duplicate.
                 cmd.CommandText = "ALTER TABLE Clips ADD COLUMN LastModifiedUtc TEXT;";
                 cmd.ExecuteNonQuery();
 
@@ -426,6 +417,25 @@ namespace FENVETIA.Core.Storage.Sqlite
                 cmd.CommandText = "INSERT OR IGNORE INTO schema_migrations(version) VALUES('007');";
                 cmd.ExecuteNonQuery();
             }
+
+            // --- Clips page columns, then the indexes on columns an older Clips table lacks ---
+            foreach (var (column, type) in new[] { ("PageNumber", "INTEGER DEFAULT 1"), ("ItemCount", "INTEGER DEFAULT 0"), ("IsPageComplete", "INTEGER DEFAULT 0"), ("MaxItems", "INTEGER DEFAULT 12") })
+            {
+                if (ColumnExists(Connection, "Clips", column)) continue;
+                cmd.CommandText = $"ALTER TABLE Clips ADD COLUMN {column} {type};";
+                cmd.ExecuteNonQuery();
+            }
+            cmd.CommandText = @"
+    CREATE INDEX IF NOT EXISTS idx_clips_lastmodified
+        ON Clips (LastModifiedUtc DESC);
+    
+    CREATE INDEX IF NOT EXISTS idx_clips_format_session_page
+        ON Clips(Format, Session, PageNumber);
+    
+    CREATE INDEX IF NOT EXISTS idx_clips_incomplete_pages
+        ON Clips(Format, Session, IsPageComplete, PageNumber)
+     WHERE IsPageComplete = 0;";
+            cmd.ExecuteNonQuery();
 
 
             // --- 008: Categories vocabulary (labels -> category key, synonyms in-DB) ---
