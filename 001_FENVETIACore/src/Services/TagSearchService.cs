@@ -154,10 +154,11 @@ namespace FENVETIA.Core.Services
             {
                 var suggestions = new List<string>();
 
-                // 既存タグの部分マッチング
+                // 既存タグの部分マッチング. A tag outside the general vocabulary keeps its
+                // "vocab:" prefix, the form GetTagIds looks up.
                 var existingTags = _tagParser.Parse(partialQuery, false, false)
                     .Where(t => t.IsValid)
-                    .Select(t => t.TagName)
+                    .Select(t => t.VocabularyName != "general" ? $"{t.VocabularyName}:{t.TagName}" : t.TagName)
                     .ToHashSet();
 
                 // よく使われるタグ組み合わせを提案

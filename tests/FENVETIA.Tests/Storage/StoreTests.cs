@@ -150,6 +150,44 @@ namespace FENVETIA.Tests.Storage
             Assert.Single(_rec.GetAllSessionsWithStats());
         }
 
+        // A file from before pages and modification times opens, and gains what it lacks.
+        [Fact]
+        public void AnOlderDatabaseFile_OpensWithTheColumnsItLacked()
+        {
+            _db.Dispose();
+            SqliteConnection.ClearAllPools();
+            foreach (var f in new[] { "", "-wal", "-shm" }) File.Delete(Db.StoreDbPath + f);
+            using (var old = new SqliteConnection("Data Source=" + Db.StoreDbPath))
+            {
+                old.Open();
+                using var cmd = old.CreateCommand();
+                cmd.CommandText = "CREATE TABLE Clips (Id INTEGER PRIMARY KEY AUTOINCREMENT, Session TEXT NOT NULL, Category TEXT NOT NULL, Title TEXT NOT NULL, Summary TEXT NOT NULL, TagsJson TEXT DEFAULT '{}', Importance TEXT NOT NULL, Format TEXT NOT NULL, Ext TEXT NOT NULL, Path TEXT NOT NULL, Hash BLOB NOT NULL, CreatedAt TEXT NOT NULL, FullPath TEXT);"
+                    + "INSERT INTO Clips (Session, Category, Title, Summary, Importance, Format, Ext, Path, Hash, CreatedAt) VALUES ('work', '', 'kept', '', 'Normal', 'TXT', 'txt', 'a.txt', X'', '2024-01-01 00:00:00');";
+                cmd.ExecuteNonQuery();
+            }
+            SqliteConnection.ClearAllPools();
+
+            using var reopened = new FenvetiaDb();
+            Assert.True(reopened.ValidateSchema());
+            Assert.Equal("kept", new RecallEngineSqlite(reopened.Connection).GetRecent("TXT", 1).Single().Title);
+        }
+
+        // Tags worn on one clip are suggested for each other, a vocabulary tag as well as a plain one.
+        [Fact]
+        public void TagSuggestions_NameTheTagsWornBesideTheTypedOne()
+        {
+            var tags = new TagSearchService(Db.StoreDbPath, new FENVETIA.Core.Tagging.TagRepository(Db.StoreDbPath));
+            Save("TXT", "x", "work", "tagged");
+            using var cmd = _db.Connection.CreateCommand();
+            cmd.CommandText = "INSERT INTO ClipTags (ClipId, TagId, AssignedAt) SELECT @c, Id, datetime('now') FROM TagEntries"
+                + " WHERE (VocabularyName = 'priority' AND TagName = 'high') OR (VocabularyName = 'general' AND TagName = 'todo');";
+            cmd.Parameters.AddWithValue("@c", _rec.GetRecent("TXT", 1).Single().Id);
+            Assert.Equal(2, cmd.ExecuteNonQuery());
+
+            Assert.Contains("priority:high", tags.GetSearchTagSuggestions("todo"));
+            Assert.Contains("todo", tags.GetSearchTagSuggestions("priority:high"));
+        }
+
         [Fact]
         public void WithProtectionOn_FilesAreSealed_AndTheDatabaseOpensOnlyWithTheKey()
         {
