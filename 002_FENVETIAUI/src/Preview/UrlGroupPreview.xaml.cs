@@ -566,8 +566,10 @@ namespace FENVETIA.UI.Preview
             // WholePage deletes every filled cell, whether ticked or not.
             if (scope == DeleteScope.WholePage) picked = used;
 
-            // Highest index first, because each DeleteAt shifts later cells toward the front.
-            foreach (int i in picked.OrderByDescending(x => x)) DeleteAt(i);
+            // DeleteAt packs every filled cell to the front, moving earlier ones past a gap too, so
+            // the picked cells are emptied first and one DeleteAt packs the page.
+            foreach (int i in picked) _cells[i].SetValues("", "", FENVETIA.Core.Models.UrlScore.Default());
+            DeleteAt(picked.Min());
 
             StatusText.Text = $"Deleted {picked.Count} URL(s) - cells compacted";
             SaveAllBtn_Click(this, new RoutedEventArgs());
