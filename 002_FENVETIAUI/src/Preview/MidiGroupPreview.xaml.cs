@@ -1085,13 +1085,13 @@ namespace FENVETIA.UI.Preview
         private static System.Diagnostics.Process? _playerProc;
 
         // Plays the file with the chosen player; active channel toggles are applied to a temporary copy.
-        private void PlayFile(string path)
+        private void PlayFile(string path, bool stopPrevious = true)
         {
             try
             {
                 // Only one player process is tracked. Starting playback first stops the one
-                // launched before.
-                StopPlayer();
+                // launched before, except for the second and later files that Open starts together.
+                if (stopPrevious) StopPlayer();
                 bool toggled = false;
                 if (FENVETIA.Core.Config.MidiToggles.AnyActive(path))
                 {
@@ -1412,6 +1412,12 @@ namespace FENVETIA.UI.Preview
                 int n = _renderDone, fails = _renderFailures; _renderFailures = _renderDone = 0;
                 if (fails == 0) FENVETIA.UI.Helpers.ToastService.ShowSuccess("Stereo render complete.");
                 else FENVETIA.UI.Helpers.ToastService.ShowWarning($"Stereo render finished: {n} ok, {fails} failed — see the log.");
+                // A render queued while the pair ran starts next, as RenderToAudio pumps its queue.
+                if (_renderQueue.Count > 0)
+                {
+                    var nxt = _renderQueue.Dequeue();
+                    _ = Dispatcher.BeginInvoke(new Action(() => RenderToAudio(nxt.Path, nxt.DisplayName, nxt.BtnToRestore)));
+                }
                 RefreshStereoAffordance();   // re-enables the stereo pair button and refreshes its hint
             }
         }
@@ -1435,7 +1441,7 @@ namespace FENVETIA.UI.Preview
         {
             var sel = SelectedRecs().ToList();
             if (sel.Count == 0) { LblStatus.Text = "nothing ticked — tick a MIDI to play."; return; }
-            foreach (var m in sel) PlayFile(m.FullPath!);
+            foreach (var m in sel) PlayFile(m.FullPath!, m == sel[0]);
             LblStatus.Text = sel.Count == 1 ? "playing '" + FriendlyName(sel[0]) + "'."
                 : $"opened {sel.Count} MIDIs in {sel.Count} separate players (they play at once, not merged). To combine, render to WAV (💾) and mix there.";
         }
