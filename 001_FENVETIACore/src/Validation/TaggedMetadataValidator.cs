@@ -179,7 +179,7 @@ namespace FENVETIA.Core.Validation
         /// <summary>
         /// Validate specific tag input
         /// </summary>
-        public TaggedValidationResult ValidateTagsOnly(string tagInput)
+        public TaggedValidationResult ValidateTagsOnly(string tagInput, bool strict = true)
         {
             var result = new TaggedValidationResult();
 
@@ -188,9 +188,10 @@ namespace FENVETIA.Core.Validation
                 // Null or whitespace input gives a result with no tags and no messages.
                 if (!string.IsNullOrWhiteSpace(tagInput))
                 {
-                    // Unknown vocabularies and tags are not allowed here. Unlike ValidateEnhanced,
+                    // Unknown vocabularies and tags are not allowed here; strict also refuses an
+                    // expression the tag pattern only partly matches. Unlike ValidateEnhanced,
                     // this replaces ValidatedTags instead of adding to it.
-                    var parseResult = _microTagParser.Parse(tagInput, strict: true, autoCreate: false);
+                    var parseResult = _microTagParser.Parse(tagInput, strict: strict, autoCreate: false);
                     result.ValidatedTags = parseResult;
 
                     // Validate tag expression

@@ -354,10 +354,9 @@ namespace FENVETIA.UI.Controls
             var selectedItem = VocabularyCombo.SelectedItem as ComboBoxItem;
             if (selectedItem != null)
             {
-                // The catch-all entry is stored as null and every other entry as its display text.
-                // This label must match the one added in LoadVocabularies.
-                _selectedVocabulary = (selectedItem.Content.ToString() == "All Vocabularies") ? 
-                    null : selectedItem.Content.ToString();
+                // The catch-all entry is stored as null and every other entry as its vocabulary
+                // name, as LoadVocabularies sets it in Tag.
+                _selectedVocabulary = selectedItem.Tag as string;
                 ShowSuggestions();
             }
         }
@@ -461,13 +460,21 @@ namespace FENVETIA.UI.Controls
             
             try
             {
+                // The host's Context brings the content the suggestions are ranked against.
                 var context = new CompletionContext
                 {
                     CurrentInput = CurrentInput,
-                    ExistingTags = GetTagList().ToArray()
+                    ExistingTags = GetTagList().ToArray(),
+                    ContentTitle = Context?.ContentTitle,
+                    ContentSummary = Context?.ContentSummary,
+                    SessionName = Context?.SessionName,
+                    FormatType = Context?.FormatType,
+                    ContentDate = Context?.ContentDate
                 };
                 
-                _currentSuggestions = _autoCompleteService.GetSuggestions(CurrentInput, context, 10);
+                // A picked vocabulary goes in as "vocab:", which the service searches alone.
+                var query = _selectedVocabulary != null && !CurrentInput.Contains(':') ? _selectedVocabulary + ":" + CurrentInput : CurrentInput;
+                _currentSuggestions = _autoCompleteService.GetSuggestions(query, context, 10);
                 
                 if (_currentSuggestions.Any())
                 {
@@ -525,21 +532,21 @@ namespace FENVETIA.UI.Controls
                 // Available vocabularies
                 var vocabularies = new[]
                 {
-                    new { DisplayName = "General" },
-                    new { DisplayName = "Categories" },
-                    new { DisplayName = "Priority" }, 
-                    new { DisplayName = "Status" },
-                    new { DisplayName = "Projects" }
+                    new { DisplayName = "General", Name = "general" },
+                    new { DisplayName = "Categories", Name = "category" },
+                    new { DisplayName = "Priority", Name = "priority" }, 
+                    new { DisplayName = "Status", Name = "status" },
+                    new { DisplayName = "Projects", Name = "project" }
                 };
                 
                 VocabularyCombo.Items.Clear();
-                // Items are ComboBoxItems with string Content because
-                // VocabularyCombo_SelectionChanged reads Content.ToString().
+                // Each item carries its vocabulary's name in Tag, which
+                // VocabularyCombo_SelectionChanged reads; the catch-all entry has none.
                 VocabularyCombo.Items.Add(new ComboBoxItem { Content = "All Vocabularies", IsSelected = true });
                 
                 foreach (var vocab in vocabularies)
                 {
-                    VocabularyCombo.Items.Add(new ComboBoxItem { Content = vocab.DisplayName });
+                    VocabularyCombo.Items.Add(new ComboBoxItem { Content = vocab.DisplayName, Tag = vocab.Name });
                 }
             }
             catch (Exception ex)
@@ -556,7 +563,8 @@ namespace FENVETIA.UI.Controls
             
             try
             {
-                var validation = _validator.ValidateTagsOnly(Tags);
+                // The box follows StrictMode, and a click on it, so either one sets how strict.
+                var validation = _validator.ValidateTagsOnly(Tags, StrictModeCheck.IsChecked == true);
                 _parsedTags = validation.ValidatedTags;
                 
                 UpdateTagChips();
@@ -661,14 +669,13 @@ namespace FENVETIA.UI.Controls
             try
             {
                 var currentTags = GetTagList();
-                // Rebuilds the raw token from the parsed parts: vocabulary "general" maps to the
-                // bare name, others to "vocab:name". Only an exact match is removed, and only the
-                // first one. If no raw token matches, Tags is left unchanged.
-                var tagToRemove = tag.VocabularyName != "general" ? 
-                    $"{tag.VocabularyName}:{tag.TagName}" : 
-                    tag.TagName;
+                // The first raw token that parses to this chip's tag is removed, so a prefixed
+                // (#, @), valued or grouped token goes too. If no raw token matches, Tags is left
+                // unchanged.
+                var tagToRemove = currentTags.FirstOrDefault(t =>
+                    new MicroTagParser().Parse(t, StrictModeCheck.IsChecked == true).Any(p => p.ToString() == tag.ToString()));
                 
-                if (currentTags.Remove(tagToRemove))
+                if (tagToRemove != null && currentTags.Remove(tagToRemove))
                 {
                     SetTagsInternal(string.Join(" ", currentTags));
                 }
@@ -708,10 +715,10 @@ namespace FENVETIA.UI.Controls
             if (string.IsNullOrWhiteSpace(Tags))
                 return new List<string>();
 
-            // Splits on the space character only and keeps duplicates and order. Empty or
-            // whitespace input yields an empty list. Callers compare tokens with exact,
-            // case-sensitive string equality.
-            return Tags.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).ToList();
+            // Splits where the tag parser splits (space, comma, semicolon) and keeps duplicates
+            // and order, so each token holds one tag. Empty or whitespace input yields an empty
+            // list. Callers compare tokens with exact, case-sensitive string equality.
+            return Tags.Split(new char[] { ' ', ',', ';' }, StringSplitOptions.RemoveEmptyEntries).ToList();
         }
 
         /// <summary>

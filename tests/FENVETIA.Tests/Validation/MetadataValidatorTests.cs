@@ -70,6 +70,8 @@ namespace FENVETIA.Tests.Validation
             var bad = v.ValidateTagsOnly("status:x = y");
             Assert.True(bad.HasTagErrors);
             Assert.False(v.ValidateTagsOnly("draft!!").IsValid);
+            // With the tag box's strict mode off, the part the pattern matches is taken.
+            Assert.False(v.ValidateTagsOnly("draft!!", strict: false).HasTagErrors);
             Assert.False(bad.IsValid);
             Assert.Contains(bad.GetMessagesForField("Tags"), m => m.Message == "Invalid tag format");
         }
