@@ -292,10 +292,8 @@ namespace FENVETIA.UI
                             _pendingNewSessionName = null;
                             _pendingNewPageNumber = null;
                         }
-                        // Committing right away means a confirmed name is prepared without waiting
-                        // for Enter or focus loss.
-                        CommitNewSessionName();
-                        return;
+                        // The prompt comes with the first keystroke, so the name is committed on
+                        // Enter or focus loss, once it is typed in full; the status below says so.
                     }
                     else
                     {
