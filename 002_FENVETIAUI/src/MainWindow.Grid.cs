@@ -371,7 +371,16 @@ namespace FENVETIA.UI
                 },
                 // Group and the Inspector's swap, replace, insert and page exchange move the
                 // media between rows: afterwards the row current[i] holds what desired[i] held.
-                ApplyMediaPermutation = _recDb.PermuteMedia,
+                // Ticks are kept by row, so each one moves with its MIDI.
+                ApplyMediaPermutation = (current, desired) =>
+                {
+                    var ticked = desired.Select(TileSelectionStore.Midi.Contains).ToArray();
+                    if (!_recDb.PermuteMedia(current, desired)) return false;
+                    for (int i = 0; i < current.Length; i++)
+                        if (ticked[i]) TileSelectionStore.Midi.Add(current[i]); else TileSelectionStore.Midi.Remove(current[i]);
+                    TileSelectionStore.Save();
+                    return true;
+                },
                 // An added .mid file is stored as a copied one is: the file under the current
                 // session with its original name, and its MIDI row.
                 AddMidiFile = f =>
