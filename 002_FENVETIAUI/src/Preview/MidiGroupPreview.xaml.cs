@@ -1472,6 +1472,16 @@ namespace FENVETIA.UI.Preview
             {
                 if (DeleteClip?.Invoke(r.Id) == true) ok++;
             }
+            // Page titles are kept by page index, so with a whole page gone the later pages'
+            // titles move down one with their tiles, as the Inspector's page exchange moves them.
+            if (wholePage && ok == pageTilesMid.Count)
+            {
+                string session = GetCurrentSession?.Invoke()?.Trim() ?? "";
+                int pages = (_rows.Count + PerPage - 1) / PerPage;
+                for (int p = _page; p < pages - 1; p++)
+                    FENVETIA.Core.Config.MidiMeta.SetCollectionTitle($"{session}::p{p}", FENVETIA.Core.Config.MidiMeta.GetCollectionTitle($"{session}::p{p + 1}"));
+                FENVETIA.Core.Config.MidiMeta.SetCollectionTitle($"{session}::p{pages - 1}", "");
+            }
             Logger.Log($"[MidiGrid.Delete] done={ok} scope={(wholePage ? "THIS-PAGE" : "CHECKED")}");
             Reload();
             LblStatus.Text = wholePage ? $"deleted this page's {ok} MIDI file(s)" : $"deleted {ok} MIDI file(s)";
