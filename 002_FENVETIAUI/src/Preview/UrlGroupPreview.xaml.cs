@@ -178,6 +178,10 @@ namespace FENVETIA.UI.Preview
             // Leaving the view saves pending edits immediately instead of waiting for the timer.
             Unloaded += (_, __) => { if (_dirty) SaveAllBtn_Click(this, new RoutedEventArgs()); };
             Unloaded += (_, __) => ResetCellColors();
+            // The auto playlist pauses while the view is off screen and goes on when it is back,
+            // so a page view that is replaced leaves no timer opening its links.
+            Unloaded += (_, __) => _playlistTimer.Stop();
+            Loaded += (_, __) => { if (_playlistCursor >= 0) RestartAutoTimer(); };
 
             // An editable ComboBox exposes no TextChanged event. Handling the routed TextBoxBase
             // event catches text typed into its inner text box.
@@ -450,6 +454,8 @@ namespace FENVETIA.UI.Preview
                 _cells[i].SetValues(vals[i].Item1, vals[i].Item2, vals[i].Item3);
                 SetCellLook(i, looks[i]);
             }
+            // Ticks are kept by URL, so they follow the moved links.
+            RefreshUrlSelectionVisuals();
             RefreshOrdinalsAndCombos();
             _dirty = true;
             DeferAutoSave();
@@ -480,6 +486,7 @@ namespace FENVETIA.UI.Preview
                 _cells[i].SetValues(compacted[i].Item1, compacted[i].Item2, compacted[i].Item3);
                 SetCellLook(i, i < filledLooks.Count ? filledLooks[i] : ("", ""));
             }
+            RefreshUrlSelectionVisuals();
             RefreshOrdinalsAndCombos();
             UpdateStatus(filled.Count);
             _dirty = true;
@@ -771,6 +778,8 @@ namespace FENVETIA.UI.Preview
             }
 
             UpdateStatus(entries.Count(e => !string.IsNullOrWhiteSpace(e.Url)));
+            // Counted again now that the cells hold this page; the header counted before the fill.
+            RefreshClassCount();
             RecomputeCellWidths();
         }
 
@@ -1554,6 +1563,9 @@ namespace FENVETIA.UI.Preview
             {
                 StatusText.Text = "Grouping… step 1/3: reading every page of the session.";
                 FENVETIA.Core.Utils.Logger.Log("[GROUP] URL: arrange by colour→name requested (all pages).");
+                // Unsaved cell and header edits are written first, as the Inspector's actions do,
+                // because the pages are read from disk and rewritten.
+                FlushPendingUrlEdits();
                 var st = LoadUrlOpState();
                 if (st.Used.Count == 0) { StatusText.Text = "Grouping: this session has no URLs."; return; }
 
